@@ -60,7 +60,7 @@ public static partial class IxnenoEngine
             return !(hiX < minX) && !(loX > maxX) && !(hiY < minY) && !(loY > maxY);
         }
 
-        // The sink collects every emitted solid and its counters; it is passed by ref to EmitPlate
+        // The sink collects every emitted solid and its counters; it is passed by ref to AddPlanePiece
         // and ShadowCorner.Far, so all of them add to the same list and tallies.
         PlaneSink sink = default;
         sink.result = new List<GeometryObject>();
@@ -468,11 +468,11 @@ public static partial class IxnenoEngine
                     continue;
                 // Only the part of another chord lying strictly on this chord's inward side can
                 // shade it. That part is swept inward by far to form the shadow region; when
-                // RegionEdges returns null, no shadow is added.
+                // QuadPlanes returns null, no shadow is added.
                 var part = ClipSeg(other.A, other.B, x => me.NIn.DotProduct(x - me.A), 1e-6);
                 if (part == null)
                     continue;
-                var edges = RegionEdges(new List<XYZ>
+                var edges = QuadPlanes(new List<XYZ>
                 {
                     part[0], part[1], part[1] + me.NIn * sink.far, part[0] + me.NIn * sink.far
                 });
@@ -502,7 +502,7 @@ public static partial class IxnenoEngine
                 var part = ClipSeg(other.A, other.B, corner.Along, MinVolume);
                 if (part == null)
                     continue;
-                var edges = RegionEdges(new List<XYZ>
+                var edges = QuadPlanes(new List<XYZ>
                 {
                     part[0], part[1], corner.Far(part[1], ref sink), corner.Far(part[0], ref sink)
                 });
@@ -633,7 +633,7 @@ public static partial class IxnenoEngine
             {
                 // Each remaining wall piece becomes one plate facing dir, which is the chord's
                 // inward normal reversed.
-                EmitPlate(piece, dir, ref sink);
+                AddPlanePiece(piece, dir, ref sink);
                 wallPieces++;
             }
         }
@@ -712,7 +712,7 @@ public static partial class IxnenoEngine
                     slope = KeepInside(slope, normal, normal.DotProduct(v0 + new XYZ(0, 0, maxHeight)));
                 if (slope != null)
                 {
-                    EmitPlate(slope, -facet.N, ref sink);
+                    AddPlanePiece(slope, -facet.N, ref sink);
                     slopePieces++;
                 }
 
@@ -742,7 +742,7 @@ public static partial class IxnenoEngine
                 // emitted for its overlap with each crop triangle.
                 if (cropTris.Count == 0)
                 {
-                    EmitPlate(cap, -normal, ref sink);
+                    AddPlanePiece(cap, -normal, ref sink);
                     capPieces++;
                 }
                 else
@@ -758,7 +758,7 @@ public static partial class IxnenoEngine
                         }
                         if (piece != null)
                         {
-                            EmitPlate(piece, -normal, ref sink);
+                            AddPlanePiece(piece, -normal, ref sink);
                             capPieces++;
                         }
                     }
@@ -768,7 +768,7 @@ public static partial class IxnenoEngine
         Log.Info($"IXNENO: distance planes: {envelope.Count} envelope pieces, {wallPieces} wall, {slopePieces} slope and {capPieces} max-height pieces, {sink.slivers} slivers dropped, {sink.made} solids ({sink.thickness * 304.8:0.##} mm).");
 
         // count is the number of solids the sink made, not the number of pieces passed to
-        // EmitPlate.
+        // AddPlanePiece.
         count = sink.made;
         return sink.result;
     }

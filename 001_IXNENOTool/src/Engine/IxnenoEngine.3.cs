@@ -8,11 +8,8 @@
  * succeeds; all paths add to the shared CutStats.
  */
 using Autodesk.Revit.DB;
-using IXNENO.Core.Extensions;
 using IXNENO.Core.Logging;
-using IXNENO.Core.Validation;
 using IXNENO.Tool.Models;
-using IXNENO.Tool.Settings;
 
 namespace IXNENO.Tool.Engine;
 

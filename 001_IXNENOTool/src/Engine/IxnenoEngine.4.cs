@@ -64,7 +64,7 @@ namespace IXNENO.Tool.Engine
             var terrains = new List<Solid>(model.Solids);
             // ground is set only when no terrain exists, and groundBottomZ stays at +infinity in
             // that case, so the base-level code below always takes the ground branch then.
-            TerrainInfo ground = null;              // reference-plane base only
+            GroundPlane ground = null;              // reference-plane base only
             double fallbackZ = 0, groundBottomZ = double.PositiveInfinity;
             double footLow = 0, footHigh = 0;
 

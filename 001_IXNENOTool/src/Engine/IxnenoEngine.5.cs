@@ -11,7 +11,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
-using IXNENO.Core.Formatting;
 using IXNENO.Core.Logging;
 
 namespace IXNENO.Tool.Engine

@@ -169,9 +169,8 @@ namespace IXNENO.Tool.Engine
                 // a sheet from X 9 to 21.
                 double fx0 = outline.Min(q => q.X) - 1, fx1 = outline.Max(q => q.X) + 1;
                 double fy0 = outline.Min(q => q.Y) - 1, fy1 = outline.Max(q => q.Y) + 1;
-                // fp gives the ground plane's height at a plan point from its reference point (X0,
-                // Y0), its Height and its slopes in X and Y.
-                XYZ fp(double fx, double fy) => new XYZ(fx, fy, ground!.Height + (fx - ground.X0) * ground.XSlope + (fy - ground.Y0) * ground.YSlope);
+                // fp gives the ground plane's height at a plan point.
+                XYZ fp(double fx, double fy) => new XYZ(fx, fy, ground!.ZAt(fx, fy));
                 model = TerrainModel.FromTriangles(new[]
                 {
                     new[] { fp(fx0, fy0), fp(fx1, fy0), fp(fx1, fy1) },

@@ -13,9 +13,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
 using IXNENO.Core.Logging;
-using IXNENO.Core.Telemetry;
 using IXNENO.Tool.Models;
-using IXNENO.Tool.Services;
 
 namespace IXNENO.Tool.Engine
 {
@@ -182,6 +180,34 @@ namespace IXNENO.Tool.Engine
                         {
                             stats.Failed++;
                             Log.Warn($"IXNENO: slope wedge failed (segment {segNumber}, chord {k + 1}, piece {i + 1}). {last?.Message}");
+                        }
+
+                        // Lays the rule's wedge polygon out at the piece's start (D along the
+                        // inward normal, Z above its ground), cuts it along the piece and keeps
+                        // the result; mitres and their extensions only on the segment's outer ends.
+                        bool TrySlopeWedge(XYZ from, XYZ to, bool outerStart, bool outerEnd)
+                        {
+                            var pts = new List<XYZ>();
+                            foreach (var pp in poly)
+                            {
+                                var off = nIn * (pp.D * FeetPerMetre);
+                                var v = new XYZ(from.X + off.X, from.Y + off.Y, from.Z + pp.Z * FeetPerMetre);
+                                if (pts.Count == 0 || pts[pts.Count - 1].DistanceTo(v) > 0.005) pts.Add(v);
+                            }
+                            if (pts.Count > 1 && pts[0].DistanceTo(pts[pts.Count - 1]) < 0.005) pts.RemoveAt(pts.Count - 1);
+                            try
+                            {
+                                solid = CutWedge(solid, pts, to - from, segNumber, k + 1, i + 1,
+                                    outerStart ? extS : 0, outerEnd ? extE : 0, outerStart ? mS : null, outerEnd ? mE : null);
+                                total++;
+                                stats.Made++;
+                                return true;
+                            }
+                            catch (Exception ex)
+                            {
+                                last = ex;
+                                return false;
+                            }
                         }
                     }
                 }

@@ -525,7 +525,7 @@ public static partial class IxnenoEngine
     public static bool UseRegionBuild = false;
 
     // One planar polygon piece into the solid.
-    static void AddPlanePiece(List<XYZ> poly, XYZ dir, ref PieceAccumulator a)
+    static void AddPlanePiece(List<XYZ> poly, XYZ dir, ref PlaneSink a)
     {
         if (poly == null) return;
         var pts = new List<XYZ>();                      // thin away duplicated corners

@@ -431,7 +431,7 @@ public static partial class IxnenoEngine
                     if (cut != null && !double.IsInfinity(heightLimit))
                         cut = KeepInside(cut, n, n.DotProduct(a + new XYZ(0, 0, heightLimit)));
                     if (cut == null) continue;
-                    cut = ge(st.Clip, p, cut);
+                    cut = ClipToPiece(st.Clip, p, cut);
                     if (cut == null) continue;
                     // Stage slabs are extruded downward along the stage normal, so the top of the
                     // slab lies on the stage plane.
@@ -451,7 +451,7 @@ public static partial class IxnenoEngine
                     // With no stages, the ceiling covers the whole piece clip.
                     if (!p.HasStages)
                     {
-                        var overhang = ge(p.Clip, p, raw2);
+                        var overhang = ClipToPiece(p.Clip, p, raw2);
                         if (overhang != null) foreach (var kept in Trim(overhang, p, top: true)) AddThin(kept, -nn);
                         continue;
                     }
@@ -459,7 +459,7 @@ public static partial class IxnenoEngine
                     {
                         foreach (var st in p.Stages)
                         {
-                            var overhang = ge(st.Clip, p, raw2);
+                            var overhang = ClipToPiece(st.Clip, p, raw2);
                             if (overhang == null) continue;
                             // This keeps the part where N·p ≥ N·S0, which is above the stage
                             // plane, so the ceiling only covers the space where the stage rises

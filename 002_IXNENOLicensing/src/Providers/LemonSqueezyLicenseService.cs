@@ -81,6 +81,13 @@ namespace IXNENO.Licensing.Providers
         /// </summary>
         private DateTime _lastAttemptUtc = DateTime.MinValue;
 
+        /// <summary>The production service: the default licence store, a real HTTP client and the
+        /// system clock.</summary>
+        internal LemonSqueezyLicenseService(string appVersion)
+            : this(appVersion, null, DefaultStorePath(), null)
+        {
+        }
+
         /// <summary>
         /// Every optional argument has a default, so a fake handler, clock, verify key, machine
         /// hash, channel and trial path can be injected. Without a handler the client uses the

@@ -48,7 +48,7 @@ public static class LicenseGate
         if (status.IsAllowed)
         {
             // Development mode is allowed, but each run is logged so it shows up in the file.
-            if (status.State == LicenseState.DevelopmentMode)
+            if (status.State == LicenseState.Developer)
                 IXNENO.Core.Logging.Log.Info($"{toolName}: running in developer licensing mode.");
             return true;
         }
