@@ -6,9 +6,6 @@
  * reports whether a single closed loop came out, while SortAndAlign requires one and throws
  * otherwise. FlattenToZ stands apart: it rebuilds one curve at a given height.
  */
-using System;
-using System.Collections.Generic;
-using System.Linq;
 using Autodesk.Revit.Exceptions;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;

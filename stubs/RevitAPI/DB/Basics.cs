@@ -1,0 +1,193 @@
+// Stand-in for Revit: small value types and enums of Autodesk.Revit.DB (ElementId, Color, categories, parameters, sets).
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Autodesk.Revit.DB
+{
+    public class APIObject : IDisposable
+    {
+        public virtual bool IsReadOnly => false;
+        public virtual void Dispose() { }
+    }
+
+    public class ElementId : IEquatable<ElementId>, IComparable<ElementId>
+    {
+        public ElementId(long id) { Value = id; }
+        public ElementId(BuiltInCategory category) { Value = (long)category; }
+        public ElementId(BuiltInParameter parameter) { Value = (long)parameter; }
+
+        public long Value { get; }
+        public static ElementId InvalidElementId => new ElementId(-1L);
+
+        public bool Equals(ElementId other) => other is not null && other.Value == Value;
+        public override bool Equals(object obj) => obj is ElementId e && e.Value == Value;
+        public override int GetHashCode() => Value.GetHashCode();
+        public int CompareTo(ElementId other) => Value.CompareTo(other?.Value ?? long.MinValue);
+        public int Compare(ElementId other) => CompareTo(other);
+        public override string ToString() => Value.ToString();
+
+        public static bool operator ==(ElementId a, ElementId b) => a is null ? b is null : a.Equals(b);
+        public static bool operator !=(ElementId a, ElementId b) => !(a == b);
+        public static bool operator <(ElementId a, ElementId b) => a.CompareTo(b) < 0;
+        public static bool operator >(ElementId a, ElementId b) => a.CompareTo(b) > 0;
+    }
+
+    public class Color : APIObject
+    {
+        private readonly bool _valid;
+        public Color(byte red, byte green, byte blue) { Red = red; Green = green; Blue = blue; _valid = true; }
+        private Color() { }
+        public static Color InvalidColorValue => new Color();
+        public byte Red { get; }
+        public byte Green { get; }
+        public byte Blue { get; }
+        public bool IsValid => _valid;
+        public override string ToString() => _valid ? $"RGB {Red}-{Green}-{Blue}" : "<invalid color>";
+    }
+
+    public enum BuiltInCategory
+    {
+        INVALID = -1,
+        OST_GenericModel = -2000151,
+        OST_Mass = -2003400,
+        OST_Topography = -2001340,
+        OST_Toposolid = -2001352,
+        OST_Lines = -2000051,
+        OST_Levels = -2000240,
+        OST_CLines = -2000083,
+        OST_SiteProperty = -2001270,
+        OST_Views = -2000279,
+        OST_Materials = -2000700,
+        OST_Phases = -2000600,
+        OST_SketchPlanes = -2000187,
+    }
+
+    public enum BuiltInParameter
+    {
+        INVALID = -1,
+        ALL_MODEL_MARK = -1001203,
+        VIEW_PHASE = -1012101,
+        PHASE_CREATED = -1012700,
+        PHASE_DEMOLISHED = -1012701,
+    }
+
+    public enum StorageType { None = 0, Integer = 1, Double = 2, String = 3, ElementId = 4 }
+
+    public enum ViewDetailLevel { Undefined = 0, Coarse = 1, Medium = 2, Fine = 3 }
+
+    public enum ViewType
+    {
+        Undefined = 0, FloorPlan = 1, CeilingPlan = 2, Elevation = 3, ThreeD = 4, Schedule = 5, DrawingSheet = 6,
+        ProjectBrowser = 7, Report = 8, DraftingView = 10, Legend = 11, SystemBrowser = 12, EngineeringPlan = 115,
+        AreaPlan = 116, Section = 117, Detail = 118, CostReport = 119, LoadsReport = 120, PresureLossReport = 121,
+        ColumnSchedule = 122, PanelSchedule = 123, Walkthrough = 124, Rendering = 125, SystemsAnalysisReport = 126, Internal = 214,
+    }
+
+    public class Category : APIObject
+    {
+        private static readonly Dictionary<BuiltInCategory, Category> Known = new();
+        private static readonly (BuiltInCategory bic, string name, bool cut)[] Table =
+        {
+            (BuiltInCategory.OST_GenericModel, "Generic Models", true),
+            (BuiltInCategory.OST_Mass, "Mass", true),
+            (BuiltInCategory.OST_Topography, "Topography", false),
+            (BuiltInCategory.OST_Toposolid, "Toposolid", true),
+            (BuiltInCategory.OST_Lines, "Lines", false),
+            (BuiltInCategory.OST_Levels, "Levels", false),
+            (BuiltInCategory.OST_CLines, "Reference Planes", false),
+            (BuiltInCategory.OST_SiteProperty, "Property Lines", false),
+            (BuiltInCategory.OST_Views, "Views", false),
+            (BuiltInCategory.OST_Materials, "Materials", false),
+            (BuiltInCategory.OST_Phases, "Phases", false),
+            (BuiltInCategory.OST_SketchPlanes, "Sketch Planes", false),
+        };
+
+        private Category(BuiltInCategory bic, string name, bool cuttable)
+        {
+            BuiltInCategory = bic; Name = name; IsCuttable = cuttable; Id = new ElementId(bic);
+        }
+
+        public ElementId Id { get; }
+        public string Name { get; }
+        public bool IsCuttable { get; }
+        public BuiltInCategory BuiltInCategory { get; }
+        public CategoryType CategoryType =>
+            BuiltInCategory is BuiltInCategory.OST_Lines or BuiltInCategory.OST_CLines ? CategoryType.Annotation : CategoryType.Model;
+
+        public static Category GetCategory(Document document, BuiltInCategory categoryId) => Get(categoryId);
+        public static Category GetCategory(Document document, ElementId categoryId) => Get((BuiltInCategory)categoryId.Value);
+
+        internal static Category Get(BuiltInCategory bic)
+        {
+            lock (Known)
+            {
+                if (Known.TryGetValue(bic, out var c)) return c;
+                var row = Table.FirstOrDefault(t => t.bic == bic);
+                if (row.name == null) return null;
+                c = new Category(row.bic, row.name, row.cut);
+                Known[bic] = c;
+                return c;
+            }
+        }
+    }
+
+    public enum CategoryType { Invalid = 0, Model = 1, Annotation = 2, Internal = 3, AnalyticalModel = 4 }
+
+    public class ElementSet : APIObject, IEnumerable
+    {
+        private readonly List<Element> _items = new();
+        public int Size => _items.Count;
+        public bool IsEmpty => _items.Count == 0;
+        public bool Insert(Element element) { if (_items.Contains(element)) return false; _items.Add(element); return true; }
+        public bool Contains(Element element) => _items.Contains(element);
+        public int Erase(Element element) => _items.Remove(element) ? 1 : 0;
+        public void Clear() => _items.Clear();
+        public IEnumerator GetEnumerator() => _items.GetEnumerator();
+    }
+
+    public class CategorySet : APIObject, IEnumerable
+    {
+        private readonly List<Category> _items = new();
+        public int Size => _items.Count;
+        public bool IsEmpty => _items.Count == 0;
+        public bool Insert(Category category) { if (_items.Contains(category)) return false; _items.Add(category); return true; }
+        public bool Contains(Category category) => _items.Contains(category);
+        public int Erase(Category category) => _items.Remove(category) ? 1 : 0;
+        public void Clear() => _items.Clear();
+        public IEnumerator GetEnumerator() => _items.GetEnumerator();
+    }
+
+    public class Reference : APIObject
+    {
+        public Reference(Element element) { ElementId = element.Id; }
+        internal Reference(ElementId id) { ElementId = id; }
+        public ElementId ElementId { get; }
+        public ElementId LinkedElementId => ElementId.InvalidElementId;
+        public XYZ GlobalPoint { get; internal set; }
+    }
+
+    public class Options : APIObject
+    {
+        public bool ComputeReferences { get; set; }
+        public ViewDetailLevel DetailLevel { get; set; } = ViewDetailLevel.Medium;
+        public bool IncludeNonVisibleObjects { get; set; }
+        public View View { get; set; }
+    }
+}
+
+namespace Autodesk.Revit.DB.Structure
+{
+    public enum StructuralType { NonStructural = 0, Beam = 1, Brace = 2, Column = 3, Footing = 4, UnknownFraming = 5 }
+}
+
+namespace Autodesk.Revit.DB.Architecture
+{
+    public enum StairsRunJustification { Left = 0, Center = 1, Right = 2, LeftExterior = 3, RightExterior = 4 }
+}
+
+namespace Autodesk.Revit.DB.Analysis
+{
+    public enum EnergyAnalysisDetailModelTier { NotComputed = 0, FirstLevelBoundaries = 1, SecondLevelBoundaries = 2, Final = 3 }
+}

@@ -1,0 +1,149 @@
+// Stand-in for Revit: the faces, edges and meshes of a Solid (Face, PlanarFace, Edge, Mesh and their arrays).
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Autodesk.Revit.DB
+{
+    public abstract class Face : GeometryObject
+    {
+        internal readonly Solid Owner;
+        internal readonly XYZ[] Polygon;
+        internal Face(Solid owner, XYZ[] polygon) { Owner = owner; Polygon = polygon; }
+
+        public double Area => PolyMath.Area(Polygon);
+        public ElementId MaterialElementId { get; internal set; } = ElementId.InvalidElementId;
+        public bool IsTwoSided => false;
+        public Reference Reference => null;
+
+        public EdgeArrayArray EdgeLoops =>
+            new EdgeArrayArray(new[] { new EdgeArray(Enumerable.Range(0, Polygon.Length)
+                .Select(i => new Edge(Owner, Polygon[i], Polygon[(i + 1) % Polygon.Length]))) });
+
+        public IList<CurveLoop> GetEdgesAsCurveLoops()
+        {
+            var pts = new List<XYZ>();
+            foreach (var q in Polygon) if (pts.Count == 0 || pts[^1].DistanceTo(q) > 1e-9) pts.Add(q);
+            if (pts.Count > 1 && pts[0].DistanceTo(pts[^1]) <= 1e-9) pts.RemoveAt(pts.Count - 1);
+            var curves = new List<Curve>();
+            for (int i = 0; i < pts.Count; i++)
+            {
+                XYZ a = pts[i], b = pts[(i + 1) % pts.Count];
+                if (a.DistanceTo(b) >= Line.ShortCurveTolerance) curves.Add(Line.CreateBound(a, b));
+                else if (curves.Count > 0) curves[^1] = Line.CreateBound(curves[^1].GetEndPoint(0), b);
+            }
+            var loop = new CurveLoop();
+            foreach (var c in curves) loop.Append(c);
+            return new List<CurveLoop> { loop };
+        }
+
+        public Mesh Triangulate() => Triangulate(0.5);
+
+        public Mesh Triangulate(double levelOfDetail)
+        {
+            XYZ n = PolyMath.Newell(Polygon);
+            var tris = PolyMath.Triangulate(Polygon, n);
+            return new Mesh(Polygon.ToList(), tris);
+        }
+
+        public XYZ ComputeNormal(UV point) => PolyMath.Newell(Polygon).Normalize();
+    }
+
+    public class PlanarFace : Face
+    {
+        internal PlanarFace(Solid owner, XYZ[] polygon) : base(owner, polygon)
+        {
+            FaceNormal = PolyMath.Newell(polygon).Normalize();
+            Origin = polygon.Length > 0 ? polygon[0] : XYZ.Zero;
+            (XVector, YVector) = PolyMath.Frame(FaceNormal);
+        }
+
+        public XYZ FaceNormal { get; }
+        public XYZ Origin { get; }
+        public XYZ XVector { get; }
+        public XYZ YVector { get; }
+    }
+
+    public class Edge : GeometryObject
+    {
+        private readonly Solid _owner;
+        private readonly XYZ _a, _b;
+        internal Edge(Solid owner, XYZ a, XYZ b) { _owner = owner; _a = a; _b = b; }
+
+        public double ApproximateLength => _a.DistanceTo(_b);
+        public Curve AsCurve() => Line.CreateBound(_a, _b);
+        public IList<XYZ> Tessellate() => new List<XYZ> { _a, _b };
+        public XYZ Evaluate(double param) => _a + (_b - _a) * param;
+
+        /// <summary>Index 0: the face whose loop runs a to b; 1: the face that runs b to a.</summary>
+        public Face GetFace(int index)
+        {
+            foreach (Face f in _owner.Faces)
+            {
+                var p = f.Polygon;
+                for (int i = 0; i < p.Length; i++)
+                {
+                    XYZ s = p[i], e = p[(i + 1) % p.Length];
+                    if (index == 0 && s.IsAlmostEqualTo(_a, 1e-7) && e.IsAlmostEqualTo(_b, 1e-7)) return f;
+                    if (index == 1 && s.IsAlmostEqualTo(_b, 1e-7) && e.IsAlmostEqualTo(_a, 1e-7)) return f;
+                }
+            }
+            return null;
+        }
+    }
+
+    public class FaceArray : APIObject, IEnumerable
+    {
+        private readonly List<Face> _items;
+        internal FaceArray(IEnumerable<Face> items) { _items = items.ToList(); }
+        public int Size => _items.Count;
+        public bool IsEmpty => _items.Count == 0;
+        public Face this[int index] => _items[index];
+        public IEnumerator GetEnumerator() => _items.GetEnumerator();
+    }
+
+    public class EdgeArray : APIObject, IEnumerable
+    {
+        private readonly List<Edge> _items;
+        internal EdgeArray(IEnumerable<Edge> items) { _items = items.ToList(); }
+        public int Size => _items.Count;
+        public bool IsEmpty => _items.Count == 0;
+        public Edge this[int index] => _items[index];
+        public IEnumerator GetEnumerator() => _items.GetEnumerator();
+    }
+
+    public class EdgeArrayArray : APIObject, IEnumerable
+    {
+        private readonly List<EdgeArray> _items;
+        internal EdgeArrayArray(IEnumerable<EdgeArray> items) { _items = items.ToList(); }
+        public int Size => _items.Count;
+        public bool IsEmpty => _items.Count == 0;
+        public EdgeArray this[int index] => _items[index];
+        public IEnumerator GetEnumerator() => _items.GetEnumerator();
+    }
+
+    public class Mesh : GeometryObject
+    {
+        private readonly List<XYZ> _vertices;
+        private readonly List<int[]> _triangles;
+        internal Mesh(List<XYZ> vertices, List<int[]> triangles) { _vertices = vertices; _triangles = triangles; }
+
+        public int NumTriangles => _triangles.Count;
+        public IList<XYZ> Vertices => _vertices;
+        public MeshTriangle get_Triangle(int index)
+        {
+            var t = _triangles[index];
+            return new MeshTriangle(t.Select(i => _vertices[i]).ToArray(), t);
+        }
+    }
+
+    public class MeshTriangle : APIObject
+    {
+        private readonly XYZ[] _v;
+        private readonly int[] _i;
+        internal MeshTriangle(XYZ[] vertices, int[] indices) { _v = vertices; _i = indices; }
+        public XYZ get_Vertex(int idx) => _v[idx];
+        public int get_Index(int idx) => _i[idx];
+    }
+}

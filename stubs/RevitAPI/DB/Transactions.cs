@@ -1,0 +1,221 @@
+// Stand-in for Revit: Transaction and failure handling (FailureHandlingOptions, IFailuresPreprocessor, FailuresAccessor, FailureMessage).
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Autodesk.Revit.DB
+{
+    public enum TransactionStatus { Uninitialized = 0, Started = 1, RolledBack = 2, Committed = 3, Pending = 4, Error = 5, Proceed = 6 }
+    public enum FailureSeverity { None = 0, Warning = 1, Error = 2, DocumentCorruption = 3 }
+    public enum FailureProcessingResult { Continue = 0, ProceedWithRollBack = 1, ProceedWithCommit = 2, WaitForUserInput = 3 }
+
+    public interface IFailuresPreprocessor
+    {
+        FailureProcessingResult PreprocessFailures(FailuresAccessor failuresAccessor);
+    }
+
+    public class Transaction : APIObject
+    {
+        private readonly Document _doc;
+        private TransactionStatus _status = TransactionStatus.Uninitialized;
+        private FailureHandlingOptions _options = new FailureHandlingOptions();
+        private (Dictionary<long, Element>, Dictionary<XYZ[], ElementId>) _snapshot;
+        private string _name;
+
+        public Transaction(Document document) : this(document, null) { }
+        public Transaction(Document document, string name)
+        {
+            _doc = document ?? throw new Autodesk.Revit.Exceptions.ArgumentNullException("document");
+            _name = name;
+        }
+
+        public string GetName() => _name;
+        public void SetName(string name) => _name = name;
+        public TransactionStatus GetStatus() => _status;
+        public bool HasStarted() => _status != TransactionStatus.Uninitialized;
+        public bool HasEnded() => _status is TransactionStatus.Committed or TransactionStatus.RolledBack;
+        public bool IsValidObject => true;
+
+        public TransactionStatus Start(string name) { _name = name; return Start(); }
+
+        public TransactionStatus Start()
+        {
+            _doc.CheckOpen();
+            if (_status != TransactionStatus.Uninitialized)
+                throw new Autodesk.Revit.Exceptions.InvalidOperationException("The transaction has already been started.");
+            if (string.IsNullOrEmpty(_name))
+                throw new Autodesk.Revit.Exceptions.InvalidOperationException("The transaction has no name.");
+            if (_doc.OpenTransaction != null)
+                throw new Autodesk.Revit.Exceptions.InvalidOperationException("Another transaction is already open in the document.");
+            _snapshot = _doc.Snapshot();
+            _doc.PendingFailures.Clear();
+            _doc.OpenTransaction = this;
+            return _status = TransactionStatus.Started;
+        }
+
+        public TransactionStatus Commit() => Commit(_options);
+
+        public TransactionStatus Commit(FailureHandlingOptions options)
+        {
+            RequireStarted();
+            var failures = _doc.PendingFailures;
+            if (failures.Count > 0 && options.GetFailuresPreprocessor() is IFailuresPreprocessor pre)
+            {
+                var accessor = new FailuresAccessor(_doc, failures, _name);
+                if (pre.PreprocessFailures(accessor) == FailureProcessingResult.ProceedWithRollBack) return Undo();
+            }
+            // Nobody is here to resolve an error in a dialog, so any error left rolls the transaction back.
+            if (failures.Any(f => f.GetSeverity() >= FailureSeverity.Error)) return Undo();
+            failures.Clear();
+            _doc.OpenTransaction = null;
+            return _status = TransactionStatus.Committed;
+        }
+
+        public TransactionStatus RollBack() { RequireStarted(); return Undo(); }
+        public TransactionStatus RollBack(FailureHandlingOptions options) => RollBack();
+
+        private TransactionStatus Undo()
+        {
+            _doc.Restore(_snapshot);
+            _doc.PendingFailures.Clear();
+            _doc.OpenTransaction = null;
+            return _status = TransactionStatus.RolledBack;
+        }
+
+        private void RequireStarted()
+        {
+            if (_status != TransactionStatus.Started)
+                throw new Autodesk.Revit.Exceptions.InvalidOperationException("The transaction has not been started or has already ended.");
+        }
+
+        public FailureHandlingOptions GetFailureHandlingOptions() => _options;
+        public void SetFailureHandlingOptions(FailureHandlingOptions options) =>
+            _options = options ?? throw new Autodesk.Revit.Exceptions.ArgumentNullException("options");
+
+        /// <summary>As in Revit, disposing of a transaction still open rolls it back.</summary>
+        public override void Dispose()
+        {
+            if (_status == TransactionStatus.Started) Undo();
+        }
+    }
+
+    public class FailureHandlingOptions : APIObject
+    {
+        private IFailuresPreprocessor _preprocessor;
+        internal FailureHandlingOptions() { }
+
+        public bool GetClearAfterRollback() => ClearAfterRollback;
+        public bool GetForcedModalHandling() => ForcedModalHandling;
+        public bool GetDelayedMiniWarnings() => DelayedMiniWarnings;
+        public IFailuresPreprocessor GetFailuresPreprocessor() => _preprocessor;
+
+        private bool ClearAfterRollback, ForcedModalHandling = true, DelayedMiniWarnings;
+
+        public FailureHandlingOptions SetFailuresPreprocessor(IFailuresPreprocessor preprocessor) { _preprocessor = preprocessor; return this; }
+        public FailureHandlingOptions SetClearAfterRollback(bool clearAfterRollback) { ClearAfterRollback = clearAfterRollback; return this; }
+        public FailureHandlingOptions SetForcedModalHandling(bool forcedModalHandling) { ForcedModalHandling = forcedModalHandling; return this; }
+        public FailureHandlingOptions SetDelayedMiniWarnings(bool delayedMiniWarnings) { DelayedMiniWarnings = delayedMiniWarnings; return this; }
+    }
+
+    public class FailuresAccessor : APIObject
+    {
+        private readonly Document _doc;
+        private readonly List<FailureMessage> _failures;
+        private readonly string _transactionName;
+        internal FailuresAccessor(Document doc, List<FailureMessage> failures, string transactionName)
+        {
+            _doc = doc; _failures = failures; _transactionName = transactionName;
+        }
+
+        public Document GetDocument() => _doc;
+        public string GetTransactionName() => _transactionName;
+        public IList<FailureMessageAccessor> GetFailureMessages() => _failures.Select(f => new FailureMessageAccessor(f)).ToList();
+        public IList<FailureMessageAccessor> GetFailureMessages(FailureSeverity severity) =>
+            _failures.Where(f => f.GetSeverity() == severity).Select(f => new FailureMessageAccessor(f)).ToList();
+        public FailureSeverity GetSeverity() => _failures.Count == 0 ? FailureSeverity.None : _failures.Max(f => f.GetSeverity());
+
+        public void DeleteWarning(FailureMessageAccessor failure)
+        {
+            if (failure == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException("failure");
+            if (failure.GetSeverity() != FailureSeverity.Warning)
+                throw new Autodesk.Revit.Exceptions.ArgumentException("Only warnings can be deleted.", "failure");
+            _failures.Remove(failure.Message);
+        }
+
+        public void DeleteAllWarnings() => _failures.RemoveAll(f => f.GetSeverity() == FailureSeverity.Warning);
+    }
+
+    public class FailureMessageAccessor : APIObject
+    {
+        internal readonly FailureMessage Message;
+        internal FailureMessageAccessor(FailureMessage message) { Message = message; }
+        public string GetDescriptionText() => Message.GetDescriptionText();
+        public FailureSeverity GetSeverity() => Message.GetSeverity();
+        public FailureDefinitionId GetFailureDefinitionId() => Message.GetFailureDefinitionId();
+        public ICollection<ElementId> GetFailingElementIds() => Message.GetFailingElements();
+        public bool HasResolutions() => false;
+    }
+
+    public class FailureDefinitionId
+    {
+        public FailureDefinitionId(Guid guid) { Guid = guid; }
+        public Guid Guid { get; }
+        public bool IsValidObject => true;
+        public override bool Equals(object obj) => obj is FailureDefinitionId o && o.Guid == Guid;
+        public override int GetHashCode() => Guid.GetHashCode();
+    }
+
+    /// <summary>Registered failure definitions: what severity and text each FailureDefinitionId stands for.</summary>
+    public class FailureDefinition : APIObject
+    {
+        private static readonly Dictionary<Guid, FailureDefinition> Registry = new();
+        private FailureDefinition(FailureDefinitionId id, FailureSeverity severity, string messageString)
+        {
+            Id = id; Severity = severity; Description = messageString;
+        }
+
+        public static FailureDefinition CreateFailureDefinition(FailureDefinitionId id, FailureSeverity severity, string messageString)
+        {
+            if (id == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException("id");
+            lock (Registry)
+            {
+                if (Registry.ContainsKey(id.Guid))
+                    throw new Autodesk.Revit.Exceptions.ArgumentException("A failure definition with this id is already registered.", "id");
+                return Registry[id.Guid] = new FailureDefinition(id, severity, messageString ?? "");
+            }
+        }
+
+        internal static FailureDefinition Find(FailureDefinitionId id)
+        {
+            lock (Registry) return id != null && Registry.TryGetValue(id.Guid, out var d) ? d : null;
+        }
+
+        public FailureDefinitionId GetFailureDefinitionId() => Id;
+        public FailureSeverity GetSeverity() => Severity;
+        public string GetDescriptionText() => Description;
+
+        internal FailureDefinitionId Id { get; }
+        internal FailureSeverity Severity { get; }
+        internal string Description { get; }
+    }
+
+    public class FailureMessage : APIObject
+    {
+        private readonly FailureDefinitionId _id;
+        private readonly List<ElementId> _failing = new();
+
+        public FailureMessage(FailureDefinitionId id)
+        {
+            if (FailureDefinition.Find(id) == null)
+                throw new Autodesk.Revit.Exceptions.ArgumentException("The failure definition id is not registered.", "id");
+            _id = id;
+        }
+
+        public FailureDefinitionId GetFailureDefinitionId() => _id;
+        public FailureSeverity GetSeverity() => FailureDefinition.Find(_id).Severity;
+        public string GetDescriptionText() => FailureDefinition.Find(_id).Description;
+        public ICollection<ElementId> GetFailingElements() => _failing.ToList();
+        public FailureMessage SetFailingElement(ElementId id) { _failing.Clear(); _failing.Add(id); return this; }
+        public FailureMessage SetFailingElements(ICollection<ElementId> ids) { _failing.Clear(); _failing.AddRange(ids); return this; }
+    }
+}
