@@ -114,7 +114,7 @@ namespace Autodesk.Revit.DB
         public bool IsCuttable { get; }
         public BuiltInCategory BuiltInCategory { get; }
         public CategoryType CategoryType =>
-            BuiltInCategory is BuiltInCategory.OST_Lines or BuiltInCategory.OST_CLines ? CategoryType.Annotation : CategoryType.Model;
+            BuiltInCategory is BuiltInCategory.OST_CLines ? CategoryType.Annotation : CategoryType.Model;
 
         public static Category GetCategory(Document document, BuiltInCategory categoryId) => Get(categoryId);
         public static Category GetCategory(Document document, ElementId categoryId) => Get((BuiltInCategory)categoryId.Value);

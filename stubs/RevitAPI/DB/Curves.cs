@@ -190,7 +190,7 @@ namespace Autodesk.Revit.DB
             double len = endpoint1.DistanceTo(endpoint2);
             if (len < ShortCurveTolerance)
                 throw new Autodesk.Revit.Exceptions.ArgumentsInconsistentException("Curve length is too small for Revit's tolerance (as identified by Application.ShortCurveTolerance).");
-            return new Line(endpoint1, (endpoint2 - endpoint1) / len, 0, len, true);
+            return new Line(endpoint1, (endpoint2 - endpoint1) / len, 0, len, true) { _end1 = endpoint2 };
         }
 
         public static Line CreateUnbound(XYZ origin, XYZ direction) => new Line(origin, direction.Normalize(), 0, 0, false);
@@ -200,7 +200,10 @@ namespace Autodesk.Revit.DB
         public XYZ Origin { get; }
         public XYZ Direction { get; }
 
-        public override XYZ EvaluateRaw(double parameter) => Origin + Direction * parameter;
+        private XYZ _end1; // kept so that GetEndPoint(1) gives back exactly the point it was made from
+
+        public override XYZ EvaluateRaw(double parameter) =>
+            parameter == P0 && IsBound ? Origin : parameter == P1 && _end1 != null ? _end1 : Origin + Direction * parameter;
         public override double Length => IsBound ? P1 - P0 : double.PositiveInfinity;
         public override IList<XYZ> Tessellate() => new List<XYZ> { GetEndPoint(0), GetEndPoint(1) };
         public override Curve CreateReversed() => CreateBound(GetEndPoint(1), GetEndPoint(0));

@@ -139,7 +139,7 @@ namespace Autodesk.Revit.DB
 
         public static bool IsValidCategoryId(ElementId categoryId, Document document) =>
             categoryId != null && Category.Get((BuiltInCategory)categoryId.Value) is Category c && c.CategoryType == CategoryType.Model
-            && c.BuiltInCategory is not (BuiltInCategory.OST_Views or BuiltInCategory.OST_Levels or BuiltInCategory.OST_Materials
+            && c.BuiltInCategory is not (BuiltInCategory.OST_Lines or BuiltInCategory.OST_Views or BuiltInCategory.OST_Levels or BuiltInCategory.OST_Materials
                 or BuiltInCategory.OST_Phases or BuiltInCategory.OST_SketchPlanes or BuiltInCategory.OST_SiteProperty);
 
         public string ApplicationId { get; set; } = "";
