@@ -1,0 +1,53 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Autodesk.Revit.DB;
+using RevitApplication = Autodesk.Revit.ApplicationServices.Application;
+
+namespace IXNENO.Tests.Engine;
+
+/// <summary>A project document built through Revit's own creation calls: terrain and boundary lines.</summary>
+internal sealed class Scene
+{
+    public const double FeetPerMetre = 1 / 0.3048;
+
+    public Document Doc { get; } = new RevitApplication().NewProjectDocument("");
+
+    /// <summary>A Toposolid over the plan rectangle (metres), its height (metres) given by ground(x, y), sampled every step metres.</summary>
+    public ElementId AddTerrain(double x0, double y0, double x1, double y1, Func<double, double, double> ground, double step = 5)
+    {
+        var points = new List<XYZ>();
+        for (double x = x0; x <= x1 + 1e-9; x += step)
+            for (double y = y0; y <= y1 + 1e-9; y += step)
+                points.Add(M(x, y, ground(x, y)));
+        ElementId level = new FilteredElementCollector(Doc).OfClass(typeof(Level)).First().Id;
+        return Edit(() => Toposolid.Create(Doc, points, ElementId.InvalidElementId, level).Id);
+    }
+
+    /// <summary>Model lines from corner to corner (plan metres, at z = 0); closed joins the last corner to the first.</summary>
+    public List<Curve> AddLines(bool closed, params (double X, double Y)[] corners)
+    {
+        int count = closed ? corners.Length : corners.Length - 1;
+        var curves = Enumerable.Range(0, count)
+            .Select(i => (Curve)Line.CreateBound(M(corners[i].X, corners[i].Y, 0), M(corners[(i + 1) % corners.Length].X, corners[(i + 1) % corners.Length].Y, 0)))
+            .ToList();
+        Edit(() =>
+        {
+            var plane = SketchPlane.Create(Doc, Plane.CreateByNormalAndOrigin(XYZ.BasisZ, XYZ.Zero));
+            foreach (Curve c in curves) Doc.Create.NewModelCurve(c, plane);
+            return 0;
+        });
+        return curves;
+    }
+
+    public T Edit<T>(Func<T> work)
+    {
+        using var t = new Transaction(Doc, "test");
+        t.Start();
+        T result = work();
+        t.Commit();
+        return result;
+    }
+
+    public static XYZ M(double x, double y, double z) => new XYZ(x * FeetPerMetre, y * FeetPerMetre, z * FeetPerMetre);
+}
