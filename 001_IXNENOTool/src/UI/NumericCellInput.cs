@@ -29,7 +29,7 @@ namespace IXNENO.Tool.UI
         // Grid cells only become TextBoxes while edited; the headers identify the numeric ones.
         private static readonly string[] NumericHeaders =
         {
-            "Vertical (m)", "Horizontal (m)", "Angle 1 (°)", "Rise (m)", "Angle 2 (°)"
+            "Vertical (m)", "Offset (m)", "Angle (°)", "Rise (m)", "Angle 2 (°)"
         };
 
         // Wires the guard onto the whole grid: every edit box created while a numeric column is being
