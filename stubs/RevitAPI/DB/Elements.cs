@@ -439,7 +439,7 @@ namespace Autodesk.Revit.DB
             {
                 int a = tris[t][0], b = tris[t][1], c = tris[t][2];
                 double o1 = Orient(pts[a], pts[b], q), o2 = Orient(pts[b], pts[c], q), o3 = Orient(pts[c], pts[a], q);
-                const double e = 1e-12;
+                double e = 1e-9 * Orient(pts[a], pts[b], pts[c]);   // relative to the triangle: a point on an edge sits within roundoff of it
                 if (o1 < -e || o2 < -e || o3 < -e) continue;
                 tris.RemoveAt(t);
                 // On an edge: split this triangle in two and the neighbour across that edge too.
