@@ -73,14 +73,15 @@ namespace IXNENO.Tool.Engine
             }
             if (cur.Count == 3) tris.Add(new[] { cur[0], cur[1], cur[2] });
             return tris;
-            // Strict inside test: all three edge cross products must exceed 1e-9, so a point lying
-            // on an edge or at a corner does not block an ear.
+            // Inside test: the two ring edges' cross products must exceed 1e-9, so a point lying
+            // on one of them or at a corner does not block an ear; a point on the cut c-a does,
+            // since the ear would then reach past that vertex of the ring.
             static bool InTri(XYZ a, XYZ b, XYZ c, XYZ q)
             {
                 double d1 = (b.X - a.X) * (q.Y - a.Y) - (b.Y - a.Y) * (q.X - a.X);
                 double d2 = (c.X - b.X) * (q.Y - b.Y) - (c.Y - b.Y) * (q.X - b.X);
                 double d3 = (a.X - c.X) * (q.Y - c.Y) - (a.Y - c.Y) * (q.X - c.X);
-                return d1 > 1e-9 && d2 > 1e-9 && d3 > 1e-9;
+                return d1 > 1e-9 && d2 > 1e-9 && d3 > -1e-9;
             }
         }
 
