@@ -103,25 +103,24 @@ namespace IXNENO.Tool.Engine
             // 1.0 mm, about 0.00328 ft.
             double thickness = System.Math.Max(0.25, System.Math.Min(1.0, request.PlaneThicknessMm)) / 304.8;   // mm -> ft
             var opts = new SolidOptions(matId, ElementId.InvalidElementId);
-            // Each clipped triangle becomes one thin solid of the plane.
+            // Each clipped piece (3 to 6 points) becomes one thin solid of the plane.
             void TriIntoPlane(List<XYZ> tp, XYZ _)
             {
-                // Only three-point pieces from ClipTo are extruded; pieces with any other point
-                // count are dropped, and the second argument is not used.
-                if (tp.Count != 3) return;
+                // The second argument is not used. A point within 0.004 ft of the next one is
+                // dropped (a clip through a terrain vertex repeats it), as Revit refuses such lines.
+                tp = tp.Where((p, i) => p.DistanceTo(tp[(i + 1) % tp.Count]) > 0.004).ToList();
+                if (tp.Count < 3) return;
                 // Twice the plan area of the piece; slivers under 1e-7 are skipped so no extrusion
                 // is tried on a near-degenerate loop.
-                double area = System.Math.Abs((tp[1].X - tp[0].X) * (tp[2].Y - tp[0].Y) - (tp[2].X - tp[0].X) * (tp[1].Y - tp[0].Y));
+                double area = System.Math.Abs(tp.Select((p, i) => p.X * tp[(i + 1) % tp.Count].Y - tp[(i + 1) % tp.Count].X * p.Y).Sum());
                 if (area < 1e-7) return;
                 try
                 {
-                    // The triangle is extruded straight up by the thickness from the points ClipTo
+                    // The piece is extruded straight up by the thickness from the points ClipTo
                     // produced, carrying the material given by matId.
                     Solid q = GeometryCreationUtilities.CreateExtrusionGeometry(
-                        new List<CurveLoop> { CurveLoop.Create(new List<Curve>
-                        {
-                            Line.CreateBound(tp[0], tp[1]), Line.CreateBound(tp[1], tp[2]), Line.CreateBound(tp[2], tp[0])
-                        }) }, XYZ.BasisZ, thickness, opts);
+                        new List<CurveLoop> { CurveLoop.Create(tp.Select((p, i) => (Curve)Line.CreateBound(p, tp[(i + 1) % tp.Count])).ToList()) },
+                        XYZ.BasisZ, thickness, opts);
                     result.Add(q); made++;
                 }
                 catch (System.Exception ex) { Log.Warn("IXNENO: a max-height plane triangle failed: " + ex.Message); }
