@@ -49,7 +49,7 @@ public class SurfaceJobTests
         Assert.Equal("The boundary lines do not cross any Toposolid.", none.NoTerrainReason);
         var levels = new FilteredElementCollector(s.Doc).OfClass(typeof(Level)).Cast<Level>().OrderBy(l => l.ProjectElevation).ToList();
         Assert.Equal(levels.Select(l => l.Id).Append(flat.Id), none.BasePlanes.Select(b => b.Id));
-        Assert.Equal(levels.Select(l => $"{l.ProjectElevation * 0.3048:0.00} m").Append("3.00 m"), none.BasePlanes.Select(b => b.Detail));
+        Assert.Equal(levels.Select(l => FormattableString.Invariant($"{l.ProjectElevation * 0.3048:0.00} m")).Append("3.00 m"), none.BasePlanes.Select(b => b.Detail));
 
         Assert.Throws<IxnenoUserException>(() => IxnenoEngine.Probe(s.Doc, across, new List<ElementId>()));
     }
@@ -58,7 +58,8 @@ public class SurfaceJobTests
     public void MaxHeight_PlatesLieAtGroundPlusMaxHeight_OverTheDrawnLoop_OrOverTheWholePickedTerrain()
     {
         var (s, topo) = Site();
-        // An L-shaped loop off the terrain's 5 m grid: 30 x 20 m less 15 x 10 m.
+        // An L-shaped loop, 30 x 20 m less 15 x 10 m: the cut from (12, 32) to (42, 12) runs through
+        // its inner corner, and the one from (12, 32) to (27, 22) through the terrain vertex (15, 30).
         var loop = s.AddLines(true, (12, 12), (42, 12), (42, 22), (27, 22), (27, 32), (12, 32));
         var drawn = Run(s, Request(loop, closed: true, maxHeightMode: true));
         AssertCap(drawn, 30 * 20 - 15 * 10);
@@ -110,8 +111,8 @@ public class SurfaceJobTests
         Assert.Equal(Ground(25, 10) + Vertical + 3, Lowest(plates, 25, 13), 2);
         Assert.Equal(Ground(40, 20) + Vertical + 3, Lowest(plates, 37, 20), 2);
         Assert.Equal(Ground(20, 25) + MaxHeight, Lowest(plates, 20, 25), 2);
-        // Outside the crop loop the rule is above the max height there, and no cap is drawn.
-        Assert.Empty(ZAt(plates, 2, 38));
+        // North of the crop loop the first line's rule is above the max height, and no cap is drawn.
+        Assert.Empty(ZAt(plates, 20, 38));
     }
 
     [Fact]
@@ -120,11 +121,11 @@ public class SurfaceJobTests
         var (s, topo) = Site();
         s.Edit(() => { DirectShape.CreateElement(s.Doc, new ElementId(BuiltInCategory.OST_GenericModel)).SetName("IXNENO 07"); return 0; });
         var request = Request(new List<Curve>(), closed: true, maxHeightMode: true);
-        var plates = Run(s, request, picked: new List<ElementId> { topo }, out var result);
+        Run(s, request, picked: new List<ElementId> { topo }, out var result);
 
         Assert.Equal("IXNENO 08", result.ElementName);
         var shape = (DirectShape)s.Doc.GetElement(result.ElementId);
-        Assert.Equal("IXNENO 08", shape.Name);
+        Assert.Equal(("IXNENO 08", BuiltInCategory.OST_Mass), (shape.Name, shape.Category.BuiltInCategory));
         var material = new FilteredElementCollector(s.Doc).OfClass(typeof(Material)).Cast<Material>()
             .Single(m => m.Name == IxnenoEngine.MaterialName + " - IXNENO 08");
         Assert.Equal((200, 30, 90), (material.Color.Red, material.Color.Green, material.Color.Blue));
