@@ -28,7 +28,7 @@ public sealed class LicenceCommand : IExternalCommand
     {
         try
         {
-            ActivationWindow.ShowFor(LicenseManager.Current, commandData.Application.MainWindowHandle, null);
+            ShowWindow(commandData);
             return Result.Succeeded;
         }
         catch (System.Exception ex)
@@ -39,6 +39,11 @@ public sealed class LicenceCommand : IExternalCommand
             return Result.Failed;
         }
     }
+
+    // A method of its own, so a licence window whose types cannot even load fails inside the try.
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private static void ShowWindow(ExternalCommandData commandData) =>
+        ActivationWindow.ShowFor(LicenseManager.Current, commandData.Application.MainWindowHandle, null);
 }
 
 [Transaction(TransactionMode.Manual)]
