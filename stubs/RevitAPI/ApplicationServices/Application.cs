@@ -34,6 +34,15 @@ namespace Autodesk.Revit.ApplicationServices
             return doc;
         }
 
+        /// <summary>Creates an empty family document. The stand-in has no templates: the file name is not read.</summary>
+        public Document NewFamilyDocument(string templateFileName)
+        {
+            if (templateFileName == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException("templateFileName");
+            var doc = new Document(this, "Family" + (++_untitled), isFamily: true);
+            _documents.Add(doc);
+            return doc;
+        }
+
         internal void RaiseDocumentClosing(DocumentClosingEventArgs args) => DocumentClosing?.Invoke(this, args);
         internal void Forget(Document doc) => _documents.Remove(doc);
         internal Document LatestDocument => _documents.Count == 0 ? null : _documents[^1];

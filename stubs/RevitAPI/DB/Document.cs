@@ -18,10 +18,11 @@ namespace Autodesk.Revit.DB
         internal readonly List<ElementId> SelectedIds = new();
         internal Transaction OpenTransaction;
 
-        internal Document(Application application, string title)
+        internal Document(Application application, string title, bool isFamily = false)
         {
             Application = application;
             Title = title;
+            IsFamilyDocument = isFamily;
             Create = new Autodesk.Revit.Creation.Document(this);
 
             // What Revit's default project template brings: two phases, two levels, a plan and a 3-D view.
@@ -44,7 +45,7 @@ namespace Autodesk.Revit.DB
         public Autodesk.Revit.Creation.Document Create { get; }
         public string Title { get; }
         public string PathName => "";
-        public bool IsFamilyDocument => false;
+        public bool IsFamilyDocument { get; }
         public bool IsModified { get; internal set; }
         public bool IsValidObject => !_closed;
         public bool IsModifiable => OpenTransaction != null && OpenTransaction.GetStatus() == TransactionStatus.Started;

@@ -7,7 +7,7 @@ using RevitApplication = Autodesk.Revit.ApplicationServices.Application;
 
 namespace IXNENO.Tests.App;
 
-[Collection("Shared state")]
+[Collection("Shared static state")]
 public class StartupTests
 {
     [Fact]

@@ -93,12 +93,12 @@ public class ProjectDocumentAvailabilityTests
         Assert.True(availability.IsCommandAvailable(ui, new CategorySet()));
     }
 
-    [Fact(Skip = "The Revit stand-in has no Application.NewFamilyDocument, and its Document.IsFamilyDocument is always false.")]
+    [Fact]
     public void A_family_document_does_not_make_a_tool_available()
     {
         var revit = new Autodesk.Revit.ApplicationServices.Application();
         var ui = new UIApplication(revit);
-        ((dynamic)revit).NewFamilyDocument("Metric Generic Model.rft"); // Revit's Application.NewFamilyDocument(string)
+        revit.NewFamilyDocument("Metric Generic Model.rft");
 
         Assert.False(new Availability().IsCommandAvailable(ui, new CategorySet()));
     }
