@@ -183,16 +183,18 @@ namespace Autodesk.Revit.DB
         }
 
         /// <summary>Polygons with vertices within <paramref name="tolerance"/> made identical; repeated
-        /// neighbours and spikes removed; polygons left with fewer than 3 vertices dropped (counted).</summary>
-        public static List<XYZ[]> Weld(List<XYZ[]> polys, double tolerance, out int dropped)
+        /// neighbours and spikes removed; polygons left with fewer than 3 vertices dropped (counted).
+        /// <paramref name="kept"/>, when given, receives the input index of each polygon returned.</summary>
+        public static List<XYZ[]> Weld(List<XYZ[]> polys, double tolerance, out int dropped, List<int> kept = null)
         {
             var weld = new Welder(tolerance);
             var result = new List<int[]>();
             dropped = 0;
-            foreach (var p in ToInternal(polys))
+            for (int i = 0; i < polys.Count; i++)
             {
-                var idx = Despike(p.Select(weld.Add).ToList());
-                if (idx == null) dropped++; else result.Add(idx);
+                if (polys[i] == null || polys[i].Length < 3) continue;
+                var idx = Despike(polys[i].Select(V.From).Select(weld.Add).ToList());
+                if (idx == null) dropped++; else { result.Add(idx); kept?.Add(i); }
             }
             return result.Select(p => p.Select(k => weld.Verts[k].ToXyz()).ToArray()).ToList();
         }

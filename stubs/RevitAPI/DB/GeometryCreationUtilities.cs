@@ -74,6 +74,7 @@ namespace Autodesk.Revit.DB
             var solid = new Solid(polygons);
             if (!(solid.Volume > 0))
                 throw new Autodesk.Revit.Exceptions.InvalidOperationException("Failed to create the extrusion.");
+            if (solidOptions?.MaterialId != null) foreach (var p in polygons) solid.Materials[p] = solidOptions.MaterialId;
             return solid;
         }
 

@@ -13,10 +13,14 @@ namespace Autodesk.Revit.DB
         /// <summary>The boundary polygons, outward-wound.</summary>
         internal List<XYZ[]> Polygons { get; }
 
+        /// <summary>The material each polygon was made with (SolidOptions, TessellatedFace), by polygon; operations that make new polygons leave them out.</summary>
+        internal Dictionary<XYZ[], ElementId> Materials { get; } = new Dictionary<XYZ[], ElementId>();
+
         private FaceArray _faces;
         private EdgeArray _edges;
 
-        public FaceArray Faces => _faces ??= new FaceArray(Polygons.Select(p => (Face)new PlanarFace(this, p)));
+        public FaceArray Faces => _faces ??= new FaceArray(Polygons.Select(p =>
+            (Face)new PlanarFace(this, p) { MaterialElementId = Materials.TryGetValue(p, out var m) ? m : ElementId.InvalidElementId }));
 
         public EdgeArray Edges
         {

@@ -2,7 +2,8 @@
 // TessellatedShapeBuilderResult and the Target / Fallback / Outcome enumerations), which build a
 // solid from a set of planar polygonal faces. The stand-in builds a Solid when every face set is
 // closed (after welding vertices closer than a tiny tolerance, every edge is used exactly twice, once
-// in each direction); faces all wound inward are turned outward. It has no mesh or sheet geometry,
+// in each direction); faces all wound inward are turned outward, and each built face keeps the
+// material of the TessellatedFace it came from. It has no mesh or sheet geometry,
 // so any other input gives the outcome Nothing with no objects, whatever the fallback.
 using System;
 using System.Collections.Generic;
@@ -133,26 +134,33 @@ namespace Autodesk.Revit.DB
             bool invalid = false;
             bool allClosed = closedSets.Count > 0;
             var polygons = new List<XYZ[]>();
+            var materials = new List<ElementId>();   // each polygon's face material, in step with polygons
             foreach (var set in closedSets)
             {
                 var polys = new List<XYZ[]>();
+                var mats = new List<ElementId>();
                 foreach (var face in set)
                 {
                     if (face.Loops.Count != 1) { invalid = true; allClosed = false; continue; } // holes not supported
                     polys.Add(face.Loops[0].ToArray());
+                    mats.Add(face.MaterialId);
                 }
                 if (polys.Count < 4) { allClosed = false; invalid = true; continue; }
 
                 double tol = Csg.Tolerance(polys);
-                polys = Csg.Weld(polys, tol, out int dropped);
+                var kept = new List<int>();
+                polys = Csg.Weld(polys, tol, out int dropped, kept);
+                mats = kept.Select(k => mats[k]).ToList();
                 if (dropped > 0) invalid = true;
                 // A face that is not flat becomes a fan of triangles so every polygon is planar.
                 var planar = new List<XYZ[]>();
-                foreach (var p in polys)
+                var planarMats = new List<ElementId>();
+                for (int j = 0; j < polys.Count; j++)
                 {
+                    var p = polys[j];
                     if (p.Length > 3 && Csg.PlanarityError(p) > tol)
-                        for (int i = 1; i + 1 < p.Length; i++) planar.Add(new[] { p[0], p[i], p[i + 1] });
-                    else planar.Add(p);
+                        for (int i = 1; i + 1 < p.Length; i++) { planar.Add(new[] { p[0], p[i], p[i + 1] }); planarMats.Add(mats[j]); }
+                    else { planar.Add(p); planarMats.Add(mats[j]); }
                 }
                 polys = planar;
 
@@ -162,13 +170,17 @@ namespace Autodesk.Revit.DB
                 if (volume < 0)
                     polys = polys.Select(p => { var q = (XYZ[])p.Clone(); Array.Reverse(q); return q; }).ToList();
                 polygons.AddRange(polys);
+                materials.AddRange(planarMats);
             }
 
             var objects = new List<GeometryObject>();
             var outcome = TessellatedShapeBuilderOutcome.Nothing;
             if (allClosed && Target != TessellatedShapeBuilderTarget.Mesh)
             {
-                objects.Add(new Solid(polygons));
+                var solid = new Solid(polygons);
+                for (int i = 0; i < polygons.Count; i++)
+                    if (materials[i] != null) solid.Materials[polygons[i]] = materials[i];
+                objects.Add(solid);
                 outcome = TessellatedShapeBuilderOutcome.Solid;
             }
             result = new TessellatedShapeBuilderResult(outcome, objects, invalid, closedSets.Count);
