@@ -1,0 +1,297 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Autodesk.Revit.DB;
+using IXNENO.Tool.Engine;
+using IXNENO.Tool.Models;
+using Xunit;
+
+namespace IXNENO.Tests.Engine;
+
+/// <summary>
+/// The envelope's solid jobs, run through IxnenoEngine.Generate on the Revit stand-in with requests
+/// filled as the dashboard fills them for a closed loop ("Planes instead of cuts" off unless said).
+/// Heights are checked with vertical lines over a 1 m grid inside the loop against the rules'
+/// outlines, worked out here from the rule texts.
+/// </summary>
+[Collection("Engine")]
+public class SolidJobTests
+{
+    private const double Ft = Scene.FeetPerMetre;
+    private const double MaxHeight = 10;
+    private const double Tol = 0.05;
+
+    private static readonly (double X, double Y)[] Square = { (10, 5), (30, 5), (30, 25), (10, 25) };
+    private static readonly (double X, double Y)[] LShape = { (10, 5), (30, 5), (30, 15), (20, 15), (20, 25), (10, 25) };
+
+    /// <summary>A site sloping up 1 in 10 towards +x and 1 in 20 towards +y (metres).</summary>
+    private static double Sloped(double x, double y) => 0.1 * x + 0.05 * y;
+
+    // The rules: height (m) allowed at distance d (m) in from the line, over the ground there.
+
+    /// <summary>IXNENO Standard: 2.5 m at the line, then 45°.</summary>
+    private static double Standard(double d) => 2.5 + d;
+
+    /// <summary>AHIRB Mixed Housing: 3.6 m for the first 1 m, then 73.3° for 3.3 m, then 45°.</summary>
+    private static double Ahirb(double d)
+    {
+        double steep = Math.Tan(73.3 * Math.PI / 180), kink = 1 + 3.3 / steep;
+        return d <= 1 ? 3.6 : d <= kink ? 3.6 + (d - 1) * steep : 6.9 + (d - kink);
+    }
+
+    /// <summary>QDC MP1.1 side/rear: nothing within 1.5 m, 4.5 m from 1.5 m, 7.5 m from 2 m, then 3 m more every 0.5 m.</summary>
+    private static double Qdc(double d) => d < 1.5 ? double.NaN : d < 2 ? 4.5 : d < 2.5 ? 7.5 : 10.5 + 3 * Math.Floor((d - 2.5) / 0.5);
+
+    // ------------------------------------------------------------------ the jobs
+
+    [Fact]
+    public void StandardRuleOverASlopedToposolidIsOneSolidRisingFromTheLinesToTheMaxHeight()
+    {
+        var scene = new Scene();
+        scene.AddTerrain(0, 0, 40, 30, Sloped);
+        var request = Request(scene, scene.AddLines(true, Square), false, IxnenoRules.Ixneno);
+
+        var result = IxnenoEngine.Generate(scene.Doc, request);
+
+        Assert.False(result.IsSurfaces);
+        Assert.True(result.CutsMade > 0);
+        Assert.Equal(0, result.CutsFailed);
+        var shape = Assert.Single(new FilteredElementCollector(scene.Doc).OfClass(typeof(DirectShape)).ToElements());
+        var solid = Assert.IsType<Solid>(Assert.Single(shape.get_Geometry(new Options())));
+        AssertEnvelope(Square, (x, y) => Column(solid, x, y), Sloped,
+            (x, y) => ExpectedTop(Square, i => Standard, 0, Sloped, x, y));
+    }
+
+    [Fact]
+    public void EachLineFollowsItsOwnRuleAndTheReEntrantCornerGetsItsCone()
+    {
+        var scene = new Scene();
+        scene.AddTerrain(0, 0, 40, 30, Sloped);
+        // AHIRB Mixed Housing on the first (south) line, IXNENO Standard on the others.
+        var request = Request(scene, scene.AddLines(true, LShape), false,
+            IxnenoRules.Ahirb1, IxnenoRules.Ixneno, IxnenoRules.Ixneno, IxnenoRules.Ixneno, IxnenoRules.Ixneno, IxnenoRules.Ixneno);
+
+        var result = IxnenoEngine.Generate(scene.Doc, request);
+
+        Assert.Equal(0, result.CutsFailed);
+        var solid = ShapeSolid(scene, result);
+        AssertEnvelope(LShape, (x, y) => Column(solid, x, y), Sloped,
+            (x, y) => ExpectedTop(LShape, i => i == 0 ? Ahirb : Standard, 0, Sloped, x, y));
+        // Near the corner (20, 15) the rule turned around the corner is the lowest limit.
+        double r = Math.Sqrt(2 * 1.5 * 1.5);
+        Assert.Equal(Sloped(20, 15) + Standard(r), Column(solid, 18.5, 13.5)!.Value.Top, Tol);
+    }
+
+    [Fact]
+    public void SteppedRuleStepsBackAsItsOutlineSaysAndPlanesAreTheSolidsFacesAsPlates()
+    {
+        var scene = new Scene();
+        scene.AddTerrain(0, 0, 40, 30, Sloped);
+        var lines = scene.AddLines(true, Square);
+        // Step heights count from the ground at the first wall, 1.5 m in from the line.
+        Func<double, double, double> expected = (x, y) => ExpectedTop(Square, i => Qdc, 1.5, Sloped, x, y);
+
+        var solidRun = IxnenoEngine.Generate(scene.Doc, Request(scene, lines, false, RuleCatalog.QldRule));
+        var planesRun = IxnenoEngine.Generate(scene.Doc, Request(scene, lines, true, RuleCatalog.QldRule));
+
+        Assert.Equal(0, solidRun.CutsFailed);
+        var solid = ShapeSolid(scene, solidRun);
+        AssertEnvelope(Square, (x, y) => Column(solid, x, y), Sloped, expected);
+
+        Assert.True(planesRun.IsSurfaces);
+        var plates = scene.Doc.GetElement(planesRun.ElementId).get_Geometry(new Options()).Cast<Solid>().ToList();
+        Assert.Equal(planesRun.FacesMade, plates.Count);
+        // Each plate is one face thickened by the requested 0.5 mm.
+        Assert.All(plates, p => Assert.Equal(0.5 / 304.8, p.Volume / p.Faces.Cast<Face>().Max(f => f.Area), 6));
+        AssertEnvelope(Square, (x, y) => PlateTop(plates, x, y) is double top ? (null, top) : null, Sloped, expected);
+    }
+
+    [Fact]
+    public void WithoutAToposolidTheEnvelopeIsBuiltFromTheChosenLevelAndSaysSo()
+    {
+        var scene = new Scene();
+        var level = scene.Edit(() => Level.Create(scene.Doc, 2 * Ft));
+        double Ground(double x, double y) => 2;
+
+        var result = IxnenoEngine.Generate(scene.Doc, Request(scene, scene.AddLines(true, Square), false, level.Id, IxnenoRules.Ixneno));
+
+        Assert.Equal(new[] { $"Built from Level '{level.Name}' (2.00 m) (no terrain used)." }, result.Warnings);
+        Assert.True(result.CutsMade > 0);
+        Assert.Equal(0, result.CutsFailed);
+        var solid = ShapeSolid(scene, result);
+        AssertEnvelope(Square, (x, y) => Column(solid, x, y), Ground, (x, y) => ExpectedTop(Square, i => Standard, 0, Ground, x, y));
+        // The one, healthy, candidate is used as it was built, and painted in the run's material.
+        var material = RunMaterial(scene, result);
+        Assert.All(solid.Faces.Cast<Face>(), f => Assert.Equal(material, scene.Doc.GetPaintedMaterial(result.ElementId, f)));
+    }
+
+    [Fact]
+    public void ACandidateWithShortEdgesIsRebuiltFromItsFacesAndTheHealthyRebuildIsUsed()
+    {
+        var scene = new Scene();
+        scene.AddTerrain(0, 0, 40, 30, Sloped);
+        // A 1.2 mm jog in the south line leaves edges shorter than 1/32 in where the wedges meet it.
+        var jogged = new[] { (10.0, 5.0), (20.0, 5.0), (20.0, 5.0012), (30.0, 5.0012), (30.0, 25.0), (10.0, 25.0) };
+
+        var result = IxnenoEngine.Generate(scene.Doc, Request(scene, scene.AddLines(true, jogged), false, IxnenoRules.Ixneno));
+
+        var solid = ShapeSolid(scene, result);
+        var health = SolidHealth.Measure(solid);
+        Assert.Equal(0, health.ShortEdges);
+        Assert.True(health.Healthy, health.ToString());
+        // A verified solid cut to the terrain: no note about an unverified solid or a flat bottom.
+        Assert.Empty(result.Warnings);
+        // The rebuild carries the run's material in its faces, so nothing is painted.
+        var material = RunMaterial(scene, result);
+        Assert.All(solid.Faces.Cast<Face>(), f => Assert.Equal(material, f.MaterialElementId));
+        AssertEnvelope(jogged, (x, y) => Column(solid, x, y), Sloped, (x, y) => ExpectedTop(jogged, i => Standard, 0, Sloped, x, y));
+    }
+
+    // ------------------------------------------------------------------ the request, as the dashboard makes it
+
+    private static IxnenoRequest Request(Scene scene, List<Curve> lines, bool planes, params string[] rules) =>
+        Request(scene, lines, planes, null, rules);
+
+    private static IxnenoRequest Request(Scene scene, List<Curve> lines, bool planes, ElementId basePlane, params string[] rules)
+    {
+        // Picking: the lines arranged end to end, one row each, with its rule chosen.
+        var curves = BoundaryCurves.Arrange(lines, out bool closed);
+        var rows = curves.Select((c, i) => new SegmentRow(i, c) { Rule = rules[i % rules.Length] }).ToList();
+        // TryBuildRequest: a closed loop ticks and locks Max height; the colour, transparency and
+        // plane thickness are the dashboard's defaults.
+        var request = new IxnenoRequest
+        {
+            ApplyMaxHeight = true, MaxHeightMetres = MaxHeight, ColorRed = 0, ColorGreen = 160, ColorBlue = 213, TransparencyPercent = 50,
+        };
+        foreach (var row in rows)
+        {
+            int def = int.Parse(SegmentValueRules.NormaliseDefinition(row.Definition));
+            if (row.IsStepped)
+            {
+                request.Segments.Add(new SegmentInput(row.CurveObj, 0, 0, 90, 0, 0, request.MaxHeightMetres, def, true) { Steps = row.Steps!.Clone() });
+                continue;
+            }
+            SegmentValueRules.TryParseNumber(row.VerticalHeight, out double v);
+            SegmentValueRules.TryParseNumber(row.Angle, out double a);
+            SegmentValueRules.TryParseNumber(row.Offset, out double o);
+            SegmentValueRules.TryParseNumber(row.Rise, out double r2);
+            SegmentValueRules.TryParseNumber(row.Angle2, out double a2);
+            request.Segments.Add(new SegmentInput(row.CurveObj, v, o, a, r2, a2, request.MaxHeightMetres, def, true));
+        }
+        request.IsClosedLoop = closed && rows.Count > 1;
+        Assert.True(request.IsClosedLoop);
+        request.SurfacesOnly = planes;
+        request.PlaneThicknessMm = 0.5;
+        request.Category = IxnenoCategory.Mass;
+        request.EdgeColorGreen = 160;
+        request.EdgeColorBlue = 213;
+        // Generate's caller: the probe finds the Toposolids under the lines, or the user chooses a base plane.
+        var probe = IxnenoEngine.Probe(scene.Doc, curves);
+        Assert.Equal(basePlane == null, probe.HasTerrain);
+        if (probe.HasTerrain) request.TerrainElementIds.AddRange(probe.TerrainIds);
+        else request.BasePlaneId = probe.BasePlanes.Single(b => b.Id == basePlane).Id;
+        return request;
+    }
+
+    // ------------------------------------------------------------------ reading the result
+
+    private static Solid ShapeSolid(Scene scene, IxnenoResult result) =>
+        Assert.IsType<Solid>(Assert.Single(scene.Doc.GetElement(result.ElementId).get_Geometry(new Options())));
+
+    private static ElementId RunMaterial(Scene scene, IxnenoResult result) =>
+        new FilteredElementCollector(scene.Doc).OfClass(typeof(Material)).ToElements()
+            .Single(m => m.Name == "IXNENO Envelope Material - " + result.ElementName).Id;
+
+    /// <summary>Lowest and highest point (m) of the solid on the vertical line over (x, y), or null.</summary>
+    private static (double? Bottom, double Top)? Column(Solid solid, double x, double y)
+    {
+        var hits = solid.IntersectWithCurve(Line.CreateBound(Scene.M(x, y, -200), Scene.M(x, y, 200)), new SolidCurveIntersectionOptions());
+        if (hits.SegmentCount == 0) return null;
+        var z = Enumerable.Range(0, hits.SegmentCount).SelectMany(i => new[] { hits.GetCurveSegment(i).GetEndPoint(0).Z, hits.GetCurveSegment(i).GetEndPoint(1).Z }).ToList();
+        return (z.Min() / Ft, z.Max() / Ft);
+    }
+
+    /// <summary>The highest upward face (m) of the plates over (x, y), or null. (A plate is too thin for a vertical line.)</summary>
+    private static double? PlateTop(List<Solid> plates, double x, double y)
+    {
+        double? top = null;
+        foreach (var face in plates.SelectMany(p => p.Faces.Cast<PlanarFace>()).Where(f => f.FaceNormal.Z > 0.01))
+        {
+            var outline = face.GetEdgesAsCurveLoops()[0].Select(c => c.GetEndPoint(0)).Select(p => (p.X / Ft, p.Y / Ft)).ToArray();
+            if (!Inside(outline, x, y)) continue;
+            XYZ n = face.FaceNormal, o = face.Origin;
+            double z = (o.Z - (n.X * (x * Ft - o.X) + n.Y * (y * Ft - o.Y)) / n.Z) / Ft;
+            top = Math.Max(top ?? z, z);
+        }
+        return top;
+    }
+
+    private static bool Inside((double X, double Y)[] loop, double x, double y)
+    {
+        bool inside = false;
+        for (int i = 0, j = loop.Length - 1; i < loop.Length; j = i++)
+            if ((loop[i].Y > y) != (loop[j].Y > y) && x < (loop[j].X - loop[i].X) * (y - loop[i].Y) / (loop[j].Y - loop[i].Y) + loop[i].X)
+                inside = !inside;
+        return inside;
+    }
+
+    /// <summary>
+    /// Over a 1 m grid inside the loop (a quarter metre off the lines), the column is the expected top
+    /// down to the ground, or absent where the rule allows nothing.
+    /// </summary>
+    private static void AssertEnvelope((double X, double Y)[] loop, Func<double, double, (double? Bottom, double Top)?> column,
+        Func<double, double, double> ground, Func<double, double, double> expected)
+    {
+        var wrong = new List<string>();
+        for (double x = loop.Min(p => p.X) + 0.25; x < loop.Max(p => p.X); x += 1)
+            for (double y = loop.Min(p => p.Y) + 0.25; y < loop.Max(p => p.Y); y += 1)
+            {
+                if (!Inside(loop, x, y)) continue;
+                double g = ground(x, y), e = expected(x, y);
+                var c = column(x, y);
+                bool ok = e <= g + Tol
+                    ? c == null
+                    : c != null && Math.Abs(c.Value.Top - e) <= Tol && (c.Value.Bottom == null || Math.Abs(c.Value.Bottom.Value - g) <= Tol);
+                if (!ok) wrong.Add($"({x}, {y}): {(c == null ? "nothing" : $"{c.Value.Bottom:0.00}..{c.Value.Top:0.00}")}, expected {g:0.00}..{e:0.00}");
+            }
+        Assert.Empty(wrong);
+    }
+
+    /// <summary>
+    /// The envelope's top (m) over (x, y) inside a loop: each line's rule, counted from the ground a
+    /// distance clear in from the foot of the point on that line; at a re-entrant corner the lower of
+    /// its two lines' rules turned around the corner point, from the ground there; never above the
+    /// ground plus the max height. -infinity where a rule allows nothing (NaN).
+    /// </summary>
+    private static double ExpectedTop((double X, double Y)[] loop, Func<int, Func<double, double>> rule, double clear,
+        Func<double, double, double> ground, double x, double y)
+    {
+        int n = loop.Length;
+        double area = 0;
+        for (int i = 0; i < n; i++) area += loop[i].X * loop[(i + 1) % n].Y - loop[(i + 1) % n].X * loop[i].Y;
+        (double X, double Y, double Nx, double Ny) Dir(int i)
+        {
+            var a = loop[i % n]; var b = loop[(i + 1) % n];
+            double ux = b.X - a.X, uy = b.Y - a.Y, len = Math.Sqrt(ux * ux + uy * uy);
+            return (ux / len, uy / len, -Math.Sign(area) * uy / len, Math.Sign(area) * ux / len);
+        }
+        double top = ground(x, y) + MaxHeight;
+        void Limit(double z) => top = double.IsNaN(z) ? double.NegativeInfinity : Math.Min(top, z);
+        for (int i = 0; i < n; i++)
+        {
+            var a = loop[i]; var b = loop[(i + 1) % n]; var u = Dir(i); var v = Dir(i + 1);
+            double len = Math.Sqrt((b.X - a.X) * (b.X - a.X) + (b.Y - a.Y) * (b.Y - a.Y));
+            double t = (x - a.X) * u.X + (y - a.Y) * u.Y, d = (x - a.X) * u.Nx + (y - a.Y) * u.Ny;
+            if (t >= 0 && t <= len && d >= 0)
+                Limit(ground(a.X + u.X * t + u.Nx * clear, a.Y + u.Y * t + u.Ny * clear) + rule(i)(d));
+            // A re-entrant corner at b, with the point past the end of line i and before the start of the next.
+            double px = x - b.X, py = y - b.Y;
+            if (Math.Sign(area) * (u.X * v.Y - u.Y * v.X) < 0 && px * u.X + py * u.Y >= 0 && px * v.X + py * v.Y <= 0)
+            {
+                double r = Math.Sqrt(px * px + py * py);
+                Limit(ground(b.X, b.Y) + Math.Min(rule(i)(r), rule((i + 1) % n)(r)));
+            }
+        }
+        return top;
+    }
+}
