@@ -119,9 +119,9 @@ namespace IXNENO.Tool.Engine
                         new XYZ(-ground.NormalX, -ground.NormalY, -ground.NormalZ),
                         new XYZ(ground.OriginX, ground.OriginY, ground.OriginZ + maxH));
                     Solid capped = BooleanOperationsUtils.CutWithHalfSpace(result, cap);
-                    // A cap that leaves no more than MinVolume is ignored rather than emptying the
-                    // envelope.
-                    if (capped != null && capped.Volume > MinVolume) result = capped;
+                    // A cap that leaves nothing is kept, and the caller reports the envelope as
+                    // trimmed away.
+                    if (capped != null) result = capped;
                 }
                 catch (Exception ex)
                 {

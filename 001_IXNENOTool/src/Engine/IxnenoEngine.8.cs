@@ -216,10 +216,10 @@ public static partial class IxnenoEngine
             Solid cap = HighestVolume(SolidUtils.SplitVolumes(skySlab));
             if (cap != null)
             {
-                // The cut is accepted only if something larger than MinVolume remains. Otherwise,
-                // or when no cap volume exists, the original solid is returned without a warning.
+                // An empty result is kept: nothing lies under the cap, and the caller reports it as
+                // trimmed away. Without a cap volume the original solid is returned without a warning.
                 var capped = BooleanOperationsUtils.ExecuteBooleanOperation(solid, cap, BooleanOperationsType.Difference);
-                if (capped != null && capped.Volume > MinVolume) return capped;
+                if (capped != null) return capped;
             }
         }
         catch (Exception ex)

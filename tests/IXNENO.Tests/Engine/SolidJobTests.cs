@@ -147,6 +147,29 @@ public class SolidJobTests
         AssertEnvelope(jogged, (x, y) => Column(solid, x, y), Sloped, (x, y) => ExpectedTop(jogged, i => Standard, 0, Sloped, x, y));
     }
 
+    // ------------------------------------------------------------------ faults in the paths the jobs rest on
+
+    [Fact]
+    public void AStepRuleThatLeavesNothingUnderTheMaxHeightEndsTheRunAsTrimmedAway()
+    {
+        // QDC allows nothing within 1.5 m of a line, so a 2 m square site has no envelope. The wedges
+        // reach 30 m over the max height; the top cut (raised terrain, or the base plane raised) must
+        // take what is left above them, even when that empties the solid.
+        var site = new[] { (10.0, 5.0), (12.0, 5.0), (12.0, 7.0), (10.0, 7.0) };
+        var overTerrain = new Scene();
+        overTerrain.AddTerrain(0, 0, 40, 30, Sloped);
+        var onLevel = new Scene();
+        var level = new FilteredElementCollector(onLevel.Doc).OfClass(typeof(Level)).First().Id;
+
+        foreach (var (scene, basePlane) in new[] { (overTerrain, (ElementId)null), (onLevel, level) })
+        {
+            var request = Request(scene, scene.AddLines(true, site), false, basePlane, RuleCatalog.QldRule);
+            var error = Assert.Throws<IxnenoUserException>(() => IxnenoEngine.Generate(scene.Doc, request));
+            Assert.Equal("The envelope was completely trimmed away! Check your limits and angles.", error.Message);
+            Assert.Empty(new FilteredElementCollector(scene.Doc).OfClass(typeof(DirectShape)).ToElements());
+        }
+    }
+
     // ------------------------------------------------------------------ the request, as the dashboard makes it
 
     private static IxnenoRequest Request(Scene scene, List<Curve> lines, bool planes, params string[] rules) =>
