@@ -229,6 +229,9 @@ namespace Autodesk.Revit.DB
                     XYZ b = poly[i] - point, c = poly[i + 1] - point;
                     double la = a.GetLength(), lb = b.GetLength(), lc = c.GetLength();
                     double num = a.DotProduct(b.CrossProduct(c));
+                    // A triangle in the point's own plane adds nothing (the point is beside it, or on
+                    // the surface, which leaves one half): atan2 of a zero numerator would add ±1/2.
+                    if (Math.Abs(num) <= 1e-10 * la * lb * lc) continue;
                     double den = la * lb * lc + a.DotProduct(b) * lc + b.DotProduct(c) * la + c.DotProduct(a) * lb;
                     total += 2 * Math.Atan2(num, den);
                 }
