@@ -59,7 +59,7 @@ public class SolidJobTests
         var shape = Assert.Single(new FilteredElementCollector(scene.Doc).OfClass(typeof(DirectShape)).ToElements());
         var solid = Assert.IsType<Solid>(Assert.Single(shape.get_Geometry(new Options())));
         AssertEnvelope(Square, (x, y) => Column(solid, x, y), Sloped,
-            (x, y) => ExpectedTop(Square, i => Standard, 0, Sloped, x, y));
+            (x, y) => ExpectedTop(Square, i => Standard, 0, false, Sloped, x, y));
     }
 
     [Fact]
@@ -76,7 +76,7 @@ public class SolidJobTests
         Assert.Equal(0, result.CutsFailed);
         var solid = ShapeSolid(scene, result);
         AssertEnvelope(LShape, (x, y) => Column(solid, x, y), Sloped,
-            (x, y) => ExpectedTop(LShape, i => i == 0 ? Ahirb : Standard, 0, Sloped, x, y));
+            (x, y) => ExpectedTop(LShape, i => i == 0 ? Ahirb : Standard, 0, false, Sloped, x, y));
         // Near the corner (20, 15) the rule turned around the corner is the lowest limit.
         double r = Math.Sqrt(2 * 1.5 * 1.5);
         Assert.Equal(Sloped(20, 15) + Standard(r), Column(solid, 18.5, 13.5)!.Value.Top, Tol);
@@ -89,7 +89,7 @@ public class SolidJobTests
         scene.AddTerrain(0, 0, 40, 30, Sloped);
         var lines = scene.AddLines(true, Square);
         // Step heights count from the ground at the first wall, 1.5 m in from the line.
-        Func<double, double, double> expected = (x, y) => ExpectedTop(Square, i => Qdc, 1.5, Sloped, x, y);
+        Func<double, double, double> expected = (x, y) => ExpectedTop(Square, i => Qdc, 1.5, true, Sloped, x, y);
 
         var solidRun = IxnenoEngine.Generate(scene.Doc, Request(scene, lines, false, RuleCatalog.QldRule));
         var planesRun = IxnenoEngine.Generate(scene.Doc, Request(scene, lines, true, RuleCatalog.QldRule));
@@ -109,17 +109,24 @@ public class SolidJobTests
     [Fact]
     public void WithoutAToposolidTheEnvelopeIsBuiltFromTheChosenLevelAndSaysSo()
     {
+        // The L drawn on Level 1 with no Toposolid under it, under the stepped QDC rule: the base-plane
+        // build, whose wedges are mitred at the re-entrant corner.
         var scene = new Scene();
-        var level = scene.Edit(() => Level.Create(scene.Doc, 2 * Ft));
-        double Ground(double x, double y) => 2;
+        var level = new FilteredElementCollector(scene.Doc).OfClass(typeof(Level)).Cast<Level>().Single(l => l.Name == "Level 1");
+        double Ground(double x, double y) => level.ProjectElevation / Ft;
 
-        var result = IxnenoEngine.Generate(scene.Doc, Request(scene, scene.AddLines(true, Square), false, level.Id, IxnenoRules.Ixneno));
+        var result = IxnenoEngine.Generate(scene.Doc, Request(scene, scene.AddLines(true, LShape), false, level.Id, RuleCatalog.QldRule));
 
-        Assert.Equal(new[] { $"Built from Level '{level.Name}' (2.00 m) (no terrain used)." }, result.Warnings);
+        Assert.Equal(new[]
+        {
+            $"Built from Level '{level.Name}' (0.00 m) (no terrain used).",
+            "Note: step heights are measured up from the ground at the boundary line, so every step follows the terrain. " +
+            "On a site with cut and fill, build on the Toposolid of the original (existing) ground.",
+        }, result.Warnings);
         Assert.True(result.CutsMade > 0);
         Assert.Equal(0, result.CutsFailed);
         var solid = ShapeSolid(scene, result);
-        AssertEnvelope(Square, (x, y) => Column(solid, x, y), Ground, (x, y) => ExpectedTop(Square, i => Standard, 0, Ground, x, y));
+        AssertEnvelope(LShape, (x, y) => Column(solid, x, y), Ground, (x, y) => ExpectedTop(LShape, i => Qdc, 1.5, true, Ground, x, y));
         // The one, healthy, candidate is used as it was built, and painted in the run's material.
         var material = RunMaterial(scene, result);
         Assert.All(solid.Faces.Cast<Face>(), f => Assert.Equal(material, scene.Doc.GetPaintedMaterial(result.ElementId, f)));
@@ -144,7 +151,7 @@ public class SolidJobTests
         // The rebuild carries the run's material in its faces, so nothing is painted.
         var material = RunMaterial(scene, result);
         Assert.All(solid.Faces.Cast<Face>(), f => Assert.Equal(material, f.MaterialElementId));
-        AssertEnvelope(jogged, (x, y) => Column(solid, x, y), Sloped, (x, y) => ExpectedTop(jogged, i => Standard, 0, Sloped, x, y));
+        AssertEnvelope(jogged, (x, y) => Column(solid, x, y), Sloped, (x, y) => ExpectedTop(jogged, i => Standard, 0, false, Sloped, x, y));
     }
 
     // ------------------------------------------------------------------ faults in the paths the jobs rest on
@@ -275,18 +282,19 @@ public class SolidJobTests
                 bool ok = e <= g + Tol
                     ? c == null
                     : c != null && Math.Abs(c.Value.Top - e) <= Tol && (c.Value.Bottom == null || Math.Abs(c.Value.Bottom.Value - g) <= Tol);
-                if (!ok) wrong.Add($"({x}, {y}): {(c == null ? "nothing" : $"{c.Value.Bottom:0.00}..{c.Value.Top:0.00}")}, expected {g:0.00}..{e:0.00}");
+                if (!ok) wrong.Add($"({x}, {y}): {(c == null ? "nothing" : $"{c.Value.Bottom:0.00}..{c.Value.Top:0.00}")}, expected {(e <= g + Tol ? "nothing" : $"{g:0.00}..{e:0.00}")}");
             }
         Assert.Empty(wrong);
     }
 
     /// <summary>
     /// The envelope's top (m) over (x, y) inside a loop: each line's rule, counted from the ground a
-    /// distance clear in from the foot of the point on that line; at a re-entrant corner the lower of
-    /// its two lines' rules turned around the corner point, from the ground there; never above the
-    /// ground plus the max height. -infinity where a rule allows nothing (NaN).
+    /// distance clear in from the foot of the point on that line; past a re-entrant corner, for slopes
+    /// the lower of its two lines' rules turned around the corner point, from the ground there, and for
+    /// steps each line's steps carried on until they meet the other's (the rule of the line farther
+    /// away); never above the ground plus the max height. -infinity where a rule allows nothing (NaN).
     /// </summary>
-    private static double ExpectedTop((double X, double Y)[] loop, Func<int, Func<double, double>> rule, double clear,
+    private static double ExpectedTop((double X, double Y)[] loop, Func<int, Func<double, double>> rule, double clear, bool steps,
         Func<double, double, double> ground, double x, double y)
     {
         int n = loop.Length;
@@ -309,11 +317,12 @@ public class SolidJobTests
                 Limit(ground(a.X + u.X * t + u.Nx * clear, a.Y + u.Y * t + u.Ny * clear) + rule(i)(d));
             // A re-entrant corner at b, with the point past the end of line i and before the start of the next.
             double px = x - b.X, py = y - b.Y;
-            if (Math.Sign(area) * (u.X * v.Y - u.Y * v.X) < 0 && px * u.X + py * u.Y >= 0 && px * v.X + py * v.Y <= 0)
-            {
-                double r = Math.Sqrt(px * px + py * py);
-                Limit(ground(b.X, b.Y) + Math.Min(rule(i)(r), rule((i + 1) % n)(r)));
-            }
+            if (Math.Sign(area) * (u.X * v.Y - u.Y * v.X) >= 0 || px * u.X + py * u.Y < 0 || px * v.X + py * v.Y > 0) continue;
+            double r = Math.Sqrt(px * px + py * py), dA = px * u.Nx + py * u.Ny, dB = px * v.Nx + py * v.Ny;
+            double tA = px * u.X + py * u.Y, tB = px * v.X + py * v.Y;
+            if (!steps) Limit(ground(b.X, b.Y) + Math.Min(rule(i)(r), rule((i + 1) % n)(r)));
+            else if (dA >= dB) Limit(ground(b.X + u.X * tA + u.Nx * clear, b.Y + u.Y * tA + u.Ny * clear) + rule(i)(dA));
+            else Limit(ground(b.X + v.X * tB + v.Nx * clear, b.Y + v.Y * tB + v.Ny * clear) + rule((i + 1) % n)(dB));
         }
         return top;
     }
