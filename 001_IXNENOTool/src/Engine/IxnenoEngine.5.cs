@@ -135,7 +135,8 @@ namespace IXNENO.Tool.Engine
         }
 
         /// <summary>
-        /// Subtracts the site blocks from the solid, one at a time, and keeps the highest lump.
+        /// Subtracts the site blocks from the solid, one at a time, and drops the lumps reaching
+        /// below the terrain: the base left under it.
         /// </summary>
         private static Solid SubtractTerrain(Solid solid, IList<Solid> terrains, List<string> warnings)
         {
@@ -152,9 +153,11 @@ namespace IXNENO.Tool.Engine
                 var lumps = SolidUtils.SplitVolumes(current);
                 if (lumps.Count > 1)
                 {
-                    // If HighestVolume returns null, the solid is returned with all its lumps.
-                    var keep = HighestVolume(lumps);
-                    if (keep != null) current = keep;
+                    // The envelope stands on the terrain, and a stepped rule can leave it (and the
+                    // base) in parts, so every lump above the terrain's bottom is kept.
+                    double floor = terrains.Min(t => SolidTools.WorldBounds(t, null).MinZ);
+                    var above = lumps.Where(l => SolidTools.WorldBounds(l, null).MinZ >= floor).ToList();
+                    if (above.Count > 0) current = above.Aggregate((a, b) => BooleanOperationsUtils.ExecuteBooleanOperation(a, b, BooleanOperationsType.Union));
                 }
                 return current;
             }

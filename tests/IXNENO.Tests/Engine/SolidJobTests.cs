@@ -177,6 +177,23 @@ public class SolidJobTests
         }
     }
 
+    [Fact]
+    public void AStepRuleThatSplitsTheEnvelopeInTwoKeepsBothParts()
+    {
+        // Two 10 m squares joined by a 2 m neck: QDC allows nothing within 1.5 m of a line, so the
+        // envelope is two lumps. Cutting it to the Toposolid leaves the base under the terrain as a
+        // third lump, and only that one goes.
+        var scene = new Scene();
+        scene.AddTerrain(0, 0, 40, 30, Sloped);
+        var site = new[] { (5.0, 5.0), (15.0, 5.0), (15.0, 9.0), (25.0, 9.0), (25.0, 5.0), (35.0, 5.0), (35.0, 15.0), (25.0, 15.0), (25.0, 11.0), (15.0, 11.0), (15.0, 15.0), (5.0, 15.0) };
+
+        var result = IxnenoEngine.Generate(scene.Doc, Request(scene, scene.AddLines(true, site), false, RuleCatalog.QldRule));
+
+        var solid = ShapeSolid(scene, result);
+        Assert.Equal(2, SolidUtils.SplitVolumes(solid).Count);
+        AssertEnvelope(site, (x, y) => Column(solid, x, y), Sloped, (x, y) => ExpectedTop(site, i => Qdc, 1.5, true, Sloped, x, y));
+    }
+
     // ------------------------------------------------------------------ the request, as the dashboard makes it
 
     private static IxnenoRequest Request(Scene scene, List<Curve> lines, bool planes, params string[] rules) =>
