@@ -119,9 +119,9 @@ namespace IXNENO.Tool.Engine
                         new XYZ(-ground.NormalX, -ground.NormalY, -ground.NormalZ),
                         new XYZ(ground.OriginX, ground.OriginY, ground.OriginZ + maxH));
                     Solid capped = BooleanOperationsUtils.CutWithHalfSpace(result, cap);
-                    // A cap that leaves no more than MinVolume is ignored rather than emptying the
-                    // envelope.
-                    if (capped != null && capped.Volume > MinVolume) result = capped;
+                    // A cap that leaves nothing is kept, and the caller reports the envelope as
+                    // trimmed away.
+                    if (capped != null) result = capped;
                 }
                 catch (Exception ex)
                 {
@@ -135,7 +135,8 @@ namespace IXNENO.Tool.Engine
         }
 
         /// <summary>
-        /// Subtracts the site blocks from the solid, one at a time, and keeps the highest lump.
+        /// Subtracts the site blocks from the solid, one at a time, and drops the lumps reaching
+        /// below the terrain: the base left under it.
         /// </summary>
         private static Solid SubtractTerrain(Solid solid, IList<Solid> terrains, List<string> warnings)
         {
@@ -152,9 +153,11 @@ namespace IXNENO.Tool.Engine
                 var lumps = SolidUtils.SplitVolumes(current);
                 if (lumps.Count > 1)
                 {
-                    // If HighestVolume returns null, the solid is returned with all its lumps.
-                    var keep = HighestVolume(lumps);
-                    if (keep != null) current = keep;
+                    // The envelope stands on the terrain, and a stepped rule can leave it (and the
+                    // base) in parts, so every lump above the terrain's bottom is kept.
+                    double floor = terrains.Min(t => SolidTools.WorldBounds(t, null).MinZ);
+                    var above = lumps.Where(l => SolidTools.WorldBounds(l, null).MinZ >= floor).ToList();
+                    if (above.Count > 0) current = above.Aggregate((a, b) => BooleanOperationsUtils.ExecuteBooleanOperation(a, b, BooleanOperationsType.Union));
                 }
                 return current;
             }
