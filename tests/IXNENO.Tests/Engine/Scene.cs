@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
+using IXNENO.Tool.Engine;
+using IXNENO.Tool.Models;
 using RevitApplication = Autodesk.Revit.ApplicationServices.Application;
 
 namespace IXNENO.Tests.Engine;
@@ -38,6 +40,26 @@ internal sealed class Scene
             return 0;
         });
         return curves;
+    }
+
+    /// <summary>The grid's rows as TryBuildRequest sends them: a stepped row with a copy of its steps, else its five numbers.</summary>
+    public static void AddSegments(IxnenoRequest request, IEnumerable<SegmentRow> rows)
+    {
+        foreach (var row in rows)
+        {
+            int def = int.Parse(SegmentValueRules.NormaliseDefinition(row.Definition));
+            if (row.IsStepped)
+            {
+                request.Segments.Add(new SegmentInput(row.CurveObj, 0, 0, 90, 0, 0, request.MaxHeightMetres, def, true) { Steps = row.Steps!.Clone() });
+                continue;
+            }
+            SegmentValueRules.TryParseNumber(row.VerticalHeight, out double v);
+            SegmentValueRules.TryParseNumber(row.Angle, out double a);
+            SegmentValueRules.TryParseNumber(row.Offset, out double o);
+            SegmentValueRules.TryParseNumber(row.Rise, out double r2);
+            SegmentValueRules.TryParseNumber(row.Angle2, out double a2);
+            request.Segments.Add(new SegmentInput(row.CurveObj, v, o, a, r2, a2, request.MaxHeightMetres, def, true));
+        }
     }
 
     public T Edit<T>(Func<T> work)

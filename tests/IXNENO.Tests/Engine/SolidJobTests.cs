@@ -210,21 +210,7 @@ public class SolidJobTests
         {
             ApplyMaxHeight = true, MaxHeightMetres = MaxHeight, ColorRed = 0, ColorGreen = 160, ColorBlue = 213, TransparencyPercent = 50,
         };
-        foreach (var row in rows)
-        {
-            int def = int.Parse(SegmentValueRules.NormaliseDefinition(row.Definition));
-            if (row.IsStepped)
-            {
-                request.Segments.Add(new SegmentInput(row.CurveObj, 0, 0, 90, 0, 0, request.MaxHeightMetres, def, true) { Steps = row.Steps!.Clone() });
-                continue;
-            }
-            SegmentValueRules.TryParseNumber(row.VerticalHeight, out double v);
-            SegmentValueRules.TryParseNumber(row.Angle, out double a);
-            SegmentValueRules.TryParseNumber(row.Offset, out double o);
-            SegmentValueRules.TryParseNumber(row.Rise, out double r2);
-            SegmentValueRules.TryParseNumber(row.Angle2, out double a2);
-            request.Segments.Add(new SegmentInput(row.CurveObj, v, o, a, r2, a2, request.MaxHeightMetres, def, true));
-        }
+        Scene.AddSegments(request, rows);
         request.IsClosedLoop = closed && rows.Count > 1;
         Assert.True(request.IsClosedLoop);
         request.SurfacesOnly = planes;

@@ -142,10 +142,7 @@ public class SurfaceJobTests
             ApplyMaxHeight = true, MaxHeightMetres = MaxHeight, TransparencyPercent = 35,
             ColorRed = 200, ColorGreen = 30, ColorBlue = 90,
         };
-        static double N(string text) => SegmentValueRules.TryParseNumber(text, out double v) ? v : double.NaN;
-        foreach (var row in curves.Select((c, i) => new SegmentRow(i, c)))
-            request.Segments.Add(new SegmentInput(row.CurveObj, N(row.VerticalHeight), N(row.Offset), N(row.Angle), N(row.Rise),
-                N(row.Angle2), request.MaxHeightMetres, int.Parse(SegmentValueRules.NormaliseDefinition(row.Definition)), true));
+        Scene.AddSegments(request, curves.Select((c, i) => new SegmentRow(i, c)));
         request.IsClosedLoop = closed;
         request.CropLoop = !closed ? crop : null;
         request.MaxHeightOnly = maxHeightMode;
