@@ -187,14 +187,7 @@ namespace IXNENO.Tool.Engine
                         // the result; mitres and their extensions only on the segment's outer ends.
                         bool TrySlopeWedge(XYZ from, XYZ to, bool outerStart, bool outerEnd)
                         {
-                            var pts = new List<XYZ>();
-                            foreach (var pp in poly)
-                            {
-                                var off = nIn * (pp.D * FeetPerMetre);
-                                var v = new XYZ(from.X + off.X, from.Y + off.Y, from.Z + pp.Z * FeetPerMetre);
-                                if (pts.Count == 0 || pts[pts.Count - 1].DistanceTo(v) > 0.005) pts.Add(v);
-                            }
-                            if (pts.Count > 1 && pts[0].DistanceTo(pts[pts.Count - 1]) < 0.005) pts.RemoveAt(pts.Count - 1);
+                            var pts = LayOutWedge(poly, from, from.Z, nIn);
                             try
                             {
                                 solid = CutWedge(solid, pts, to - from, segNumber, k + 1, i + 1,
@@ -494,16 +487,9 @@ namespace IXNENO.Tool.Engine
             return cur;
         }
 
-        // Volume whose boundary climbs at the slope rule from the division
-        // profile.
-        private static Solid MakeWedge(SegmentInput seg, XYZ p1, XYZ p2, double z1, double z2,
-            XYZ t, XYZ nIn, double extStart = 0, double extEnd = 0, Mitre mStart = null, Mitre mEnd = null)
+        // The wedge polygon laid out at p1: D along the inward normal, Z above the ground z1.
+        private static List<XYZ> LayOutWedge(List<ProfilePoint> poly, XYZ p1, double z1, XYZ nIn)
         {
-            // the wedge polygon is laid out from the line along the inward
-            // normal, with heights relative to the ground at the start point.
-            var poly = seg.Steps != null ? seg.Steps.WedgePolygon(seg.MaxHeightMetres, 300.0)
-                : IxnenoRules.WedgePolygon(seg.VerticalHeightMetres, seg.OffsetMetres,
-                    seg.AngleDegrees, seg.RiseMetres, seg.Angle2Degrees, seg.MaxHeightMetres, 300.0);
             var pts = new List<XYZ>();
             foreach (var pp in poly)
             {
@@ -517,6 +503,20 @@ namespace IXNENO.Tool.Engine
             }
             // drop a closing point that repeats the first one
             if (pts.Count > 1 && pts[0].DistanceTo(pts[pts.Count - 1]) < 0.005) pts.RemoveAt(pts.Count - 1);
+            return pts;
+        }
+
+        // Volume whose boundary climbs at the slope rule from the division
+        // profile.
+        private static Solid MakeWedge(SegmentInput seg, XYZ p1, XYZ p2, double z1, double z2,
+            XYZ t, XYZ nIn, double extStart = 0, double extEnd = 0, Mitre mStart = null, Mitre mEnd = null)
+        {
+            // the wedge polygon is laid out from the line along the inward
+            // normal, with heights relative to the ground at the start point.
+            var poly = seg.Steps != null ? seg.Steps.WedgePolygon(seg.MaxHeightMetres, 300.0)
+                : IxnenoRules.WedgePolygon(seg.VerticalHeightMetres, seg.OffsetMetres,
+                    seg.AngleDegrees, seg.RiseMetres, seg.Angle2Degrees, seg.MaxHeightMetres, 300.0);
+            var pts = LayOutWedge(poly, p1, z1, nIn);
 
             // The direction includes z2 - z1, so the extrusion follows the ground's rise between
             // the division ends.
