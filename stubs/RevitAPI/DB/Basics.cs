@@ -1,6 +1,5 @@
 // Stand-in for Revit: small value types and enums of Autodesk.Revit.DB (ElementId, Color, categories, parameters, sets).
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -135,29 +134,9 @@ namespace Autodesk.Revit.DB
 
     public enum CategoryType { Invalid = 0, Model = 1, Annotation = 2, Internal = 3, AnalyticalModel = 4 }
 
-    public class ElementSet : APIObject, IEnumerable
-    {
-        private readonly List<Element> _items = new();
-        public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
-        public bool Insert(Element element) { if (_items.Contains(element)) return false; _items.Add(element); return true; }
-        public bool Contains(Element element) => _items.Contains(element);
-        public int Erase(Element element) => _items.Remove(element) ? 1 : 0;
-        public void Clear() => _items.Clear();
-        public IEnumerator GetEnumerator() => _items.GetEnumerator();
-    }
+    public class ElementSet : APIObject { }
 
-    public class CategorySet : APIObject, IEnumerable
-    {
-        private readonly List<Category> _items = new();
-        public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
-        public bool Insert(Category category) { if (_items.Contains(category)) return false; _items.Add(category); return true; }
-        public bool Contains(Category category) => _items.Contains(category);
-        public int Erase(Category category) => _items.Remove(category) ? 1 : 0;
-        public void Clear() => _items.Clear();
-        public IEnumerator GetEnumerator() => _items.GetEnumerator();
-    }
+    public class CategorySet : APIObject { }
 
     public class Reference : APIObject
     {

@@ -1,6 +1,5 @@
 // Stand-in for Revit: Autodesk.Revit.DB.Document (an in-memory element table) and Autodesk.Revit.Creation.Document (doc.Create).
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.ApplicationServices;
@@ -194,15 +193,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class PhaseArray : APIObject, IEnumerable
-    {
-        private readonly List<Phase> _items;
-        internal PhaseArray(IEnumerable<Phase> items) { _items = items.ToList(); }
-        public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
-        public Phase this[int index] => _items[index];
-        public IEnumerator GetEnumerator() => _items.GetEnumerator();
-    }
+    public class PhaseArray : ItemArray<Phase> { internal PhaseArray(IEnumerable<Phase> items) : base(items) { } }
 
     public class FailureMessageKey
     {

@@ -93,35 +93,20 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class FaceArray : APIObject, IEnumerable
+    /// <summary>The body the read-only arrays share: a list their callers count and walk.</summary>
+    public abstract class ItemArray<T> : APIObject, IEnumerable
     {
-        private readonly List<Face> _items;
-        internal FaceArray(IEnumerable<Face> items) { _items = items.ToList(); }
+        private readonly List<T> _items;
+        internal ItemArray(IEnumerable<T> items) { _items = items.ToList(); }
         public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
-        public Face this[int index] => _items[index];
         public IEnumerator GetEnumerator() => _items.GetEnumerator();
     }
 
-    public class EdgeArray : APIObject, IEnumerable
-    {
-        private readonly List<Edge> _items;
-        internal EdgeArray(IEnumerable<Edge> items) { _items = items.ToList(); }
-        public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
-        public Edge this[int index] => _items[index];
-        public IEnumerator GetEnumerator() => _items.GetEnumerator();
-    }
+    public class FaceArray : ItemArray<Face> { internal FaceArray(IEnumerable<Face> items) : base(items) { } }
 
-    public class EdgeArrayArray : APIObject, IEnumerable
-    {
-        private readonly List<EdgeArray> _items;
-        internal EdgeArrayArray(IEnumerable<EdgeArray> items) { _items = items.ToList(); }
-        public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
-        public EdgeArray this[int index] => _items[index];
-        public IEnumerator GetEnumerator() => _items.GetEnumerator();
-    }
+    public class EdgeArray : ItemArray<Edge> { internal EdgeArray(IEnumerable<Edge> items) : base(items) { } }
+
+    public class EdgeArrayArray : ItemArray<EdgeArray> { internal EdgeArrayArray(IEnumerable<EdgeArray> items) : base(items) { } }
 
     public class Mesh : GeometryObject
     {
