@@ -7,7 +7,7 @@ using RevitApplication = Autodesk.Revit.ApplicationServices.Application;
 
 namespace IXNENO.Tests.App;
 
-[Collection("Shared static state")]
+[Collection(SharedState.Collection)]
 public class StartupTests
 {
     [Fact]
