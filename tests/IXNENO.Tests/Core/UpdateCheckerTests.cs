@@ -1,6 +1,4 @@
 using System.Net;
-using System.Net.Http;
-using System.Text;
 using IXNENO.Core.Updates;
 using Xunit;
 
@@ -20,22 +18,8 @@ public sealed class UpdateCheckerTests : IDisposable
         Directory.Delete(_dir, true);
     }
 
-    /// <summary>Serves one feed body (or throws) and counts the requests.</summary>
-    private sealed class Feed : HttpMessageHandler
-    {
-        private readonly string _json;
-        public int Requests;
-        public Feed(string json) => _json = json;
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
-        {
-            Requests++;
-            if (_json == null) throw new HttpRequestException("No such host is known.");
-            return Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(_json, Encoding.UTF8) });
-        }
-    }
-
-    private static Feed Offer(string version, string url = "https://vendor.example/download/") =>
-        new("{\"version\":\"" + version + "\",\"notes\":\"Faster.\",\"url\":\"" + url + "\"}");
+    private static FakeLicenceServer Offer(string version, string url = "https://vendor.example/download/") =>
+        FakeLicenceServer.Answering("{\"version\":\"" + version + "\",\"notes\":\"Faster.\",\"url\":\"" + url + "\"}", HttpStatusCode.OK);
 
     [Fact]
     public async Task A_newer_version_in_the_feed_is_stored_and_reported_until_it_is_installed()
@@ -45,7 +29,7 @@ public sealed class UpdateCheckerTests : IDisposable
         await UpdateChecker.CheckAsync("1.0.0", feed, T0);
 
         var offer = UpdateChecker.Available("1.0.0");
-        Assert.Equal(1, feed.Requests);
+        Assert.Equal(1, feed.Paths.Count);
         Assert.Equal(("v1.2.0", "Faster.", "https://vendor.example/download/1.2"), (offer.Version, offer.Notes, offer.Url));
         Assert.Null(UpdateChecker.Available("1.2.0"));
     }
@@ -69,12 +53,13 @@ public sealed class UpdateCheckerTests : IDisposable
     {
         await UpdateChecker.CheckAsync("1.0.0", Offer("2.0"), T0);
 
-        await UpdateChecker.CheckAsync("1.0.0", new Feed(json), T0.AddHours(25));
+        var feed = json == null ? FakeLicenceServer.Unreachable() : FakeLicenceServer.Answering(json, HttpStatusCode.OK);
+        await UpdateChecker.CheckAsync("1.0.0", feed, T0.AddHours(25));
         Assert.Equal(offerAfter, UpdateChecker.Available("1.0.0")?.Version);
 
         var next = Offer("3.0");
         await UpdateChecker.CheckAsync("1.0.0", next, T0.AddHours(26));
-        Assert.Equal(stamped ? 0 : 1, next.Requests);
+        Assert.Equal(stamped ? 0 : 1, next.Paths.Count);
     }
 
     // The feed is read at most once a day, but a clock set back does not block the check.
@@ -89,7 +74,7 @@ public sealed class UpdateCheckerTests : IDisposable
 
         await UpdateChecker.CheckAsync("1.0.0", later, T0.AddHours(hours));
 
-        Assert.Equal(read ? 1 : 0, later.Requests);
+        Assert.Equal(read ? 1 : 0, later.Paths.Count);
         Assert.Equal(read ? "3.0" : "2.0", UpdateChecker.Available("1.0.0").Version);
     }
 
@@ -102,7 +87,7 @@ public sealed class UpdateCheckerTests : IDisposable
         var feed = Offer("3.0");
         await UpdateChecker.CheckAsync("1.0.0", feed, T0.AddDays(2));
 
-        Assert.Equal(0, feed.Requests);
+        Assert.Equal(0, feed.Paths.Count);
         Assert.Null(UpdateChecker.Available("1.0.0"));
         UpdateChecker.Enabled = true;
         Assert.True(UpdateChecker.Enabled);

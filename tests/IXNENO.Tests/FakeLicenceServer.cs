@@ -2,12 +2,12 @@ using System.Net;
 using System.Net.Http;
 using System.Text;
 
-namespace IXNENO.Tests.Licensing;
+namespace IXNENO.Tests;
 
 /// <summary>
-/// Plays the licence server for LemonSqueezyLicenseService's handler parameter: records the path
-/// of each request and answers it with the given function, which may also throw as an unreachable
-/// or silent server would.
+/// Plays the licence server for LemonSqueezyLicenseService's handler parameter, and the update feed
+/// for UpdateChecker's: records the path of each request and answers it with the given function,
+/// which may also throw as an unreachable or silent server would.
 /// </summary>
 internal sealed class FakeLicenceServer : HttpMessageHandler
 {
