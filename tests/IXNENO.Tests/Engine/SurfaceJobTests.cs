@@ -38,12 +38,12 @@ public class SurfaceJobTests
         var beside = s.AddLines(true, (70, 10), (90, 10), (90, 30), (70, 30));
         var across = s.AddLines(true, (50, 10), (70, 10), (70, 30), (50, 30));
 
-        var found = IxnenoEngine.Probe(s.Doc, over, new List<ElementId>());
+        var found = IxnenoEngine.Probe(s.Doc, over);
         Assert.True(found.HasTerrain);
         Assert.Equal(new[] { topo }, found.TerrainIds);
         Assert.Empty(found.BasePlanes);
 
-        var none = IxnenoEngine.Probe(s.Doc, beside, new List<ElementId>());
+        var none = IxnenoEngine.Probe(s.Doc, beside);
         Assert.False(none.HasTerrain);
         Assert.Empty(none.TerrainIds);
         Assert.Equal("The boundary lines do not cross any Toposolid.", none.NoTerrainReason);
@@ -51,7 +51,7 @@ public class SurfaceJobTests
         Assert.Equal(levels.Select(l => l.Id).Append(flat.Id), none.BasePlanes.Select(b => b.Id));
         Assert.Equal(levels.Select(l => FormattableString.Invariant($"{l.ProjectElevation * 0.3048:0.00} m")).Append("3.00 m"), none.BasePlanes.Select(b => b.Detail));
 
-        Assert.Throws<IxnenoUserException>(() => IxnenoEngine.Probe(s.Doc, across, new List<ElementId>()));
+        Assert.Throws<IxnenoUserException>(() => IxnenoEngine.Probe(s.Doc, across));
     }
 
     [Fact]
