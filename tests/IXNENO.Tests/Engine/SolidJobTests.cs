@@ -204,20 +204,15 @@ public class SolidJobTests
         // Picking: the lines arranged end to end, one row each, with its rule chosen.
         var curves = BoundaryCurves.Arrange(lines, out bool closed);
         var rows = curves.Select((c, i) => new SegmentRow(i, c) { Rule = rules[i % rules.Length] }).ToList();
-        // TryBuildRequest: a closed loop ticks and locks Max height; the colour, transparency and
-        // plane thickness are the dashboard's defaults.
-        var request = new IxnenoRequest
-        {
-            ApplyMaxHeight = true, MaxHeightMetres = MaxHeight, ColorRed = 0, ColorGreen = 160, ColorBlue = 213, TransparencyPercent = 50,
-        };
+        // TryBuildRequest: a closed loop ticks and locks Max height; the plane thickness is the
+        // dashboard's default, and the colour, transparency and category are left at the request's
+        // own (0, 160, 213; 50 %; Mass). Edges are not overridden, so their colour is unused.
+        var request = new IxnenoRequest { ApplyMaxHeight = true, MaxHeightMetres = MaxHeight };
         Scene.AddSegments(request, rows);
         request.IsClosedLoop = closed && rows.Count > 1;
         Assert.True(request.IsClosedLoop);
         request.SurfacesOnly = planes;
         request.PlaneThicknessMm = 0.5;
-        request.Category = IxnenoCategory.Mass;
-        request.EdgeColorGreen = 160;
-        request.EdgeColorBlue = 213;
         // Generate's caller: the probe finds the Toposolids under the lines, or the user chooses a base plane.
         var probe = IxnenoEngine.Probe(scene.Doc, curves);
         Assert.Equal(basePlane == null, probe.HasTerrain);
