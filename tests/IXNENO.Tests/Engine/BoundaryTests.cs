@@ -34,9 +34,9 @@ public class BoundaryTests
         Assert.False(threeClosed);
 
         // The rows the dashboard makes of them, on their default rule.
-        var segments = ordered.Select((c, i) => new SegmentRow(i, c))
-            .Select(r => new SegmentInput(r.CurveObj, 2.5, 0, 45, 0, 0, 10, 1, true)).ToList();
-        var tidy = BoundaryTidy.Clean(segments, closed, out var report);
+        var request = new IxnenoRequest { MaxHeightMetres = 10 };
+        Scene.AddSegments(request, ordered.Select((c, i) => new SegmentRow(i, c)));
+        var tidy = BoundaryTidy.Clean(request.Segments, closed, out var report);
 
         // The west line turns upright about its midpoint (x = 5 mm): its two corners move 5 mm each.
         var west = tidy.Select(t => t.Curve).Single(c => c.GetEndPoint(0).X < 1 && c.GetEndPoint(1).X < 1);
