@@ -62,6 +62,11 @@ internal sealed class Scene
         }
     }
 
+    /// <summary>The material a run makes for its element: IxnenoEngine.MaterialName, then the element's name.</summary>
+    public Material RunMaterial(IxnenoResult result) =>
+        new FilteredElementCollector(Doc).OfClass(typeof(Material)).Cast<Material>()
+            .Single(m => m.Name == IxnenoEngine.MaterialName + " - " + result.ElementName);
+
     public T Edit<T>(Func<T> work)
     {
         using var t = new Transaction(Doc, "test");

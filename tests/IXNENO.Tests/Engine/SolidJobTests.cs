@@ -128,7 +128,7 @@ public class SolidJobTests
         var solid = ShapeSolid(scene, result);
         AssertEnvelope(LShape, (x, y) => Column(solid, x, y), Ground, (x, y) => ExpectedTop(LShape, i => Qdc, 1.5, true, Ground, x, y));
         // The one, healthy, candidate is used as it was built, and painted in the run's material.
-        var material = RunMaterial(scene, result);
+        var material = scene.RunMaterial(result).Id;
         Assert.All(solid.Faces.Cast<Face>(), f => Assert.Equal(material, scene.Doc.GetPaintedMaterial(result.ElementId, f)));
     }
 
@@ -149,7 +149,7 @@ public class SolidJobTests
         // A verified solid cut to the terrain: no note about an unverified solid or a flat bottom.
         Assert.Empty(result.Warnings);
         // The rebuild carries the run's material in its faces, so nothing is painted.
-        var material = RunMaterial(scene, result);
+        var material = scene.RunMaterial(result).Id;
         Assert.All(solid.Faces.Cast<Face>(), f => Assert.Equal(material, f.MaterialElementId));
         AssertEnvelope(jogged, (x, y) => Column(solid, x, y), Sloped, (x, y) => ExpectedTop(jogged, i => Standard, 0, false, Sloped, x, y));
     }
@@ -225,10 +225,6 @@ public class SolidJobTests
 
     private static Solid ShapeSolid(Scene scene, IxnenoResult result) =>
         Assert.IsType<Solid>(Assert.Single(scene.Doc.GetElement(result.ElementId).get_Geometry(new Options())));
-
-    private static ElementId RunMaterial(Scene scene, IxnenoResult result) =>
-        new FilteredElementCollector(scene.Doc).OfClass(typeof(Material)).ToElements()
-            .Single(m => m.Name == "IXNENO Envelope Material - " + result.ElementName).Id;
 
     /// <summary>Lowest and highest point (m) of the solid on the vertical line over (x, y), or null.</summary>
     private static (double? Bottom, double Top)? Column(Solid solid, double x, double y)

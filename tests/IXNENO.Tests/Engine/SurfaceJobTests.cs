@@ -126,8 +126,7 @@ public class SurfaceJobTests
         Assert.Equal("IXNENO 08", result.ElementName);
         var shape = (DirectShape)s.Doc.GetElement(result.ElementId);
         Assert.Equal(("IXNENO 08", BuiltInCategory.OST_Mass), (shape.Name, shape.Category.BuiltInCategory));
-        var material = new FilteredElementCollector(s.Doc).OfClass(typeof(Material)).Cast<Material>()
-            .Single(m => m.Name == IxnenoEngine.MaterialName + " - IXNENO 08");
+        var material = s.RunMaterial(result);
         Assert.Equal((200, 30, 90), (material.Color.Red, material.Color.Green, material.Color.Blue));
         Assert.Equal(35, material.Transparency);
     }
