@@ -67,6 +67,30 @@ internal sealed class Scene
         new FilteredElementCollector(Doc).OfClass(typeof(Material)).Cast<Material>()
             .Single(m => m.Name == IxnenoEngine.MaterialName + " - " + result.ElementName);
 
+    /// <summary>Heights (m) where the plates' faces pass over the plan point (x, y) in metres.</summary>
+    public static List<double> ZAt(IEnumerable<Solid> plates, double x, double y)
+    {
+        double px = x * FeetPerMetre, py = y * FeetPerMetre;
+        var zs = new List<double>();
+        foreach (var plate in plates)
+            foreach (Face f in plate.Faces)
+            {
+                var mesh = f.Triangulate();
+                for (int i = 0; i < mesh.NumTriangles; i++)
+                {
+                    var t = mesh.get_Triangle(i);
+                    XYZ a = t.get_Vertex(0), b = t.get_Vertex(1), c = t.get_Vertex(2);
+                    double det = (b.X - a.X) * (c.Y - a.Y) - (c.X - a.X) * (b.Y - a.Y);
+                    if (Math.Abs(det) < 1e-9) continue;                  // an upright face
+                    double l1 = ((b.X - px) * (c.Y - py) - (c.X - px) * (b.Y - py)) / det;
+                    double l2 = ((c.X - px) * (a.Y - py) - (a.X - px) * (c.Y - py)) / det;
+                    double l3 = 1 - l1 - l2;
+                    if (l1 >= -1e-9 && l2 >= -1e-9 && l3 >= -1e-9) zs.Add((l1 * a.Z + l2 * b.Z + l3 * c.Z) / FeetPerMetre);
+                }
+            }
+        return zs;
+    }
+
     public T Edit<T>(Func<T> work)
     {
         using var t = new Transaction(Doc, "test");

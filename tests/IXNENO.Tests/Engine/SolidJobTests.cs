@@ -103,7 +103,8 @@ public class SolidJobTests
         Assert.Equal(planesRun.FacesMade, plates.Count);
         // Each plate is one face thickened by the requested 0.5 mm.
         Assert.All(plates, p => Assert.Equal(0.5 / 304.8, p.Volume / p.Faces.Cast<Face>().Max(f => f.Area), 6));
-        AssertEnvelope(Square, (x, y) => PlateTop(plates, x, y) is double top ? (null, top) : null, Sloped, expected);
+        // A plate is too thin for a vertical line: its top is the highest face over the point.
+        AssertEnvelope(Square, (x, y) => Scene.ZAt(plates, x, y) is { Count: > 0 } zs ? (null, zs.Max()) : null, Sloped, expected);
     }
 
     [Fact]
@@ -233,21 +234,6 @@ public class SolidJobTests
         if (hits.SegmentCount == 0) return null;
         var z = Enumerable.Range(0, hits.SegmentCount).SelectMany(i => new[] { hits.GetCurveSegment(i).GetEndPoint(0).Z, hits.GetCurveSegment(i).GetEndPoint(1).Z }).ToList();
         return (z.Min() / Ft, z.Max() / Ft);
-    }
-
-    /// <summary>The highest upward face (m) of the plates over (x, y), or null. (A plate is too thin for a vertical line.)</summary>
-    private static double? PlateTop(List<Solid> plates, double x, double y)
-    {
-        double? top = null;
-        foreach (var face in plates.SelectMany(p => p.Faces.Cast<PlanarFace>()).Where(f => f.FaceNormal.Z > 0.01))
-        {
-            var outline = face.GetEdgesAsCurveLoops()[0].Select(c => c.GetEndPoint(0)).Select(p => (p.X / Ft, p.Y / Ft)).ToArray();
-            if (!Inside(outline, x, y)) continue;
-            XYZ n = face.FaceNormal, o = face.Origin;
-            double z = (o.Z - (n.X * (x * Ft - o.X) + n.Y * (y * Ft - o.Y)) / n.Z) / Ft;
-            top = Math.Max(top ?? z, z);
-        }
-        return top;
     }
 
     private static bool Inside((double X, double Y)[] loop, double x, double y)

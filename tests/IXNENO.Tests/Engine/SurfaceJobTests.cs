@@ -112,7 +112,7 @@ public class SurfaceJobTests
         Assert.Equal(Ground(40, 20) + Vertical + 3, Lowest(plates, 37, 20), 2);
         Assert.Equal(Ground(20, 25) + MaxHeight, Lowest(plates, 20, 25), 2);
         // North of the crop loop the first line's rule is above the max height, and no cap is drawn.
-        Assert.Empty(ZAt(plates, 20, 38));
+        Assert.Empty(Scene.ZAt(plates, 20, 38));
     }
 
     [Fact]
@@ -169,33 +169,9 @@ public class SurfaceJobTests
     private static IEnumerable<XYZ> Vertices(Solid plate) =>
         plate.Faces.Cast<Face>().SelectMany(f => f.Triangulate().Vertices);
 
-    /// <summary>Heights (m) where the plates' faces pass over the plan point (x, y) in metres.</summary>
-    private static List<double> ZAt(IEnumerable<Solid> plates, double x, double y)
-    {
-        double px = x * Ft, py = y * Ft;
-        var zs = new List<double>();
-        foreach (var plate in plates)
-            foreach (Face f in plate.Faces)
-            {
-                var mesh = f.Triangulate();
-                for (int i = 0; i < mesh.NumTriangles; i++)
-                {
-                    var t = mesh.get_Triangle(i);
-                    XYZ a = t.get_Vertex(0), b = t.get_Vertex(1), c = t.get_Vertex(2);
-                    double det = (b.X - a.X) * (c.Y - a.Y) - (c.X - a.X) * (b.Y - a.Y);
-                    if (Math.Abs(det) < 1e-9) continue;                  // an upright face
-                    double l1 = ((b.X - px) * (c.Y - py) - (c.X - px) * (b.Y - py)) / det;
-                    double l2 = ((c.X - px) * (a.Y - py) - (a.X - px) * (c.Y - py)) / det;
-                    double l3 = 1 - l1 - l2;
-                    if (l1 >= -1e-9 && l2 >= -1e-9 && l3 >= -1e-9) zs.Add((l1 * a.Z + l2 * b.Z + l3 * c.Z) / Ft);
-                }
-            }
-        return zs;
-    }
-
     private static double Lowest(IEnumerable<Solid> plates, double x, double y)
     {
-        var zs = ZAt(plates, x, y);
+        var zs = Scene.ZAt(plates, x, y);
         Assert.NotEmpty(zs);
         return zs.Min();
     }
