@@ -91,6 +91,55 @@ internal sealed class Scene
         return zs;
     }
 
+    public static bool Inside((double X, double Y)[] loop, double x, double y)
+    {
+        bool inside = false;
+        for (int i = 0, j = loop.Length - 1; i < loop.Length; j = i++)
+            if ((loop[i].Y > y) != (loop[j].Y > y) && x < (loop[j].X - loop[i].X) * (y - loop[i].Y) / (loop[j].Y - loop[i].Y) + loop[i].X)
+                inside = !inside;
+        return inside;
+    }
+
+    /// <summary>
+    /// The envelope's top (m) over (x, y) inside a loop: each line's rule, counted from the ground a
+    /// distance clear in from the foot of the point on that line; past a re-entrant corner, for slopes
+    /// the lower of its two lines' rules turned around the corner point, from the ground there, and for
+    /// steps each line's steps carried on until they meet the other's (the rule of the line farther
+    /// away); never above the ground plus the max height. -infinity where a rule allows nothing (NaN).
+    /// </summary>
+    public static double ExpectedTop((double X, double Y)[] loop, Func<int, Func<double, double>> rule, double clear, bool steps,
+        Func<double, double, double> ground, double maxHeight, double x, double y)
+    {
+        int n = loop.Length;
+        double area = 0;
+        for (int i = 0; i < n; i++) area += loop[i].X * loop[(i + 1) % n].Y - loop[(i + 1) % n].X * loop[i].Y;
+        (double X, double Y, double Nx, double Ny) Dir(int i)
+        {
+            var a = loop[i % n]; var b = loop[(i + 1) % n];
+            double ux = b.X - a.X, uy = b.Y - a.Y, len = Math.Sqrt(ux * ux + uy * uy);
+            return (ux / len, uy / len, -Math.Sign(area) * uy / len, Math.Sign(area) * ux / len);
+        }
+        double top = ground(x, y) + maxHeight;
+        void Limit(double z) => top = double.IsNaN(z) ? double.NegativeInfinity : Math.Min(top, z);
+        for (int i = 0; i < n; i++)
+        {
+            var a = loop[i]; var b = loop[(i + 1) % n]; var u = Dir(i); var v = Dir(i + 1);
+            double len = Math.Sqrt((b.X - a.X) * (b.X - a.X) + (b.Y - a.Y) * (b.Y - a.Y));
+            double t = (x - a.X) * u.X + (y - a.Y) * u.Y, d = (x - a.X) * u.Nx + (y - a.Y) * u.Ny;
+            if (t >= 0 && t <= len && d >= 0)
+                Limit(ground(a.X + u.X * t + u.Nx * clear, a.Y + u.Y * t + u.Ny * clear) + rule(i)(d));
+            // A re-entrant corner at b, with the point past the end of line i and before the start of the next.
+            double px = x - b.X, py = y - b.Y;
+            if (Math.Sign(area) * (u.X * v.Y - u.Y * v.X) >= 0 || px * u.X + py * u.Y < 0 || px * v.X + py * v.Y > 0) continue;
+            double r = Math.Sqrt(px * px + py * py), dA = px * u.Nx + py * u.Ny, dB = px * v.Nx + py * v.Ny;
+            double tA = px * u.X + py * u.Y, tB = px * v.X + py * v.Y;
+            if (!steps) Limit(ground(b.X, b.Y) + Math.Min(rule(i)(r), rule((i + 1) % n)(r)));
+            else if (dA >= dB) Limit(ground(b.X + u.X * tA + u.Nx * clear, b.Y + u.Y * tA + u.Ny * clear) + rule(i)(dA));
+            else Limit(ground(b.X + v.X * tB + v.Nx * clear, b.Y + v.Y * tB + v.Ny * clear) + rule((i + 1) % n)(dB));
+        }
+        return top;
+    }
+
     public T Edit<T>(Func<T> work)
     {
         using var t = new Transaction(Doc, "test");

@@ -59,7 +59,7 @@ public class SolidJobTests
         var shape = Assert.Single(new FilteredElementCollector(scene.Doc).OfClass(typeof(DirectShape)).ToElements());
         var solid = Assert.IsType<Solid>(Assert.Single(shape.get_Geometry(new Options())));
         AssertEnvelope(Square, (x, y) => Column(solid, x, y), Sloped,
-            (x, y) => ExpectedTop(Square, i => Standard, 0, false, Sloped, x, y));
+            (x, y) => Scene.ExpectedTop(Square, i => Standard, 0, false, Sloped, MaxHeight, x, y));
     }
 
     [Fact]
@@ -76,7 +76,7 @@ public class SolidJobTests
         Assert.Equal(0, result.CutsFailed);
         var solid = ShapeSolid(scene, result);
         AssertEnvelope(LShape, (x, y) => Column(solid, x, y), Sloped,
-            (x, y) => ExpectedTop(LShape, i => i == 0 ? Ahirb : Standard, 0, false, Sloped, x, y));
+            (x, y) => Scene.ExpectedTop(LShape, i => i == 0 ? Ahirb : Standard, 0, false, Sloped, MaxHeight, x, y));
         // Near the corner (20, 15) the rule turned around the corner is the lowest limit.
         double r = Math.Sqrt(2 * 1.5 * 1.5);
         Assert.Equal(Sloped(20, 15) + Standard(r), Column(solid, 18.5, 13.5)!.Value.Top, Tol);
@@ -89,7 +89,7 @@ public class SolidJobTests
         scene.AddTerrain(0, 0, 40, 30, Sloped);
         var lines = scene.AddLines(true, Square);
         // Step heights count from the ground at the first wall, 1.5 m in from the line.
-        Func<double, double, double> expected = (x, y) => ExpectedTop(Square, i => Qdc, 1.5, true, Sloped, x, y);
+        Func<double, double, double> expected = (x, y) => Scene.ExpectedTop(Square, i => Qdc, 1.5, true, Sloped, MaxHeight, x, y);
 
         var solidRun = IxnenoEngine.Generate(scene.Doc, Request(scene, lines, false, RuleCatalog.QldRule));
         var planesRun = IxnenoEngine.Generate(scene.Doc, Request(scene, lines, true, RuleCatalog.QldRule));
@@ -127,7 +127,7 @@ public class SolidJobTests
         Assert.True(result.CutsMade > 0);
         Assert.Equal(0, result.CutsFailed);
         var solid = ShapeSolid(scene, result);
-        AssertEnvelope(LShape, (x, y) => Column(solid, x, y), Ground, (x, y) => ExpectedTop(LShape, i => Qdc, 1.5, true, Ground, x, y));
+        AssertEnvelope(LShape, (x, y) => Column(solid, x, y), Ground, (x, y) => Scene.ExpectedTop(LShape, i => Qdc, 1.5, true, Ground, MaxHeight, x, y));
         // The one, healthy, candidate is used as it was built, and painted in the run's material.
         var material = scene.RunMaterial(result).Id;
         Assert.All(solid.Faces.Cast<Face>(), f => Assert.Equal(material, scene.Doc.GetPaintedMaterial(result.ElementId, f)));
@@ -152,7 +152,7 @@ public class SolidJobTests
         // The rebuild carries the run's material in its faces, so nothing is painted.
         var material = scene.RunMaterial(result).Id;
         Assert.All(solid.Faces.Cast<Face>(), f => Assert.Equal(material, f.MaterialElementId));
-        AssertEnvelope(jogged, (x, y) => Column(solid, x, y), Sloped, (x, y) => ExpectedTop(jogged, i => Standard, 0, false, Sloped, x, y));
+        AssertEnvelope(jogged, (x, y) => Column(solid, x, y), Sloped, (x, y) => Scene.ExpectedTop(jogged, i => Standard, 0, false, Sloped, MaxHeight, x, y));
     }
 
     // ------------------------------------------------------------------ faults in the paths the jobs rest on
@@ -192,7 +192,7 @@ public class SolidJobTests
 
         var solid = ShapeSolid(scene, result);
         Assert.Equal(2, SolidUtils.SplitVolumes(solid).Count);
-        AssertEnvelope(site, (x, y) => Column(solid, x, y), Sloped, (x, y) => ExpectedTop(site, i => Qdc, 1.5, true, Sloped, x, y));
+        AssertEnvelope(site, (x, y) => Column(solid, x, y), Sloped, (x, y) => Scene.ExpectedTop(site, i => Qdc, 1.5, true, Sloped, MaxHeight, x, y));
     }
 
     // ------------------------------------------------------------------ the request, as the dashboard makes it
@@ -236,15 +236,6 @@ public class SolidJobTests
         return (z.Min() / Ft, z.Max() / Ft);
     }
 
-    private static bool Inside((double X, double Y)[] loop, double x, double y)
-    {
-        bool inside = false;
-        for (int i = 0, j = loop.Length - 1; i < loop.Length; j = i++)
-            if ((loop[i].Y > y) != (loop[j].Y > y) && x < (loop[j].X - loop[i].X) * (y - loop[i].Y) / (loop[j].Y - loop[i].Y) + loop[i].X)
-                inside = !inside;
-        return inside;
-    }
-
     /// <summary>
     /// Over a 1 m grid inside the loop (a quarter metre off the lines), the column is the expected top
     /// down to the ground, or absent where the rule allows nothing.
@@ -256,7 +247,7 @@ public class SolidJobTests
         for (double x = loop.Min(p => p.X) + 0.25; x < loop.Max(p => p.X); x += 1)
             for (double y = loop.Min(p => p.Y) + 0.25; y < loop.Max(p => p.Y); y += 1)
             {
-                if (!Inside(loop, x, y)) continue;
+                if (!Scene.Inside(loop, x, y)) continue;
                 double g = ground(x, y), e = expected(x, y);
                 var c = column(x, y);
                 bool ok = e <= g + Tol
@@ -265,45 +256,5 @@ public class SolidJobTests
                 if (!ok) wrong.Add($"({x}, {y}): {(c == null ? "nothing" : $"{c.Value.Bottom:0.00}..{c.Value.Top:0.00}")}, expected {(e <= g + Tol ? "nothing" : $"{g:0.00}..{e:0.00}")}");
             }
         Assert.Empty(wrong);
-    }
-
-    /// <summary>
-    /// The envelope's top (m) over (x, y) inside a loop: each line's rule, counted from the ground a
-    /// distance clear in from the foot of the point on that line; past a re-entrant corner, for slopes
-    /// the lower of its two lines' rules turned around the corner point, from the ground there, and for
-    /// steps each line's steps carried on until they meet the other's (the rule of the line farther
-    /// away); never above the ground plus the max height. -infinity where a rule allows nothing (NaN).
-    /// </summary>
-    private static double ExpectedTop((double X, double Y)[] loop, Func<int, Func<double, double>> rule, double clear, bool steps,
-        Func<double, double, double> ground, double x, double y)
-    {
-        int n = loop.Length;
-        double area = 0;
-        for (int i = 0; i < n; i++) area += loop[i].X * loop[(i + 1) % n].Y - loop[(i + 1) % n].X * loop[i].Y;
-        (double X, double Y, double Nx, double Ny) Dir(int i)
-        {
-            var a = loop[i % n]; var b = loop[(i + 1) % n];
-            double ux = b.X - a.X, uy = b.Y - a.Y, len = Math.Sqrt(ux * ux + uy * uy);
-            return (ux / len, uy / len, -Math.Sign(area) * uy / len, Math.Sign(area) * ux / len);
-        }
-        double top = ground(x, y) + MaxHeight;
-        void Limit(double z) => top = double.IsNaN(z) ? double.NegativeInfinity : Math.Min(top, z);
-        for (int i = 0; i < n; i++)
-        {
-            var a = loop[i]; var b = loop[(i + 1) % n]; var u = Dir(i); var v = Dir(i + 1);
-            double len = Math.Sqrt((b.X - a.X) * (b.X - a.X) + (b.Y - a.Y) * (b.Y - a.Y));
-            double t = (x - a.X) * u.X + (y - a.Y) * u.Y, d = (x - a.X) * u.Nx + (y - a.Y) * u.Ny;
-            if (t >= 0 && t <= len && d >= 0)
-                Limit(ground(a.X + u.X * t + u.Nx * clear, a.Y + u.Y * t + u.Ny * clear) + rule(i)(d));
-            // A re-entrant corner at b, with the point past the end of line i and before the start of the next.
-            double px = x - b.X, py = y - b.Y;
-            if (Math.Sign(area) * (u.X * v.Y - u.Y * v.X) >= 0 || px * u.X + py * u.Y < 0 || px * v.X + py * v.Y > 0) continue;
-            double r = Math.Sqrt(px * px + py * py), dA = px * u.Nx + py * u.Ny, dB = px * v.Nx + py * v.Ny;
-            double tA = px * u.X + py * u.Y, tB = px * v.X + py * v.Y;
-            if (!steps) Limit(ground(b.X, b.Y) + Math.Min(rule(i)(r), rule((i + 1) % n)(r)));
-            else if (dA >= dB) Limit(ground(b.X + u.X * tA + u.Nx * clear, b.Y + u.Y * tA + u.Ny * clear) + rule(i)(dA));
-            else Limit(ground(b.X + v.X * tB + v.Nx * clear, b.Y + v.Y * tB + v.Ny * clear) + rule((i + 1) % n)(dB));
-        }
-        return top;
     }
 }

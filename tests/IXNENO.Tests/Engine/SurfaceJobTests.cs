@@ -88,8 +88,7 @@ public class SurfaceJobTests
         // distance in) and the max height over the ground there.
         foreach (var (x, y) in new[] { (11.0, 20.0), (13.0, 14.0), (25.0, 12.5), (38.0, 27.0), (25.0, 20.0), (20.0, 21.0) })
         {
-            double rule = Enumerable.Range(0, 4).Min(i => RuleHeight(corners[i], corners[(i + 1) % 4], x, y));
-            double expected = Math.Min(rule, Ground(x, y) + MaxHeight);
+            double expected = Scene.ExpectedTop(corners, i => d => Vertical + d, 0, false, Ground, MaxHeight, x, y);
             Assert.Equal(expected, Lowest(plates, x, y), 2);
         }
         // At the lines, all round, the planes rise 2.5 m straight up from the ground: upright plates
@@ -174,16 +173,6 @@ public class SurfaceJobTests
         var zs = Scene.ZAt(plates, x, y);
         Assert.NotEmpty(zs);
         return zs.Min();
-    }
-
-    /// <summary>IXNENO Standard from the line a-b at plan point (x, y): ground at the line's foot + 2.5 m + the distance in.</summary>
-    private static double RuleHeight((double X, double Y) a, (double X, double Y) b, double x, double y)
-    {
-        double len = Math.Sqrt((b.X - a.X) * (b.X - a.X) + (b.Y - a.Y) * (b.Y - a.Y));
-        double ux = (b.X - a.X) / len, uy = (b.Y - a.Y) / len;
-        double along = (x - a.X) * ux + (y - a.Y) * uy;
-        double d = Math.Abs(-(x - a.X) * uy + (y - a.Y) * ux);
-        return Ground(a.X + ux * along, a.Y + uy * along) + Vertical + d;
     }
 
     private static bool OnLoop((double X, double Y)[] corners, XYZ v)
