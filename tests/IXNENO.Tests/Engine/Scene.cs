@@ -62,6 +62,25 @@ internal sealed class Scene
         }
     }
 
+    /// <summary>
+    /// OnGenerate before Generate: with no lines the picked Toposolids are the terrain, else the probe
+    /// of the request's lines (and any picks) finds it; with none found, the base plane is the one
+    /// chosen from those the probe offers. Returns the probe.
+    /// </summary>
+    public IxnenoProbe Probe(IxnenoRequest request, List<ElementId>? picked = null, ElementId? basePlane = null)
+    {
+        IxnenoProbe probe;
+        if (request.Segments.Count == 0)
+        {
+            probe = new IxnenoProbe { HasTerrain = true };
+            probe.TerrainIds.AddRange(picked ?? new List<ElementId>());
+        }
+        else probe = IxnenoEngine.Probe(Doc, request.Segments.Select(x => x.Curve).ToList(), picked);
+        if (probe.HasTerrain) request.TerrainElementIds.AddRange(probe.TerrainIds);
+        else request.BasePlaneId = probe.BasePlanes.Single(b => b.Id == basePlane).Id;
+        return probe;
+    }
+
     /// <summary>The material a run makes for its element: IxnenoEngine.MaterialName, then the element's name.</summary>
     public Material RunMaterial(IxnenoResult result) =>
         new FilteredElementCollector(Doc).OfClass(typeof(Material)).Cast<Material>()

@@ -215,10 +215,7 @@ public class SolidJobTests
         request.SurfacesOnly = planes;
         request.PlaneThicknessMm = 0.5;
         // Generate's caller: the probe finds the Toposolids under the lines, or the user chooses a base plane.
-        var probe = IxnenoEngine.Probe(scene.Doc, curves);
-        Assert.Equal(basePlane == null, probe.HasTerrain);
-        if (probe.HasTerrain) request.TerrainElementIds.AddRange(probe.TerrainIds);
-        else request.BasePlaneId = probe.BasePlanes.Single(b => b.Id == basePlane).Id;
+        Assert.Equal(basePlane == null, scene.Probe(request, basePlane: basePlane).HasTerrain);
         return request;
     }
 

@@ -154,10 +154,7 @@ public class SurfaceJobTests
     /// <summary>OnGenerate: the probe (or, with no lines, the picked Toposolids), then Generate; returns the plates.</summary>
     private static List<Solid> Run(Scene s, IxnenoRequest request, List<ElementId>? picked, out IxnenoResult result)
     {
-        picked ??= new List<ElementId>();
-        var terrain = request.Segments.Count == 0 ? picked
-            : IxnenoEngine.Probe(s.Doc, request.Segments.Select(x => x.Curve).ToList(), picked).TerrainIds;
-        request.TerrainElementIds.AddRange(terrain);
+        s.Probe(request, picked);
         result = IxnenoEngine.Generate(s.Doc, request);
         Assert.True(result.IsSurfaces);
         return s.Doc.GetElement(result.ElementId).get_Geometry(new Options()).OfType<Solid>().ToList();
