@@ -23,32 +23,12 @@ namespace Autodesk.Revit.DB
             return new Solid(Run(solid0.Polygons, solid1.Polygons, booleanType));
         }
 
-        /// <summary>Replaces solid0's geometry by the result of the operation.</summary>
-        public static void ExecuteBooleanOperationModifyingOriginalSolid(Solid solid0, Solid solid1, BooleanOperationsType booleanType)
-        {
-            if (solid0 == null) throw new ArgumentNullException(nameof(solid0));
-            if (solid1 == null) throw new ArgumentNullException(nameof(solid1));
-            var result = Run(solid0.Polygons, solid1.Polygons, booleanType);
-            solid0.Polygons.Clear();
-            solid0.Polygons.AddRange(result);
-        }
-
         /// <summary>A new solid: the part of the solid on the side of the plane its normal points to.</summary>
         public static Solid CutWithHalfSpace(Solid solid, Plane plane)
         {
             if (solid == null) throw new ArgumentNullException(nameof(solid));
             if (plane == null) throw new ArgumentNullException(nameof(plane));
             return new Solid(Cut(solid.Polygons, plane));
-        }
-
-        /// <summary>Keeps only the part of the solid on the side of the plane its normal points to.</summary>
-        public static void CutWithHalfSpaceModifyingOriginalSolid(Solid solid, Plane plane)
-        {
-            if (solid == null) throw new ArgumentNullException(nameof(solid));
-            if (plane == null) throw new ArgumentNullException(nameof(plane));
-            var result = Cut(solid.Polygons, plane);
-            solid.Polygons.Clear();
-            solid.Polygons.AddRange(result);
         }
 
         private static List<XYZ[]> Run(List<XYZ[]> a, List<XYZ[]> b, BooleanOperationsType op)

@@ -153,35 +153,6 @@ namespace Autodesk.Revit.DB
         /// <summary>Volume enclosed by outward-wound polygons (divergence theorem).</summary>
         public static double Volume(IEnumerable<XYZ[]> polys) => SignedVolume(ToInternal(polys));
 
-        /// <summary>Centroid of the enclosed volume, or null when the volume is zero.</summary>
-        public static XYZ Centroid(IEnumerable<XYZ[]> polys)
-        {
-            var list = ToInternal(polys);
-            if (list.Count == 0) return null;
-            var r = list[0][0];
-            double vol = 0; V acc = new V(0, 0, 0);
-            foreach (var p in list)
-                for (int i = 1; i + 1 < p.Length; i++)
-                {
-                    var a = p[0] - r; var b = p[i] - r; var c = p[i + 1] - r;
-                    double v6 = a.Dot(b.Cross(c));
-                    vol += v6;
-                    acc = acc + (a + b + c) * v6;
-                }
-            if (Math.Abs(vol) < 1e-300) return null;
-            var cen = acc * (1.0 / (4 * vol)) + r;
-            return cen.ToXyz();
-        }
-
-        /// <summary>Welds, drops slivers, closes T-junctions, merges coplanar neighbours.</summary>
-        public static List<XYZ[]> Clean(List<XYZ[]> polys)
-        {
-            var input = ToInternal(polys);
-            if (input.Count == 0) return new List<XYZ[]>();
-            Bounds(input, out V min, out V max);
-            return ToXyz(CleanMesh(input, ToleranceFor(min, max)).ToPolygons());
-        }
-
         /// <summary>Polygons with vertices within <paramref name="tolerance"/> made identical; repeated
         /// neighbours and spikes removed; polygons left with fewer than 3 vertices dropped (counted).
         /// <paramref name="kept"/>, when given, receives the input index of each polygon returned.</summary>

@@ -138,8 +138,6 @@ namespace Autodesk.Revit.DB
 
     public abstract class Curve : GeometryObject
     {
-        internal const double Tol = 1e-9;
-
         protected double P0, P1;
         public bool IsBound { get; protected set; } = true;
         public double GetEndParameter(int index) => index == 0 ? P0 : P1;

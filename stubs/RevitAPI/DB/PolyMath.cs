@@ -7,8 +7,6 @@ namespace Autodesk.Revit.DB
 {
     internal static class PolyMath
     {
-        internal const double Eps = 1e-9;
-
         /// <summary>Newell's vector: normal direction of the polygon, length twice its area.</summary>
         internal static XYZ Newell(IList<XYZ> p)
         {

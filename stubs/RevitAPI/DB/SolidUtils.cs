@@ -1,5 +1,5 @@
 // Stand-in for Revit: Autodesk.Revit.DB.SolidUtils, utilities on solids (splitting into separate
-// volumes, transforming, copying), working on the polygon boundary of Solid.
+// volumes, transforming), working on the polygon boundary of Solid.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -34,13 +34,6 @@ namespace Autodesk.Revit.DB
                 if (mirrored) Array.Reverse(q);
                 return q;
             }));
-        }
-
-        /// <summary>An independent copy of the solid.</summary>
-        public static Solid Clone(Solid solid)
-        {
-            if (solid == null) throw new ArgumentNullException(nameof(solid));
-            return new Solid(solid.Polygons.Select(p => (XYZ[])p.Clone()));
         }
     }
 }
