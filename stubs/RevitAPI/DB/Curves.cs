@@ -2,29 +2,15 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
     public class Transform : APIObject
     {
-        public Transform(Transform source)
-        {
-            Origin = source.Origin; BasisX = source.BasisX; BasisY = source.BasisY; BasisZ = source.BasisZ;
-        }
         private Transform() { Origin = XYZ.Zero; BasisX = XYZ.BasisX; BasisY = XYZ.BasisY; BasisZ = XYZ.BasisZ; }
 
         public static Transform Identity => new Transform();
         public static Transform CreateTranslation(XYZ vector) => new Transform { Origin = vector };
-        public static Transform CreateRotation(XYZ axis, double angle) => CreateRotationAtPoint(axis, angle, XYZ.Zero);
-        public static Transform CreateRotationAtPoint(XYZ axis, double angle, XYZ origin)
-        {
-            XYZ u = axis.Normalize();
-            XYZ Rot(XYZ v) => v * Math.Cos(angle) + u.CrossProduct(v) * Math.Sin(angle) + u * (u.DotProduct(v) * (1 - Math.Cos(angle)));
-            var t = new Transform { BasisX = Rot(XYZ.BasisX), BasisY = Rot(XYZ.BasisY), BasisZ = Rot(XYZ.BasisZ) };
-            t.Origin = origin - t.OfVector(origin);
-            return t;
-        }
 
         public XYZ Origin { get; set; }
         public XYZ BasisX { get; set; }
@@ -46,26 +32,6 @@ namespace Autodesk.Revit.DB
             BasisY = OfVector(right.BasisY),
             BasisZ = OfVector(right.BasisZ),
         };
-        public static Transform operator *(Transform left, Transform right) => left.Multiply(right);
-
-        public Transform Inverse
-        {
-            get
-            {
-                double det = Determinant;
-                if (Math.Abs(det) < 1e-15) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The transform is not invertible.");
-                // Rows of the inverse are the cross products of the columns divided by the determinant.
-                XYZ r0 = BasisY.CrossProduct(BasisZ) / det, r1 = BasisZ.CrossProduct(BasisX) / det, r2 = BasisX.CrossProduct(BasisY) / det;
-                var inv = new Transform
-                {
-                    BasisX = new XYZ(r0.X, r1.X, r2.X),
-                    BasisY = new XYZ(r0.Y, r1.Y, r2.Y),
-                    BasisZ = new XYZ(r0.Z, r1.Z, r2.Z),
-                };
-                inv.Origin = -inv.OfVector(Origin);
-                return inv;
-            }
-        }
     }
 
     public class Plane : APIObject
@@ -74,9 +40,6 @@ namespace Autodesk.Revit.DB
         {
             Origin = origin;
             Normal = normal.Normalize();
-            // Revit's choice for a horizontal plane: XVec = BasisX, YVec = BasisY.
-            XVec = (Math.Abs(Normal.Z) > 0.9 ? XYZ.BasisY.CrossProduct(Normal) : XYZ.BasisZ.CrossProduct(Normal)).Normalize();
-            YVec = Normal.CrossProduct(XVec);
         }
 
         public static Plane CreateByNormalAndOrigin(XYZ normal, XYZ origin)
@@ -86,38 +49,8 @@ namespace Autodesk.Revit.DB
             return new Plane(origin, normal);
         }
 
-        public static Plane CreateByThreePoints(XYZ point1, XYZ point2, XYZ point3)
-        {
-            XYZ n = (point2 - point1).CrossProduct(point3 - point1);
-            if (n.GetLength() < 1e-9) throw new Autodesk.Revit.Exceptions.ArgumentException("The points are collinear.");
-            return new Plane(point1, n);
-        }
-
-        public static Plane CreateByOriginAndBasis(XYZ origin, XYZ basisX, XYZ basisY)
-        {
-            var p = new Plane(origin, basisX.CrossProduct(basisY)) { XVec = basisX.Normalize() };
-            p.YVec = p.Normal.CrossProduct(p.XVec);
-            return p;
-        }
-
         public XYZ Origin { get; }
         public XYZ Normal { get; }
-        public XYZ XVec { get; private set; }
-        public XYZ YVec { get; private set; }
-
-        public void Project(XYZ point, out UV uv, out double distance)
-        {
-            XYZ d = point - Origin;
-            uv = new UV(d.DotProduct(XVec), d.DotProduct(YVec));
-            distance = Math.Abs(d.DotProduct(Normal));
-        }
-    }
-
-    public class UV
-    {
-        public UV(double u, double v) { U = u; V = v; }
-        public double U { get; }
-        public double V { get; }
     }
 
     public class BoundingBoxXYZ : APIObject
@@ -125,22 +58,17 @@ namespace Autodesk.Revit.DB
         public XYZ Min { get; set; } = XYZ.Zero;
         public XYZ Max { get; set; } = XYZ.Zero;
         public Transform Transform { get; set; } = Transform.Identity;
-        public bool Enabled { get; set; } = true;
     }
 
     public class IntersectionResult : APIObject
     {
-        public XYZ XYZPoint { get; internal set; }
-        public double Parameter { get; internal set; }
         public double Distance { get; internal set; }
-        public UV UVPoint { get; internal set; }
     }
 
     public abstract class Curve : GeometryObject
     {
         protected double P0, P1;
         public bool IsBound { get; protected set; } = true;
-        public double GetEndParameter(int index) => index == 0 ? P0 : P1;
 
         public abstract XYZ EvaluateRaw(double parameter);
         public XYZ Evaluate(double parameter, bool normalized) => EvaluateRaw(normalized ? P0 + parameter * (P1 - P0) : parameter);
@@ -151,14 +79,10 @@ namespace Autodesk.Revit.DB
         }
 
         public abstract double Length { get; }
-        public double ApproximateLength => Length;
         public abstract IList<XYZ> Tessellate();
         public abstract Curve CreateReversed();
         public abstract Curve CreateTransformed(Transform transform);
         internal abstract double ClosestParameter(XYZ point);
-
-        public double ComputeNormalizedParameter(double rawParameter) => (rawParameter - P0) / (P1 - P0);
-        public double ComputeRawParameter(double normalizedParameter) => P0 + normalizedParameter * (P1 - P0);
 
         public IntersectionResult Project(XYZ point)
         {
@@ -168,11 +92,9 @@ namespace Autodesk.Revit.DB
             // An end may be nearer than the clamped foot (arcs); check both.
             if (IsBound)
                 foreach (double e in new[] { P0, P1 })
-                    if (EvaluateRaw(e).DistanceTo(point) < q.DistanceTo(point)) { t = e; q = EvaluateRaw(e); }
-            return new IntersectionResult { XYZPoint = q, Parameter = t, Distance = q.DistanceTo(point) };
+                    if (EvaluateRaw(e).DistanceTo(point) < q.DistanceTo(point)) q = EvaluateRaw(e);
+            return new IntersectionResult { Distance = q.DistanceTo(point) };
         }
-
-        public double Distance(XYZ point) => Project(point).Distance;
     }
 
     public class Line : Curve
@@ -237,18 +159,6 @@ namespace Autodesk.Revit.DB
             return new Arc(center, r, x, y, 0, end);
         }
 
-        public static Arc Create(Plane plane, double radius, double startAngle, double endAngle)
-        {
-            if (radius <= 0 || endAngle <= startAngle) throw new Autodesk.Revit.Exceptions.ArgumentException("Invalid arc radius or angles.");
-            return new Arc(plane.Origin, radius, plane.XVec, plane.YVec, startAngle, endAngle);
-        }
-
-        public static Arc Create(XYZ center, double radius, double startAngle, double endAngle, XYZ xAxis, XYZ yAxis)
-        {
-            if (radius <= 0 || endAngle <= startAngle) throw new Autodesk.Revit.Exceptions.ArgumentException("Invalid arc radius or angles.");
-            return new Arc(center, radius, xAxis.Normalize(), yAxis.Normalize(), startAngle, endAngle);
-        }
-
         private static double AngleOf(XYZ v, XYZ x, XYZ y)
         {
             double ang = Math.Atan2(v.DotProduct(y), v.DotProduct(x));
@@ -259,7 +169,6 @@ namespace Autodesk.Revit.DB
         public double Radius { get; }
         public XYZ XDirection { get; }
         public XYZ YDirection { get; }
-        public XYZ Normal => XDirection.CrossProduct(YDirection);
 
         public override XYZ EvaluateRaw(double parameter) =>
             Center + XDirection * (Radius * Math.Cos(parameter)) + YDirection * (Radius * Math.Sin(parameter));
@@ -315,8 +224,6 @@ namespace Autodesk.Revit.DB
             return loop;
         }
 
-        public static CurveLoop CreateViaCopy(CurveLoop original) => Create(original._curves.ToList());
-
         public void Append(Curve curve)
         {
             if (curve == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException("curve");
@@ -332,47 +239,6 @@ namespace Autodesk.Revit.DB
             _curves.Count == 0 || _curves[0].GetEndPoint(0).DistanceTo(_curves[^1].GetEndPoint(1)) > JoinTolerance;
 
         public int NumberOfCurves() => _curves.Count;
-        public double GetExactLength() => _curves.Sum(c => c.Length);
-
-        public bool HasPlane()
-        {
-            var pts = Points();
-            if (pts.Count < 3) return false;
-            XYZ n = PolyMath.Newell(pts);
-            if (n.GetLength() < 1e-12) return false;
-            n = n.Normalize();
-            return pts.All(p => Math.Abs((p - pts[0]).DotProduct(n)) < 1e-6);
-        }
-
-        public Plane GetPlane()
-        {
-            if (!HasPlane()) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The curve loop is not planar.");
-            var pts = Points();
-            return Plane.CreateByNormalAndOrigin(PolyMath.Newell(pts), pts[0]);
-        }
-
-        public bool IsCounterclockwise(XYZ normal) => PolyMath.Newell(Points()).DotProduct(normal) > 0;
-
-        public void Flip()
-        {
-            var rev = _curves.Select(c => c.CreateReversed()).Reverse().ToList();
-            _curves.Clear();
-            _curves.AddRange(rev);
-        }
-
-        public void Transform(Transform transform)
-        {
-            var moved = _curves.Select(c => c.CreateTransformed(transform)).ToList();
-            _curves.Clear();
-            _curves.AddRange(moved);
-        }
-
-        public static CurveLoop CreateViaTransform(CurveLoop loop, Transform transform)
-        {
-            var copy = CreateViaCopy(loop);
-            copy.Transform(transform);
-            return copy;
-        }
 
         /// <summary>The loop as a polyline: each curve tessellated, the last point of each curve dropped.</summary>
         internal List<XYZ> Points()

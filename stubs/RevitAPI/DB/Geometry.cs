@@ -46,8 +46,6 @@ namespace Autodesk.Revit.DB
             var tris = PolyMath.Triangulate(Polygon, n);
             return new Mesh(Polygon.ToList(), tris);
         }
-
-        public XYZ ComputeNormal(UV point) => PolyMath.Newell(Polygon).Normalize();
     }
 
     public class PlanarFace : Face
