@@ -1,5 +1,4 @@
 // Stand-in for Revit: the faces, edges and meshes of a Solid (Face, PlanarFace, Edge, Mesh and their arrays).
-using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
@@ -8,18 +7,15 @@ namespace Autodesk.Revit.DB
 {
     public abstract class Face : GeometryObject
     {
-        internal readonly Solid Owner;
         internal readonly XYZ[] Polygon;
-        internal Face(Solid owner, XYZ[] polygon) { Owner = owner; Polygon = polygon; }
+        internal Face(XYZ[] polygon) { Polygon = polygon; }
 
         public double Area => PolyMath.Area(Polygon);
         public ElementId MaterialElementId { get; internal set; } = ElementId.InvalidElementId;
-        public bool IsTwoSided => false;
-        public Reference Reference => null;
 
         public EdgeArrayArray EdgeLoops =>
             new EdgeArrayArray(new[] { new EdgeArray(Enumerable.Range(0, Polygon.Length)
-                .Select(i => new Edge(Owner, Polygon[i], Polygon[(i + 1) % Polygon.Length]))) });
+                .Select(i => new Edge(Polygon[i], Polygon[(i + 1) % Polygon.Length]))) });
 
         public IList<CurveLoop> GetEdgesAsCurveLoops()
         {
@@ -38,9 +34,7 @@ namespace Autodesk.Revit.DB
             return new List<CurveLoop> { loop };
         }
 
-        public Mesh Triangulate() => Triangulate(0.5);
-
-        public Mesh Triangulate(double levelOfDetail)
+        public Mesh Triangulate()
         {
             XYZ n = PolyMath.Newell(Polygon);
             var tris = PolyMath.Triangulate(Polygon, n);
@@ -50,45 +44,24 @@ namespace Autodesk.Revit.DB
 
     public class PlanarFace : Face
     {
-        internal PlanarFace(Solid owner, XYZ[] polygon) : base(owner, polygon)
+        internal PlanarFace(XYZ[] polygon) : base(polygon)
         {
             FaceNormal = PolyMath.Newell(polygon).Normalize();
             Origin = polygon.Length > 0 ? polygon[0] : XYZ.Zero;
-            (XVector, YVector) = PolyMath.Frame(FaceNormal);
         }
 
         public XYZ FaceNormal { get; }
         public XYZ Origin { get; }
-        public XYZ XVector { get; }
-        public XYZ YVector { get; }
     }
 
     public class Edge : GeometryObject
     {
-        private readonly Solid _owner;
         private readonly XYZ _a, _b;
-        internal Edge(Solid owner, XYZ a, XYZ b) { _owner = owner; _a = a; _b = b; }
+        internal Edge(XYZ a, XYZ b) { _a = a; _b = b; }
 
         public double ApproximateLength => _a.DistanceTo(_b);
         public Curve AsCurve() => Line.CreateBound(_a, _b);
         public IList<XYZ> Tessellate() => new List<XYZ> { _a, _b };
-        public XYZ Evaluate(double param) => _a + (_b - _a) * param;
-
-        /// <summary>Index 0: the face whose loop runs a to b; 1: the face that runs b to a.</summary>
-        public Face GetFace(int index)
-        {
-            foreach (Face f in _owner.Faces)
-            {
-                var p = f.Polygon;
-                for (int i = 0; i < p.Length; i++)
-                {
-                    XYZ s = p[i], e = p[(i + 1) % p.Length];
-                    if (index == 0 && s.IsAlmostEqualTo(_a, 1e-7) && e.IsAlmostEqualTo(_b, 1e-7)) return f;
-                    if (index == 1 && s.IsAlmostEqualTo(_b, 1e-7) && e.IsAlmostEqualTo(_a, 1e-7)) return f;
-                }
-            }
-            return null;
-        }
     }
 
     /// <summary>The body the read-only arrays share: a list their callers count and walk.</summary>
@@ -117,16 +90,14 @@ namespace Autodesk.Revit.DB
         public MeshTriangle get_Triangle(int index)
         {
             var t = _triangles[index];
-            return new MeshTriangle(t.Select(i => _vertices[i]).ToArray(), t);
+            return new MeshTriangle(t.Select(i => _vertices[i]).ToArray());
         }
     }
 
     public class MeshTriangle : APIObject
     {
         private readonly XYZ[] _v;
-        private readonly int[] _i;
-        internal MeshTriangle(XYZ[] vertices, int[] indices) { _v = vertices; _i = indices; }
+        internal MeshTriangle(XYZ[] vertices) { _v = vertices; }
         public XYZ get_Vertex(int idx) => _v[idx];
-        public int get_Index(int idx) => _i[idx];
     }
 }

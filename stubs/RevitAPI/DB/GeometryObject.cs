@@ -5,19 +5,12 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public class GeometryObject : APIObject
-    {
-        public ElementId GraphicsStyleId { get; internal set; } = ElementId.InvalidElementId;
-        public bool IsElementGeometry => false;
-        public int Id { get; internal set; } = -1;
-    }
+    public class GeometryObject : APIObject { }
 
     public class GeometryElement : GeometryObject, IEnumerable<GeometryObject>
     {
         private readonly List<GeometryObject> _objects;
         internal GeometryElement(IEnumerable<GeometryObject> objects) { _objects = objects.ToList(); }
-
-        public Material MaterialElement => null;
 
         public GeometryElement GetTransformed(Transform transform) =>
             new GeometryElement(_objects.Select(o => GeometryTransforms.Transformed(o, transform)));
@@ -46,7 +39,6 @@ namespace Autodesk.Revit.DB
         public Transform Transform { get; }
         public GeometryElement GetSymbolGeometry() => _symbol;
         public GeometryElement GetInstanceGeometry() => _symbol.GetTransformed(Transform);
-        public GeometryElement GetInstanceGeometry(Transform transform) => _symbol.GetTransformed(transform.Multiply(Transform));
     }
 
     internal static class GeometryTransforms

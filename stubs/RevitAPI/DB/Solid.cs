@@ -20,7 +20,7 @@ namespace Autodesk.Revit.DB
         private EdgeArray _edges;
 
         public FaceArray Faces => _faces ??= new FaceArray(Polygons.Select(p =>
-            (Face)new PlanarFace(this, p) { MaterialElementId = Materials.TryGetValue(p, out var m) ? m : ElementId.InvalidElementId }));
+            (Face)new PlanarFace(p) { MaterialElementId = Materials.TryGetValue(p, out var m) ? m : ElementId.InvalidElementId }));
 
         public EdgeArray Edges
         {
@@ -37,7 +37,7 @@ namespace Autodesk.Revit.DB
                         var ka = Key(a); var kb = Key(b);
                         var key = ka.CompareTo(kb) <= 0 ? (ka.Item1, ka.Item2, ka.Item3, kb.Item1, kb.Item2, kb.Item3)
                                                        : (kb.Item1, kb.Item2, kb.Item3, ka.Item1, ka.Item2, ka.Item3);
-                        if (seen.Add(key)) list.Add(new Edge(this, a, b));
+                        if (seen.Add(key)) list.Add(new Edge(a, b));
                     }
                 return _edges = new EdgeArray(list);
             }

@@ -5,7 +5,6 @@ namespace Autodesk.Revit.DB
 {
     public class XYZ
     {
-        public XYZ() { }
         public XYZ(double x, double y, double z) { X = x; Y = y; Z = z; }
 
         public double X { get; }
@@ -17,8 +16,6 @@ namespace Autodesk.Revit.DB
         public static XYZ BasisY => new XYZ(0, 1, 0);
         public static XYZ BasisZ => new XYZ(0, 0, 1);
 
-        public double this[int i] => i == 0 ? X : i == 1 ? Y : Z;
-
         public double GetLength() => Math.Sqrt(X * X + Y * Y + Z * Z);
         public XYZ Normalize()
         {
@@ -28,22 +25,13 @@ namespace Autodesk.Revit.DB
         public double DotProduct(XYZ o) => X * o.X + Y * o.Y + Z * o.Z;
         public XYZ CrossProduct(XYZ o) => new XYZ(Y * o.Z - Z * o.Y, Z * o.X - X * o.Z, X * o.Y - Y * o.X);
         public double DistanceTo(XYZ o) => (this - o).GetLength();
-        public XYZ Add(XYZ o) => this + o;
-        public XYZ Subtract(XYZ o) => this - o;
-        public XYZ Multiply(double d) => this * d;
-        public XYZ Divide(double d) => new XYZ(X / d, Y / d, Z / d);
-        public XYZ Negate() => -this;
-        public bool IsZeroLength() => GetLength() < 1e-9;
-        public bool IsUnitLength() => Math.Abs(GetLength() - 1) < 1e-9;
-        public bool IsAlmostEqualTo(XYZ o) => IsAlmostEqualTo(o, 1e-9);
-        public bool IsAlmostEqualTo(XYZ o, double tolerance) => DistanceTo(o) <= tolerance;
+        public bool IsAlmostEqualTo(XYZ o) => DistanceTo(o) <= 1e-9;
 
         public static XYZ operator +(XYZ a, XYZ b) => new XYZ(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
         public static XYZ operator -(XYZ a, XYZ b) => new XYZ(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
         public static XYZ operator -(XYZ a) => new XYZ(-a.X, -a.Y, -a.Z);
         public static XYZ operator *(XYZ a, double d) => new XYZ(a.X * d, a.Y * d, a.Z * d);
-        public static XYZ operator *(double d, XYZ a) => a * d;
-        public static XYZ operator /(XYZ a, double d) => a.Divide(d);
+        public static XYZ operator /(XYZ a, double d) => new XYZ(a.X / d, a.Y / d, a.Z / d);
 
         public override string ToString() => $"({X:0.######}, {Y:0.######}, {Z:0.######})";
     }
