@@ -23,7 +23,6 @@ namespace Autodesk.Revit.DB
         public bool IsIdentity => IsTranslation && Origin.IsAlmostEqualTo(XYZ.Zero);
         public bool IsTranslation =>
             BasisX.IsAlmostEqualTo(XYZ.BasisX) && BasisY.IsAlmostEqualTo(XYZ.BasisY) && BasisZ.IsAlmostEqualTo(XYZ.BasisZ);
-        public double Determinant => BasisX.DotProduct(BasisY.CrossProduct(BasisZ));
 
         public Transform Multiply(Transform right) => new Transform
         {

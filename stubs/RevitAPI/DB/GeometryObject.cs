@@ -45,18 +45,11 @@ namespace Autodesk.Revit.DB
     {
         internal static GeometryObject Transformed(GeometryObject o, Transform t) => o switch
         {
-            Solid s => new Solid(s.Polygons.Select(p => Flip(p.Select(t.OfPoint).ToArray(), t))),
+            Solid s => SolidUtils.CreateTransformed(s, t),
             Curve c => c.CreateTransformed(t),
             GeometryInstance gi => new GeometryInstance(gi.GetSymbolGeometry(), t.Multiply(gi.Transform)),
             GeometryElement ge => ge.GetTransformed(t),
             _ => o,
         };
-
-        // A mirroring transform turns the winding inside out; reverse it to keep normals outward.
-        private static XYZ[] Flip(XYZ[] polygon, Transform t)
-        {
-            if (t.Determinant < 0) System.Array.Reverse(polygon);
-            return polygon;
-        }
     }
 }
