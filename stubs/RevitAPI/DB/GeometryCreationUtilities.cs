@@ -29,7 +29,8 @@ namespace Autodesk.Revit.DB
             if (n.GetLength() / 2 < 1e-9) throw new RevitArgumentException(badLoops, "profileLoops");
             n = n.Normalize();
             XYZ origin = rings[0][0];
-            double size = PolyMath.Box(rings[0]).Min.DistanceTo(PolyMath.Box(rings[0]).Max);
+            var box = PolyMath.Box(rings[0]);
+            double size = box.Min.DistanceTo(box.Max);
             double planeTol = Math.Max(1e-6, 1e-9 * size);
             if (rings.Any(r => r.Any(p => Math.Abs((p - origin).DotProduct(n)) > planeTol) || PolyMath.Area(r) < 1e-9))
                 throw new RevitArgumentException(badLoops, "profileLoops");
