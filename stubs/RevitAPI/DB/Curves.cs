@@ -2,6 +2,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
@@ -242,13 +243,7 @@ namespace Autodesk.Revit.DB
         /// <summary>The loop as a polyline: each curve tessellated, the last point of each curve dropped.</summary>
         internal List<XYZ> Points()
         {
-            var pts = new List<XYZ>();
-            foreach (var c in _curves)
-            {
-                var t = c.Tessellate();
-                for (int i = 0; i < t.Count - 1; i++)
-                    if (pts.Count == 0 || pts[^1].DistanceTo(t[i]) > 1e-9) pts.Add(t[i]);
-            }
+            var pts = PolyMath.WithoutRepeats(_curves.SelectMany(c => c.Tessellate().SkipLast(1)), 1e-9);
             if (IsOpen() && _curves.Count > 0) pts.Add(_curves[^1].GetEndPoint(1));
             return pts;
         }

@@ -19,8 +19,7 @@ namespace Autodesk.Revit.DB
 
         public IList<CurveLoop> GetEdgesAsCurveLoops()
         {
-            var pts = new List<XYZ>();
-            foreach (var q in Polygon) if (pts.Count == 0 || pts[^1].DistanceTo(q) > 1e-9) pts.Add(q);
+            var pts = PolyMath.WithoutRepeats(Polygon, 1e-9);
             if (pts.Count > 1 && pts[0].DistanceTo(pts[^1]) <= 1e-9) pts.RemoveAt(pts.Count - 1);
             var curves = new List<Curve>();
             for (int i = 0; i < pts.Count; i++)

@@ -43,11 +43,18 @@ namespace Autodesk.Revit.DB
             return (u, n.CrossProduct(u));
         }
 
-        /// <summary>Drops repeated points (also first == last) and points on a straight run.</summary>
-        internal static List<XYZ> Simplify(IEnumerable<XYZ> input, double tol = 1e-7)
+        /// <summary>The points in order, without any within tol of the point kept before it.</summary>
+        internal static List<XYZ> WithoutRepeats(IEnumerable<XYZ> input, double tol)
         {
             var pts = new List<XYZ>();
             foreach (var p in input) if (pts.Count == 0 || pts[^1].DistanceTo(p) > tol) pts.Add(p);
+            return pts;
+        }
+
+        /// <summary>Drops repeated points (also first == last) and points on a straight run.</summary>
+        internal static List<XYZ> Simplify(IEnumerable<XYZ> input, double tol = 1e-7)
+        {
+            var pts = WithoutRepeats(input, tol);
             while (pts.Count > 1 && pts[0].DistanceTo(pts[^1]) <= tol) pts.RemoveAt(pts.Count - 1);
             bool changed = true;
             while (changed && pts.Count >= 3)
