@@ -111,8 +111,7 @@ namespace Autodesk.Revit.DB
                 var p = mesh.Polys[i];
                 for (int k = 0; k < p.Length; k++)
                 {
-                    int a = p[k], b = p[(k + 1) % p.Length];
-                    long key = a < b ? ((long)a << 32) | (uint)b : ((long)b << 32) | (uint)a;
+                    long key = UnorderedEdgeKey(p[k], p[(k + 1) % p.Length]);
                     if (!users.TryGetValue(key, out var l)) users[key] = l = new List<int>(2);
                     l.Add(i);
                 }
@@ -193,14 +192,14 @@ namespace Autodesk.Revit.DB
                 {
                     int a = idx[k], b = idx[(k + 1) % idx.Length];
                     if (a == b) continue;
-                    long key = ((long)a << 32) | (uint)b;
+                    long key = EdgeKey(a, b);
                     count[key] = count.TryGetValue(key, out int c) ? c + 1 : 1;
                 }
             }
             int open = 0;
             foreach (var kv in count)
             {
-                long rev = ((kv.Key & 0xffffffffL) << 32) | (kv.Key >> 32);
+                long rev = EdgeKey((int)kv.Key, (int)(kv.Key >> 32)); // b→a for the key of a→b
                 count.TryGetValue(rev, out int r);
                 if (r != kv.Value) open++;
             }
@@ -764,7 +763,7 @@ namespace Autodesk.Revit.DB
                 for (int i = 0; i < p.Length; i++)
                 {
                     int a = p[i], b = p[(i + 1) % p.Length];
-                    long key = a < b ? ((long)a << 32) | (uint)b : ((long)b << 32) | (uint)a;
+                    long key = UnorderedEdgeKey(a, b);
                     if (!cache.TryGetValue(key, out var inner))
                     {
                         inner = VerticesOnSegment(verts, order, keys, Math.Min(a, b), Math.Max(a, b), tol);
@@ -834,11 +833,10 @@ namespace Autodesk.Revit.DB
             }
             for (int i = 0; i < polys.Count; i++) Plane(i);
             var owner = new Dictionary<long, int>(EdgeKeyComparer.Instance);
-            long Key(int a, int b) => ((long)a << 32) | (uint)b;
             for (int i = 0; i < polys.Count; i++)
             {
                 var p = polys[i];
-                for (int k = 0; k < p.Length; k++) owner[Key(p[k], p[(k + 1) % p.Length])] = i;
+                for (int k = 0; k < p.Length; k++) owner[EdgeKey(p[k], p[(k + 1) % p.Length])] = i;
             }
             bool Has(int[] p, int a, int b)
             {
@@ -861,13 +859,13 @@ namespace Autodesk.Revit.DB
                 for (int k = 0; k < p.Length; k++)
                 {
                     int a = p[k], b = p[(k + 1) % p.Length];
-                    if (!owner.TryGetValue(Key(b, a), out int j) || j == i || polys[j] == null) continue;
+                    if (!owner.TryGetValue(EdgeKey(b, a), out int j) || j == i || polys[j] == null) continue;
                     if (!Has(polys[j], b, a) || !Coplanar(i, j)) continue;
                     var merged = TryMerge(p, polys[j], a, b);
                     if (merged == null) continue;
                     polys[i] = merged; polys[j] = null;
                     Plane(i);
-                    for (int m = 0; m < merged.Length; m++) owner[Key(merged[m], merged[(m + 1) % merged.Length])] = i;
+                    for (int m = 0; m < merged.Length; m++) owner[EdgeKey(merged[m], merged[(m + 1) % merged.Length])] = i;
                     stack.Push(i);
                     break;
                 }
@@ -1023,6 +1021,12 @@ namespace Autodesk.Revit.DB
         private static List<XYZ[]> ToXyz(List<V[]> polys) => polys.Select(p => p.Select(v => v.ToXyz()).ToArray()).ToList();
 
         private static List<XYZ[]> Copy(List<XYZ[]> polys) => polys.Select(p => (XYZ[])p.Clone()).ToList();
+
+        /// <summary>The key of the edge from vertex a to vertex b: a in the high half of a long, b in the low half.</summary>
+        private static long EdgeKey(int a, int b) => ((long)a << 32) | (uint)b;
+
+        /// <summary>The key of the edge between a and b in either direction (the smaller index first).</summary>
+        private static long UnorderedEdgeKey(int a, int b) => a < b ? EdgeKey(a, b) : EdgeKey(b, a);
 
         /// <summary>Hashes an edge key (two vertex indices packed in a long) with good mixing: the default
         /// hash (low XOR high half) collides for nearby indices and makes dictionaries quadratic.</summary>
