@@ -308,9 +308,10 @@ namespace Autodesk.Revit.DB
                 var n = nn * (1.0 / len);
                 var c0 = Average(clean);
                 bool planar = clean.All(v => Math.Abs(n.Dot(v - c0)) <= eps);
-                // A face that is not flat is read as the fan of triangles from its first vertex (as Volume
-                // reads it) when that fan is valid, else as an ear-clipped triangulation.
-                foreach (var piece in planar ? ConvexPieces(clean, n, eps) : IsConvex(clean, n, eps) ? Fan(clean) : EarClip(clean, n, eps))
+                // A convex face is one piece, or, when it is not flat, the fan of triangles from its first
+                // vertex (as Volume reads it); any other face is ear-clipped into triangles.
+                IEnumerable<V[]> pieces = !IsConvex(clean, n, eps) ? EarClip(clean, n, eps) : planar ? new[] { clean } : Fan(clean);
+                foreach (var piece in pieces)
                 {
                     var pn = Newell(piece);
                     double pl = pn.Length();
@@ -536,13 +537,7 @@ namespace Autodesk.Revit.DB
             return true;
         }
 
-        private static List<V[]> Triangles(IEnumerable<V[]> polys)
-        {
-            var tris = new List<V[]>();
-            foreach (var p in polys)
-                for (int i = 1; i + 1 < p.Length; i++) tris.Add(new[] { p[0], p[i], p[i + 1] });
-            return tris;
-        }
+        private static List<V[]> Triangles(IEnumerable<V[]> polys) => polys.SelectMany(Fan).ToList();
 
         /// <summary>Generalised winding number of a closed outward-wound triangle surface at p (1 inside, 0 outside).</summary>
         private static double Winding(List<V[]> tris, V p)
@@ -560,12 +555,6 @@ namespace Autodesk.Revit.DB
         }
 
         // ------------------------------------------------------------------ convex decomposition
-
-        private static IEnumerable<V[]> ConvexPieces(V[] p, V n, double eps)
-        {
-            if (IsConvex(p, n, eps)) { yield return p; yield break; }
-            foreach (var t in EarClip(p, n, eps)) yield return t;
-        }
 
         private static IEnumerable<V[]> Fan(V[] p)
         {
@@ -622,7 +611,7 @@ namespace Autodesk.Revit.DB
                 if (!clipped)
                 {
                     // Numerical trouble: fan the rest.
-                    for (int i = 1; i + 1 < idx.Count; i++) tris.Add(new[] { poly[idx[0]], poly[idx[i]], poly[idx[i + 1]] });
+                    tris.AddRange(Fan(idx.Select(k => poly[k]).ToArray()));
                     return tris;
                 }
             }
