@@ -358,22 +358,12 @@ namespace Autodesk.Revit.DB
                 foreach (var fr in frags)
                 {
                     var p = Average(fr);
-                    Where where;
-                    if (!PointInBox(p, omin, omax, eps)) where = Where.Outside;
-                    else
+                    var where = Where.Outside;
+                    if (PointInBox(p, omin, omax, eps))
                     {
-                        where = Where.Outside;
-                        bool on = false;
-                        foreach (var g in coplanar)
-                        {
-                            if (PointInConvex(g, p))
-                            {
-                                where = g.N.Dot(f.N) > 0 ? Where.SameOn : Where.OppositeOn;
-                                on = true;
-                                break;
-                            }
-                        }
-                        if (!on) where = Winding(otherTris, p) > 0.5 ? Where.Inside : Where.Outside;
+                        var on = coplanar.Find(g => PointInConvex(g, p));
+                        if (on != null) where = on.N.Dot(f.N) > 0 ? Where.SameOn : Where.OppositeOn;
+                        else if (Winding(otherTris, p) > 0.5) where = Where.Inside;
                     }
                     yield return (fr, where);
                 }
@@ -811,13 +801,12 @@ namespace Autodesk.Revit.DB
         private static List<int[]> MergeCoplanar(List<V> verts, List<int[]> input, double tol)
         {
             var polys = new List<int[]>(input);
-            var normal = new List<V>();
-            var dval = new List<double>();
+            var normal = new V[polys.Count];
+            var dval = new double[polys.Count];
             void Plane(int i)
             {
                 var pts = polys[i].Select(k => verts[k]).ToArray();
                 var n = Newell(pts).Normalized();
-                while (normal.Count <= i) { normal.Add(default); dval.Add(0); }
                 normal[i] = n; dval[i] = n.Dot(Average(pts));
             }
             for (int i = 0; i < polys.Count; i++) Plane(i);
