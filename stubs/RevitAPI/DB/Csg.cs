@@ -64,7 +64,7 @@ namespace Autodesk.Revit.DB
             foreach (var f in box)
             {
                 var front = new List<V[]>(); var back = new List<V[]>();
-                SplitConvex(f, n, od, 0, front, back);
+                SplitConvex(f, Distances(f, n, od), 0, front, back);
                 half.AddRange(front);
             }
             // Cap: a huge square in the plane facing -n, clipped to the box.
@@ -81,7 +81,7 @@ namespace Autodesk.Revit.DB
                 var fn = Newell(f).Normalized();
                 double fd = fn.Dot(f[0]);
                 var front = new List<V[]>(); var back = new List<V[]>();
-                SplitConvex(cap, fn, fd, 0, front, back);
+                SplitConvex(cap, Distances(cap, fn, fd), 0, front, back);
                 cap = back.Count > 0 ? back[0] : null;
                 if (cap == null) break;
             }
@@ -382,29 +382,11 @@ namespace Autodesk.Revit.DB
         private static bool SegmentOnPlane(Poly g, V n, double d, double eps, out V s0, out V s1)
         {
             s0 = s1 = default;
-            int m = g.P.Length;
-            var dist = new double[m];
-            bool pos = false, neg = false;
-            for (int i = 0; i < m; i++)
-            {
-                dist[i] = n.Dot(g.P[i]) - d;
-                if (dist[i] > eps) pos = true; else if (dist[i] < -eps) neg = true;
-            }
-            if (pos && !neg || neg && !pos)
-            {
-                // Touching only: an edge lying in the plane still bounds the other solid there.
-                int on = 0;
-                for (int i = 0; i < m; i++) if (Math.Abs(dist[i]) <= eps) on++;
-                if (on < 2) return false;
-            }
-            var pts = new List<V>();
-            for (int i = 0; i < m; i++)
-            {
-                int j = (i + 1) % m;
-                if (Math.Abs(dist[i]) <= eps) pts.Add(g.P[i]);
-                if (dist[i] > eps && dist[j] < -eps || dist[i] < -eps && dist[j] > eps)
-                    pts.Add(EdgePoint(g.P[i], g.P[j], dist[i], dist[j]));
-            }
+            var dist = Distances(g.P, n, d);
+            bool pos = dist.Any(x => x > eps), neg = dist.Any(x => x < -eps);
+            // Touching only: an edge lying in the plane still bounds the other solid there.
+            if (pos != neg && dist.Count(x => Math.Abs(x) <= eps) < 2) return false;
+            var pts = PointsOnPlane(g.P, dist, eps);
             if (pts.Count < 2) return false;
             var dir = n.Cross(g.N);
             if (dir.Length() < 1e-12)
@@ -445,30 +427,18 @@ namespace Autodesk.Revit.DB
             for (int i = frags.Count - 1; i >= 0; i--)
             {
                 var f = frags[i];
-                int m = f.Length;
-                var dist = new double[m];
-                bool pos = false, neg = false;
-                for (int k = 0; k < m; k++)
-                {
-                    dist[k] = cn.Dot(f[k]) - cd;
-                    if (dist[k] > eps) pos = true; else if (dist[k] < -eps) neg = true;
-                }
-                if (!(pos && neg)) continue;
+                var dist = Distances(f, cn, cd);
+                if (!(dist.Any(x => x > eps) && dist.Any(x => x < -eps))) continue;
                 double tmin = double.MaxValue, tmax = double.MinValue;
-                for (int k = 0; k < m; k++)
+                foreach (var p in PointsOnPlane(f, dist, eps))
                 {
-                    int j = (k + 1) % m;
-                    if (Math.Abs(dist[k]) <= eps) { double t = dir.Dot(f[k]); tmin = Math.Min(tmin, t); tmax = Math.Max(tmax, t); }
-                    if (dist[k] > eps && dist[j] < -eps || dist[k] < -eps && dist[j] > eps)
-                    {
-                        double t = dir.Dot(EdgePoint(f[k], f[j], dist[k], dist[j]));
-                        tmin = Math.Min(tmin, t); tmax = Math.Max(tmax, t);
-                    }
+                    double t = dir.Dot(p);
+                    tmin = Math.Min(tmin, t); tmax = Math.Max(tmax, t);
                 }
                 double overlap = Math.Min(tmax, a1) - Math.Max(tmin, a0);
                 if (overlap <= eps) continue;
                 var front = new List<V[]>(); var back = new List<V[]>();
-                SplitConvex(f, cn, cd, eps, front, back);
+                SplitConvex(f, dist, eps, front, back);
                 if (front.Count == 0 || back.Count == 0) continue;
                 frags.RemoveAt(i);
                 frags.AddRange(front);
@@ -476,16 +446,38 @@ namespace Autodesk.Revit.DB
             }
         }
 
-        /// <summary>Splits a convex polygon by a plane; vertices within eps of the plane go to both sides.</summary>
-        private static void SplitConvex(V[] poly, V n, double d, double eps, List<V[]> front, List<V[]> back)
+        /// <summary>Signed distances of the polygon's vertices from the plane (n, d).</summary>
+        private static double[] Distances(V[] poly, V n, double d)
+        {
+            var dist = new double[poly.Length];
+            for (int i = 0; i < poly.Length; i++) dist[i] = n.Dot(poly[i]) - d;
+            return dist;
+        }
+
+        /// <summary>Where a polygon meets a plane, from its vertices' distances to it: in order, the vertices
+        /// within eps of the plane and the points where edges cross from one side to the other.</summary>
+        private static List<V> PointsOnPlane(V[] poly, double[] dist, double eps)
+        {
+            var pts = new List<V>();
+            for (int i = 0; i < poly.Length; i++)
+            {
+                int j = (i + 1) % poly.Length;
+                if (Math.Abs(dist[i]) <= eps) pts.Add(poly[i]);
+                if (dist[i] > eps && dist[j] < -eps || dist[i] < -eps && dist[j] > eps)
+                    pts.Add(EdgePoint(poly[i], poly[j], dist[i], dist[j]));
+            }
+            return pts;
+        }
+
+        /// <summary>Splits a convex polygon by a plane, given its vertices' distances to it; vertices within
+        /// eps of the plane go to both sides.</summary>
+        private static void SplitConvex(V[] poly, double[] dist, double eps, List<V[]> front, List<V[]> back)
         {
             int m = poly.Length;
-            var dist = new double[m];
             var side = new int[m];
             bool pos = false, neg = false;
             for (int i = 0; i < m; i++)
             {
-                dist[i] = n.Dot(poly[i]) - d;
                 side[i] = dist[i] > eps ? 1 : dist[i] < -eps ? -1 : 0;
                 if (side[i] > 0) pos = true; else if (side[i] < 0) neg = true;
             }
