@@ -58,8 +58,6 @@ namespace Autodesk.Revit.DB
             }
         }
 
-        public double SurfaceArea => Polygons.Sum(p => PolyMath.Area(p));
-
         public XYZ ComputeCentroid()
         {
             double vol = 0, cx = 0, cy = 0, cz = 0;
@@ -84,19 +82,19 @@ namespace Autodesk.Revit.DB
         {
             if (curve == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException("curve");
             if (!curve.IsBound) throw new Autodesk.Revit.Exceptions.ArgumentException("The curve must be bound.", "curve");
-            bool wantInside = (options?.ResultType ?? SolidCurveIntersectionMode.CurveSegmentsInside) == SolidCurveIntersectionMode.CurveSegmentsInside;
             var segments = new List<Curve>();
-            if (curve is Line line) Clip(line.GetEndPoint(0), line.GetEndPoint(1), wantInside, segments);
+            if (curve is Line line) Clip(line.GetEndPoint(0), line.GetEndPoint(1), segments);
             else
             {
                 // Other curves are followed as their tessellation; the pieces come back as lines.
                 var pts = curve.Tessellate();
-                for (int i = 0; i + 1 < pts.Count; i++) Clip(pts[i], pts[i + 1], wantInside, segments);
+                for (int i = 0; i + 1 < pts.Count; i++) Clip(pts[i], pts[i + 1], segments);
             }
-            return new SolidCurveIntersection(segments, options?.ResultType ?? SolidCurveIntersectionMode.CurveSegmentsInside);
+            return new SolidCurveIntersection(segments);
         }
 
-        private void Clip(XYZ a, XYZ b, bool wantInside, List<Curve> output)
+        /// <summary>Adds the runs of segment a–b inside the solid to output.</summary>
+        private void Clip(XYZ a, XYZ b, List<Curve> output)
         {
             double len = a.DistanceTo(b);
             if (len < 1e-12) return;
@@ -121,7 +119,7 @@ namespace Autodesk.Revit.DB
             {
                 double mid = (distinct[i] + distinct[i + 1]) / 2;
                 bool inside = PolyMath.Winding(Polygons, a + dir * mid) > 0.49; // on a face counts as inside
-                if (inside == wantInside) runStart ??= distinct[i];
+                if (inside) runStart ??= distinct[i];
                 else if (runStart.HasValue) { Emit(a, dir, runStart.Value, distinct[i], output); runStart = null; }
             }
             if (runStart.HasValue) Emit(a, dir, runStart.Value, distinct[^1], output);
@@ -134,26 +132,20 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public enum SolidCurveIntersectionMode { CurveSegmentsInside = 0, CurveSegmentsOutside = 1 }
-
-    public class SolidCurveIntersectionOptions : APIObject
-    {
-        public SolidCurveIntersectionMode ResultType { get; set; } = SolidCurveIntersectionMode.CurveSegmentsInside;
-    }
+    /// <summary>Options for IntersectWithCurve; the stand-in gives the segments inside the solid, Revit's default.</summary>
+    public class SolidCurveIntersectionOptions : APIObject { }
 
     public class SolidCurveIntersection : APIObject
     {
         private readonly List<Curve> _segments;
-        internal SolidCurveIntersection(List<Curve> segments, SolidCurveIntersectionMode mode) { _segments = segments; ResultType = mode; }
+        internal SolidCurveIntersection(List<Curve> segments) { _segments = segments; }
         public int SegmentCount => _segments.Count;
-        public SolidCurveIntersectionMode ResultType { get; }
         public Curve GetCurveSegment(int index) => _segments[index];
     }
 
     public class SolidOptions : APIObject
     {
-        public SolidOptions(ElementId materialId, ElementId graphicsStyleId) { MaterialId = materialId; GraphicsStyleId = graphicsStyleId; }
-        public ElementId MaterialId { get; set; }
-        public ElementId GraphicsStyleId { get; set; }
+        public SolidOptions(ElementId materialId, ElementId graphicsStyleId) { MaterialId = materialId; }
+        public ElementId MaterialId { get; }
     }
 }
