@@ -153,18 +153,17 @@ namespace Autodesk.Revit.DB
         public static double Volume(IEnumerable<XYZ[]> polys) => SignedVolume(ToInternal(polys));
 
         /// <summary>Polygons with vertices within <paramref name="tolerance"/> made identical; repeated
-        /// neighbours and spikes removed; polygons left with fewer than 3 vertices dropped (counted).
-        /// <paramref name="kept"/>, when given, receives the input index of each polygon returned.</summary>
-        public static List<XYZ[]> Weld(List<XYZ[]> polys, double tolerance, out int dropped, List<int> kept = null)
+        /// neighbours and spikes removed; polygons left with fewer than 3 vertices dropped.
+        /// <paramref name="kept"/> receives the input index of each polygon returned.</summary>
+        public static List<XYZ[]> Weld(List<XYZ[]> polys, double tolerance, List<int> kept)
         {
             var weld = new Welder(tolerance);
             var result = new List<int[]>();
-            dropped = 0;
             for (int i = 0; i < polys.Count; i++)
             {
                 if (polys[i] == null || polys[i].Length < 3) continue;
                 var idx = Despike(polys[i].Select(V.From).Select(weld.Add).ToList());
-                if (idx == null) dropped++; else { result.Add(idx); kept?.Add(i); }
+                if (idx != null) { result.Add(idx); kept.Add(i); }
             }
             return result.Select(p => p.Select(k => weld.Verts[k].ToXyz()).ToArray()).ToList();
         }

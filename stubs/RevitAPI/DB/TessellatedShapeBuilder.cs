@@ -15,53 +15,36 @@ namespace Autodesk.Revit.DB
     {
         Solid = 0,
         AnyGeometry = 1,
-        Mesh = 2,
     }
 
     public enum TessellatedShapeBuilderFallback
     {
         Abort = 0,
         Salvage = 1,
-        Mesh = 2,
     }
 
     public enum TessellatedShapeBuilderOutcome
     {
-        Mesh = 1,
-        Mixed = 2,
         Nothing = 3,
         Solid = 4,
-        Sheet = 5,
     }
 
-    /// <summary>One planar face given by its boundary loop(s) of vertices.</summary>
+    /// <summary>One planar face given by its boundary loop of vertices (the stand-in has no holes).</summary>
     public class TessellatedFace
     {
-        private readonly List<IList<XYZ>> loops;
-
         public TessellatedFace(IList<XYZ> outerLoopVertices, ElementId materialId)
         {
             if (outerLoopVertices == null) throw new ArgumentNullException(nameof(outerLoopVertices));
-            loops = new List<IList<XYZ>> { outerLoopVertices.ToList() };
+            Vertices = outerLoopVertices.ToList();
             MaterialId = materialId;
         }
 
-        /// <summary>Loops of the face; the stand-in supports only the outer loop (no holes).</summary>
-        public TessellatedFace(IList<IList<XYZ>> loopVertices, ElementId materialId)
-        {
-            if (loopVertices == null) throw new ArgumentNullException(nameof(loopVertices));
-            loops = loopVertices.Select(l => (IList<XYZ>)l.ToList()).ToList();
-            MaterialId = materialId;
-        }
+        public ElementId MaterialId { get; }
 
-        public ElementId MaterialId { get; set; }
-
-        public IList<IList<XYZ>> GetBoundaryLoops() => loops.Select(l => (IList<XYZ>)l.ToList()).ToList();
-
-        internal List<IList<XYZ>> Loops => loops;
+        internal List<XYZ> Vertices { get; }
     }
 
-    public class TessellatedShapeBuilder : IDisposable
+    public class TessellatedShapeBuilder
     {
         private readonly List<List<TessellatedFace>> closedSets = new List<List<TessellatedFace>>();
         private List<TessellatedFace> openSet;
@@ -75,14 +58,6 @@ namespace Autodesk.Revit.DB
 
         public TessellatedShapeBuilderTarget Target { get; set; }
         public TessellatedShapeBuilderFallback Fallback { get; set; }
-        public ElementId GraphicsStyleId { get; set; }
-        public string LogString { get; set; }
-        public int LogInteger { get; set; }
-
-        /// <summary>Whether a connected face set is open and accepts faces.</summary>
-        public bool IsFaceSetOpen => openSet != null;
-
-        public bool IsValidObject => true;
 
         public void OpenConnectedFaceSet(bool isSolid)
         {
@@ -104,7 +79,7 @@ namespace Autodesk.Revit.DB
         public bool DoesFaceHaveEnoughLoopsAndVertices(TessellatedFace face)
         {
             if (face == null) throw new ArgumentNullException(nameof(face));
-            return face.Loops.Count >= 1 && face.Loops.All(l => l != null && l.Count >= 3 && l.All(p => p != null));
+            return face.Vertices.Count >= 3 && face.Vertices.All(p => p != null);
         }
 
         public void CloseConnectedFaceSet()
@@ -115,23 +90,12 @@ namespace Autodesk.Revit.DB
             openSet = null;
         }
 
-        public void CancelConnectedFaceSet() => openSet = null;
-
-        /// <summary>Erases all face sets and any stored result.</summary>
-        public void Clear()
-        {
-            closedSets.Clear();
-            openSet = null;
-            result = null;
-        }
-
         /// <summary>Builds geometry from the closed face sets and stores the result; the face sets are kept.</summary>
         public void Build()
         {
             if (openSet != null)
                 throw new Autodesk.Revit.Exceptions.InvalidOperationException("A connected face set is still open; close it before building.");
 
-            bool invalid = false;
             bool allClosed = closedSets.Count > 0;
             var polygons = new List<XYZ[]>();
             var materials = new List<ElementId>();   // each polygon's face material, in step with polygons
@@ -141,17 +105,15 @@ namespace Autodesk.Revit.DB
                 var mats = new List<ElementId>();
                 foreach (var face in set)
                 {
-                    if (face.Loops.Count != 1) { invalid = true; allClosed = false; continue; } // holes not supported
-                    polys.Add(face.Loops[0].ToArray());
+                    polys.Add(face.Vertices.ToArray());
                     mats.Add(face.MaterialId);
                 }
-                if (polys.Count < 4) { allClosed = false; invalid = true; continue; }
+                if (polys.Count < 4) { allClosed = false; continue; }
 
                 double tol = Csg.Tolerance(polys);
                 var kept = new List<int>();
-                polys = Csg.Weld(polys, tol, out int dropped, kept);
+                polys = Csg.Weld(polys, tol, kept);
                 mats = kept.Select(k => mats[k]).ToList();
-                if (dropped > 0) invalid = true;
                 // A face that is not flat becomes a fan of triangles so every polygon is planar.
                 var planar = new List<XYZ[]>();
                 var planarMats = new List<ElementId>();
@@ -164,9 +126,9 @@ namespace Autodesk.Revit.DB
                 }
                 polys = planar;
 
-                if (Csg.OpenEdgeCount(polys, tol) != 0) { allClosed = false; invalid = true; continue; }
+                if (Csg.OpenEdgeCount(polys, tol) != 0) { allClosed = false; continue; }
                 double volume = Csg.Volume(polys);
-                if (Math.Abs(volume) <= tol) { allClosed = false; invalid = true; continue; }
+                if (Math.Abs(volume) <= tol) { allClosed = false; continue; }
                 if (volume < 0)
                     polys = polys.Select(p => { var q = (XYZ[])p.Clone(); Array.Reverse(q); return q; }).ToList();
                 polygons.AddRange(polys);
@@ -175,7 +137,7 @@ namespace Autodesk.Revit.DB
 
             var objects = new List<GeometryObject>();
             var outcome = TessellatedShapeBuilderOutcome.Nothing;
-            if (allClosed && Target != TessellatedShapeBuilderTarget.Mesh)
+            if (allClosed)
             {
                 var solid = new Solid(polygons);
                 for (int i = 0; i < polygons.Count; i++)
@@ -183,7 +145,7 @@ namespace Autodesk.Revit.DB
                 objects.Add(solid);
                 outcome = TessellatedShapeBuilderOutcome.Solid;
             }
-            result = new TessellatedShapeBuilderResult(outcome, objects, invalid, closedSets.Count);
+            result = new TessellatedShapeBuilderResult(outcome, objects);
         }
 
         /// <summary>The result of the last Build; the builder forgets it.</summary>
@@ -195,33 +157,20 @@ namespace Autodesk.Revit.DB
             result = null;
             return r;
         }
-
-        public void Dispose() { }
     }
 
-    public class TessellatedShapeBuilderResult : IDisposable
+    public class TessellatedShapeBuilderResult
     {
         private List<GeometryObject> objects;
-        private readonly int faceSets;
 
-        internal TessellatedShapeBuilderResult(TessellatedShapeBuilderOutcome outcome, List<GeometryObject> objects, bool hasInvalidData, int faceSets)
+        internal TessellatedShapeBuilderResult(TessellatedShapeBuilderOutcome outcome, List<GeometryObject> objects)
         {
             Outcome = outcome;
             this.objects = objects;
-            HasInvalidData = hasInvalidData;
-            this.faceSets = faceSets;
         }
 
         /// <summary>What kinds of geometrical objects were built.</summary>
         public TessellatedShapeBuilderOutcome Outcome { get; }
-
-        /// <summary>Whether some face set was inconsistent (open, degenerate faces, holes).</summary>
-        public bool HasInvalidData { get; }
-
-        /// <summary>True until GetGeometricalObjects has been called.</summary>
-        public bool AreObjectsAvailable => objects != null;
-
-        public bool IsValidObject => true;
 
         /// <summary>The built objects; only the first call succeeds.</summary>
         public IList<GeometryObject> GetGeometricalObjects()
@@ -232,9 +181,5 @@ namespace Autodesk.Revit.DB
             objects = null;
             return r;
         }
-
-        public int GetNumberOfFaceSets() => faceSets;
-
-        public void Dispose() { }
     }
 }
