@@ -64,7 +64,7 @@ namespace Autodesk.Revit.DB
             foreach (var f in box)
             {
                 var front = new List<V[]>(); var back = new List<V[]>();
-                SplitConvex(f, n, od, 0, front, back);
+                SplitConvex(f, Distances(f, n, od), 0, front, back);
                 half.AddRange(front);
             }
             // Cap: a huge square in the plane facing -n, clipped to the box.
@@ -81,7 +81,7 @@ namespace Autodesk.Revit.DB
                 var fn = Newell(f).Normalized();
                 double fd = fn.Dot(f[0]);
                 var front = new List<V[]>(); var back = new List<V[]>();
-                SplitConvex(cap, fn, fd, 0, front, back);
+                SplitConvex(cap, Distances(cap, fn, fd), 0, front, back);
                 cap = back.Count > 0 ? back[0] : null;
                 if (cap == null) break;
             }
@@ -111,8 +111,7 @@ namespace Autodesk.Revit.DB
                 var p = mesh.Polys[i];
                 for (int k = 0; k < p.Length; k++)
                 {
-                    int a = p[k], b = p[(k + 1) % p.Length];
-                    long key = a < b ? ((long)a << 32) | (uint)b : ((long)b << 32) | (uint)a;
+                    long key = UnorderedEdgeKey(p[k], p[(k + 1) % p.Length]);
                     if (!users.TryGetValue(key, out var l)) users[key] = l = new List<int>(2);
                     l.Add(i);
                 }
@@ -153,48 +152,18 @@ namespace Autodesk.Revit.DB
         /// <summary>Volume enclosed by outward-wound polygons (divergence theorem).</summary>
         public static double Volume(IEnumerable<XYZ[]> polys) => SignedVolume(ToInternal(polys));
 
-        /// <summary>Centroid of the enclosed volume, or null when the volume is zero.</summary>
-        public static XYZ Centroid(IEnumerable<XYZ[]> polys)
-        {
-            var list = ToInternal(polys);
-            if (list.Count == 0) return null;
-            var r = list[0][0];
-            double vol = 0; V acc = new V(0, 0, 0);
-            foreach (var p in list)
-                for (int i = 1; i + 1 < p.Length; i++)
-                {
-                    var a = p[0] - r; var b = p[i] - r; var c = p[i + 1] - r;
-                    double v6 = a.Dot(b.Cross(c));
-                    vol += v6;
-                    acc = acc + (a + b + c) * v6;
-                }
-            if (Math.Abs(vol) < 1e-300) return null;
-            var cen = acc * (1.0 / (4 * vol)) + r;
-            return cen.ToXyz();
-        }
-
-        /// <summary>Welds, drops slivers, closes T-junctions, merges coplanar neighbours.</summary>
-        public static List<XYZ[]> Clean(List<XYZ[]> polys)
-        {
-            var input = ToInternal(polys);
-            if (input.Count == 0) return new List<XYZ[]>();
-            Bounds(input, out V min, out V max);
-            return ToXyz(CleanMesh(input, ToleranceFor(min, max)).ToPolygons());
-        }
-
         /// <summary>Polygons with vertices within <paramref name="tolerance"/> made identical; repeated
-        /// neighbours and spikes removed; polygons left with fewer than 3 vertices dropped (counted).
-        /// <paramref name="kept"/>, when given, receives the input index of each polygon returned.</summary>
-        public static List<XYZ[]> Weld(List<XYZ[]> polys, double tolerance, out int dropped, List<int> kept = null)
+        /// neighbours and spikes removed; polygons left with fewer than 3 vertices dropped.
+        /// <paramref name="kept"/> receives the input index of each polygon returned.</summary>
+        public static List<XYZ[]> Weld(List<XYZ[]> polys, double tolerance, List<int> kept)
         {
             var weld = new Welder(tolerance);
             var result = new List<int[]>();
-            dropped = 0;
             for (int i = 0; i < polys.Count; i++)
             {
                 if (polys[i] == null || polys[i].Length < 3) continue;
                 var idx = Despike(polys[i].Select(V.From).Select(weld.Add).ToList());
-                if (idx == null) dropped++; else { result.Add(idx); kept?.Add(i); }
+                if (idx != null) { result.Add(idx); kept.Add(i); }
             }
             return result.Select(p => p.Select(k => weld.Verts[k].ToXyz()).ToArray()).ToList();
         }
@@ -222,14 +191,14 @@ namespace Autodesk.Revit.DB
                 {
                     int a = idx[k], b = idx[(k + 1) % idx.Length];
                     if (a == b) continue;
-                    long key = ((long)a << 32) | (uint)b;
+                    long key = EdgeKey(a, b);
                     count[key] = count.TryGetValue(key, out int c) ? c + 1 : 1;
                 }
             }
             int open = 0;
             foreach (var kv in count)
             {
-                long rev = ((kv.Key & 0xffffffffL) << 32) | (kv.Key >> 32);
+                long rev = EdgeKey((int)kv.Key, (int)(kv.Key >> 32)); // b→a for the key of a→b
                 count.TryGetValue(rev, out int r);
                 if (r != kv.Value) open++;
             }
@@ -338,9 +307,10 @@ namespace Autodesk.Revit.DB
                 var n = nn * (1.0 / len);
                 var c0 = Average(clean);
                 bool planar = clean.All(v => Math.Abs(n.Dot(v - c0)) <= eps);
-                // A face that is not flat is read as the fan of triangles from its first vertex (as Volume
-                // reads it) when that fan is valid, else as an ear-clipped triangulation.
-                foreach (var piece in planar ? ConvexPieces(clean, n, eps) : IsConvex(clean, n, eps) ? Fan(clean) : EarClip(clean, n, eps))
+                // A convex face is one piece, or, when it is not flat, the fan of triangles from its first
+                // vertex (as Volume reads it); any other face is ear-clipped into triangles.
+                IEnumerable<V[]> pieces = !IsConvex(clean, n, eps) ? EarClip(clean, n, eps) : planar ? new[] { clean } : Fan(clean);
+                foreach (var piece in pieces)
                 {
                     var pn = Newell(piece);
                     double pl = pn.Length();
@@ -387,22 +357,12 @@ namespace Autodesk.Revit.DB
                 foreach (var fr in frags)
                 {
                     var p = Average(fr);
-                    Where where;
-                    if (!PointInBox(p, omin, omax, eps)) where = Where.Outside;
-                    else
+                    var where = Where.Outside;
+                    if (PointInBox(p, omin, omax, eps))
                     {
-                        where = Where.Outside;
-                        bool on = false;
-                        foreach (var g in coplanar)
-                        {
-                            if (PointInConvex(g, p))
-                            {
-                                where = g.N.Dot(f.N) > 0 ? Where.SameOn : Where.OppositeOn;
-                                on = true;
-                                break;
-                            }
-                        }
-                        if (!on) where = Winding(otherTris, p) > 0.5 ? Where.Inside : Where.Outside;
+                        var on = coplanar.Find(g => PointInConvex(g, p));
+                        if (on != null) where = on.N.Dot(f.N) > 0 ? Where.SameOn : Where.OppositeOn;
+                        else if (Winding(otherTris, p) > 0.5) where = Where.Inside;
                     }
                     yield return (fr, where);
                 }
@@ -421,29 +381,11 @@ namespace Autodesk.Revit.DB
         private static bool SegmentOnPlane(Poly g, V n, double d, double eps, out V s0, out V s1)
         {
             s0 = s1 = default;
-            int m = g.P.Length;
-            var dist = new double[m];
-            bool pos = false, neg = false;
-            for (int i = 0; i < m; i++)
-            {
-                dist[i] = n.Dot(g.P[i]) - d;
-                if (dist[i] > eps) pos = true; else if (dist[i] < -eps) neg = true;
-            }
-            if (pos && !neg || neg && !pos)
-            {
-                // Touching only: an edge lying in the plane still bounds the other solid there.
-                int on = 0;
-                for (int i = 0; i < m; i++) if (Math.Abs(dist[i]) <= eps) on++;
-                if (on < 2) return false;
-            }
-            var pts = new List<V>();
-            for (int i = 0; i < m; i++)
-            {
-                int j = (i + 1) % m;
-                if (Math.Abs(dist[i]) <= eps) pts.Add(g.P[i]);
-                if (dist[i] > eps && dist[j] < -eps || dist[i] < -eps && dist[j] > eps)
-                    pts.Add(EdgePoint(g.P[i], g.P[j], dist[i], dist[j]));
-            }
+            var dist = Distances(g.P, n, d);
+            bool pos = dist.Any(x => x > eps), neg = dist.Any(x => x < -eps);
+            // Touching only: an edge lying in the plane still bounds the other solid there.
+            if (pos != neg && dist.Count(x => Math.Abs(x) <= eps) < 2) return false;
+            var pts = PointsOnPlane(g.P, dist, eps);
             if (pts.Count < 2) return false;
             var dir = n.Cross(g.N);
             if (dir.Length() < 1e-12)
@@ -484,30 +426,18 @@ namespace Autodesk.Revit.DB
             for (int i = frags.Count - 1; i >= 0; i--)
             {
                 var f = frags[i];
-                int m = f.Length;
-                var dist = new double[m];
-                bool pos = false, neg = false;
-                for (int k = 0; k < m; k++)
-                {
-                    dist[k] = cn.Dot(f[k]) - cd;
-                    if (dist[k] > eps) pos = true; else if (dist[k] < -eps) neg = true;
-                }
-                if (!(pos && neg)) continue;
+                var dist = Distances(f, cn, cd);
+                if (!(dist.Any(x => x > eps) && dist.Any(x => x < -eps))) continue;
                 double tmin = double.MaxValue, tmax = double.MinValue;
-                for (int k = 0; k < m; k++)
+                foreach (var p in PointsOnPlane(f, dist, eps))
                 {
-                    int j = (k + 1) % m;
-                    if (Math.Abs(dist[k]) <= eps) { double t = dir.Dot(f[k]); tmin = Math.Min(tmin, t); tmax = Math.Max(tmax, t); }
-                    if (dist[k] > eps && dist[j] < -eps || dist[k] < -eps && dist[j] > eps)
-                    {
-                        double t = dir.Dot(EdgePoint(f[k], f[j], dist[k], dist[j]));
-                        tmin = Math.Min(tmin, t); tmax = Math.Max(tmax, t);
-                    }
+                    double t = dir.Dot(p);
+                    tmin = Math.Min(tmin, t); tmax = Math.Max(tmax, t);
                 }
                 double overlap = Math.Min(tmax, a1) - Math.Max(tmin, a0);
                 if (overlap <= eps) continue;
                 var front = new List<V[]>(); var back = new List<V[]>();
-                SplitConvex(f, cn, cd, eps, front, back);
+                SplitConvex(f, dist, eps, front, back);
                 if (front.Count == 0 || back.Count == 0) continue;
                 frags.RemoveAt(i);
                 frags.AddRange(front);
@@ -515,16 +445,38 @@ namespace Autodesk.Revit.DB
             }
         }
 
-        /// <summary>Splits a convex polygon by a plane; vertices within eps of the plane go to both sides.</summary>
-        private static void SplitConvex(V[] poly, V n, double d, double eps, List<V[]> front, List<V[]> back)
+        /// <summary>Signed distances of the polygon's vertices from the plane (n, d).</summary>
+        private static double[] Distances(V[] poly, V n, double d)
+        {
+            var dist = new double[poly.Length];
+            for (int i = 0; i < poly.Length; i++) dist[i] = n.Dot(poly[i]) - d;
+            return dist;
+        }
+
+        /// <summary>Where a polygon meets a plane, from its vertices' distances to it: in order, the vertices
+        /// within eps of the plane and the points where edges cross from one side to the other.</summary>
+        private static List<V> PointsOnPlane(V[] poly, double[] dist, double eps)
+        {
+            var pts = new List<V>();
+            for (int i = 0; i < poly.Length; i++)
+            {
+                int j = (i + 1) % poly.Length;
+                if (Math.Abs(dist[i]) <= eps) pts.Add(poly[i]);
+                if (dist[i] > eps && dist[j] < -eps || dist[i] < -eps && dist[j] > eps)
+                    pts.Add(EdgePoint(poly[i], poly[j], dist[i], dist[j]));
+            }
+            return pts;
+        }
+
+        /// <summary>Splits a convex polygon by a plane, given its vertices' distances to it; vertices within
+        /// eps of the plane go to both sides.</summary>
+        private static void SplitConvex(V[] poly, double[] dist, double eps, List<V[]> front, List<V[]> back)
         {
             int m = poly.Length;
-            var dist = new double[m];
             var side = new int[m];
             bool pos = false, neg = false;
             for (int i = 0; i < m; i++)
             {
-                dist[i] = n.Dot(poly[i]) - d;
                 side[i] = dist[i] > eps ? 1 : dist[i] < -eps ? -1 : 0;
                 if (side[i] > 0) pos = true; else if (side[i] < 0) neg = true;
             }
@@ -566,13 +518,7 @@ namespace Autodesk.Revit.DB
             return true;
         }
 
-        private static List<V[]> Triangles(IEnumerable<V[]> polys)
-        {
-            var tris = new List<V[]>();
-            foreach (var p in polys)
-                for (int i = 1; i + 1 < p.Length; i++) tris.Add(new[] { p[0], p[i], p[i + 1] });
-            return tris;
-        }
+        private static List<V[]> Triangles(IEnumerable<V[]> polys) => polys.SelectMany(Fan).ToList();
 
         /// <summary>Generalised winding number of a closed outward-wound triangle surface at p (1 inside, 0 outside).</summary>
         private static double Winding(List<V[]> tris, V p)
@@ -590,12 +536,6 @@ namespace Autodesk.Revit.DB
         }
 
         // ------------------------------------------------------------------ convex decomposition
-
-        private static IEnumerable<V[]> ConvexPieces(V[] p, V n, double eps)
-        {
-            if (IsConvex(p, n, eps)) { yield return p; yield break; }
-            foreach (var t in EarClip(p, n, eps)) yield return t;
-        }
 
         private static IEnumerable<V[]> Fan(V[] p)
         {
@@ -652,7 +592,7 @@ namespace Autodesk.Revit.DB
                 if (!clipped)
                 {
                     // Numerical trouble: fan the rest.
-                    for (int i = 1; i + 1 < idx.Count; i++) tris.Add(new[] { poly[idx[0]], poly[idx[i]], poly[idx[i + 1]] });
+                    tris.AddRange(Fan(idx.Select(k => poly[k]).ToArray()));
                     return tris;
                 }
             }
@@ -793,7 +733,7 @@ namespace Autodesk.Revit.DB
                 for (int i = 0; i < p.Length; i++)
                 {
                     int a = p[i], b = p[(i + 1) % p.Length];
-                    long key = a < b ? ((long)a << 32) | (uint)b : ((long)b << 32) | (uint)a;
+                    long key = UnorderedEdgeKey(a, b);
                     if (!cache.TryGetValue(key, out var inner))
                     {
                         inner = VerticesOnSegment(verts, order, keys, Math.Min(a, b), Math.Max(a, b), tol);
@@ -852,22 +792,20 @@ namespace Autodesk.Revit.DB
         private static List<int[]> MergeCoplanar(List<V> verts, List<int[]> input, double tol)
         {
             var polys = new List<int[]>(input);
-            var normal = new List<V>();
-            var dval = new List<double>();
+            var normal = new V[polys.Count];
+            var dval = new double[polys.Count];
             void Plane(int i)
             {
                 var pts = polys[i].Select(k => verts[k]).ToArray();
                 var n = Newell(pts).Normalized();
-                while (normal.Count <= i) { normal.Add(default); dval.Add(0); }
                 normal[i] = n; dval[i] = n.Dot(Average(pts));
             }
             for (int i = 0; i < polys.Count; i++) Plane(i);
             var owner = new Dictionary<long, int>(EdgeKeyComparer.Instance);
-            long Key(int a, int b) => ((long)a << 32) | (uint)b;
             for (int i = 0; i < polys.Count; i++)
             {
                 var p = polys[i];
-                for (int k = 0; k < p.Length; k++) owner[Key(p[k], p[(k + 1) % p.Length])] = i;
+                for (int k = 0; k < p.Length; k++) owner[EdgeKey(p[k], p[(k + 1) % p.Length])] = i;
             }
             bool Has(int[] p, int a, int b)
             {
@@ -890,13 +828,13 @@ namespace Autodesk.Revit.DB
                 for (int k = 0; k < p.Length; k++)
                 {
                     int a = p[k], b = p[(k + 1) % p.Length];
-                    if (!owner.TryGetValue(Key(b, a), out int j) || j == i || polys[j] == null) continue;
+                    if (!owner.TryGetValue(EdgeKey(b, a), out int j) || j == i || polys[j] == null) continue;
                     if (!Has(polys[j], b, a) || !Coplanar(i, j)) continue;
                     var merged = TryMerge(p, polys[j], a, b);
                     if (merged == null) continue;
                     polys[i] = merged; polys[j] = null;
                     Plane(i);
-                    for (int m = 0; m < merged.Length; m++) owner[Key(merged[m], merged[(m + 1) % merged.Length])] = i;
+                    for (int m = 0; m < merged.Length; m++) owner[EdgeKey(merged[m], merged[(m + 1) % merged.Length])] = i;
                     stack.Push(i);
                     break;
                 }
@@ -1052,6 +990,12 @@ namespace Autodesk.Revit.DB
         private static List<XYZ[]> ToXyz(List<V[]> polys) => polys.Select(p => p.Select(v => v.ToXyz()).ToArray()).ToList();
 
         private static List<XYZ[]> Copy(List<XYZ[]> polys) => polys.Select(p => (XYZ[])p.Clone()).ToList();
+
+        /// <summary>The key of the edge from vertex a to vertex b: a in the high half of a long, b in the low half.</summary>
+        private static long EdgeKey(int a, int b) => ((long)a << 32) | (uint)b;
+
+        /// <summary>The key of the edge between a and b in either direction (the smaller index first).</summary>
+        private static long UnorderedEdgeKey(int a, int b) => a < b ? EdgeKey(a, b) : EdgeKey(b, a);
 
         /// <summary>Hashes an edge key (two vertex indices packed in a long) with good mixing: the default
         /// hash (low XOR high half) collides for nearby indices and makes dictionaries quadratic.</summary>
