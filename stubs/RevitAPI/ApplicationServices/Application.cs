@@ -21,7 +21,8 @@ namespace Autodesk.Revit.ApplicationServices
         public double ShortCurveTolerance => Line.ShortCurveTolerance;
         public double VertexTolerance => CurveLoop.JoinTolerance;
 
-        public event EventHandler<DocumentClosingEventArgs> DocumentClosing;
+        /// <summary>Nothing closes a stand-in document, so the event never fires and keeps no handlers.</summary>
+        public event EventHandler<DocumentClosingEventArgs> DocumentClosing { add { } remove { } }
 
         public DocumentSet Documents => new DocumentSet(_documents);
 
@@ -43,8 +44,6 @@ namespace Autodesk.Revit.ApplicationServices
             return doc;
         }
 
-        internal void RaiseDocumentClosing(DocumentClosingEventArgs args) => DocumentClosing?.Invoke(this, args);
-        internal void Forget(Document doc) => _documents.Remove(doc);
         internal Document LatestDocument => _documents.Count == 0 ? null : _documents[^1];
 
         // The UI's Idling event belongs to the session, whichever UIApplication / UIControlledApplication subscribes.

@@ -11,7 +11,6 @@ namespace Autodesk.Revit.DB
         private readonly SortedDictionary<long, Element> _elements = new();
         private readonly Dictionary<XYZ[], ElementId> _paint = new(ReferenceEqualityComparer.Instance);
         private long _nextId = 1;
-        private bool _closed;
 
         internal readonly List<FailureMessage> PendingFailures = new();
         internal readonly List<ElementId> SelectedIds = new();
@@ -46,7 +45,7 @@ namespace Autodesk.Revit.DB
         public string PathName => "";
         public bool IsFamilyDocument { get; }
         public bool IsModified { get; internal set; }
-        public bool IsValidObject => !_closed;
+        public bool IsValidObject => true;
         public bool IsModifiable => OpenTransaction != null && OpenTransaction.GetStatus() == TransactionStatus.Started;
 
         /// <summary>The view shown in the (absent) UI; a new project starts in the "Level 1" floor plan.</summary>
@@ -54,11 +53,7 @@ namespace Autodesk.Revit.DB
 
         public PhaseArray Phases => new PhaseArray(_elements.Values.OfType<Phase>());
 
-        public Element GetElement(ElementId id)
-        {
-            CheckOpen();
-            return id != null && _elements.TryGetValue(id.Value, out var e) ? e : null;
-        }
+        public Element GetElement(ElementId id) => id != null && _elements.TryGetValue(id.Value, out var e) ? e : null;
 
         public Element GetElement(Reference reference) => reference == null ? null : GetElement(reference.ElementId);
 
@@ -85,7 +80,6 @@ namespace Autodesk.Revit.DB
 
         public void Regenerate()
         {
-            CheckOpen();
             if (!IsModifiable) throw new Autodesk.Revit.Exceptions.ModificationOutsideTransactionException();
         }
 
@@ -135,36 +129,14 @@ namespace Autodesk.Revit.DB
             return new FailureMessageKey(PendingFailures.Count);
         }
 
-        /// <summary>Closes the document, raising Application.DocumentClosing first.</summary>
-        public bool Close(bool saveModified)
-        {
-            CheckOpen();
-            if (IsModifiable) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The document has an open transaction.");
-            var args = new Autodesk.Revit.DB.Events.DocumentClosingEventArgs(this);
-            Application.RaiseDocumentClosing(args);
-            if (args.IsCancelled()) return false;
-            _closed = true;
-            Application.Forget(this);
-            return true;
-        }
-
-        public bool Close() => Close(true);
-
         public bool Equals(Document other) => ReferenceEquals(this, other);
         public override bool Equals(object obj) => ReferenceEquals(this, obj);
         public override int GetHashCode() => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this);
 
         internal IEnumerable<Element> AllElements => _elements.Values;
-        internal bool Contains(Element e) => !_closed && e?.Id != null && _elements.TryGetValue(e.Id.Value, out var x) && ReferenceEquals(x, e);
-
-        internal void CheckOpen()
-        {
-            if (_closed) throw new Autodesk.Revit.Exceptions.InvalidObjectException("The document has been closed.");
-        }
 
         internal void EnsureModifiable()
         {
-            CheckOpen();
             if (!IsModifiable) throw new Autodesk.Revit.Exceptions.ModificationOutsideTransactionException();
         }
 

@@ -20,7 +20,6 @@ namespace Autodesk.Revit.DB
         public ElementId Id { get; internal set; } = ElementId.InvalidElementId;
         public Document Document { get; }
         public string UniqueId { get; }
-        public bool IsValidObject => Document != null && Document.Contains(this);
         internal BuiltInCategory BuiltInCategoryId { get; set; }
         public Category Category => Category.Get(BuiltInCategoryId);
         public virtual string Name { get => _name; set => _name = value ?? ""; }

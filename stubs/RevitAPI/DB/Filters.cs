@@ -72,7 +72,6 @@ namespace Autodesk.Revit.DB
         public FilteredElementCollector(Document document)
         {
             _doc = document ?? throw new Autodesk.Revit.Exceptions.ArgumentNullException("document");
-            _doc.CheckOpen();
         }
 
         public FilteredElementCollector(Document document, ElementId viewId) : this(document)

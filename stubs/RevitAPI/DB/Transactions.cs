@@ -40,7 +40,6 @@ namespace Autodesk.Revit.DB
 
         public TransactionStatus Start()
         {
-            _doc.CheckOpen();
             if (_status != TransactionStatus.Uninitialized)
                 throw new Autodesk.Revit.Exceptions.InvalidOperationException("The transaction has already been started.");
             if (string.IsNullOrEmpty(_name))

@@ -162,7 +162,7 @@ namespace Autodesk.Revit.UI
 
 namespace Autodesk.Revit.UI.Events
 {
-    public class IdlingEventArgs : Autodesk.Revit.DB.Events.RevitAPIEventArgs
+    public class IdlingEventArgs : EventArgs
     {
         internal IdlingEventArgs() { }
         public void SetRaiseWithoutDelay() { }
