@@ -45,9 +45,6 @@ namespace Autodesk.Revit.ApplicationServices
         }
 
         internal Document LatestDocument => _documents.Count == 0 ? null : _documents[^1];
-
-        // The UI's Idling event belongs to the session, whichever UIApplication / UIControlledApplication subscribes.
-        internal EventHandler<Autodesk.Revit.UI.Events.IdlingEventArgs> IdlingHandlers;
     }
 
     public class DocumentSet : APIObject, System.Collections.IEnumerable

@@ -64,19 +64,12 @@ namespace Autodesk.Revit.UI
 
         public IntPtr MainWindowHandle => IntPtr.Zero;
 
-        public event EventHandler<IdlingEventArgs> Idling
-        {
-            add => Application.IdlingHandlers += value;
-            remove => Application.IdlingHandlers -= value;
-        }
-
-        /// <summary>Stand-in only: runs one idle pass, calling every Idling handler with this UIApplication as sender.</summary>
-        public void RaiseIdling() => Application.IdlingHandlers?.Invoke(this, new IdlingEventArgs());
+        /// <summary>The stand-in has no idle loop, so the event never fires and keeps no handlers.</summary>
+        public event EventHandler<IdlingEventArgs> Idling { add { } remove { } }
     }
 
     public class UIControlledApplication
     {
-        private readonly UIApplication _uiApp;
         private readonly List<string> _tabs = new();
         private readonly Dictionary<string, List<RibbonPanel>> _panels = new();
         internal const string AddInsTab = "Add-Ins";
@@ -84,18 +77,15 @@ namespace Autodesk.Revit.UI
         /// <summary>Stand-in only: Revit hands this to IExternalApplication.OnStartup; a host builds it over its UIApplication.</summary>
         public UIControlledApplication(UIApplication application)
         {
-            _uiApp = application ?? throw new Autodesk.Revit.Exceptions.ArgumentNullException("application");
+            if (application == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException("application");
             ControlledApplication = new ControlledApplication(application.Application);
             _panels[AddInsTab] = new List<RibbonPanel>();
         }
 
         public ControlledApplication ControlledApplication { get; }
 
-        public event EventHandler<IdlingEventArgs> Idling
-        {
-            add => _uiApp.Application.IdlingHandlers += value;
-            remove => _uiApp.Application.IdlingHandlers -= value;
-        }
+        /// <summary>The stand-in has no idle loop, so the event never fires and keeps no handlers.</summary>
+        public event EventHandler<IdlingEventArgs> Idling { add { } remove { } }
 
         /// <summary>Stand-in only: the custom tabs created so far, in creation order.</summary>
         public IReadOnlyList<string> CreatedRibbonTabs => _tabs.AsReadOnly();
@@ -162,9 +152,5 @@ namespace Autodesk.Revit.UI
 
 namespace Autodesk.Revit.UI.Events
 {
-    public class IdlingEventArgs : EventArgs
-    {
-        internal IdlingEventArgs() { }
-        public void SetRaiseWithoutDelay() { }
-    }
+    public class IdlingEventArgs : EventArgs { }
 }
