@@ -7,7 +7,6 @@ namespace Autodesk.Revit.DB
 {
     public class APIObject : IDisposable
     {
-        public virtual bool IsReadOnly => false;
         public virtual void Dispose() { }
     }
 
@@ -35,15 +34,13 @@ namespace Autodesk.Revit.DB
 
     public class Color : APIObject
     {
-        private readonly bool _valid;
-        public Color(byte red, byte green, byte blue) { Red = red; Green = green; Blue = blue; _valid = true; }
-        private Color() { }
-        public static Color InvalidColorValue => new Color();
+        public Color(byte red, byte green, byte blue) { Red = red; Green = green; Blue = blue; }
         public byte Red { get; }
         public byte Green { get; }
         public byte Blue { get; }
-        public bool IsValid => _valid;
-        public override string ToString() => _valid ? $"RGB {Red}-{Green}-{Blue}" : "<invalid color>";
+        /// <summary>Every stand-in colour is built from three bytes, so each is valid.</summary>
+        public bool IsValid => true;
+        public override string ToString() => $"RGB {Red}-{Green}-{Blue}";
     }
 
     public enum BuiltInCategory

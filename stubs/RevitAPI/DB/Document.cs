@@ -44,7 +44,6 @@ namespace Autodesk.Revit.DB
         public string Title { get; }
         public string PathName => "";
         public bool IsFamilyDocument { get; }
-        public bool IsModified { get; internal set; }
         public bool IsValidObject => true;
         public bool IsModifiable => OpenTransaction != null && OpenTransaction.GetStatus() == TransactionStatus.Started;
 
@@ -74,7 +73,6 @@ namespace Autodesk.Revit.DB
                 _elements.Remove(id.Value);
                 deleted.Add(id);
             }
-            IsModified = true;
             return deleted;
         }
 
@@ -146,7 +144,6 @@ namespace Autodesk.Revit.DB
             if (ActiveView != null) EnsureModifiable();
             element.Id = new ElementId(_nextId++);
             _elements[element.Id.Value] = element;
-            IsModified = true;
             return element;
         }
 

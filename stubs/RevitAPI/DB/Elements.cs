@@ -51,9 +51,9 @@ namespace Autodesk.Revit.DB
 
         internal virtual IEnumerable<GeometryObject> GeometryObjects() => null;
 
-        internal Parameter AddParameter(BuiltInParameter id, StorageType type, bool readOnly = false)
+        internal Parameter AddParameter(BuiltInParameter id, StorageType type)
         {
-            var p = new Parameter(this, id, type, readOnly);
+            var p = new Parameter(this, id, type);
             _parameters[id] = p;
             return p;
         }
@@ -80,18 +80,16 @@ namespace Autodesk.Revit.DB
     public class Parameter : APIObject
     {
         private object _value;
-        internal Parameter(Element element, BuiltInParameter id, StorageType type, bool readOnly)
+        internal Parameter(Element element, BuiltInParameter id, StorageType type)
         {
-            Element = element; BuiltInId = id; StorageType = type; _readOnly = readOnly;
+            Element = element; BuiltInId = id; StorageType = type;
             _value = type == StorageType.ElementId ? ElementId.InvalidElementId : null;
         }
 
-        private readonly bool _readOnly;
         public Element Element { get; }
         internal BuiltInParameter BuiltInId { get; }
         public ElementId Id => new ElementId(BuiltInId);
         public StorageType StorageType { get; }
-        public override bool IsReadOnly => _readOnly;
         public bool HasValue => _value != null && !(_value is ElementId e && e == ElementId.InvalidElementId);
 
         public string AsString() => StorageType == StorageType.String ? (string)_value : null;
@@ -112,7 +110,6 @@ namespace Autodesk.Revit.DB
         private bool SetChecked(StorageType type, object value)
         {
             Element.Modify();
-            if (_readOnly) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The parameter is read-only.");
             if (type != StorageType) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The parameter's storage type does not match.");
             _value = value;
             return true;
@@ -290,31 +287,20 @@ namespace Autodesk.Revit.DB
         internal override IEnumerable<GeometryObject> GeometryObjects() => _curves;
     }
 
+    /// <summary>Nothing draws or reads back overrides in the stand-in, so the settings are checked and not kept.</summary>
     public class OverrideGraphicSettings : APIObject
     {
-        public OverrideGraphicSettings() { }
-        public OverrideGraphicSettings(OverrideGraphicSettings other)
-        {
-            ProjectionLineColor = other.ProjectionLineColor; ProjectionLineWeight = other.ProjectionLineWeight; Transparency = other.Transparency;
-        }
-
-        public Color ProjectionLineColor { get; private set; } = Color.InvalidColorValue;
-        public int ProjectionLineWeight { get; private set; } = -1;
-        public int Transparency { get; private set; }
-
-        public OverrideGraphicSettings SetProjectionLineColor(Color color) { ProjectionLineColor = color; return this; }
+        public OverrideGraphicSettings SetProjectionLineColor(Color color) => this;
         public OverrideGraphicSettings SetProjectionLineWeight(int lineWeight)
         {
             if (lineWeight != -1 && (lineWeight < 1 || lineWeight > 16))
                 throw new Autodesk.Revit.Exceptions.ArgumentOutOfRangeException("The line weight must be 1 to 16, or -1 for no override.", "lineWeight");
-            ProjectionLineWeight = lineWeight; return this;
+            return this;
         }
-        public OverrideGraphicSettings SetSurfaceTransparency(int transparency) { Transparency = transparency; return this; }
     }
 
     public class View : Element
     {
-        private readonly Dictionary<long, OverrideGraphicSettings> _overrides = new();
         internal View(Document doc, string name, ViewType type) : base(doc, BuiltInCategory.OST_Views)
         {
             Name = name; ViewType = type;
@@ -331,11 +317,7 @@ namespace Autodesk.Revit.DB
             Modify();
             if (Document.GetElement(elementId) == null)
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The element does not exist in the document.", "elementId");
-            _overrides[elementId.Value] = new OverrideGraphicSettings(overrideGraphicSettings);
         }
-
-        public OverrideGraphicSettings GetElementOverrides(ElementId elementId) =>
-            _overrides.TryGetValue(elementId.Value, out var o) ? new OverrideGraphicSettings(o) : new OverrideGraphicSettings();
     }
 
     public class ViewPlan : View

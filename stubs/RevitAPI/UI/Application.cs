@@ -37,8 +37,6 @@ namespace Autodesk.Revit.UI
 
     public class UIApplication : APIObject
     {
-        private UIDocument _active;
-
         public UIApplication(Application application)
         {
             Application = application ?? throw new Autodesk.Revit.Exceptions.ArgumentNullException("application");
@@ -47,19 +45,14 @@ namespace Autodesk.Revit.UI
 
         public Application Application { get; }
 
-        /// <summary>
-        /// The document in front. Stand-in: unless a host set one, the newest open project of Application.
-        /// The setter exists only in the stand-in (Revit activates a document through its UI).
-        /// </summary>
+        /// <summary>The document in front. Stand-in: the newest open document of Application.</summary>
         public UIDocument ActiveUIDocument
         {
             get
             {
-                if (_active != null && _active.Document.IsValidObject) return _active;
                 var doc = Application.LatestDocument;
                 return doc == null ? null : new UIDocument(doc);
             }
-            set => _active = value;
         }
 
         public IntPtr MainWindowHandle => IntPtr.Zero;
