@@ -135,13 +135,10 @@ namespace Autodesk.Revit.DB
 
     public class CategorySet : APIObject { }
 
+    /// <summary>Every pick is cancelled and geometry carries no references, so the stand-in never builds one.</summary>
     public class Reference : APIObject
     {
-        public Reference(Element element) { ElementId = element.Id; }
-        internal Reference(ElementId id) { ElementId = id; }
         public ElementId ElementId { get; }
-        public ElementId LinkedElementId => ElementId.InvalidElementId;
-        public XYZ GlobalPoint { get; internal set; }
     }
 
     public class Options : APIObject

@@ -201,12 +201,5 @@ namespace Autodesk.Revit.Creation
                     throw new Autodesk.Revit.Exceptions.ArgumentException("The curve does not lie in the sketch plane.", "geometryCurve");
             return _doc.AddElement(new ModelCurve(_doc, geometryCurve, sketchPlane));
         }
-
-        public DetailCurve NewDetailCurve(View view, Curve geometryCurve)
-        {
-            if (view == null || geometryCurve == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException(view == null ? "view" : "geometryCurve");
-            if (view is View3D) throw new Autodesk.Revit.Exceptions.ArgumentException("Detail curves cannot be drawn in a 3-D view.", "view");
-            return _doc.AddElement(new DetailCurve(_doc, geometryCurve, view.Id));
-        }
     }
 }

@@ -72,11 +72,6 @@ namespace Autodesk.Revit.DB
         internal void Modify() => Document.EnsureModifiable();
     }
 
-    public class ElementType : Element
-    {
-        internal ElementType(Document document, BuiltInCategory category) : base(document, category) { }
-    }
-
     public class Parameter : APIObject
     {
         private object _value;
@@ -269,22 +264,16 @@ namespace Autodesk.Revit.DB
         public SketchPlane SketchPlane { get; }
     }
 
+    /// <summary>The add-in's boundary filter names detail curves; nothing in the stand-in makes one.</summary>
     public class DetailCurve : CurveElement
     {
-        internal DetailCurve(Document doc, Curve curve, ElementId ownerViewId) : base(doc, curve) { OwnerViewId = ownerViewId; Name = "Detail Lines"; }
-        public ElementId OwnerViewId { get; }
+        private DetailCurve(Document doc, Curve curve) : base(doc, curve) { }
     }
 
-    /// <summary>A site property line: its segments are bare curves in its geometry.</summary>
+    /// <summary>The add-in's boundary filter names property lines; nothing in the stand-in makes one.</summary>
     public class PropertyLine : Element
     {
-        private readonly List<Curve> _curves;
-        internal PropertyLine(Document doc, IEnumerable<Curve> curves) : base(doc, BuiltInCategory.OST_SiteProperty)
-        {
-            _curves = curves.ToList(); Name = "Property Line";
-        }
-
-        internal override IEnumerable<GeometryObject> GeometryObjects() => _curves;
+        private PropertyLine(Document doc) : base(doc, BuiltInCategory.OST_SiteProperty) { }
     }
 
     /// <summary>Nothing draws or reads back overrides in the stand-in, so the settings are checked and not kept.</summary>

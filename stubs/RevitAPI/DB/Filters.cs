@@ -60,25 +60,18 @@ namespace Autodesk.Revit.DB
     {
         public ElementIsElementTypeFilter() : this(false) { }
         public ElementIsElementTypeFilter(bool inverted) : base(inverted) { }
-        internal override bool Matches(Element e) => e is ElementType;
+        // The stand-in has no element types.
+        internal override bool Matches(Element e) => false;
     }
 
     public class FilteredElementCollector : APIObject, IEnumerable<Element>
     {
         private readonly Document _doc;
         private readonly List<Func<Element, bool>> _filters = new();
-        private readonly ElementId _viewId;
 
         public FilteredElementCollector(Document document)
         {
             _doc = document ?? throw new Autodesk.Revit.Exceptions.ArgumentNullException("document");
-        }
-
-        public FilteredElementCollector(Document document, ElementId viewId) : this(document)
-        {
-            if (!(document.GetElement(viewId) is View)) throw new Autodesk.Revit.Exceptions.ArgumentException("The id is not a view.", "viewId");
-            _viewId = viewId;
-            _filters.Add(e => !(e is ElementType) && !(e is View) && !(e is DetailCurve d && d.OwnerViewId != _viewId));
         }
 
         private FilteredElementCollector Add(Func<Element, bool> f) { _filters.Add(f); return this; }
