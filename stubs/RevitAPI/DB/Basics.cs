@@ -14,7 +14,6 @@ namespace Autodesk.Revit.DB
     {
         public ElementId(long id) { Value = id; }
         public ElementId(BuiltInCategory category) { Value = (long)category; }
-        public ElementId(BuiltInParameter parameter) { Value = (long)parameter; }
 
         public long Value { get; }
         public static ElementId InvalidElementId => new ElementId(-1L);
@@ -23,13 +22,10 @@ namespace Autodesk.Revit.DB
         public override bool Equals(object obj) => obj is ElementId e && e.Value == Value;
         public override int GetHashCode() => Value.GetHashCode();
         public int CompareTo(ElementId other) => Value.CompareTo(other?.Value ?? long.MinValue);
-        public int Compare(ElementId other) => CompareTo(other);
         public override string ToString() => Value.ToString();
 
         public static bool operator ==(ElementId a, ElementId b) => a is null ? b is null : a.Equals(b);
         public static bool operator !=(ElementId a, ElementId b) => !(a == b);
-        public static bool operator <(ElementId a, ElementId b) => a.CompareTo(b) < 0;
-        public static bool operator >(ElementId a, ElementId b) => a.CompareTo(b) > 0;
     }
 
     public class Color : APIObject
@@ -45,7 +41,6 @@ namespace Autodesk.Revit.DB
 
     public enum BuiltInCategory
     {
-        INVALID = -1,
         OST_GenericModel = -2000151,
         OST_Mass = -2003400,
         OST_Topography = -2001340,
@@ -62,24 +57,17 @@ namespace Autodesk.Revit.DB
 
     public enum BuiltInParameter
     {
-        INVALID = -1,
         ALL_MODEL_MARK = -1001203,
         VIEW_PHASE = -1012101,
         PHASE_CREATED = -1012700,
         PHASE_DEMOLISHED = -1012701,
     }
 
-    public enum StorageType { None = 0, Integer = 1, Double = 2, String = 3, ElementId = 4 }
+    public enum StorageType { String = 3, ElementId = 4 }
 
-    public enum ViewDetailLevel { Undefined = 0, Coarse = 1, Medium = 2, Fine = 3 }
+    public enum ViewDetailLevel { Medium = 2, Fine = 3 }
 
-    public enum ViewType
-    {
-        Undefined = 0, FloorPlan = 1, CeilingPlan = 2, Elevation = 3, ThreeD = 4, Schedule = 5, DrawingSheet = 6,
-        ProjectBrowser = 7, Report = 8, DraftingView = 10, Legend = 11, SystemBrowser = 12, EngineeringPlan = 115,
-        AreaPlan = 116, Section = 117, Detail = 118, CostReport = 119, LoadsReport = 120, PresureLossReport = 121,
-        ColumnSchedule = 122, PanelSchedule = 123, Walkthrough = 124, Rendering = 125, SystemsAnalysisReport = 126, Internal = 214,
-    }
+    public enum ViewType { FloorPlan = 1, ThreeD = 4, Schedule = 5, ProjectBrowser = 7 }
 
     public class Category : APIObject
     {
@@ -112,9 +100,6 @@ namespace Autodesk.Revit.DB
         public CategoryType CategoryType =>
             BuiltInCategory is BuiltInCategory.OST_CLines ? CategoryType.Annotation : CategoryType.Model;
 
-        public static Category GetCategory(Document document, BuiltInCategory categoryId) => Get(categoryId);
-        public static Category GetCategory(Document document, ElementId categoryId) => Get((BuiltInCategory)categoryId.Value);
-
         internal static Category Get(BuiltInCategory bic)
         {
             lock (Known)
@@ -129,7 +114,7 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public enum CategoryType { Invalid = 0, Model = 1, Annotation = 2, Internal = 3, AnalyticalModel = 4 }
+    public enum CategoryType { Model = 1, Annotation = 2 }
 
     public class ElementSet : APIObject { }
 
@@ -145,11 +130,10 @@ namespace Autodesk.Revit.DB
     {
         public bool ComputeReferences { get; set; }
         public ViewDetailLevel DetailLevel { get; set; } = ViewDetailLevel.Medium;
-        public bool IncludeNonVisibleObjects { get; set; }
-        public View View { get; set; }
     }
 }
 
+// The add-in imports these three namespaces; each needs a type in it for its using directive to resolve.
 namespace Autodesk.Revit.DB.Structure
 {
     public enum StructuralType { NonStructural = 0, Beam = 1, Brace = 2, Column = 3, Footing = 4, UnknownFraming = 5 }

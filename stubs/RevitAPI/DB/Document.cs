@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Autodesk.Revit.ApplicationServices;
 
 namespace Autodesk.Revit.DB
 {
@@ -16,9 +15,8 @@ namespace Autodesk.Revit.DB
         internal readonly List<ElementId> SelectedIds = new();
         internal Transaction OpenTransaction;
 
-        internal Document(Application application, string title, bool isFamily = false)
+        internal Document(string title, bool isFamily = false)
         {
-            Application = application;
             Title = title;
             IsFamilyDocument = isFamily;
             Create = new Autodesk.Revit.Creation.Document(this);
@@ -27,10 +25,9 @@ namespace Autodesk.Revit.DB
             AddElement(new Phase(this, "Existing"));
             var newConstruction = new Phase(this, "New Construction");
             AddElement(newConstruction);
-            var level1 = new Level(this, 0.0) { Name = "Level 1" };
-            AddElement(level1);
+            AddElement(new Level(this, 0.0) { Name = "Level 1" });
             AddElement(new Level(this, 10.0) { Name = "Level 2" });
-            var plan = new ViewPlan(this, "Level 1", level1.Id);
+            var plan = new ViewPlan(this, "Level 1");
             plan.get_Parameter(BuiltInParameter.VIEW_PHASE).SetValue(newConstruction.Id);
             AddElement(plan);
             var view3D = new View3D(this, "{3D}");
@@ -39,13 +36,12 @@ namespace Autodesk.Revit.DB
             ActiveView = plan;
         }
 
-        public Application Application { get; }
         public Autodesk.Revit.Creation.Document Create { get; }
         public string Title { get; }
-        public string PathName => "";
         public bool IsFamilyDocument { get; }
         public bool IsValidObject => true;
-        public bool IsModifiable => OpenTransaction != null && OpenTransaction.GetStatus() == TransactionStatus.Started;
+        /// <summary>A transaction is open exactly while it is started: Start sets OpenTransaction, Commit and rollback clear it.</summary>
+        public bool IsModifiable => OpenTransaction != null;
 
         /// <summary>The view shown in the (absent) UI; a new project starts in the "Level 1" floor plan.</summary>
         public View ActiveView { get; internal set; }
@@ -53,28 +49,6 @@ namespace Autodesk.Revit.DB
         public PhaseArray Phases => new PhaseArray(_elements.Values.OfType<Phase>());
 
         public Element GetElement(ElementId id) => id != null && _elements.TryGetValue(id.Value, out var e) ? e : null;
-
-        public Element GetElement(Reference reference) => reference == null ? null : GetElement(reference.ElementId);
-
-        public Element GetElement(string uniqueId) => _elements.Values.FirstOrDefault(e => e.UniqueId == uniqueId);
-
-        public ICollection<ElementId> Delete(ElementId elementId) => Delete(new List<ElementId> { elementId });
-
-        public ICollection<ElementId> Delete(ICollection<ElementId> elementIds)
-        {
-            EnsureModifiable();
-            var deleted = new List<ElementId>();
-            foreach (var id in elementIds)
-            {
-                if (id == null || !_elements.ContainsKey(id.Value))
-                    throw new Autodesk.Revit.Exceptions.ArgumentException("The element does not exist in the document.", "elementIds");
-                if (ActiveView != null && id == ActiveView.Id)
-                    throw new Autodesk.Revit.Exceptions.ArgumentException("The active view cannot be deleted.", "elementIds");
-                _elements.Remove(id.Value);
-                deleted.Add(id);
-            }
-            return deleted;
-        }
 
         public void Regenerate()
         {
@@ -92,16 +66,8 @@ namespace Autodesk.Revit.DB
             _paint[face.Polygon] = materialId;
         }
 
-        public bool IsPainted(ElementId elementId, Face face) => face != null && OwnsFace(elementId, face) && _paint.ContainsKey(face.Polygon);
-
         public ElementId GetPaintedMaterial(ElementId elementId, Face face) =>
             face != null && OwnsFace(elementId, face) && _paint.TryGetValue(face.Polygon, out var m) ? m : ElementId.InvalidElementId;
-
-        public void RemovePaint(ElementId elementId, Face face)
-        {
-            EnsureModifiable();
-            if (face != null) _paint.Remove(face.Polygon);
-        }
 
         private bool OwnsFace(ElementId elementId, Face face)
         {
@@ -128,8 +94,6 @@ namespace Autodesk.Revit.DB
         }
 
         public bool Equals(Document other) => ReferenceEquals(this, other);
-        public override bool Equals(object obj) => ReferenceEquals(this, obj);
-        public override int GetHashCode() => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this);
 
         internal IEnumerable<Element> AllElements => _elements.Values;
 
@@ -189,7 +153,7 @@ namespace Autodesk.Revit.Creation
             XYZ normal = dir.CrossProduct(cutVec);
             if (normal.GetLength() < 1e-9)
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The cut vector is parallel to the plane's direction.", "cutVec");
-            return _doc.AddElement(new ReferencePlane(_doc, bubbleEnd, freeEnd, normal.Normalize()));
+            return _doc.AddElement(new ReferencePlane(_doc, bubbleEnd, normal.Normalize()));
         }
 
         public ModelCurve NewModelCurve(Curve geometryCurve, SketchPlane sketchPlane)
@@ -199,7 +163,7 @@ namespace Autodesk.Revit.Creation
             foreach (var p in geometryCurve.Tessellate())
                 if (Math.Abs((p - plane.Origin).DotProduct(plane.Normal)) > 1e-6)
                     throw new Autodesk.Revit.Exceptions.ArgumentException("The curve does not lie in the sketch plane.", "geometryCurve");
-            return _doc.AddElement(new ModelCurve(_doc, geometryCurve, sketchPlane));
+            return _doc.AddElement(new ModelCurve(_doc, geometryCurve));
         }
     }
 }

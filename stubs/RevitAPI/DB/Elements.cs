@@ -14,17 +14,13 @@ namespace Autodesk.Revit.DB
         {
             Document = document;
             BuiltInCategoryId = category;
-            UniqueId = Guid.NewGuid().ToString();
         }
 
         public ElementId Id { get; internal set; } = ElementId.InvalidElementId;
         public Document Document { get; }
-        public string UniqueId { get; }
         internal BuiltInCategory BuiltInCategoryId { get; set; }
         public Category Category => Category.Get(BuiltInCategoryId);
         public virtual string Name { get => _name; set => _name = value ?? ""; }
-        public virtual ElementId LevelId => ElementId.InvalidElementId;
-        public virtual ElementId GetTypeId() => ElementId.InvalidElementId;
 
         public ElementId CreatedPhaseId
         {
@@ -47,13 +43,11 @@ namespace Autodesk.Revit.DB
             return objects == null ? null : new GeometryElement(objects);
         }
 
-        public BoundingBoxXYZ get_BoundingBox(View view) => get_Geometry(new Options())?.GetBoundingBox();
-
         internal virtual IEnumerable<GeometryObject> GeometryObjects() => null;
 
         internal Parameter AddParameter(BuiltInParameter id, StorageType type)
         {
-            var p = new Parameter(this, id, type);
+            var p = new Parameter(this, type);
             _parameters[id] = p;
             return p;
         }
@@ -75,32 +69,19 @@ namespace Autodesk.Revit.DB
     public class Parameter : APIObject
     {
         private object _value;
-        internal Parameter(Element element, BuiltInParameter id, StorageType type)
+        internal Parameter(Element element, StorageType type)
         {
-            Element = element; BuiltInId = id; StorageType = type;
+            Element = element; StorageType = type;
             _value = type == StorageType.ElementId ? ElementId.InvalidElementId : null;
         }
 
         public Element Element { get; }
-        internal BuiltInParameter BuiltInId { get; }
-        public ElementId Id => new ElementId(BuiltInId);
         public StorageType StorageType { get; }
-        public bool HasValue => _value != null && !(_value is ElementId e && e == ElementId.InvalidElementId);
 
-        public string AsString() => StorageType == StorageType.String ? (string)_value : null;
         public ElementId AsElementId() => StorageType == StorageType.ElementId ? (ElementId)_value : ElementId.InvalidElementId;
-        public int AsInteger() => StorageType == StorageType.Integer && _value != null ? (int)_value : 0;
-        public double AsDouble() => StorageType == StorageType.Double && _value != null ? (double)_value : 0.0;
-        public string AsValueString() => StorageType switch
-        {
-            StorageType.ElementId => Element.Document.GetElement(AsElementId())?.Name,
-            _ => _value?.ToString(),
-        };
 
         public bool Set(string value) => SetChecked(StorageType.String, value);
         public bool Set(ElementId value) => SetChecked(StorageType.ElementId, value ?? ElementId.InvalidElementId);
-        public bool Set(int value) => SetChecked(StorageType.Integer, value);
-        public bool Set(double value) => SetChecked(StorageType.Double, value);
 
         private bool SetChecked(StorageType type, object value)
         {
@@ -112,8 +93,6 @@ namespace Autodesk.Revit.DB
 
         internal void SetValue(object value) => _value = value;
     }
-
-    public enum DirectShapeTargetViewType { Default = 0, Plan = 1 }
 
     public class DirectShape : Element
     {
@@ -144,12 +123,6 @@ namespace Autodesk.Revit.DB
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The shape holds geometry a DirectShape cannot take.", "shape");
             _shape.Clear();
             _shape.AddRange(shape);
-        }
-
-        public void AppendShape(IList<GeometryObject> shape)
-        {
-            Modify();
-            _shape.AddRange(shape ?? throw new Autodesk.Revit.Exceptions.ArgumentNullException("shape"));
         }
 
         public void SetName(string name) { Modify(); Name = name; }
@@ -192,20 +165,10 @@ namespace Autodesk.Revit.DB
 
     public class Level : Element
     {
-        private double _elevation;
-        internal Level(Document doc, double elevation) : base(doc, BuiltInCategory.OST_Levels) { _elevation = elevation; }
+        internal Level(Document doc, double elevation) : base(doc, BuiltInCategory.OST_Levels) { ProjectElevation = elevation; }
 
-        public static Level Create(Document document, double elevation)
-        {
-            if (document == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException("document");
-            int n = document.AllElements.OfType<Level>().Count() + 1;
-            while (document.AllElements.OfType<Level>().Any(l => l.Name == "Level " + n)) n++;
-            return document.AddElement(new Level(document, elevation) { Name = "Level " + n });
-        }
-
-        public double Elevation { get => _elevation; set { Modify(); _elevation = value; } }
         /// <summary>Elevation above the project base point, which sits at the internal origin here.</summary>
-        public double ProjectElevation => _elevation;
+        public double ProjectElevation { get; }
     }
 
     public class Phase : Element
@@ -229,15 +192,13 @@ namespace Autodesk.Revit.DB
 
     public class ReferencePlane : Element
     {
-        internal ReferencePlane(Document doc, XYZ bubbleEnd, XYZ freeEnd, XYZ normal) : base(doc, BuiltInCategory.OST_CLines)
+        internal ReferencePlane(Document doc, XYZ bubbleEnd, XYZ normal) : base(doc, BuiltInCategory.OST_CLines)
         {
-            BubbleEnd = bubbleEnd; FreeEnd = freeEnd; Normal = normal; Name = "Reference Plane";
+            BubbleEnd = bubbleEnd; Normal = normal; Name = "Reference Plane";
         }
 
         public XYZ BubbleEnd { get; }
-        public XYZ FreeEnd { get; }
         public XYZ Normal { get; }
-        public XYZ Direction => (FreeEnd - BubbleEnd).Normalize();
         public Plane GetPlane() => Plane.CreateByNormalAndOrigin(Normal, BubbleEnd);
     }
 
@@ -257,11 +218,10 @@ namespace Autodesk.Revit.DB
 
     public class ModelCurve : CurveElement
     {
-        internal ModelCurve(Document doc, Curve curve, SketchPlane sketchPlane) : base(doc, curve)
+        internal ModelCurve(Document doc, Curve curve) : base(doc, curve)
         {
-            SketchPlane = sketchPlane; Name = "Model Lines"; AddModelParameters();
+            Name = "Model Lines"; AddModelParameters();
         }
-        public SketchPlane SketchPlane { get; }
     }
 
     /// <summary>The add-in's boundary filter names detail curves; nothing in the stand-in makes one.</summary>
@@ -298,8 +258,6 @@ namespace Autodesk.Revit.DB
 
         public ViewType ViewType { get; }
         public bool IsTemplate { get; internal set; }
-        public ViewDetailLevel DetailLevel { get; set; } = ViewDetailLevel.Coarse;
-        public string Title => Name;
 
         public void SetElementOverrides(ElementId elementId, OverrideGraphicSettings overrideGraphicSettings)
         {
@@ -311,9 +269,7 @@ namespace Autodesk.Revit.DB
 
     public class ViewPlan : View
     {
-        internal ViewPlan(Document doc, string name, ElementId levelId) : base(doc, name, ViewType.FloorPlan) { GenLevelId = levelId; }
-        internal ElementId GenLevelId { get; }
-        public Level GenLevel => Document.GetElement(GenLevelId) as Level;
+        internal ViewPlan(Document doc, string name) : base(doc, name, ViewType.FloorPlan) { }
     }
 
     public class View3D : View
@@ -327,22 +283,20 @@ namespace Autodesk.Revit.DB
         /// <summary>How far the flat bottom lies below the lowest point, in feet.</summary>
         internal const double Thickness = 1.0;
         private readonly Solid _solid;
-        private readonly ElementId _typeId, _levelId;
 
-        private Toposolid(Document doc, Solid solid, ElementId typeId, ElementId levelId) : base(doc, BuiltInCategory.OST_Toposolid)
+        private Toposolid(Document doc, Solid solid) : base(doc, BuiltInCategory.OST_Toposolid)
         {
-            _solid = solid; _typeId = typeId; _levelId = levelId; Name = "Toposolid"; AddModelParameters();
+            _solid = solid; Name = "Toposolid"; AddModelParameters();
         }
 
+        /// <summary>Nothing reads a toposolid's type or level back, so neither is kept.</summary>
         public static Toposolid Create(Document document, IList<XYZ> points, ElementId topoTypeId, ElementId levelId)
         {
             if (document == null || points == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException(document == null ? "document" : "points");
             var solid = TerrainMesh.Build(points, Thickness);
-            return document.AddElement(new Toposolid(document, solid, topoTypeId ?? ElementId.InvalidElementId, levelId ?? ElementId.InvalidElementId));
+            return document.AddElement(new Toposolid(document, solid));
         }
 
-        public override ElementId GetTypeId() => _typeId;
-        public override ElementId LevelId => _levelId;
         internal override IEnumerable<GeometryObject> GeometryObjects() => new GeometryObject[] { _solid };
     }
 

@@ -12,7 +12,6 @@ namespace Autodesk.Revit.DB
         public bool Inverted { get; }
         internal abstract bool Matches(Element element);
         public bool PassesFilter(Element element) => Matches(element) != Inverted;
-        public bool PassesFilter(Document document, ElementId id) => document.GetElement(id) is Element e && PassesFilter(e);
     }
 
     public class ElementCategoryFilter : ElementFilter
@@ -20,8 +19,6 @@ namespace Autodesk.Revit.DB
         private readonly long _category;
         public ElementCategoryFilter(BuiltInCategory category) : this(category, false) { }
         public ElementCategoryFilter(BuiltInCategory category, bool inverted) : base(inverted) { _category = (long)category; }
-        public ElementCategoryFilter(ElementId categoryId) : this(categoryId, false) { }
-        public ElementCategoryFilter(ElementId categoryId, bool inverted) : base(inverted) { _category = categoryId.Value; }
         internal override bool Matches(Element e) => (long)e.BuiltInCategoryId == _category;
     }
 
@@ -33,12 +30,6 @@ namespace Autodesk.Revit.DB
         {
             if (categories == null || categories.Count == 0) throw new Autodesk.Revit.Exceptions.ArgumentException("The category list is empty.", "categories");
             _categories = categories.Select(c => (long)c).ToHashSet();
-        }
-        public ElementMulticategoryFilter(ICollection<ElementId> categoryIds) : this(categoryIds, false) { }
-        public ElementMulticategoryFilter(ICollection<ElementId> categoryIds, bool inverted) : base(inverted)
-        {
-            if (categoryIds == null || categoryIds.Count == 0) throw new Autodesk.Revit.Exceptions.ArgumentException("The category list is empty.", "categoryIds");
-            _categories = categoryIds.Select(c => c.Value).ToHashSet();
         }
         internal override bool Matches(Element e) => _categories.Contains((long)e.BuiltInCategoryId);
     }
@@ -58,7 +49,6 @@ namespace Autodesk.Revit.DB
 
     public class ElementIsElementTypeFilter : ElementFilter
     {
-        public ElementIsElementTypeFilter() : this(false) { }
         public ElementIsElementTypeFilter(bool inverted) : base(inverted) { }
         // The stand-in has no element types.
         internal override bool Matches(Element e) => false;
@@ -78,16 +68,9 @@ namespace Autodesk.Revit.DB
 
         public FilteredElementCollector OfClass(Type type) => WherePasses(new ElementClassFilter(type));
         public FilteredElementCollector OfCategory(BuiltInCategory category) => WherePasses(new ElementCategoryFilter(category));
-        public FilteredElementCollector OfCategoryId(ElementId categoryId) => WherePasses(new ElementCategoryFilter(categoryId));
         public FilteredElementCollector WhereElementIsNotElementType() => WherePasses(new ElementIsElementTypeFilter(true));
-        public FilteredElementCollector WhereElementIsElementType() => WherePasses(new ElementIsElementTypeFilter());
         public FilteredElementCollector WherePasses(ElementFilter filter) =>
             Add((filter ?? throw new Autodesk.Revit.Exceptions.ArgumentNullException("filter")).PassesFilter);
-        public FilteredElementCollector Excluding(ICollection<ElementId> idsToExclude)
-        {
-            var ids = idsToExclude.Select(i => i.Value).ToHashSet();
-            return Add(e => !ids.Contains(e.Id.Value));
-        }
 
         private IEnumerable<Element> Results()
         {
@@ -99,8 +82,6 @@ namespace Autodesk.Revit.DB
         public IList<Element> ToElements() => Results().ToList();
         public ICollection<ElementId> ToElementIds() => Results().Select(e => e.Id).ToList();
         public int GetElementCount() => Results().Count();
-        public Element FirstElement() => Results().FirstOrDefault();
-        public ElementId FirstElementId() => Results().FirstOrDefault()?.Id ?? ElementId.InvalidElementId;
         public IEnumerator<Element> GetEnumerator() => Results().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }

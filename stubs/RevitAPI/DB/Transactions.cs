@@ -5,9 +5,9 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public enum TransactionStatus { Uninitialized = 0, Started = 1, RolledBack = 2, Committed = 3, Pending = 4, Error = 5, Proceed = 6 }
-    public enum FailureSeverity { None = 0, Warning = 1, Error = 2, DocumentCorruption = 3 }
-    public enum FailureProcessingResult { Continue = 0, ProceedWithRollBack = 1, ProceedWithCommit = 2, WaitForUserInput = 3 }
+    public enum TransactionStatus { Uninitialized = 0, Started = 1, RolledBack = 2, Committed = 3 }
+    public enum FailureSeverity { Warning = 1, Error = 2, DocumentCorruption = 3 }
+    public enum FailureProcessingResult { Continue = 0, ProceedWithRollBack = 1 }
 
     public interface IFailuresPreprocessor
     {
@@ -22,21 +22,11 @@ namespace Autodesk.Revit.DB
         private (Dictionary<long, Element>, Dictionary<XYZ[], ElementId>) _snapshot;
         private string _name;
 
-        public Transaction(Document document) : this(document, null) { }
         public Transaction(Document document, string name)
         {
             _doc = document ?? throw new Autodesk.Revit.Exceptions.ArgumentNullException("document");
             _name = name;
         }
-
-        public string GetName() => _name;
-        public void SetName(string name) => _name = name;
-        public TransactionStatus GetStatus() => _status;
-        public bool HasStarted() => _status != TransactionStatus.Uninitialized;
-        public bool HasEnded() => _status is TransactionStatus.Committed or TransactionStatus.RolledBack;
-        public bool IsValidObject => true;
-
-        public TransactionStatus Start(string name) { _name = name; return Start(); }
 
         public TransactionStatus Start()
         {
@@ -60,7 +50,7 @@ namespace Autodesk.Revit.DB
             var failures = _doc.PendingFailures;
             if (failures.Count > 0 && options.GetFailuresPreprocessor() is IFailuresPreprocessor pre)
             {
-                var accessor = new FailuresAccessor(_doc, failures, _name);
+                var accessor = new FailuresAccessor(failures);
                 if (pre.PreprocessFailures(accessor) == FailureProcessingResult.ProceedWithRollBack) return Undo();
             }
             // Nobody is here to resolve an error in a dialog, so any error left rolls the transaction back.
@@ -69,9 +59,6 @@ namespace Autodesk.Revit.DB
             _doc.OpenTransaction = null;
             return _status = TransactionStatus.Committed;
         }
-
-        public TransactionStatus RollBack() { RequireStarted(); return Undo(); }
-        public TransactionStatus RollBack(FailureHandlingOptions options) => RollBack();
 
         private TransactionStatus Undo()
         {
@@ -105,33 +92,21 @@ namespace Autodesk.Revit.DB
 
         public bool GetClearAfterRollback() => ClearAfterRollback;
         public bool GetForcedModalHandling() => ForcedModalHandling;
-        public bool GetDelayedMiniWarnings() => DelayedMiniWarnings;
         public IFailuresPreprocessor GetFailuresPreprocessor() => _preprocessor;
 
-        private bool ClearAfterRollback, ForcedModalHandling = true, DelayedMiniWarnings;
+        private bool ClearAfterRollback, ForcedModalHandling = true;
 
         public FailureHandlingOptions SetFailuresPreprocessor(IFailuresPreprocessor preprocessor) { _preprocessor = preprocessor; return this; }
         public FailureHandlingOptions SetClearAfterRollback(bool clearAfterRollback) { ClearAfterRollback = clearAfterRollback; return this; }
         public FailureHandlingOptions SetForcedModalHandling(bool forcedModalHandling) { ForcedModalHandling = forcedModalHandling; return this; }
-        public FailureHandlingOptions SetDelayedMiniWarnings(bool delayedMiniWarnings) { DelayedMiniWarnings = delayedMiniWarnings; return this; }
     }
 
     public class FailuresAccessor : APIObject
     {
-        private readonly Document _doc;
         private readonly List<FailureMessage> _failures;
-        private readonly string _transactionName;
-        internal FailuresAccessor(Document doc, List<FailureMessage> failures, string transactionName)
-        {
-            _doc = doc; _failures = failures; _transactionName = transactionName;
-        }
+        internal FailuresAccessor(List<FailureMessage> failures) { _failures = failures; }
 
-        public Document GetDocument() => _doc;
-        public string GetTransactionName() => _transactionName;
         public IList<FailureMessageAccessor> GetFailureMessages() => _failures.Select(f => new FailureMessageAccessor(f)).ToList();
-        public IList<FailureMessageAccessor> GetFailureMessages(FailureSeverity severity) =>
-            _failures.Where(f => f.GetSeverity() == severity).Select(f => new FailureMessageAccessor(f)).ToList();
-        public FailureSeverity GetSeverity() => _failures.Count == 0 ? FailureSeverity.None : _failures.Max(f => f.GetSeverity());
 
         public void DeleteWarning(FailureMessageAccessor failure)
         {
@@ -140,8 +115,6 @@ namespace Autodesk.Revit.DB
                 throw new Autodesk.Revit.Exceptions.ArgumentException("Only warnings can be deleted.", "failure");
             _failures.Remove(failure.Message);
         }
-
-        public void DeleteAllWarnings() => _failures.RemoveAll(f => f.GetSeverity() == FailureSeverity.Warning);
     }
 
     public class FailureMessageAccessor : APIObject
@@ -150,27 +123,21 @@ namespace Autodesk.Revit.DB
         internal FailureMessageAccessor(FailureMessage message) { Message = message; }
         public string GetDescriptionText() => Message.GetDescriptionText();
         public FailureSeverity GetSeverity() => Message.GetSeverity();
-        public FailureDefinitionId GetFailureDefinitionId() => Message.GetFailureDefinitionId();
-        public ICollection<ElementId> GetFailingElementIds() => Message.GetFailingElements();
-        public bool HasResolutions() => false;
     }
 
     public class FailureDefinitionId
     {
         public FailureDefinitionId(Guid guid) { Guid = guid; }
         public Guid Guid { get; }
-        public bool IsValidObject => true;
-        public override bool Equals(object obj) => obj is FailureDefinitionId o && o.Guid == Guid;
-        public override int GetHashCode() => Guid.GetHashCode();
     }
 
     /// <summary>Registered failure definitions: what severity and text each FailureDefinitionId stands for.</summary>
     public class FailureDefinition : APIObject
     {
         private static readonly Dictionary<Guid, FailureDefinition> Registry = new();
-        private FailureDefinition(FailureDefinitionId id, FailureSeverity severity, string messageString)
+        private FailureDefinition(FailureSeverity severity, string messageString)
         {
-            Id = id; Severity = severity; Description = messageString;
+            Severity = severity; Description = messageString;
         }
 
         public static FailureDefinition CreateFailureDefinition(FailureDefinitionId id, FailureSeverity severity, string messageString)
@@ -180,7 +147,7 @@ namespace Autodesk.Revit.DB
             {
                 if (Registry.ContainsKey(id.Guid))
                     throw new Autodesk.Revit.Exceptions.ArgumentException("A failure definition with this id is already registered.", "id");
-                return Registry[id.Guid] = new FailureDefinition(id, severity, messageString ?? "");
+                return Registry[id.Guid] = new FailureDefinition(severity, messageString ?? "");
             }
         }
 
@@ -189,11 +156,6 @@ namespace Autodesk.Revit.DB
             lock (Registry) return id != null && Registry.TryGetValue(id.Guid, out var d) ? d : null;
         }
 
-        public FailureDefinitionId GetFailureDefinitionId() => Id;
-        public FailureSeverity GetSeverity() => Severity;
-        public string GetDescriptionText() => Description;
-
-        internal FailureDefinitionId Id { get; }
         internal FailureSeverity Severity { get; }
         internal string Description { get; }
     }
@@ -201,7 +163,6 @@ namespace Autodesk.Revit.DB
     public class FailureMessage : APIObject
     {
         private readonly FailureDefinitionId _id;
-        private readonly List<ElementId> _failing = new();
 
         public FailureMessage(FailureDefinitionId id)
         {
@@ -213,8 +174,5 @@ namespace Autodesk.Revit.DB
         public FailureDefinitionId GetFailureDefinitionId() => _id;
         public FailureSeverity GetSeverity() => FailureDefinition.Find(_id).Severity;
         public string GetDescriptionText() => FailureDefinition.Find(_id).Description;
-        public ICollection<ElementId> GetFailingElements() => _failing.ToList();
-        public FailureMessage SetFailingElement(ElementId id) { _failing.Clear(); _failing.Add(id); return this; }
-        public FailureMessage SetFailingElements(ICollection<ElementId> ids) { _failing.Clear(); _failing.AddRange(ids); return this; }
     }
 }
