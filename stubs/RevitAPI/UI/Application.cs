@@ -31,8 +31,6 @@ namespace Autodesk.Revit.UI
         /// <summary>Stand-in only: Revit builds this when it runs a command; a host builds it and sets Application.</summary>
         public ExternalCommandData() { }
         public UIApplication Application { get; set; }
-        public IDictionary<string, string> JournalData { get; set; } = new Dictionary<string, string>();
-        public View View { get; set; }
     }
 
     public class UIApplication : APIObject
@@ -93,8 +91,6 @@ namespace Autodesk.Revit.UI
             _panels[tabName] = new List<RibbonPanel>();
         }
 
-        public RibbonPanel CreateRibbonPanel(string panelName) => CreateRibbonPanel(AddInsTab, panelName);
-
         public RibbonPanel CreateRibbonPanel(string tabName, string panelName)
         {
             if (string.IsNullOrWhiteSpace(panelName)) throw new Autodesk.Revit.Exceptions.ArgumentException("The panel name is empty.", "panelName");
@@ -106,7 +102,6 @@ namespace Autodesk.Revit.UI
             return panel;
         }
 
-        public List<RibbonPanel> GetRibbonPanels() => PanelsOf(AddInsTab).ToList();
         public List<RibbonPanel> GetRibbonPanels(string tabName) => PanelsOf(tabName).ToList();
 
         private List<RibbonPanel> PanelsOf(string tabName)
@@ -127,19 +122,6 @@ namespace Autodesk.Revit.UI
 
         public Document Document { get; }
         public Autodesk.Revit.UI.Selection.Selection Selection { get; }
-
-        public View ActiveView
-        {
-            get => Document.ActiveView;
-            set
-            {
-                if (value == null || !ReferenceEquals(value.Document, Document))
-                    throw new Autodesk.Revit.Exceptions.ArgumentException("The view does not belong to this document.", "value");
-                Document.ActiveView = value;
-            }
-        }
-
-        public void RefreshActiveView() { }
     }
 }
 

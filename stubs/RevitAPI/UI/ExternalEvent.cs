@@ -34,8 +34,6 @@ namespace Autodesk.Revit.UI
         public static ExternalEvent Create(IExternalEventHandler handler) =>
             new ExternalEvent(handler ?? throw new Autodesk.Revit.Exceptions.ArgumentNullException("handler"));
 
-        public bool IsPending => false;
-
         public ExternalEventRequest Raise()
         {
             if (_disposed) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The external event has been disposed of.");

@@ -5,7 +5,7 @@ using Autodesk.Revit.DB;
 
 namespace Autodesk.Revit.UI.Selection
 {
-    public enum ObjectType { Nothing = 0, Element = 1, PointOnElement = 2, Edge = 3, Face = 4, LinkedElement = 5, Subelement = 6 }
+    public enum ObjectType { Element = 1 }
 
     public interface ISelectionFilter
     {
@@ -27,17 +27,8 @@ namespace Autodesk.Revit.UI.Selection
             _doc.SelectedIds.AddRange(elementIds);
         }
 
-        public IList<Reference> PickObjects(ObjectType objectType) => Cancelled<IList<Reference>>();
-        public IList<Reference> PickObjects(ObjectType objectType, string statusPrompt) => Cancelled<IList<Reference>>();
-        public IList<Reference> PickObjects(ObjectType objectType, ISelectionFilter selectionFilter) => Cancelled<IList<Reference>>();
-        public IList<Reference> PickObjects(ObjectType objectType, ISelectionFilter selectionFilter, string statusPrompt) => Cancelled<IList<Reference>>();
-        public IList<Reference> PickObjects(ObjectType objectType, ISelectionFilter selectionFilter, string statusPrompt, IList<Reference> pPreSelected) => Cancelled<IList<Reference>>();
-        public Reference PickObject(ObjectType objectType) => Cancelled<Reference>();
-        public Reference PickObject(ObjectType objectType, string statusPrompt) => Cancelled<Reference>();
-        public Reference PickObject(ObjectType objectType, ISelectionFilter selectionFilter, string statusPrompt) => Cancelled<Reference>();
-        public XYZ PickPoint(string statusPrompt) => Cancelled<XYZ>();
-
         // Nobody is at the keyboard: the pick ends as though Esc had been pressed.
-        private static T Cancelled<T>() => throw new Autodesk.Revit.Exceptions.OperationCanceledException();
+        public IList<Reference> PickObjects(ObjectType objectType, ISelectionFilter selectionFilter, string statusPrompt) =>
+            throw new Autodesk.Revit.Exceptions.OperationCanceledException();
     }
 }
