@@ -1,6 +1,5 @@
 // Stand-in for Revit: Autodesk.Revit.ApplicationServices (Application, ControlledApplication).
 using System;
-using System.Collections.Generic;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Events;
 
@@ -8,7 +7,6 @@ namespace Autodesk.Revit.ApplicationServices
 {
     public class Application : APIObject
     {
-        private readonly List<Document> _documents = new();
         private int _untitled;
 
         /// <summary>Stand-in only: Revit creates its Application itself; a host or test starts here.</summary>
@@ -21,24 +19,19 @@ namespace Autodesk.Revit.ApplicationServices
         public event EventHandler<DocumentClosingEventArgs> DocumentClosing { add { } remove { } }
 
         /// <summary>Creates an empty project. The stand-in has no templates: the file name is not read.</summary>
-        public Document NewProjectDocument(string templateFileName)
-        {
-            if (templateFileName == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException("templateFileName");
-            var doc = new Document("Project" + (++_untitled));
-            _documents.Add(doc);
-            return doc;
-        }
+        public Document NewProjectDocument(string templateFileName) => NewDocument(templateFileName, "Project", isFamily: false);
 
         /// <summary>Creates an empty family document. The stand-in has no templates: the file name is not read.</summary>
-        public Document NewFamilyDocument(string templateFileName)
+        public Document NewFamilyDocument(string templateFileName) => NewDocument(templateFileName, "Family", isFamily: true);
+
+        private Document NewDocument(string templateFileName, string titleStem, bool isFamily)
         {
             if (templateFileName == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException("templateFileName");
-            var doc = new Document("Family" + (++_untitled), isFamily: true);
-            _documents.Add(doc);
-            return doc;
+            return LatestDocument = new Document(titleStem + (++_untitled), isFamily);
         }
 
-        internal Document LatestDocument => _documents.Count == 0 ? null : _documents[^1];
+        /// <summary>The document created last; nothing closes a stand-in document.</summary>
+        internal Document LatestDocument { get; private set; }
     }
 
     public class ControlledApplication : APIObject

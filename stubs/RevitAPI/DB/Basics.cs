@@ -71,8 +71,8 @@ namespace Autodesk.Revit.DB
 
     public class Category : APIObject
     {
-        private static readonly Dictionary<BuiltInCategory, Category> Known = new();
-        private static readonly (BuiltInCategory bic, string name, bool cut)[] Table =
+        // Every category the stand-in knows, built once: one shared instance each.
+        private static readonly Dictionary<BuiltInCategory, Category> Known = new (BuiltInCategory bic, string name, bool cut)[]
         {
             (BuiltInCategory.OST_GenericModel, "Generic Models", true),
             (BuiltInCategory.OST_Mass, "Mass", true),
@@ -86,7 +86,7 @@ namespace Autodesk.Revit.DB
             (BuiltInCategory.OST_Materials, "Materials", false),
             (BuiltInCategory.OST_Phases, "Phases", false),
             (BuiltInCategory.OST_SketchPlanes, "Sketch Planes", false),
-        };
+        }.ToDictionary(t => t.bic, t => new Category(t.bic, t.name, t.cut));
 
         private Category(BuiltInCategory bic, string name, bool cuttable)
         {
@@ -100,18 +100,7 @@ namespace Autodesk.Revit.DB
         public CategoryType CategoryType =>
             BuiltInCategory is BuiltInCategory.OST_CLines ? CategoryType.Annotation : CategoryType.Model;
 
-        internal static Category Get(BuiltInCategory bic)
-        {
-            lock (Known)
-            {
-                if (Known.TryGetValue(bic, out var c)) return c;
-                var row = Table.FirstOrDefault(t => t.bic == bic);
-                if (row.name == null) return null;
-                c = new Category(row.bic, row.name, row.cut);
-                Known[bic] = c;
-                return c;
-            }
-        }
+        internal static Category Get(BuiltInCategory bic) => Known.TryGetValue(bic, out var c) ? c : null;
     }
 
     public enum CategoryType { Model = 1, Annotation = 2 }

@@ -50,10 +50,7 @@ namespace Autodesk.Revit.DB
 
         public Element GetElement(ElementId id) => id != null && _elements.TryGetValue(id.Value, out var e) ? e : null;
 
-        public void Regenerate()
-        {
-            if (!IsModifiable) throw new Autodesk.Revit.Exceptions.ModificationOutsideTransactionException();
-        }
+        public void Regenerate() => EnsureModifiable();
 
         public void Paint(ElementId elementId, Face face, ElementId materialId)
         {

@@ -64,24 +64,26 @@ namespace Autodesk.Revit.DB
             _doc = document ?? throw new Autodesk.Revit.Exceptions.ArgumentNullException("document");
         }
 
-        private FilteredElementCollector Add(Func<Element, bool> f) { _filters.Add(f); return this; }
-
         public FilteredElementCollector OfClass(Type type) => WherePasses(new ElementClassFilter(type));
         public FilteredElementCollector OfCategory(BuiltInCategory category) => WherePasses(new ElementCategoryFilter(category));
         public FilteredElementCollector WhereElementIsNotElementType() => WherePasses(new ElementIsElementTypeFilter(true));
-        public FilteredElementCollector WherePasses(ElementFilter filter) =>
-            Add((filter ?? throw new Autodesk.Revit.Exceptions.ArgumentNullException("filter")).PassesFilter);
+        public FilteredElementCollector WherePasses(ElementFilter filter)
+        {
+            _filters.Add((filter ?? throw new Autodesk.Revit.Exceptions.ArgumentNullException("filter")).PassesFilter);
+            return this;
+        }
 
-        private IEnumerable<Element> Results()
+        /// <summary>A fresh list on every call, so a caller may keep or change it.</summary>
+        private List<Element> Results()
         {
             if (_filters.Count == 0)
                 throw new Autodesk.Revit.Exceptions.InvalidOperationException("The collector does not have a filter applied. Extraction or iteration of elements is not permitted without a filter.");
             return _doc.AllElements.Where(e => _filters.All(f => f(e))).ToList();
         }
 
-        public IList<Element> ToElements() => Results().ToList();
+        public IList<Element> ToElements() => Results();
         public ICollection<ElementId> ToElementIds() => Results().Select(e => e.Id).ToList();
-        public int GetElementCount() => Results().Count();
+        public int GetElementCount() => Results().Count;
         public IEnumerator<Element> GetEnumerator() => Results().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }

@@ -162,17 +162,15 @@ namespace Autodesk.Revit.DB
 
     public class FailureMessage : APIObject
     {
-        private readonly FailureDefinitionId _id;
+        private readonly FailureDefinition _definition;
 
         public FailureMessage(FailureDefinitionId id)
         {
-            if (FailureDefinition.Find(id) == null)
-                throw new Autodesk.Revit.Exceptions.ArgumentException("The failure definition id is not registered.", "id");
-            _id = id;
+            _definition = FailureDefinition.Find(id)
+                ?? throw new Autodesk.Revit.Exceptions.ArgumentException("The failure definition id is not registered.", "id");
         }
 
-        public FailureDefinitionId GetFailureDefinitionId() => _id;
-        public FailureSeverity GetSeverity() => FailureDefinition.Find(_id).Severity;
-        public string GetDescriptionText() => FailureDefinition.Find(_id).Description;
+        public FailureSeverity GetSeverity() => _definition.Severity;
+        public string GetDescriptionText() => _definition.Description;
     }
 }
