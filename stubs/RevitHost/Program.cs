@@ -21,6 +21,8 @@ var revit = new RevitApplication();
 var uiApplication = new UIApplication(revit);
 var controlled = new UIControlledApplication(uiApplication);
 Console.WriteLine($"OnStartup: {application.OnStartup(controlled)}");
+// The first push button for each command class, as the ribbon is walked in print order.
+var buttons = new Dictionary<string, PushButton>();
 foreach (string tab in controlled.CreatedRibbonTabs)
 {
     Console.WriteLine($"Tab {tab}");
@@ -31,6 +33,7 @@ foreach (string tab in controlled.CreatedRibbonTabs)
         {
             var button = item as PushButton;
             Console.WriteLine($"    {item.ItemText ?? item.Name}: {button?.ClassName} (availability {button?.AvailabilityClassName})");
+            if (button?.ClassName != null) buttons.TryAdd(button.ClassName, button);
         }
     }
 }
@@ -42,9 +45,7 @@ foreach (string commandName in args)
     Type commandType = AppDomain.CurrentDomain.GetAssemblies()
         .Select(a => a.GetType(commandName)).FirstOrDefault(t => t != null)
         ?? throw new ArgumentException($"No command class {commandName}.");
-    PushButton button = controlled.CreatedRibbonTabs.SelectMany(controlled.GetRibbonPanels)
-        .SelectMany(p => p.GetItems()).OfType<PushButton>().FirstOrDefault(b => b.ClassName == commandName);
-    if (button == null)
+    if (!buttons.TryGetValue(commandName, out PushButton button))
         Console.WriteLine($"{commandName}: no ribbon button (the ribbon needs WPF), so no availability class to ask");
     else if (button.AvailabilityClassName is string availabilityName)
     {
