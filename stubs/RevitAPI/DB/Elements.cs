@@ -14,18 +14,13 @@ namespace Autodesk.Revit.DB
         {
             Document = document;
             BuiltInCategoryId = category;
-            UniqueId = Guid.NewGuid().ToString();
         }
 
         public ElementId Id { get; internal set; } = ElementId.InvalidElementId;
         public Document Document { get; }
-        public string UniqueId { get; }
-        public bool IsValidObject => Document != null && Document.Contains(this);
         internal BuiltInCategory BuiltInCategoryId { get; set; }
         public Category Category => Category.Get(BuiltInCategoryId);
         public virtual string Name { get => _name; set => _name = value ?? ""; }
-        public virtual ElementId LevelId => ElementId.InvalidElementId;
-        public virtual ElementId GetTypeId() => ElementId.InvalidElementId;
 
         public ElementId CreatedPhaseId
         {
@@ -48,13 +43,11 @@ namespace Autodesk.Revit.DB
             return objects == null ? null : new GeometryElement(objects);
         }
 
-        public BoundingBoxXYZ get_BoundingBox(View view) => get_Geometry(new Options())?.GetBoundingBox();
-
         internal virtual IEnumerable<GeometryObject> GeometryObjects() => null;
 
-        internal Parameter AddParameter(BuiltInParameter id, StorageType type, bool readOnly = false)
+        internal Parameter AddParameter(BuiltInParameter id, StorageType type)
         {
-            var p = new Parameter(this, id, type, readOnly);
+            var p = new Parameter(this, type);
             _parameters[id] = p;
             return p;
         }
@@ -73,47 +66,26 @@ namespace Autodesk.Revit.DB
         internal void Modify() => Document.EnsureModifiable();
     }
 
-    public class ElementType : Element
-    {
-        internal ElementType(Document document, BuiltInCategory category) : base(document, category) { }
-    }
-
     public class Parameter : APIObject
     {
         private object _value;
-        internal Parameter(Element element, BuiltInParameter id, StorageType type, bool readOnly)
+        internal Parameter(Element element, StorageType type)
         {
-            Element = element; BuiltInId = id; StorageType = type; _readOnly = readOnly;
+            Element = element; StorageType = type;
             _value = type == StorageType.ElementId ? ElementId.InvalidElementId : null;
         }
 
-        private readonly bool _readOnly;
         public Element Element { get; }
-        internal BuiltInParameter BuiltInId { get; }
-        public ElementId Id => new ElementId(BuiltInId);
         public StorageType StorageType { get; }
-        public override bool IsReadOnly => _readOnly;
-        public bool HasValue => _value != null && !(_value is ElementId e && e == ElementId.InvalidElementId);
 
-        public string AsString() => StorageType == StorageType.String ? (string)_value : null;
         public ElementId AsElementId() => StorageType == StorageType.ElementId ? (ElementId)_value : ElementId.InvalidElementId;
-        public int AsInteger() => StorageType == StorageType.Integer && _value != null ? (int)_value : 0;
-        public double AsDouble() => StorageType == StorageType.Double && _value != null ? (double)_value : 0.0;
-        public string AsValueString() => StorageType switch
-        {
-            StorageType.ElementId => Element.Document.GetElement(AsElementId())?.Name,
-            _ => _value?.ToString(),
-        };
 
         public bool Set(string value) => SetChecked(StorageType.String, value);
         public bool Set(ElementId value) => SetChecked(StorageType.ElementId, value ?? ElementId.InvalidElementId);
-        public bool Set(int value) => SetChecked(StorageType.Integer, value);
-        public bool Set(double value) => SetChecked(StorageType.Double, value);
 
         private bool SetChecked(StorageType type, object value)
         {
             Element.Modify();
-            if (_readOnly) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The parameter is read-only.");
             if (type != StorageType) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The parameter's storage type does not match.");
             _value = value;
             return true;
@@ -121,8 +93,6 @@ namespace Autodesk.Revit.DB
 
         internal void SetValue(object value) => _value = value;
     }
-
-    public enum DirectShapeTargetViewType { Default = 0, Plan = 1 }
 
     public class DirectShape : Element
     {
@@ -153,12 +123,6 @@ namespace Autodesk.Revit.DB
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The shape holds geometry a DirectShape cannot take.", "shape");
             _shape.Clear();
             _shape.AddRange(shape);
-        }
-
-        public void AppendShape(IList<GeometryObject> shape)
-        {
-            Modify();
-            _shape.AddRange(shape ?? throw new Autodesk.Revit.Exceptions.ArgumentNullException("shape"));
         }
 
         public void SetName(string name) { Modify(); Name = name; }
@@ -201,20 +165,10 @@ namespace Autodesk.Revit.DB
 
     public class Level : Element
     {
-        private double _elevation;
-        internal Level(Document doc, double elevation) : base(doc, BuiltInCategory.OST_Levels) { _elevation = elevation; }
+        internal Level(Document doc, double elevation) : base(doc, BuiltInCategory.OST_Levels) { ProjectElevation = elevation; }
 
-        public static Level Create(Document document, double elevation)
-        {
-            if (document == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException("document");
-            int n = document.AllElements.OfType<Level>().Count() + 1;
-            while (document.AllElements.OfType<Level>().Any(l => l.Name == "Level " + n)) n++;
-            return document.AddElement(new Level(document, elevation) { Name = "Level " + n });
-        }
-
-        public double Elevation { get => _elevation; set { Modify(); _elevation = value; } }
         /// <summary>Elevation above the project base point, which sits at the internal origin here.</summary>
-        public double ProjectElevation => _elevation;
+        public double ProjectElevation { get; }
     }
 
     public class Phase : Element
@@ -238,15 +192,13 @@ namespace Autodesk.Revit.DB
 
     public class ReferencePlane : Element
     {
-        internal ReferencePlane(Document doc, XYZ bubbleEnd, XYZ freeEnd, XYZ normal) : base(doc, BuiltInCategory.OST_CLines)
+        internal ReferencePlane(Document doc, XYZ bubbleEnd, XYZ normal) : base(doc, BuiltInCategory.OST_CLines)
         {
-            BubbleEnd = bubbleEnd; FreeEnd = freeEnd; Normal = normal; Name = "Reference Plane";
+            BubbleEnd = bubbleEnd; Normal = normal; Name = "Reference Plane";
         }
 
         public XYZ BubbleEnd { get; }
-        public XYZ FreeEnd { get; }
         public XYZ Normal { get; }
-        public XYZ Direction => (FreeEnd - BubbleEnd).Normalize();
         public Plane GetPlane() => Plane.CreateByNormalAndOrigin(Normal, BubbleEnd);
     }
 
@@ -266,56 +218,38 @@ namespace Autodesk.Revit.DB
 
     public class ModelCurve : CurveElement
     {
-        internal ModelCurve(Document doc, Curve curve, SketchPlane sketchPlane) : base(doc, curve)
+        internal ModelCurve(Document doc, Curve curve) : base(doc, curve)
         {
-            SketchPlane = sketchPlane; Name = "Model Lines"; AddModelParameters();
+            Name = "Model Lines"; AddModelParameters();
         }
-        public SketchPlane SketchPlane { get; }
     }
 
+    /// <summary>The add-in's boundary filter names detail curves; nothing in the stand-in makes one.</summary>
     public class DetailCurve : CurveElement
     {
-        internal DetailCurve(Document doc, Curve curve, ElementId ownerViewId) : base(doc, curve) { OwnerViewId = ownerViewId; Name = "Detail Lines"; }
-        public ElementId OwnerViewId { get; }
+        private DetailCurve(Document doc, Curve curve) : base(doc, curve) { }
     }
 
-    /// <summary>A site property line: its segments are bare curves in its geometry.</summary>
+    /// <summary>The add-in's boundary filter names property lines; nothing in the stand-in makes one.</summary>
     public class PropertyLine : Element
     {
-        private readonly List<Curve> _curves;
-        internal PropertyLine(Document doc, IEnumerable<Curve> curves) : base(doc, BuiltInCategory.OST_SiteProperty)
-        {
-            _curves = curves.ToList(); Name = "Property Line";
-        }
-
-        internal override IEnumerable<GeometryObject> GeometryObjects() => _curves;
+        private PropertyLine(Document doc) : base(doc, BuiltInCategory.OST_SiteProperty) { }
     }
 
+    /// <summary>Nothing draws or reads back overrides in the stand-in, so the settings are checked and not kept.</summary>
     public class OverrideGraphicSettings : APIObject
     {
-        public OverrideGraphicSettings() { }
-        public OverrideGraphicSettings(OverrideGraphicSettings other)
-        {
-            ProjectionLineColor = other.ProjectionLineColor; ProjectionLineWeight = other.ProjectionLineWeight; Transparency = other.Transparency;
-        }
-
-        public Color ProjectionLineColor { get; private set; } = Color.InvalidColorValue;
-        public int ProjectionLineWeight { get; private set; } = -1;
-        public int Transparency { get; private set; }
-
-        public OverrideGraphicSettings SetProjectionLineColor(Color color) { ProjectionLineColor = color; return this; }
+        public OverrideGraphicSettings SetProjectionLineColor(Color color) => this;
         public OverrideGraphicSettings SetProjectionLineWeight(int lineWeight)
         {
             if (lineWeight != -1 && (lineWeight < 1 || lineWeight > 16))
                 throw new Autodesk.Revit.Exceptions.ArgumentOutOfRangeException("The line weight must be 1 to 16, or -1 for no override.", "lineWeight");
-            ProjectionLineWeight = lineWeight; return this;
+            return this;
         }
-        public OverrideGraphicSettings SetSurfaceTransparency(int transparency) { Transparency = transparency; return this; }
     }
 
     public class View : Element
     {
-        private readonly Dictionary<long, OverrideGraphicSettings> _overrides = new();
         internal View(Document doc, string name, ViewType type) : base(doc, BuiltInCategory.OST_Views)
         {
             Name = name; ViewType = type;
@@ -324,26 +258,18 @@ namespace Autodesk.Revit.DB
 
         public ViewType ViewType { get; }
         public bool IsTemplate { get; internal set; }
-        public ViewDetailLevel DetailLevel { get; set; } = ViewDetailLevel.Coarse;
-        public string Title => Name;
 
         public void SetElementOverrides(ElementId elementId, OverrideGraphicSettings overrideGraphicSettings)
         {
             Modify();
             if (Document.GetElement(elementId) == null)
                 throw new Autodesk.Revit.Exceptions.ArgumentException("The element does not exist in the document.", "elementId");
-            _overrides[elementId.Value] = new OverrideGraphicSettings(overrideGraphicSettings);
         }
-
-        public OverrideGraphicSettings GetElementOverrides(ElementId elementId) =>
-            _overrides.TryGetValue(elementId.Value, out var o) ? new OverrideGraphicSettings(o) : new OverrideGraphicSettings();
     }
 
     public class ViewPlan : View
     {
-        internal ViewPlan(Document doc, string name, ElementId levelId) : base(doc, name, ViewType.FloorPlan) { GenLevelId = levelId; }
-        internal ElementId GenLevelId { get; }
-        public Level GenLevel => Document.GetElement(GenLevelId) as Level;
+        internal ViewPlan(Document doc, string name) : base(doc, name, ViewType.FloorPlan) { }
     }
 
     public class View3D : View
@@ -357,22 +283,20 @@ namespace Autodesk.Revit.DB
         /// <summary>How far the flat bottom lies below the lowest point, in feet.</summary>
         internal const double Thickness = 1.0;
         private readonly Solid _solid;
-        private readonly ElementId _typeId, _levelId;
 
-        private Toposolid(Document doc, Solid solid, ElementId typeId, ElementId levelId) : base(doc, BuiltInCategory.OST_Toposolid)
+        private Toposolid(Document doc, Solid solid) : base(doc, BuiltInCategory.OST_Toposolid)
         {
-            _solid = solid; _typeId = typeId; _levelId = levelId; Name = "Toposolid"; AddModelParameters();
+            _solid = solid; Name = "Toposolid"; AddModelParameters();
         }
 
+        /// <summary>Nothing reads a toposolid's type or level back, so neither is kept.</summary>
         public static Toposolid Create(Document document, IList<XYZ> points, ElementId topoTypeId, ElementId levelId)
         {
             if (document == null || points == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException(document == null ? "document" : "points");
             var solid = TerrainMesh.Build(points, Thickness);
-            return document.AddElement(new Toposolid(document, solid, topoTypeId ?? ElementId.InvalidElementId, levelId ?? ElementId.InvalidElementId));
+            return document.AddElement(new Toposolid(document, solid));
         }
 
-        public override ElementId GetTypeId() => _typeId;
-        public override ElementId LevelId => _levelId;
         internal override IEnumerable<GeometryObject> GeometryObjects() => new GeometryObject[] { _solid };
     }
 

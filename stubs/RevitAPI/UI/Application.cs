@@ -31,14 +31,10 @@ namespace Autodesk.Revit.UI
         /// <summary>Stand-in only: Revit builds this when it runs a command; a host builds it and sets Application.</summary>
         public ExternalCommandData() { }
         public UIApplication Application { get; set; }
-        public IDictionary<string, string> JournalData { get; set; } = new Dictionary<string, string>();
-        public View View { get; set; }
     }
 
     public class UIApplication : APIObject
     {
-        private UIDocument _active;
-
         public UIApplication(Application application)
         {
             Application = application ?? throw new Autodesk.Revit.Exceptions.ArgumentNullException("application");
@@ -47,36 +43,24 @@ namespace Autodesk.Revit.UI
 
         public Application Application { get; }
 
-        /// <summary>
-        /// The document in front. Stand-in: unless a host set one, the newest open project of Application.
-        /// The setter exists only in the stand-in (Revit activates a document through its UI).
-        /// </summary>
+        /// <summary>The document in front. Stand-in: the newest open document of Application.</summary>
         public UIDocument ActiveUIDocument
         {
             get
             {
-                if (_active != null && _active.Document.IsValidObject) return _active;
                 var doc = Application.LatestDocument;
                 return doc == null ? null : new UIDocument(doc);
             }
-            set => _active = value;
         }
 
         public IntPtr MainWindowHandle => IntPtr.Zero;
 
-        public event EventHandler<IdlingEventArgs> Idling
-        {
-            add => Application.IdlingHandlers += value;
-            remove => Application.IdlingHandlers -= value;
-        }
-
-        /// <summary>Stand-in only: runs one idle pass, calling every Idling handler with this UIApplication as sender.</summary>
-        public void RaiseIdling() => Application.IdlingHandlers?.Invoke(this, new IdlingEventArgs());
+        /// <summary>The stand-in has no idle loop, so the event never fires and keeps no handlers.</summary>
+        public event EventHandler<IdlingEventArgs> Idling { add { } remove { } }
     }
 
     public class UIControlledApplication
     {
-        private readonly UIApplication _uiApp;
         private readonly List<string> _tabs = new();
         private readonly Dictionary<string, List<RibbonPanel>> _panels = new();
         internal const string AddInsTab = "Add-Ins";
@@ -84,18 +68,15 @@ namespace Autodesk.Revit.UI
         /// <summary>Stand-in only: Revit hands this to IExternalApplication.OnStartup; a host builds it over its UIApplication.</summary>
         public UIControlledApplication(UIApplication application)
         {
-            _uiApp = application ?? throw new Autodesk.Revit.Exceptions.ArgumentNullException("application");
+            if (application == null) throw new Autodesk.Revit.Exceptions.ArgumentNullException("application");
             ControlledApplication = new ControlledApplication(application.Application);
             _panels[AddInsTab] = new List<RibbonPanel>();
         }
 
         public ControlledApplication ControlledApplication { get; }
 
-        public event EventHandler<IdlingEventArgs> Idling
-        {
-            add => _uiApp.Application.IdlingHandlers += value;
-            remove => _uiApp.Application.IdlingHandlers -= value;
-        }
+        /// <summary>The stand-in has no idle loop, so the event never fires and keeps no handlers.</summary>
+        public event EventHandler<IdlingEventArgs> Idling { add { } remove { } }
 
         /// <summary>Stand-in only: the custom tabs created so far, in creation order.</summary>
         public IReadOnlyList<string> CreatedRibbonTabs => _tabs.AsReadOnly();
@@ -110,8 +91,6 @@ namespace Autodesk.Revit.UI
             _panels[tabName] = new List<RibbonPanel>();
         }
 
-        public RibbonPanel CreateRibbonPanel(string panelName) => CreateRibbonPanel(AddInsTab, panelName);
-
         public RibbonPanel CreateRibbonPanel(string tabName, string panelName)
         {
             if (string.IsNullOrWhiteSpace(panelName)) throw new Autodesk.Revit.Exceptions.ArgumentException("The panel name is empty.", "panelName");
@@ -123,7 +102,6 @@ namespace Autodesk.Revit.UI
             return panel;
         }
 
-        public List<RibbonPanel> GetRibbonPanels() => PanelsOf(AddInsTab).ToList();
         public List<RibbonPanel> GetRibbonPanels(string tabName) => PanelsOf(tabName).ToList();
 
         private List<RibbonPanel> PanelsOf(string tabName)
@@ -144,27 +122,10 @@ namespace Autodesk.Revit.UI
 
         public Document Document { get; }
         public Autodesk.Revit.UI.Selection.Selection Selection { get; }
-
-        public View ActiveView
-        {
-            get => Document.ActiveView;
-            set
-            {
-                if (value == null || !ReferenceEquals(value.Document, Document))
-                    throw new Autodesk.Revit.Exceptions.ArgumentException("The view does not belong to this document.", "value");
-                Document.ActiveView = value;
-            }
-        }
-
-        public void RefreshActiveView() { }
     }
 }
 
 namespace Autodesk.Revit.UI.Events
 {
-    public class IdlingEventArgs : Autodesk.Revit.DB.Events.RevitAPIEventArgs
-    {
-        internal IdlingEventArgs() { }
-        public void SetRaiseWithoutDelay() { }
-    }
+    public class IdlingEventArgs : EventArgs { }
 }
