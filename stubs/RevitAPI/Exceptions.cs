@@ -5,7 +5,6 @@ namespace Autodesk.Revit.Exceptions
     {
         public ApplicationException() { }
         public ApplicationException(string message) : base(message) { }
-        public ApplicationException(string message, System.Exception inner) : base(message, inner) { }
     }
 
     public class ArgumentException : ApplicationException
@@ -39,14 +38,8 @@ namespace Autodesk.Revit.Exceptions
             : base("Attempt to modify the model outside of transaction.") { }
     }
 
-    public class InvalidObjectException : InvalidOperationException
-    {
-        public InvalidObjectException(string message) : base(message) { }
-    }
-
     public class OperationCanceledException : ApplicationException
     {
         public OperationCanceledException() : base("The user aborted the pick operation.") { }
-        public OperationCanceledException(string message) : base(message) { }
     }
 }
