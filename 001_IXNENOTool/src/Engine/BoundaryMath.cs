@@ -255,6 +255,9 @@ internal static class BoundaryMath
             // The move is measured from the drawn corner, not from the redrawn ends.
             if (Math.Sqrt((cx - px) * (cx - px) + (cy - py) * (cy - py)) > maxMoveFt)
             {
+                // Both redrawn ends go back to the drawn corner, so the lines still meet there.
+                result.Ends[i][2] = px; result.Ends[i][3] = py;
+                result.Ends[j][0] = segs[j].X0; result.Ends[j][1] = segs[j].Y0;
                 result.SkippedCorners++;
                 continue;
             }

@@ -46,4 +46,20 @@ public class BoundaryTests
         Assert.Equal(5, report.MaxMoveMm, 6);
         Assert.Empty(report.NearMisses);
     }
+
+    // A long, nearly square corner whose new meeting point lies 0.15 ft from the drawn corner, past
+    // the 0.1 ft move limit: the corner is left as drawn, so the two lines still meet.
+    [Fact]
+    public void ACornerTooFarToMoveIsLeftAsDrawn()
+    {
+        var result = BoundaryMath.Clean(new[]
+        {
+            new BoundaryMath.Seg(-200, 0, 100, 0, true),
+            new BoundaryMath.Seg(100, 0, 100.3, 200, true),
+        }, false);
+
+        Assert.Equal((1, 0), (result.SkippedCorners, result.MovedCorners));
+        Assert.Equal((100.0, 0.0), (result.Ends[0][2], result.Ends[0][3]));
+        Assert.Equal((100.0, 0.0), (result.Ends[1][0], result.Ends[1][1]));
+    }
 }
