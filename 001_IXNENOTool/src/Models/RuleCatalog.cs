@@ -168,9 +168,10 @@ namespace IXNENO.Tool.Models
             public double rise { get; set; }
             public double angle2 { get; set; }
             /// <summary>
-            /// Only read in FromJson. ToDto never sets it, so written files carry 0 because the
-            /// offset is already folded into the rows.
+            /// ToDto sets it only from a profile that keeps its offset after folding (a first
+            /// Slope); a 0 is left out of written files, as the offset is folded into the rows.
             /// </summary>
+            [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingDefault)]
             public double offset_from_line { get; set; }
             /// <summary>
             /// The pack a single rule file belongs to. ToPackJson clears it, and ReadRuleFile
@@ -217,6 +218,7 @@ namespace IXNENO.Tool.Models
                 // Saved with the offset folded in, so the file reads as it is drawn
                 var p = def.Steps.Clone();
                 p.FoldOffset();
+                dto.offset_from_line = p.Offset;
                 // Kind.ToString writes the enum name, such as "Step" or "Repeat", which FromJson
                 // reads back with a case-insensitive Enum.TryParse.
                 dto.steps = p.Rows.Select(r => new StepDto { type = r.Kind.ToString(), height = r.Height, value = r.Value }).ToList();
@@ -284,7 +286,7 @@ namespace IXNENO.Tool.Models
                     }
                     def.Steps = new StepProfile(rows, dto.offset_from_line);
                     // Folding here mirrors ToDto, which writes folded rows, so a save followed by
-                    // a load gives the same rows with offset 0.
+                    // a load gives the same rows and offset.
                     def.Steps.FoldOffset();      // the steps are measured from the setback line
                     if (!def.Steps.Validate(out error)) return null;
                 }

@@ -357,7 +357,9 @@ namespace IXNENO.Tool.Models
             return result;
         }
 
-        /// <summary>Adds the offset to every Step and Slope row, then clears it.</summary>
+        /// <summary>Adds the offset to every Step and Slope row, then clears it. A profile
+        /// whose first row is a Slope keeps its offset: that slope starts at the bare offset,
+        /// which no row can carry.</summary>
         public void FoldOffset()
         {
             // A near-zero offset is simply reset, leaving the rows untouched.
@@ -366,6 +368,7 @@ namespace IXNENO.Tool.Models
                 Offset = 0;
                 return;
             }
+            if (Rows.Count > 0 && Rows[0].Kind == StepKind.Slope) return;
 
             foreach (var r in Rows)
             {

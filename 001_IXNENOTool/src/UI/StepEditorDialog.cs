@@ -87,6 +87,7 @@ public partial class StepEditorDialog : Window
     public static readonly string[] Kinds = { "Step", "Slope", "Repeat" };
 
     private readonly double _maxHeight;            // the room's height, or 12 m when we don't know it
+    private readonly double _offset;               // what folding leaves: a first Slope's setback
     private readonly ObservableCollection<StepRowVm> _rows = new ObservableCollection<StepRowVm>();
     private bool _loading;
     private readonly string _ruleName;
@@ -103,6 +104,7 @@ public partial class StepEditorDialog : Window
 
         StepProfile profile = start.Clone();
         profile.FoldOffset();                     // the table never shows a row-0 offset
+        _offset = profile.Offset;
 
         _loading = true;                          // don't redraw on every row while filling in
         // Rows are added while _loading is true, so their handlers skip Refresh, and the
@@ -131,7 +133,7 @@ public partial class StepEditorDialog : Window
     /// <summary>Reads the table and checks it. Returns false with a reason if it isn't valid.</summary>
     private bool TryBuild(out StepProfile Profile, out string Error)
     {
-        Profile = new StepProfile();
+        Profile = new StepProfile(null, _offset);
         Error = null;
 
         // Rows are read in table order, and the first row whose height or value doesn't parse

@@ -60,14 +60,16 @@ public sealed class StepProfileTests
         => Assert.Equal(expected, Pts(Profile(rows, offset).Outline(zTop)));
 
     // Folding adds the offset to Step and Slope values (a Repeat adds to where it has reached),
-    // so the outline does not move.
-    [Fact]
-    public void FoldOffsetKeepsTheOutline()
+    // so the outline does not move; a first Slope starts at the bare offset, so it keeps it.
+    [Theory]
+    [InlineData("S1:1 L3:2 R1:0.5", 0.0, "S1:1.5 L3:2.5 R1:0.5")]
+    [InlineData("L4:2 S6:2", 0.5, "L4:2 S6:2")]
+    public void FoldOffsetKeepsTheOutline(string rows, double offset, string folded)
     {
-        var p = Profile("S1:1 L3:2 R1:0.5", 0.5);
+        var p = Profile(rows, 0.5);
         var before = Pts(p.Outline(6));
         p.FoldOffset();
-        Assert.Equal((0.0, "S1:1.5 L3:2.5 R1:0.5"), (p.Offset, Spec(p)));
+        Assert.Equal((offset, folded), (p.Offset, Spec(p)));
         Assert.Equal(before, Pts(p.Outline(6)));
     }
 
