@@ -543,8 +543,11 @@ namespace IXNENO.Tool.Models
                     if (exists && !replaceExisting) { s.Skipped.Add(def.Name + ": already in your list"); continue; }
 
                     // Each imported rule becomes its own "<name>.json", so the rules of a pack are
-                    // stored as separate files that keep the pack name in their "pack" field.
-                    if (!SaveUser(def, out var err, out _, folder)) { s.Skipped.Add(def.Name + ": " + err); continue; }
+                    // stored as separate files that keep the pack name in their "pack" field. A
+                    // replaced rule that lived in another file (a pack, another name) leaves it.
+                    var oldFile = _user.FirstOrDefault(u => u.Name == def.Name)?.FilePath;
+                    if (!SaveUser(def, out var err, out var newFile, folder)) { s.Skipped.Add(def.Name + ": " + err); continue; }
+                    if (oldFile != null && !string.Equals(Path.GetFullPath(oldFile), Path.GetFullPath(newFile), StringComparison.OrdinalIgnoreCase)) DeleteUser(def.Name, out _, folder);
                     (exists ? s.Replaced : s.Added).Add(def.Name);
                 }
             }
@@ -577,13 +580,16 @@ namespace IXNENO.Tool.Models
                 if (!File.Exists(file)) { error = "The file of this rule was not found."; return false; }
 
                 var rf = ReadRuleFile(file);
-                // A pack that still holds other rules is rewritten without this rule, keeping its
-                // name and description; a single rule file, or a pack holding only this rule, is
-                // deleted.
-                if (rf.IsPack && rf.Rules.Count > 1)
+                // A pack that still holds other rules, refused ones included, is rewritten without
+                // this rule, keeping its name and description; a single rule file, or a pack
+                // holding only this rule, is deleted.
+                if (rf.IsPack && rf.Rules.Count + rf.Problems.Count > 1)
                 {
-                    //A pack holds several rules — remove this one and keep the rest of the pack
-                    File.WriteAllText(file, ToPackJson(rf.PackName, rf.Description, rf.Rules.Where(r => r.Name != name)));
+                    //A pack holds several rules — remove this one and keep the rest of the pack as written
+                    var pack = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(file));
+                    var rules = pack["rules"].AsArray();
+                    foreach (var r in rules.Where(r => FromJson(r?.ToJsonString(), out _)?.Name == name).ToList()) rules.Remove(r);
+                    File.WriteAllText(file, pack.ToJsonString(Json));
                 }
                 else File.Delete(file);
                 // Reloads so the deleted rule leaves the in-memory list as well.

@@ -23,20 +23,23 @@ public sealed class RuleCatalogTests : UserRulesScope
     string Outside(string file) => Path.Combine(Root, file);
 
     // Job: a sloping and a stepped rule saved in the folder load back as they were; the stepped
-    // rule's 0.5 m setback comes back folded into its Step row.
+    // rule's 0.5 m setback comes back folded into its Step row, and one starting with a Slope keeps it.
     [Fact]
     public void SavedRulesLoadBack()
     {
         Assert.True(RuleCatalog.SaveUser(Sloping("Site slope"), out var e1, out var path, Dir), e1);
         Assert.True(RuleCatalog.SaveUser(Stepped("Site steps", offset: 0.5), out var e2, out _, Dir), e2);
+        Assert.True(RuleCatalog.SaveUser(Stepped("Site ramp", "L4:2 S6:2", 0.5), out var e3, out _, Dir), e3);
         RuleCatalog.LoadUser(Dir);
 
-        Assert.Equal(new[] { "Site slope", "Site steps" }, RuleCatalog.UserRules.Select(r => r.Name));
+        Assert.Equal(new[] { "Site ramp", "Site slope", "Site steps" }, RuleCatalog.UserRules.Select(r => r.Name));
         var slope = RuleCatalog.Find("Site slope");
         Assert.Equal((3.0, 1.0, 40.0, 2.0, 30.0, path),
             (slope.Numbers.Vertical, slope.Numbers.Offset, slope.Numbers.Angle, slope.Numbers.Rise, slope.Numbers.Angle2, slope.FilePath));
         var steps = RuleCatalog.Find("Site steps").Steps;
         Assert.Equal((0.0, "S4:1.5 R2:0.5"), (steps.Offset, Spec(steps)));
+        var ramp = RuleCatalog.Find("Site ramp").Steps;
+        Assert.Equal((0.5, "L4:2 S6:2"), (ramp.Offset, Spec(ramp)));
     }
 
     // A rule file and a pack exported anywhere import into the folder; pack rules keep the pack's name.
@@ -69,13 +72,16 @@ public sealed class RuleCatalogTests : UserRulesScope
         Assert.False(File.Exists(Outside("p.hirbpack")));
     }
 
-    // A name already in the list is replaced only when asked; otherwise it is kept and reported.
+    // A name already in the list is replaced only when asked, even where it lives in a pack (whose
+    // other rules stay); otherwise it is kept and reported.
     [Theory]
-    [InlineData(true, 5.0)]
-    [InlineData(false, 3.0)]
-    public void ImportReplacesOrKeepsClashingNames(bool replace, double expectedVertical)
+    [InlineData(true, 5.0, false)]
+    [InlineData(true, 5.0, true)]
+    [InlineData(false, 3.0, false)]
+    public void ImportReplacesOrKeepsClashingNames(bool replace, double expectedVertical, bool inPack)
     {
-        RuleCatalog.SaveUser(Sloping("Mine", 3), out _, out _, Dir);
+        if (inPack) Write("a.hirbpack", RuleCatalog.ToPackJson("Old", null, new[] { Sloping("Mine", 3), Sloping("Kept") }));
+        else RuleCatalog.SaveUser(Sloping("Mine", 3), out _, out _, Dir);
         RuleCatalog.LoadUser(Dir);
         RuleCatalog.SavePackFile(Outside("p.hirbpack"), "P", null, new[] { Sloping("Mine", 5), Sloping("New") }, out _);
         var files = new[] { RuleCatalog.ReadRuleFile(Outside("p.hirbpack")) };
@@ -87,6 +93,8 @@ public sealed class RuleCatalogTests : UserRulesScope
         Assert.Equal(replace ? new[] { "Mine" } : new string[0], summary.Replaced);
         Assert.Equal(replace ? new string[0] : new[] { "Mine: already in your list" }, summary.Skipped);
         Assert.Equal(expectedVertical, RuleCatalog.Find("Mine").Numbers.Vertical);
+        Assert.Single(RuleCatalog.UserRules, r => r.Name == "Mine");
+        Assert.Equal(inPack, RuleCatalog.Find("Kept") != null);
     }
 
     // Each bad file or rule is reported on its own; the good rule beside them still comes in.
@@ -140,6 +148,20 @@ public sealed class RuleCatalogTests : UserRulesScope
         Assert.True(RuleCatalog.DeleteUser("B", out var e3, Dir), e3);
         Assert.False(File.Exists(pack));
         Assert.Empty(RuleCatalog.UserRules);
+    }
+
+    // Rules of a pack that were refused on loading stay in it, whichever rule is deleted.
+    [Fact]
+    public void DeleteKeepsThePacksRefusedRules()
+    {
+        var pack = Write("p.hirbpack", """{ "name": "P", "rules": [ { "name": "A" }, { "name": "Steep", "angle": 95 }, { "name": "B" } ] }""");
+        RuleCatalog.LoadUser(Dir);
+        string Left() { var f = RuleCatalog.ReadRuleFile(pack); return string.Join(",", f.Rules.Select(r => r.Name).Concat(f.Problems)); }
+
+        Assert.True(RuleCatalog.DeleteUser("A", out var e1, Dir), e1);
+        Assert.Equal("B,rule 1: angles must be between 0 and 90", Left());
+        Assert.True(RuleCatalog.DeleteUser("B", out var e2, Dir), e2);
+        Assert.Equal("rule 1: angles must be between 0 and 90", Left());
     }
 
     [Theory]
