@@ -113,7 +113,7 @@ internal static class SolidTools
             else if (obj is GeometryInstance gi)
             {
                 foreach (GeometryObject go in gi.GetInstanceGeometry())
-                    if (go is Solid s2 && s2.Volume > bestVol) { bestVol = s2.Volume; best = s2; }
+                    if (go is Solid s2 && s2.Volume > 0 && s2.Volume > bestVol) { bestVol = s2.Volume; best = s2; }
             }
         }
         return best;
@@ -266,7 +266,7 @@ internal static class SolidTools
                     found = true;
                 }
             }
-            catch (Exception) { }
+            catch (Exception ex) { Log.Warn($"IXNENO: terrain height probe failed at ({x:0.###}, {y:0.###}) ft. {ex.Message}"); }
         }
         return found;
     }

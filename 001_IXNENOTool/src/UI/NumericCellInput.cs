@@ -8,6 +8,7 @@ using System;
 using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using System.Windows.Media;
 
 namespace IXNENO.Tool.UI
@@ -44,13 +45,19 @@ namespace IXNENO.Tool.UI
                 if (!(e.OriginalSource is TextBox box) || !IsNumericCell(box)) return;
                 if (!IsAcceptable(Prospective(box, e.Text))) e.Handled = true;
             };
+            // A text box takes the space bar without raising PreviewTextInput, so it is refused here.
+            grid.PreviewKeyDown += (s, e) =>
+            {
+                if (e.Key == Key.Space && e.OriginalSource is TextBox box && IsNumericCell(box)) e.Handled = true;
+            };
             DataObject.AddPastingHandler(grid, (s, e) =>
             {
                 if (!(e.OriginalSource is TextBox box) || !IsNumericCell(box)) return;
                 var pasted = e.DataObject.GetData(DataFormats.UnicodeText) as string;
                 // Data with no Unicode text yields null and cancels the paste. The check is made
-                // on the trimmed pasted text.
+                // on the trimmed pasted text, and that trimmed text is what is pasted.
                 if (pasted == null || !IsAcceptable(Prospective(box, pasted.Trim()))) e.CancelCommand();
+                else e.DataObject = new DataObject(DataFormats.UnicodeText, pasted.Trim());
             });
         }
 
@@ -65,10 +72,12 @@ namespace IXNENO.Tool.UI
                 {
                     if (!IsAcceptable(Prospective(box, e.Text))) e.Handled = true;
                 };
+                box.PreviewKeyDown += (s, e) => { if (e.Key == Key.Space) e.Handled = true; };
                 DataObject.AddPastingHandler(box, (s, e) =>
                 {
                     var pasted = e.DataObject.GetData(DataFormats.UnicodeText) as string;
                     if (pasted == null || !IsAcceptable(Prospective(box, pasted.Trim()))) e.CancelCommand();
+                    else e.DataObject = new DataObject(DataFormats.UnicodeText, pasted.Trim());
                 });
             }
         }

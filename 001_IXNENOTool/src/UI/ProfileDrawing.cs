@@ -282,6 +282,6 @@ internal static class ProfileDrawing
         Label(canvas, "max height " + M(zTop) + " m", X(dMax) - 46, Y(zTop) - 9, Grey, null);
         Label(canvas, "inside the site →", X(dMax) - 52, Y(0) + 56, Grey, null);
         if (widthStretched) Label(canvas, "width stretched to fit", 64, H - 9, Grey, null, 9);
-        if (!string.IsNullOrEmpty(note)) Label(canvas, note, 64, H - 9, Grey, null, 9);
+        if (!string.IsNullOrEmpty(note)) Label(canvas, note, 64, widthStretched ? H - 21 : H - 9, Grey, null, 9);
     }
 }
