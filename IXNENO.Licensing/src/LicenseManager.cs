@@ -9,7 +9,7 @@ using IXNENO.Licensing.Providers;
 namespace IXNENO.Licensing;
 
 /// <summary>
-/// App-wide licensing entry point. The app START-UP block calls
+/// App-wide licensing entry point. The app's OnStartup calls
 /// <see cref="Initialize"/> once with its version, then every tool
 /// window reads <see cref="Current"/>.
 ///
