@@ -42,12 +42,12 @@ namespace IXNENO.Tool.UI
 
             foreach (var r in list)
             {
-                // Only the exact instance passed as current starts ticked; the casts to object
-                // make this a reference comparison.
+                // Only the exact instance passed as current starts ticked; RuleDef does not
+                // overload ==, so this is a reference comparison.
                 var cb = new CheckBox
                 {
                     Content = r.Name + (r.Stepped ? "   (stepped)" : ""),
-                    IsChecked = ((object)r == (object)current),
+                    IsChecked = (r == current),
                     Margin = new System.Windows.Thickness(0, 2, 0, 2)
                 };
                 pnl_rules.Children.Add(cb);
