@@ -36,7 +36,7 @@ internal static class ProfileDrawing
     /// Formats with up to two decimals in invariant culture, so 3 gives "3", 2.5 gives "2.5" and
     /// 1.456 gives "1.46".
     /// </summary>
-    private static string M(double v) => v.ToString("0.##", CultureInfo.InvariantCulture);
+    private static string Format(double v) => v.ToString("0.##", CultureInfo.InvariantCulture);
 
     private static Line Ln(double x1, double y1, double x2, double y2, Brush b, double t = 1, DoubleCollection dash = null)
     {
@@ -97,8 +97,8 @@ internal static class ProfileDrawing
 
         // Points are used in the order given, and the body, the polyline and the segment pairs all
         // rely on that order.
-        var sorted = line.ToList();
-        var rule = sorted.ToList();
+        var points = line.ToList();
+        var rule = points.ToList();
         // When the last two points both sit at zTop, the copy used for levels and stops drops the
         // final one, so the flat end at maximum height adds no extra distance stop.
         if (rule.Count >= 3)
@@ -111,8 +111,8 @@ internal static class ProfileDrawing
         // True when any pair of consecutive points rises in both distance and height; stretching
         // is then refused, so the drawn slopes keep the angles that are written on them.
         bool stepped = false;
-        for (int i = 0; i + 1 < sorted.Count; i++)
-            if (sorted[i + 1].D - sorted[i].D > Eps && sorted[i + 1].Z - sorted[i].Z > Eps)
+        for (int i = 0; i + 1 < points.Count; i++)
+            if (points[i + 1].D - points[i].D > Eps && points[i + 1].Z - points[i].Z > Eps)
             {
                 stepped = true;
                 break;
@@ -120,7 +120,7 @@ internal static class ProfileDrawing
 
         // Example: a furthest distance of 10 gives dMax 11.3 and back max(1.356, 0.4), so the view
         // starts 1.356 before the line at 0.
-        double dMax = Math.Max(sorted.Max(p => p.D), 1) * 1.1 + 0.3;
+        double dMax = Math.Max(points.Max(p => p.D), 1) * 1.1 + 0.3;
         double back = Math.Max(dMax * 0.12, 0.4);
         double dMin = -back;
         // Reserves 112 px on the left for the height axis and its labels, 14 px on the right, 30
@@ -158,10 +158,10 @@ internal static class ProfileDrawing
         canvas.Children.Add(Ln(X(dMin), Y(0), X(dMax), Y(0), Dark, 2.5));
 
         var body = new System.Windows.Shapes.Polygon { Fill = fill };
-        foreach (var p in sorted) body.Points.Add(new Point(X(p.D), Y(p.Z)));
+        foreach (var p in points) body.Points.Add(new Point(X(p.D), Y(p.Z)));
         // Closes the body along the last height to the right edge, then down to ground; the
         // polygon closes itself back to the first point.
-        body.Points.Add(new Point(X(dMax), Y(sorted[sorted.Count - 1].Z)));
+        body.Points.Add(new Point(X(dMax), Y(points[points.Count - 1].Z)));
         body.Points.Add(new Point(X(dMax), Y(0)));
         canvas.Children.Add(body);
 
@@ -174,9 +174,9 @@ internal static class ProfileDrawing
         // Only rising segments at least 20 px long on screen get an angle. The pitch comes from
         // the real du and dv, so stretching never changes it.
         var segs = new List<(ProfilePoint a, ProfilePoint b, double pitch, double len)>();
-        for (int i = 0; i + 1 < sorted.Count; i++)
+        for (int i = 0; i + 1 < points.Count; i++)
         {
-            var a = sorted[i]; var b = sorted[i + 1];
+            var a = points[i]; var b = points[i + 1];
             double du = b.D - a.D, dv = b.Z - a.Z;
             if (du <= Eps || dv <= Eps) continue;
             double sl = Math.Sqrt(Math.Pow(du * sx, 2) + Math.Pow(dv * scale, 2));
@@ -218,7 +218,7 @@ internal static class ProfileDrawing
         Label(canvas, "line you drew", X(0), Y(zTop) - 15, Dark, null, 10, bold: true);
 
         var lineStrong = new Polyline { Stroke = strong, StrokeThickness = 3, StrokeLineJoin = PenLineJoin.Miter };
-        foreach (var p in sorted) lineStrong.Points.Add(new Point(X(p.D), Y(p.Z)));
+        foreach (var p in points) lineStrong.Points.Add(new Point(X(p.D), Y(p.Z)));
         canvas.Children.Add(lineStrong);
 
         if (levels.Count > 1)
@@ -231,12 +231,12 @@ internal static class ProfileDrawing
         // lose any overlap.
         Label(canvas, "0", 22, Y(0), Grey, placed);
         foreach (double z in levels.Skip(1))
-            Label(canvas, M(z) + " m", xMteReserve - 28, Y(z), Grey, placed);
+            Label(canvas, Format(z) + " m", xMteReserve - 28, Y(z), Grey, placed);
 
         for (int i = 0; i + 1 < levels.Count; i++)
         {
             double above = levels[i + 1], below = levels[i];
-            string t = M(above - below) + " m";
+            string t = Format(above - below) + " m";
             // A step is left unlabelled when its span is under the bold text width plus 8 px.
             if ((above - below) * scale < TextWidth(t, 10, true) + 8) continue;
             Label(canvas, t, xt - 12, (Y(below) + Y(above)) / 2, Dark, placed, 10, bold: true, rotate: true);
@@ -251,7 +251,7 @@ internal static class ProfileDrawing
             foreach (double d in ds) canvas.Children.Add(Tick(X(d), tick));
             for (int i = 0; i + 1 < ds.Count; i++)
             {
-                string t = M(ds[i + 1] - ds[i]) + " m";
+                string t = Format(ds[i + 1] - ds[i]) + " m";
                 if ((ds[i + 1] - ds[i]) * sx < TextWidth(t, 10, true) + 8) continue;
                 Label(canvas, t, (X(ds[i]) + X(ds[i + 1])) / 2, tick - 9, Dark, placed, 10, bold: true);
             }
@@ -271,7 +271,7 @@ internal static class ProfileDrawing
             }
             canvas.Children.Add(arc);
             double mid = Math.Min(s.pitch / 2, 30) * Math.PI / 180;
-            var t = M(Math.Round(s.pitch, 2)) + "°";
+            var t = Format(Math.Round(s.pitch, 2)) + "°";
             double tw = TextWidth(t, 10, true);
             // The text sits outside the arc at half the pitch (at most 30°), shifted right by half
             // its width so it starts beside the arc.
@@ -279,7 +279,7 @@ internal static class ProfileDrawing
         }
 
         // The closing labels pass no list, so they are always drawn and reserve nothing.
-        Label(canvas, "max height " + M(zTop) + " m", X(dMax) - 46, Y(zTop) - 9, Grey, null);
+        Label(canvas, "max height " + Format(zTop) + " m", X(dMax) - 46, Y(zTop) - 9, Grey, null);
         Label(canvas, "inside the site →", X(dMax) - 52, Y(0) + 56, Grey, null);
         if (widthStretched) Label(canvas, "width stretched to fit", 64, H - 9, Grey, null, 9);
         if (!string.IsNullOrEmpty(note)) Label(canvas, note, 64, widthStretched ? H - 21 : H - 9, Grey, null, 9);

@@ -65,7 +65,7 @@ public partial class SlopeEditorDialog : Window
     /// At most two decimals with a dot, whatever the culture: 2.345 becomes "2.35" and 3.0 becomes
     /// "3".
     /// </summary>
-    private static string F(double v)
+    private static string Format(double v)
     {
         return v.ToString("0.##", CultureInfo.InvariantCulture);
     }
@@ -86,11 +86,11 @@ public partial class SlopeEditorDialog : Window
             : "Sloping rule";
 
         _loading = true;
-        txt_vertical.Text = F(start.Vertical);
-        txt_offset.Text = F(start.Offset);
-        txt_angle.Text = F(start.Angle);
-        txt_rise.Text = F(start.Rise);
-        txt_angle2.Text = F(start.Angle2);
+        txt_vertical.Text = Format(start.Vertical);
+        txt_offset.Text = Format(start.Offset);
+        txt_angle.Text = Format(start.Angle);
+        txt_rise.Text = Format(start.Rise);
+        txt_angle2.Text = Format(start.Angle2);
         _loading = false;
 
         // Select the number on click-in, so typing replaces it (tabbing in already did)
