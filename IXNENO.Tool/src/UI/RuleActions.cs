@@ -130,7 +130,7 @@ internal static class RuleActions
         if (dlg.ShowDialog(owner) != true) return;
         // Unnamed rules get a generic name only after a file is chosen, and the name is set on the
         // rule objects themselves.
-        foreach (var r in pick.Chosen) if (r.Name == null) r.Name = NameOf(r);
+        foreach (var r in pick.Chosen) if (r.Name == null) r.Name = DefaultName(r);
         if (!RuleCatalog.SavePackFile(dlg.FileName, pick.PackName, null, pick.Chosen, out string msg))
         {
             Dialogs.Warn(owner, msg, Title); return;
@@ -139,7 +139,7 @@ internal static class RuleActions
         Dialogs.Info(owner, $"Pack \"{pick.PackName}\" saved with {pick.Chosen.Count} rule(s).\n\n{dlg.FileName}\n\nOthers load it with Import rules.", Title);
     }
 
-    private static string NameOf(RuleDef r) => r.Stepped ? "Stepped rule" : "Sloping rule";
+    private static string DefaultName(RuleDef r) => r.Stepped ? "Stepped rule" : "Sloping rule";
 
     /// <summary>
     /// Deletes the saved rule the user has; the confirm names how many rows use it. Returns true when
