@@ -142,7 +142,7 @@ public partial class IxnenoDashboard : Window
         dgv_segments.SelectedCellsChanged += (_, _) => QueueProfile();
         txt_max_height.TextChanged += (_, _) => QueueProfile();
         canvas_profile.SizeChanged += (_, _) => QueueProfile();
-        txt_bulk_vert.Text = "2.50";
+        txt_bulk_vert.Text = SegmentValueRules.DefaultVerticalHeight;
         // Max Height mode hides every control that only matters for a per-segment envelope.
         if (_mode == IxnenoMode.MaxHeight)
         {
@@ -537,11 +537,11 @@ public partial class IxnenoDashboard : Window
             else
             {
                 // Mid-edit text that is not yet a number just clears the picture.
-                if (!SegmentValueRules.TryParseNumber(row.VerticalHeight, out double vr)
-                    | !SegmentValueRules.TryParseNumber(row.Offset, out double offr)
-                    | !SegmentValueRules.TryParseNumber(row.Angle, out double angler)
-                    | !SegmentValueRules.TryParseNumber(row.Rise, out double riser)
-                    | !SegmentValueRules.TryParseNumber(row.Angle2, out double angle2r))
+                if (!SegmentValueRules.TryParseNumber(row.VerticalHeight, out double vertical)
+                    | !SegmentValueRules.TryParseNumber(row.Offset, out double offset)
+                    | !SegmentValueRules.TryParseNumber(row.Angle, out double angle)
+                    | !SegmentValueRules.TryParseNumber(row.Rise, out double rise)
+                    | !SegmentValueRules.TryParseNumber(row.Angle2, out double angle2))
                 {
                     canvas_profile.Children.Clear();
                     lbl_profile_title.Text = "Segment " + row.ID + ": type numbers in every cell to see the profile.";
@@ -550,9 +550,9 @@ public partial class IxnenoDashboard : Window
                 // Angles are clamped to 0–90 for the drawing only. The last argument is the larger
                 // of 1.3 × top and offset + 4, so top 10 and offset 2 give 13.
                 points = IxnenoRules.SurfaceProfile(
-                    vr, offr,
-                    Math.Max(0, Math.Min(90, angler)), riser, Math.Max(0, Math.Min(90, angle2r)),
-                    top, Math.Max(top * 1.3, offr + 4));
+                    vertical, offset,
+                    Math.Max(0, Math.Min(90, angle)), rise, Math.Max(0, Math.Min(90, angle2)),
+                    top, Math.Max(top * 1.3, offset + 4));
             }
             lbl_profile_title.Text = $"Segment {row.ID}  ·  {row.Rule}  ({row.RuleTag})"
                                      + (row.IsStepped ? "   -   " + row.StepsSummary : "");
@@ -576,13 +576,13 @@ public partial class IxnenoDashboard : Window
         // A stepped segment gets the step editor, a sloping one the slope editor.
         if (row.IsStepped)
         {
-            var seg = new StepEditorDialog(row.Steps, ProfileTopMetres(), row.ID, row.Rule)
+            var stepEditor = new StepEditorDialog(row.Steps, ProfileTopMetres(), row.ID, row.Rule)
                       { Owner = this };
             // A rule saved from the editor refreshes the lists whether or not
             // this edit is kept.
-            bool? rsd = seg.ShowDialog();
-            if (seg.RulesChanged) RefreshRuleLists();
-            if (rsd == true && seg.Result != null)
+            bool? stepResult = stepEditor.ShowDialog();
+            if (stepEditor.RulesChanged) RefreshRuleLists();
+            if (stepResult == true && stepEditor.Result != null)
             {
                 // The question is asked only when there is more than one segment. With a single
                 // row the edit applies to that row directly.
@@ -591,8 +591,8 @@ public partial class IxnenoDashboard : Window
                                $"Use this profile for all {_segments.Count} segments?\n\n"
                                + $"Yes = every segment,  No = segment {row.ID} only.");
                 var targets = all ? _segments.ToList() : new List<SegmentRow> { row };
-                // Every target receives the same seg.Result through ApplySteps.
-                foreach (var t in targets) t.ApplySteps(seg.Result);
+                // Every target receives the same stepEditor.Result through ApplySteps.
+                foreach (var t in targets) t.ApplySteps(stepEditor.Result);
                 RefreshRuleLists();     // a custom profile adds "Custom" to the lists
                 UpdateProfile();
                 UpdateState((all ? "All segments" : "Segment " + row.ID)
@@ -614,7 +614,7 @@ public partial class IxnenoDashboard : Window
             return;
         }
         // Angles are clamped before the editor sees them, so a typed 95 opens as 90.
-        var s = new SlopeEditorDialog(new IxnenoRules.Preset
+        var slopeEditor = new SlopeEditorDialog(new IxnenoRules.Preset
                                       {
                                           Vertical = v,
                                           Offset = o,
@@ -623,9 +623,9 @@ public partial class IxnenoDashboard : Window
                                           Angle2 = Math.Max(0, Math.Min(90, a2))
                                       }, ProfileTopMetres(), row.ID, row.Rule)
                   { Owner = this };
-        bool? rs = s.ShowDialog();
-        if (s.RulesChanged) RefreshRuleLists();
-        if (rs == true && s.Result != null)
+        bool? slopeResult = slopeEditor.ShowDialog();
+        if (slopeEditor.RulesChanged) RefreshRuleLists();
+        if (slopeResult == true && slopeEditor.Result != null)
         {
             // Stepped rows are left out of a bulk slope change, and the prompt counts only the
             // sloping rows.
@@ -635,7 +635,7 @@ public partial class IxnenoDashboard : Window
                            $"Use these values for all {sloped.Count} sloping segments?\n\n"
                            + $"Yes = every sloping segment,  No = segment {row.ID} only.");
             var targets = all ? sloped : new List<SegmentRow> { row };
-            foreach (var t in targets) t.SetSlope(s.Result);
+            foreach (var t in targets) t.SetSlope(slopeEditor.Result);
             RefreshRuleLists();     // a custom slope adds "Custom" to the lists
             UpdateProfile();
             UpdateState((all ? "All sloping segments" : "Segment " + row.ID)
@@ -743,18 +743,18 @@ public partial class IxnenoDashboard : Window
             string family = seg.Family;
             // Colours follow the same family choice as the profile, so a segment matches its
             // preview.
-            SolidColorBrush rule = family == "Ahirb" ? Brushes.DarkOrange
+            SolidColorBrush brush = family == "Ahirb" ? Brushes.DarkOrange
                      : family == "Thab" ? new SolidColorBrush(System.Windows.Media.Color.FromRgb(0xD2, 0x84, 0xFF))
                                        : Brushes.DodgerBlue;
             canvas_preview.Children.Add(new System.Windows.Shapes.Line
             {
-                X1 = x1, Y1 = y1, X2 = x2, Y2 = y2, Stroke = rule, StrokeThickness = 3
+                X1 = x1, Y1 = y1, X2 = x2, Y2 = y2, Stroke = brush, StrokeThickness = 3
             });
 
             // A numbered disc at the middle of the segment.
             double cx = (x1 + x2) / 2, cy = (y1 + y2) / 2;
             var disc = new System.Windows.Shapes.Ellipse
-                { Width = 20, Height = 20, Fill = Brushes.White, Stroke = rule, StrokeThickness = 2 };
+                { Width = 20, Height = 20, Fill = Brushes.White, Stroke = brush, StrokeThickness = 2 };
             Canvas.SetLeft(disc, cx - 10);
             Canvas.SetTop(disc, cy - 10);
             canvas_preview.Children.Add(disc);
