@@ -20,7 +20,7 @@ namespace IXNENO.App.Ribbon;
 
 /// <summary>
 /// Colours a panel's title strip. The Revit API exposes no panel-tab colour; the
-/// background seam is the Autodesk.Windows panel source's
+/// background seam is the Autodesk.Windows panel's
 /// CustomPanelTitleBarBackground property, set here to a SolidColorBrush.
 ///
 /// Windows-only and best-effort — if the property or ribbon shape isn't there on a
@@ -83,39 +83,39 @@ internal static class PanelTint
     {
         // Iterates over a copy because successful requests are removed from Pending inside the
         // loop.
-        foreach (var r in Pending.ToList())
+        foreach (var request in Pending.ToList())
         {
-            if (TryOne(r)) Pending.Remove(r);
+            if (TryOne(request)) Pending.Remove(request);
         }
     }
 
-    private static bool TryOne(Request r)
+    private static bool TryOne(Request request)
     {
         try
         {
             // Preferred: the panel's own ribbon-panel object via the (internal) getter.
-            object? source = null;
+            object? panelObject = null;
             // Looks up the panel getter by name through reflection; when it is absent or returns
             // null, the name search below is used instead.
             var getter = typeof(RibbonPanel).GetMethod("getRibbonPanel",
                 BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
             if (getter != null)
-                source = getter.Invoke(r.Panel, null);
+                panelObject = getter.Invoke(request.Panel, null);
 
             // Fallback: search the live Autodesk.Windows ribbon tree by names.
-            source ??= FindByName(r.TabName, r.PanelName);
-            if (source == null) return false;
+            panelObject ??= FindByName(request.TabName, request.PanelName);
+            if (panelObject == null) return false;
 
             // Returning false leaves the request queued, so a ribbon shape without this property
             // is retried until the idle limit and then logged.
-            var prop = source.GetType().GetProperty("CustomPanelTitleBarBackground");
+            var prop = panelObject.GetType().GetProperty("CustomPanelTitleBarBackground");
             if (prop == null) return false;
 
-            var brush = new SolidColorBrush(r.Color);
+            var brush = new SolidColorBrush(request.Color);
             // Freezing makes the WPF brush read-only, so the ribbon can use it without it being
             // changed later.
             brush.Freeze();
-            prop.SetValue(source, brush);
+            prop.SetValue(panelObject, brush);
             return true;
         }
         catch (Exception ex)
@@ -139,15 +139,15 @@ internal static class PanelTint
         if (ribbon == null) return null;
 
         if (ribbon.GetType().GetProperty("Tabs")?.GetValue(ribbon) is not IEnumerable tabs) return null;
-        foreach (var t in tabs)
+        foreach (var tab in tabs)
         {
-            if (t.GetType().GetProperty("Title")?.GetValue(t) as string != tabName) continue;
-            if (t.GetType().GetProperty("Panels")?.GetValue(t) is not IEnumerable panels) continue;
-            foreach (var p in panels)
+            if (tab.GetType().GetProperty("Title")?.GetValue(tab) as string != tabName) continue;
+            if (tab.GetType().GetProperty("Panels")?.GetValue(tab) is not IEnumerable panels) continue;
+            foreach (var panel in panels)
             {
-                var source = p.GetType().GetProperty("Source")?.GetValue(p);
+                var source = panel.GetType().GetProperty("Source")?.GetValue(panel);
                 if (source?.GetType().GetProperty("Title")?.GetValue(source) as string == panelName)
-                    return p;
+                    return panel;
             }
         }
         return null;
