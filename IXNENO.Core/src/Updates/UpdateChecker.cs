@@ -107,13 +107,13 @@ public static class UpdateChecker
         return new UpdateSettings();
     }
 
-    private static void Save(UpdateSettings s)
+    private static void Save(UpdateSettings settings)
     {
         try
         {
             // The whole file is rewritten each time. The setter and CheckAsync therefore always
             // load first and save the complete object.
-            File.WriteAllText(SettingsPath, JsonSerializer.Serialize(s, new JsonSerializerOptions { WriteIndented = true }));
+            File.WriteAllText(SettingsPath, JsonSerializer.Serialize(settings, new JsonSerializerOptions { WriteIndented = true }));
         }
         catch (Exception ex)
         {
@@ -129,13 +129,13 @@ public static class UpdateChecker
         {
             lock (Gate)
             {
-                var s = Load();
-                s.CheckForUpdates = value;
+                var settings = Load();
+                settings.CheckForUpdates = value;
                 // Clearing Latest means re-enabling cannot resurrect a stale offer. LastCheckUtc
                 // is kept, so within 24 hours of the last read nothing is shown until the next
                 // feed read.
-                if (!value) s.Latest = null;
-                Save(s);
+                if (!value) settings.Latest = null;
+                Save(settings);
             }
         }
     }
@@ -174,11 +174,11 @@ public static class UpdateChecker
     {
         lock (Gate)
         {
-            var s = Load();
+            var settings = Load();
             // The cached offer is compared against currentVersion on every call, so once the
             // offered build is installed it stops being reported, even before the next feed read.
-            return s.CheckForUpdates && s.Latest != null && IsNewer(s.Latest.Version, currentVersion)
-                ? s.Latest
+            return settings.CheckForUpdates && settings.Latest != null && IsNewer(settings.Latest.Version, currentVersion)
+                ? settings.Latest
                 : null;
         }
     }
