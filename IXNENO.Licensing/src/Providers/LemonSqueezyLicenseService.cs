@@ -201,7 +201,7 @@ namespace IXNENO.Licensing.Providers
         {
             // Task.Run starts the request on the thread pool, so the blocking wait does not depend
             // on the caller's synchronization context.
-            Remote reply = Task.Run<Remote>(() => PostAsync("validate", new Dictionary<string, string>
+            Remote rr = Task.Run<Remote>(() => PostAsync("validate", new Dictionary<string, string>
             {
                 { "license_key", r.Key },
                 { "instance_id", r.InstanceId }
@@ -209,20 +209,20 @@ namespace IXNENO.Licensing.Providers
 
             // No confirmed reply: keep the licence as it is and carry on. It is
             // re-checked again on the next retry interval.
-            if (reply.NetworkError) return;
+            if (rr.NetworkError) return;
 
             // Authenticate passes refusals through unchecked, so KeyStatus, ExpiresUtc and Error
             // here come straight from the reply body.
-            if (!reply.Success)
+            if (!rr.Success)
             {
-                string ks = (reply.KeyStatus ?? string.Empty).ToLowerInvariant();
+                string ks = (rr.KeyStatus ?? string.Empty).ToLowerInvariant();
                 // Only expired and disabled are taken as a confirmed state of a known key and
                 // reset LastValidatedUtc; any other refusal marks the activation invalid and keeps
                 // the old validation time.
                 if (ks == "expired" || ks == "disabled")
                 {
                     r.Status = ks;                   // renewal / refund: honoured right away
-                    if (reply.ExpiresUtc.HasValue) r.ExpiresUtc = reply.ExpiresUtc;
+                    if (rr.ExpiresUtc.HasValue) r.ExpiresUtc = rr.ExpiresUtc;
                     r.LastValidatedUtc = now;
                 }
                 else
@@ -232,14 +232,14 @@ namespace IXNENO.Licensing.Providers
                     r.Status = "invalid";
                     // The server's error text is kept because Evaluate searches it for the phrase
                     // about another computer to choose its message.
-                    r.InvalidReason = reply.Error;
+                    r.InvalidReason = rr.Error;
                 }
                 TrySave(r);
                 return;
             }
 
             // Refuse a key that is not bound to this store, product and variant.
-            string wrong = CheckBinding(reply);
+            string wrong = CheckBinding(rr);
             // A binding mismatch marks the record invalid with CheckBinding's message and leaves
             // the validation time unchanged.
             if (wrong != null)
@@ -252,11 +252,11 @@ namespace IXNENO.Licensing.Providers
 
             // On success the signed payload's status and expiry replace the cached ones; a missing
             // status counts as active, and a null expiry clears a previous one.
-            r.Status = (reply.KeyStatus ?? "active").ToLowerInvariant();
-            r.ExpiresUtc = reply.ExpiresUtc;
+            r.Status = (rr.KeyStatus ?? "active").ToLowerInvariant();
+            r.ExpiresUtc = rr.ExpiresUtc;
             r.LastValidatedUtc = now;
             // An empty email in the reply keeps the stored one.
-            if (!string.IsNullOrEmpty(reply.Email)) r.Email = reply.Email;
+            if (!string.IsNullOrEmpty(rr.Email)) r.Email = rr.Email;
             r.InvalidReason = null;
             TrySave(r);
         }
@@ -410,14 +410,14 @@ namespace IXNENO.Licensing.Providers
                 if (r == null)
                     return new LicenseStatus(LicenseState.NotActivated, "Nothing is activated on this computer.", null, null, null);
 
-                Remote reply = await PostAsync("deactivate", new Dictionary<string, string>
+                Remote rr = await PostAsync("deactivate", new Dictionary<string, string>
                 {
                     { "license_key", r.Key },
                     { "instance_id", r.InstanceId }
                 }).ConfigureAwait(false);
 
                 // Keep the seat if we could not release it, so it cannot be orphaned.
-                if (reply.NetworkError)
+                if (rr.NetworkError)
                     return new LicenseStatus(LicenseState.Error,
                         "Could not reach the licensing server, so the activation was not released. Connect to the internet and try again.",
                         null, null, null);
