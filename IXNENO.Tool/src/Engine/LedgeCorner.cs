@@ -59,7 +59,7 @@ public static class LedgeCorner
         // Depths are shifted so the ledge end becomes 0 while heights are kept:
         // (0,0),(0.1,0),(0.3,0.05),(0.5,0.2) gives ledge 0.1 and slopes
         // (0,0),(0.2,0.05),(0.4,0.2).
-        List<ProfilePoint> consampled = new() { new ProfilePoint(0, pr[1].Z) };
+        List<ProfilePoint> slopePoints = new() { new ProfilePoint(0, pr[1].Z) };
 
         for (int i = 2; i < pr.Count; i++)
         {
@@ -73,16 +73,16 @@ public static class LedgeCorner
                 return false; // Flat or downward — not a rising section
             }
 
-            consampled.Add(new ProfilePoint(pr[i].D - pr[1].D, pr[i].Z)); // depth from the ledge end
+            slopePoints.Add(new ProfilePoint(pr[i].D - pr[1].D, pr[i].Z)); // depth from the ledge end
         }
 
-        if (consampled.Count < 2)
+        if (slopePoints.Count < 2)
         {
             return false;
         }
 
         ledge = ledgeLength;
-        slopes = consampled;
+        slopes = slopePoints;
         return true;
     }
 
@@ -103,10 +103,10 @@ public static class LedgeCorner
         int slices, double rFar)
     {
         // Point helper: (x, y, z).
-        double[] P(double on, double st, double sx) => new[] { on, st, sx };
+        double[] P(double x, double y, double z) => new[] { x, y, z };
         LedgeGeometry g = new() { Ledge = ledge };
 
-        var phiRad = System.Math.Abs(phi);
+        var absPhi = System.Math.Abs(phi);
         // At least one slice, so the fan and the slice angle phi/slices are always defined.
         slices = System.Math.Max(1, slices);
         // On: the first leg's direction; E: the second leg's direction; O: the bisector.
@@ -114,7 +114,7 @@ public static class LedgeCorner
         // Rpiv puts the pivot on the bisector where its projection onto each leg equals the ledge:
         // with phi 90°, ledge 1 and On (1,0), Rpiv ≈ 1.414, the pivot is (1,1) and the flat top is
         // the square (0,0),(1,0),(1,1),(0,1).
-        double Rpiv = ledge / System.Math.Cos(phiRad / 2);
+        double Rpiv = ledge / System.Math.Cos(absPhi / 2);
         // Inner corner, and the ledge ends along both legs:
         double[] Pivot = { O[0] * Rpiv, O[1] * Rpiv };
         double[] pa = { On[0] * ledge, On[1] * ledge };
@@ -122,10 +122,10 @@ public static class LedgeCorner
         g.PivotX = Pivot[0];
         g.PivotY = Pivot[1];
         // The ledge height, since slopes[0] sits at depth 0 at the ledge end.
-        double RH = slopes[0].Z;
+        double ledgeZ = slopes[0].Z;
         // Cosine of half a slice's angle, linking a slice's straight chord to its middle
         // direction.
-        double wC = System.Math.Cos(phiRad / slices / 2);
+        double wC = System.Math.Cos(absPhi / slices / 2);
 
         var S = new List<ProfilePoint>(slopes);
         // Needs at least two slope points with rising depth. At radius fFar a slice chord lies
@@ -141,39 +141,39 @@ public static class LedgeCorner
         }
 
         int n = S.Count - 1;
-        double[] cz = new double[n], cy = new double[n];
+        double[] grad = new double[n], z0 = new double[n];
         var run = new int[n]; // run number; a new run starts where the slope gets flatter
         for (int i = 0; i < n; i++)
         {
-            // cz is the segment's gradient and cy its line's height at depth 0, so height = cy +
-            // cz·d along that segment.
-            cz[i] = (S[i + 1].Z - S[i].Z) / (S[i + 1].D - S[i].D);
-            cy[i] = S[i].Z - (cz[i] * S[i].D);
+            // grad is the segment's gradient and z0 its line's height at depth 0, so height = z0 +
+            // grad·d along that segment.
+            grad[i] = (S[i + 1].Z - S[i].Z) / (S[i + 1].D - S[i].D);
+            z0[i] = S[i].Z - (grad[i] * S[i].D);
             // Gradients 0.25, 0.75, 0.5 give runs 0, 0, 1; within a run the gradient never drops
             // by more than Eps, so up to Eps the run's polyline is the highest of its segment
             // lines at each depth.
-            run[i] = i == 0 ? 0 : run[i - 1] + (cz[i] < cz[i - 1] - Eps ? 1 : 0);
+            run[i] = i == 0 ? 0 : run[i - 1] + (grad[i] < grad[i - 1] - Eps ? 1 : 0);
         }
 
         // Flat top of the ledge: origin, first ledge end, pivot, second ledge end.
         var flat = new LedgePiece { Stage = -1 };
-        flat.Pts.Add(P(0, 0, RH));
-        flat.Pts.Add(P(pa[0], pa[1], RH));
-        flat.Pts.Add(P(Pivot[0], Pivot[1], RH));
-        flat.Pts.Add(P(pb[0], pb[1], RH));
+        flat.Pts.Add(P(0, 0, ledgeZ));
+        flat.Pts.Add(P(pa[0], pa[1], ledgeZ));
+        flat.Pts.Add(P(Pivot[0], Pivot[1], ledgeZ));
+        flat.Pts.Add(P(pb[0], pb[1], ledgeZ));
         g.Pieces.Add(flat);
         // Each leg gets one strip per slope segment, reaching outward along the leg from the edge
         // between its ledge end and the pivot; Stage is the segment index.
-        foreach (var (outHang, marchTail) in new[] { (On, pa), (E, pb) })
+        foreach (var (legDir, ledgeEnd) in new[] { (On, pa), (E, pb) })
         {
             for (int i = 0; i < n; i++)
             {
                 double d0 = S[i].D, d1 = S[i + 1].D;
                 var rung = new LedgePiece { Stage = i };
-                rung.Pts.Add(P(marchTail[0] + (outHang[0] * d0), marchTail[1] + (outHang[1] * d0), cy[i] + (cz[i] * d0)));
-                rung.Pts.Add(P(Pivot[0] + (outHang[0] * d0), Pivot[1] + (outHang[1] * d0), cy[i] + (cz[i] * d0)));
-                rung.Pts.Add(P(Pivot[0] + (outHang[0] * d1), Pivot[1] + (outHang[1] * d1), cy[i] + (cz[i] * d1)));
-                rung.Pts.Add(P(marchTail[0] + (outHang[0] * d1), marchTail[1] + (outHang[1] * d1), cy[i] + (cz[i] * d1)));
+                rung.Pts.Add(P(ledgeEnd[0] + (legDir[0] * d0), ledgeEnd[1] + (legDir[1] * d0), z0[i] + (grad[i] * d0)));
+                rung.Pts.Add(P(Pivot[0] + (legDir[0] * d0), Pivot[1] + (legDir[1] * d0), z0[i] + (grad[i] * d0)));
+                rung.Pts.Add(P(Pivot[0] + (legDir[0] * d1), Pivot[1] + (legDir[1] * d1), z0[i] + (grad[i] * d1)));
+                rung.Pts.Add(P(ledgeEnd[0] + (legDir[0] * d1), ledgeEnd[1] + (legDir[1] * d1), z0[i] + (grad[i] * d1)));
                 g.Pieces.Add(rung);
             }
         }
@@ -182,7 +182,7 @@ public static class LedgeCorner
         {
             // Slice s spans angles phi·s/slices to phi·(s+1)/slices from the first leg, so the fan
             // sweeps from On to E around the pivot.
-            double[] theta0 = Rot(On, phi * s / slices), theta1 = Rot(On, phi * (s + 1) / slices);
+            double[] dir0 = Rot(On, phi * s / slices), dir1 = Rot(On, phi * (s + 1) / slices);
             for (int i = 0; i < n; i++)
             {
                 double d0 = S[i].D, d1 = S[i + 1].D;
@@ -192,15 +192,15 @@ public static class LedgeCorner
                 if (d0 <= Eps)
                 {
                     wedge.Pts.Add(P(Pivot[0], Pivot[1], S[i].Z));
-                    wedge.Pts.Add(P(Pivot[0] + (theta0[0] * d1), Pivot[1] + (theta0[1] * d1), S[i + 1].Z));
-                    wedge.Pts.Add(P(Pivot[0] + (theta1[0] * d1), Pivot[1] + (theta1[1] * d1), S[i + 1].Z));
+                    wedge.Pts.Add(P(Pivot[0] + (dir0[0] * d1), Pivot[1] + (dir0[1] * d1), S[i + 1].Z));
+                    wedge.Pts.Add(P(Pivot[0] + (dir1[0] * d1), Pivot[1] + (dir1[1] * d1), S[i + 1].Z));
                 }
                 else
                 {
-                    wedge.Pts.Add(P(Pivot[0] + (theta0[0] * d0), Pivot[1] + (theta0[1] * d0), S[i].Z));
-                    wedge.Pts.Add(P(Pivot[0] + (theta1[0] * d0), Pivot[1] + (theta1[1] * d0), S[i].Z));
-                    wedge.Pts.Add(P(Pivot[0] + (theta1[0] * d1), Pivot[1] + (theta1[1] * d1), S[i + 1].Z));
-                    wedge.Pts.Add(P(Pivot[0] + (theta0[0] * d1), Pivot[1] + (theta0[1] * d1), S[i + 1].Z));
+                    wedge.Pts.Add(P(Pivot[0] + (dir0[0] * d0), Pivot[1] + (dir0[1] * d0), S[i].Z));
+                    wedge.Pts.Add(P(Pivot[0] + (dir1[0] * d0), Pivot[1] + (dir1[1] * d0), S[i].Z));
+                    wedge.Pts.Add(P(Pivot[0] + (dir1[0] * d1), Pivot[1] + (dir1[1] * d1), S[i + 1].Z));
+                    wedge.Pts.Add(P(Pivot[0] + (dir0[0] * d1), Pivot[1] + (dir0[1] * d1), S[i + 1].Z));
                 }
 
                 g.Pieces.Add(wedge);
@@ -214,18 +214,18 @@ public static class LedgeCorner
             LedgeRun runset = new();
             var idx = Enumerable.Range(0, n).Where(j => run[j] == k).ToList();
             // The horizontal plane sits at the depth-0 height of the run's first segment line.
-            double zk = cy[idx[0]];
+            double zk = z0[idx[0]];
             runset.Planes.Add(new LedgePlane { Ox = 0, Oy = 0, Oz = zk, Nx = 0, Ny = 0, Nz = 1 });
             foreach (int i in idx)
             {
-                foreach (var (outHang, marchTail) in new[] { (On, pa), (E, pb) })
+                foreach (var (legDir, ledgeEnd) in new[] { (On, pa), (E, pb) })
                 {
-                    // Gives z = cy + cz·(distance from the ledge end along the leg), the same
+                    // Gives z = z0 + grad·(distance from the ledge end along the leg), the same
                     // heights the strip points use.
                     runset.Planes.Add(new LedgePlane
                     {
-                        Ox = marchTail[0], Oy = marchTail[1], Oz = cy[i],
-                        Nx = -cz[i] * outHang[0], Ny = -cz[i] * outHang[1], Nz = 1,
+                        Ox = ledgeEnd[0], Oy = ledgeEnd[1], Oz = z0[i],
+                        Nx = -grad[i] * legDir[0], Ny = -grad[i] * legDir[1], Nz = 1,
                     });
                 }
 
@@ -233,12 +233,12 @@ public static class LedgeCorner
                 {
                     double[] th = Rot(On, phi * (s + 0.5) / slices);
                     // The slice-middle plane is made steeper by 1/wC, because the slice edges lie
-                    // at cosine wC from the middle; along those edges its height becomes cy + cz·d
+                    // at cosine wC from the middle; along those edges its height becomes z0 + grad·d
                     // again, matching the wedge corners.
-                    double rl = cz[i] / wC;
+                    double rl = grad[i] / wC;
                     runset.Planes.Add(new LedgePlane
                     {
-                        Ox = Pivot[0], Oy = Pivot[1], Oz = cy[i],
+                        Ox = Pivot[0], Oy = Pivot[1], Oz = z0[i],
                         Nx = -rl * th[0], Ny = -rl * th[1], Nz = 1,
                     });
                 }
