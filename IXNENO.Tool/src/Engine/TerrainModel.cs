@@ -100,18 +100,17 @@ namespace IXNENO.Tool.Engine
 
         /// <summary>
         /// Computes barycentric weights in plan: l1 for A and l2 for B, each from Det, with l3 as
-        /// the remainder. Points up to eps outside an edge still count, so a point on a shared edge
+        /// the remainder. Points up to Eps outside an edge still count, so a point on a shared edge
         /// hits both neighbours. Example: A(0,0,0), B(1,0,0), C(0,1,3) gives Det 1; at (0.25,0.25)
         /// the weights are 0.5, 0.25 and 0.25, so z is 0.75.
         /// </summary>
         static bool ZInTriangle(ref Tri t, double x, double y, out double z)
         {
-            const double eps = 1e-7;
             double l1 = ((t.Bx - x) * (t.Cy - y) - (t.Cx - x) * (t.By - y)) / t.Det;
             double l2 = ((t.Cx - x) * (t.Ay - y) - (t.Ax - x) * (t.Cy - y)) / t.Det;
             double l3 = 1 - l1 - l2;
             z = 0;
-            if (l1 < -eps || l2 < -eps || l3 < -eps) return false;
+            if (l1 < -Eps || l2 < -Eps || l3 < -Eps) return false;
             z = l1 * t.Az + l2 * t.Bz + l3 * t.Cz;
             return true;
         }
