@@ -218,13 +218,13 @@ namespace IXNENO.Tool.Engine
             // of p1 and p2 are ignored. Candidate triangles are those whose plan box overlaps the
             // segment's box padded by Eps.
             double ox = p1.X, oy = p1.Y, dx = p2.X - p1.X, dy = p2.Y - p1.Y, len = Math.Sqrt(dx * dx + dy * dy);
-            double minK = Math.Min(p1.X, p2.X) - Eps, maxK = Math.Max(p1.X, p2.X) + Eps;
-            double minL = Math.Min(p1.Y, p2.Y) - Eps, maxL = Math.Max(p1.Y, p2.Y) + Eps;
+            double minX = Math.Min(p1.X, p2.X) - Eps, maxX = Math.Max(p1.X, p2.X) + Eps;
+            double minY = Math.Min(p1.Y, p2.Y) - Eps, maxY = Math.Max(p1.Y, p2.Y) + Eps;
             var cand = new List<int>();
             for (int i = 0; i < _tris.Count; i++)
             {
                 Tri t = _tris[i];
-                if (t.MaxX < minK || t.MinX > maxK || t.MaxY < minL || t.MinY > maxL) continue;
+                if (t.MaxX < minX || t.MinX > maxX || t.MaxY < minY || t.MinY > maxY) continue;
                 cand.Add(i);
             }
             var breaks = new List<double> { 0.0, 1.0 };
@@ -241,9 +241,9 @@ namespace IXNENO.Tool.Engine
                     if (k == 0) { ax = t.Ax; ay = t.Ay; bx = t.Bx; by = t.By; }
                     else if (k == 1) { ax = t.Bx; ay = t.By; bx = t.Cx; by = t.Cy; }
                     else { ax = t.Cx; ay = t.Cy; bx = t.Ax; by = t.Ay; }
-                    double cb = by - ay, ca = bx - ax;
-                    double h0 = s * (ca * (oy - ay) - cb * (ox - ax));
-                    double h1 = s * (ca * (oy + dy - ay) - cb * (ox + dx - ax));
+                    double ey = by - ay, ex = bx - ax;
+                    double h0 = s * (ex * (oy - ay) - ey * (ox - ax));
+                    double h1 = s * (ex * (oy + dy - ay) - ey * (ox + dx - ax));
                     if (h0 < -Eps && h1 < -Eps) { hit = false; break; }
                     // When one end is inside and the other outside, h0/(h0-h1) is where the
                     // segment crosses the edge line. An entering crossing raises t0, and a leaving
@@ -337,9 +337,9 @@ namespace IXNENO.Tool.Engine
                     var loops = new List<CurveLoop>();
                     foreach (CurveLoop loop in top.GetEdgesAsCurveLoops())
                     {
-                        var c2 = new List<Curve>();
-                        foreach (Curve c in loop) c2.Add(BoundaryCurves.FlattenToZ(c, zStart));
-                        loops.Add(CurveLoop.Create(c2));
+                        var flat = new List<Curve>();
+                        foreach (Curve c in loop) flat.Add(BoundaryCurves.FlattenToZ(c, zStart));
+                        loops.Add(CurveLoop.Create(flat));
                     }
                     Solid ext = GeometryCreationUtilities.CreateExtrusionGeometry(loops, XYZ.BasisZ, height);
                     // One failed solid discards the whole union, so the result is either every
@@ -396,18 +396,18 @@ namespace IXNENO.Tool.Engine
                         {
                             double ax = qx[e], ay = qy[e], bx = qx[(e + 1) % m], by = qy[(e + 1) % m];
                             double Side(XYZ p) => (bx - ax) * (p.Y - ay) - (by - ay) * (p.X - ax);
-                            var out2 = new List<XYZ>();
+                            var clipped = new List<XYZ>();
                             for (int i = 0; i < poly.Count; i++)
                             {
                                 XYZ a = poly[i], b = poly[(i + 1) % poly.Count];
                                 double sa = Side(a), sb = Side(b);
-                                if (sa >= 0) out2.Add(a);
+                                if (sa >= 0) clipped.Add(a);
                                 // u puts the new vertex where Side is zero along a to b, and z is
                                 // interpolated with it so that the piece stays on the triangle's
                                 // plane.
-                                if (sa >= 0 != sb >= 0) { double u = sa / (sa - sb); out2.Add(new XYZ(a.X + u * (b.X - a.X), a.Y + u * (b.Y - a.Y), a.Z + u * (b.Z - a.Z))); }
+                                if (sa >= 0 != sb >= 0) { double u = sa / (sa - sb); clipped.Add(new XYZ(a.X + u * (b.X - a.X), a.Y + u * (b.Y - a.Y), a.Z + u * (b.Z - a.Z))); }
                             }
-                            poly = out2;
+                            poly = clipped;
                         }
                         if (poly.Count < 3) continue;
                         XYZ n = new XYZ(t.Bx - t.Ax, t.By - t.Ay, t.Bz - t.Az).CrossProduct(new XYZ(t.Cx - t.Ax, t.Cy - t.Ay, t.Cz - t.Az)).Normalize();
@@ -459,8 +459,8 @@ namespace IXNENO.Tool.Engine
         /// </summary>
         public List<double[]> TrianglesIn(double minX, double maxX, double minY, double maxY)
         {
-            var o = new List<double[]>();
-            if (_tris.Count == 0) return o;
+            var found = new List<double[]>();
+            if (_tris.Count == 0) return found;
             EnsureGrid();
             int c0 = Math.Max(0, (int)Math.Floor((minX - _gx0) / _cell)), c1 = Math.Min(_gnx - 1, (int)Math.Floor((maxX - _gx0) / _cell));
             int r0 = Math.Max(0, (int)Math.Floor((minY - _gy0) / _cell)), r1 = Math.Min(_gny - 1, (int)Math.Floor((maxY - _gy0) / _cell));
@@ -474,12 +474,12 @@ namespace IXNENO.Tool.Engine
                         if (!seen.Add(i)) continue;
                         Tri t = _tris[i];
                         if (t.MaxX < minX || t.MinX > maxX || t.MaxY < minY || t.MinY > maxY) continue;
-                        o.Add(t.Det > 0
+                        found.Add(t.Det > 0
                             ? new double[] { t.Ax, t.Ay, t.Az, t.Bx, t.By, t.Bz, t.Cx, t.Cy, t.Cz }
                             : new double[] { t.Ax, t.Ay, t.Az, t.Cx, t.Cy, t.Cz, t.Bx, t.By, t.Bz });
                     }
                 }
-            return o;
+            return found;
         }
 
         /// <summary>
