@@ -22,7 +22,7 @@ internal static class BoundaryMath
     public const double TolDeg = 0.1;
 
     /// <summary>Join gap, feet, as BoundaryCurves.JoinTolerance's value.</summary>
-    public const double JoinFt = 0.01;
+    public const double JoinFt = BoundaryCurves.JoinTolerance;
 
     /// <summary>
     /// No corner is ever moved more than this (about 30 mm): a corner that
