@@ -214,8 +214,7 @@ public static class LedgeCorner
             LedgeRun runset = new();
             var idx = Enumerable.Range(0, n).Where(j => run[j] == k).ToList();
             // The horizontal plane sits at the depth-0 height of the run's first segment line.
-            double zk = z0[idx[0]];
-            runset.Planes.Add(new LedgePlane { Ox = 0, Oy = 0, Oz = zk, Nx = 0, Ny = 0, Nz = 1 });
+            runset.Planes.Add(new LedgePlane { Ox = 0, Oy = 0, Oz = z0[idx[0]], Nx = 0, Ny = 0, Nz = 1 });
             foreach (int i in idx)
             {
                 foreach (var (legDir, ledgeEnd) in new[] { (On, pa), (E, pb) })
