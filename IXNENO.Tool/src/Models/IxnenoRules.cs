@@ -11,9 +11,9 @@ namespace IXNENO.Tool.Models;
 public static class IxnenoRules
 {
     public const string Ixneno = "IXNENO Standard";
-    public const string Ahirb1 = "AHIRB Mixed Housing";
-    public const string Ahirb2 = "THAB first 20 m";
-    public const string Ahirb3 = "THAB beyond 20 m";
+    public const string AhirbMixedHousing = "AHIRB Mixed Housing";
+    public const string ThabFirst20m = "THAB first 20 m";
+    public const string ThabBeyond20m = "THAB beyond 20 m";
     public const string Custom = "Custom";
 
     const double Eps = 1e-6;
@@ -25,18 +25,18 @@ public static class IxnenoRules
 
     public static readonly string[] Names =
     {
-        Ixneno, Ahirb1, Ahirb2, Ahirb3, Custom
+        Ixneno, AhirbMixedHousing, ThabFirst20m, ThabBeyond20m, Custom
     };
 
     /// <summary>
-    /// Ahirb1 maps to "Ahirb", both THAB rules to "Thab"; Ixneno, Custom and any unknown name give
+    /// AhirbMixedHousing maps to "Ahirb", both THAB rules to "Thab"; Ixneno, Custom and any unknown name give
     /// "None".
     /// </summary>
     public static string Family(string rule) =>
-        rule == Ahirb1 ? "Ahirb" : rule == Ahirb2 || rule == Ahirb3 ? "Thab" : "None";
+        rule == AhirbMixedHousing ? "Ahirb" : rule == ThabFirst20m || rule == ThabBeyond20m ? "Thab" : "None";
 
     public static bool IsAlternative(string rule) =>
-        rule == Ahirb1 || rule == Ahirb2 || rule == Ahirb3;
+        rule == AhirbMixedHousing || rule == ThabFirst20m || rule == ThabBeyond20m;
 
     public sealed class Preset
     {
@@ -54,13 +54,13 @@ public static class IxnenoRules
             case Ixneno:
                 p = new Preset { Vertical = 2.5, Offset = 0, Angle = 45, Rise = 0, Angle2 = 0 };
                 return true;
-            case Ahirb1:
+            case AhirbMixedHousing:
                 p = new Preset { Vertical = 3.6, Offset = 1, Angle = 73.3, Rise = 3.3, Angle2 = 45 };
                 return true;
-            case Ahirb2:
+            case ThabFirst20m:
                 p = new Preset { Vertical = 8, Offset = 0, Angle = 60, Rise = 0, Angle2 = 0 };
                 return true;
-            case Ahirb3:
+            case ThabBeyond20m:
                 p = new Preset { Vertical = 8, Offset = 2, Angle = 60, Rise = 0, Angle2 = 0 };
                 return true;
             default:
@@ -87,11 +87,11 @@ public static class IxnenoRules
             In(v, 2.5, 3) && In(angle, 35, 45, 55))
             return Ixneno;
         if (Near(v, 3.6) && Near(offset, 1) && Near(angle, 73.3) && Near(rise, 3.3) && Near(angle2, 45))
-            return Ahirb1;
+            return AhirbMixedHousing;
         if (Near(v, 8) && Near(offset, 0) && Near(angle, 60) && Near(rise, 0) && Near(angle2, 0))
-            return Ahirb2;
+            return ThabFirst20m;
         if (Near(v, 8) && Near(offset, 2) && Near(angle, 60) && Near(rise, 0) && Near(angle2, 0))
-            return Ahirb3;
+            return ThabBeyond20m;
         return Custom;
     }
 
@@ -104,7 +104,7 @@ public static class IxnenoRules
 
     /// <summary>
     /// MaxHeight accepts 8, 10 or 16 for every rule. A column not named in a branch falls to its
-    /// last return, so Ahirb2 Offset must be 0 and Ahirb1's final check covers Angle2. The default
+    /// last return, so ThabFirst20m Offset must be 0 and AhirbMixedHousing's final check covers Angle2. The default
     /// branch serves Ixneno, Custom and unknown rules alike.
     /// </summary>
     public static bool IsStandard(string rule, string column, double value)
@@ -113,17 +113,17 @@ public static class IxnenoRules
 
         switch (rule)
         {
-            case Ahirb1:
+            case AhirbMixedHousing:
                 if (column == ColVertical) return In(value, 3.6);
                 if (column == ColOffset) return In(value, 1.0);
                 if (column == ColAngle) return In(value, 73.3);
                 if (column == ColRise) return In(value, 3.3);
                 return In(value, 45);
-            case Ahirb2:
+            case ThabFirst20m:
                 if (column == ColVertical) return In(value, 8);
                 if (column == ColAngle) return In(value, 60);
                 return In(value, 0);
-            case Ahirb3:
+            case ThabBeyond20m:
                 if (column == ColVertical) return In(value, 8);
                 if (column == ColOffset) return In(value, 2);
                 if (column == ColAngle) return In(value, 60);
@@ -149,7 +149,7 @@ public static class IxnenoRules
     /// <summary>
     /// Lists slopes from the boundary outward (0 for an offset, then angle, then angle2) and fails
     /// if any later slope is steeper than the one before. Ixneno at 45 gives [1], which is convex.
-    /// Ahirb1 gives [0, about 3.33, 1], which fails at the first pair.
+    /// AhirbMixedHousing gives [0, about 3.33, 1], which fails at the first pair.
     /// </summary>
     public static bool IsConvex(double offset, double angle, double rise, double angle2)
     {

@@ -69,7 +69,7 @@ public class SolidJobTests
         scene.AddTerrain(0, 0, 40, 30, Sloped);
         // AHIRB Mixed Housing on the first (south) line, IXNENO Standard on the others.
         var request = Request(scene, scene.AddLines(true, LShape), false,
-            IxnenoRules.Ahirb1, IxnenoRules.Ixneno, IxnenoRules.Ixneno, IxnenoRules.Ixneno, IxnenoRules.Ixneno, IxnenoRules.Ixneno);
+            IxnenoRules.AhirbMixedHousing, IxnenoRules.Ixneno, IxnenoRules.Ixneno, IxnenoRules.Ixneno, IxnenoRules.Ixneno, IxnenoRules.Ixneno);
 
         var result = IxnenoEngine.Generate(scene.Doc, request);
 

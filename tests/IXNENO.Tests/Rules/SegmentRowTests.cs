@@ -27,10 +27,10 @@ public sealed class SegmentRowTests : UserRulesScope
     {
         RuleCatalog.LoadUser(Dir);
         var row = NewRow();
-        row.Rule = IxnenoRules.Ahirb2;
+        row.Rule = IxnenoRules.ThabFirst20m;
         Assert.Equal("8.00 0.00 60 0.00 0", Numbers(row));
         row.Offset = "2";
-        Assert.Equal(IxnenoRules.Ahirb3, row.Rule);
+        Assert.Equal(IxnenoRules.ThabBeyond20m, row.Rule);
         row.Angle = "50";
         Assert.Equal(IxnenoRules.Custom, row.Rule);
     }
@@ -68,7 +68,7 @@ public sealed class SegmentRowTests : UserRulesScope
         row.Rule = "My THAB";
         Assert.Equal(("My THAB", "8.00 0.00 60 0.00 0"), (row.Rule, Numbers(row)));
         row.Rise = "0";
-        Assert.Equal(IxnenoRules.Ahirb2, row.Rule);
+        Assert.Equal(IxnenoRules.ThabFirst20m, row.Rule);
     }
 
     // An unknown name reads as Custom and drops the steps, keeping the numbers; null changes nothing.
