@@ -81,16 +81,16 @@ public static class IxnenoRules
     /// rules need every value to match. For example, (3, 0, 55, 0, 0) gives Ixneno and (8, 1, 60, 0,
     /// 0) falls through to Custom.
     /// </summary>
-    public static string Match(double v, double offset, double angle, double rise, double angle2)
+    public static string Match(double vertical, double offset, double angle, double rise, double angle2)
     {
         if (Near(offset, 0) && Near(rise, 0) && Near(angle2, 0) &&
-            In(v, 2.5, 3) && In(angle, 35, 45, 55))
+            In(vertical, 2.5, 3) && In(angle, 35, 45, 55))
             return Ixneno;
-        if (Near(v, 3.6) && Near(offset, 1) && Near(angle, 73.3) && Near(rise, 3.3) && Near(angle2, 45))
+        if (Near(vertical, 3.6) && Near(offset, 1) && Near(angle, 73.3) && Near(rise, 3.3) && Near(angle2, 45))
             return AhirbMixedHousing;
-        if (Near(v, 8) && Near(offset, 0) && Near(angle, 60) && Near(rise, 0) && Near(angle2, 0))
+        if (Near(vertical, 8) && Near(offset, 0) && Near(angle, 60) && Near(rise, 0) && Near(angle2, 0))
             return ThabFirst20m;
-        if (Near(v, 8) && Near(offset, 2) && Near(angle, 60) && Near(rise, 0) && Near(angle2, 0))
+        if (Near(vertical, 8) && Near(offset, 2) && Near(angle, 60) && Near(rise, 0) && Near(angle2, 0))
             return ThabBeyond20m;
         return Custom;
     }

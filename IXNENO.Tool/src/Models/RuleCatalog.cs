@@ -104,9 +104,9 @@ namespace IXNENO.Tool.Models
         }
 
         // Name of a user numbers rule equal to these numbers (the rise and edge angle included), or null
-        public static string MatchUserNumbers(double v, double offset, double angle, double rise, double angle2)
+        public static string MatchUserNumbers(double vertical, double offset, double angle, double rise, double angle2)
             => _user.FirstOrDefault(r => !r.Stepped && r.Numbers != null
-                && Nearly(r.Numbers.Vertical, v) && Nearly(r.Numbers.Offset, offset)
+                && Nearly(r.Numbers.Vertical, vertical) && Nearly(r.Numbers.Offset, offset)
                 && Nearly(r.Numbers.Angle, angle) && Nearly(r.Numbers.Rise, rise) && Nearly(r.Numbers.Angle2, angle2))?.Name;
 
         /// <summary>
