@@ -198,7 +198,7 @@ namespace IXNENO.Tool.Models
         public string Family => IxnenoRules.Family(_rule);
 
         // Editing a number adopts the rule whose values the numbers now match.
-        private string _verticalHeight = "2.50";
+        private string _verticalHeight = SegmentValueRules.DefaultVerticalHeight;
         public string VerticalHeight
         {
             get => _verticalHeight;
@@ -207,35 +207,35 @@ namespace IXNENO.Tool.Models
             set { SetField(ref _verticalHeight, SegmentValueRules.NormaliseVerticalHeight(value)); AfterEdit(); }
         }
 
-        private string _offset = "0.00";
+        private string _offset = SegmentValueRules.DefaultOffset;
         public string Offset
         {
             get => _offset;
             set { SetField(ref _offset, SegmentValueRules.NormaliseMetres(value)); AfterEdit(); }
         }
 
-        private string _angle = "45";
+        private string _angle = SegmentValueRules.DefaultAngle;
         public string Angle
         {
             get => _angle;
             set { SetField(ref _angle, SegmentValueRules.NormaliseAngle(value)); AfterEdit(); }
         }
 
-        private string _rise = "0.00";
+        private string _rise = SegmentValueRules.DefaultRise;
         public string Rise
         {
             get => _rise;
             set { SetField(ref _rise, SegmentValueRules.NormaliseMetres(value)); AfterEdit(); }
         }
 
-        private string _angle2 = "0";
+        private string _angle2 = SegmentValueRules.DefaultAngle2;
         public string Angle2
         {
             get => _angle2;
             set { SetField(ref _angle2, SegmentValueRules.NormaliseAngle(value)); AfterEdit(); }
         }
 
-        private string _maxHeight = "10.00";
+        private string _maxHeight = SegmentValueRules.DefaultMaxHeight;
         public string MaxHeight
         {
             get => _maxHeight;
