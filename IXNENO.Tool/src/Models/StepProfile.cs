@@ -99,7 +99,7 @@ namespace IXNENO.Tool.Models
             return true;
         }
 
-        private static string F(double v)
+        private static string FormatNumber(double v)
             => v.ToString("0.##", CultureInfo.InvariantCulture);
 
         /// <summary>Checks that the rows form a valid profile: heights strictly increase,
@@ -157,7 +157,7 @@ namespace IXNENO.Tool.Models
                     // Each height must rise by more than Eps: a first row at 0 m, or two rows at 2
                     // m, are refused, with rows counted from 1 in the message.
                     if (r.Height <= prev + Eps)
-                    { error = $"Row {n}: the height ({F(r.Height)} m) must be above the previous row ({F(prev)} m)."; return false; }
+                    { error = $"Row {n}: the height ({FormatNumber(r.Height)} m) must be above the previous row ({FormatNumber(prev)} m)."; return false; }
                     if (r.Height > 1000) { error = $"Row {n}: the height is unreasonably large."; return false; }
                     prev = r.Height;
                 }
@@ -387,15 +387,15 @@ namespace IXNENO.Tool.Models
         {
             var parts = new List<string>();
             // The offset is listed only when positive, ahead of the rows in their stored order.
-            if (Offset > 1e-9) parts.Add($"setback {F(Offset)} m");
+            if (Offset > 1e-9) parts.Add($"setback {FormatNumber(Offset)} m");
             foreach (var r in Rows)
             {
                 if (r.Kind == StepKind.Step)
-                    parts.Add($"to {F(r.Height)} m: {F(r.Value)} m");
+                    parts.Add($"to {FormatNumber(r.Height)} m: {FormatNumber(r.Value)} m");
                 else if (r.Kind == StepKind.Slope)
-                    parts.Add($"slope to {F(r.Height)} m: {F(r.Value)} m");
+                    parts.Add($"slope to {FormatNumber(r.Height)} m: {FormatNumber(r.Value)} m");
                 else
-                    parts.Add($"then +{F(r.Value)} m every {F(r.Height)} m");
+                    parts.Add($"then +{FormatNumber(r.Value)} m every {FormatNumber(r.Height)} m");
             }
 
             return string.Join("  ·  ", parts);
