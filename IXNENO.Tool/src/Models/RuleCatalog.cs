@@ -522,38 +522,38 @@ namespace IXNENO.Tool.Models
         //then re-reads the whole folder
         public static ImportSummary Import(IEnumerable<RuleFile> files, bool replaceExisting, string folder = null)
         {
-            var s = new ImportSummary();
+            var summary = new ImportSummary();
             folder = folder ?? UserFolder;
             foreach (var rf in files)
             {
                 // An unreadable file is skipped whole with its reason; its per-rule problems still
                 // go into Skipped below.
-                if (rf.Error != null) { s.Skipped.Add(Path.GetFileName(rf.Path) + ": " + rf.Error); continue; }
+                if (rf.Error != null) { summary.Skipped.Add(Path.GetFileName(rf.Path) + ": " + rf.Error); continue; }
 
-                foreach (var problem in rf.Problems) s.Skipped.Add(Path.GetFileName(rf.Path) + ", " + problem);
+                foreach (var problem in rf.Problems) summary.Skipped.Add(Path.GetFileName(rf.Path) + ", " + problem);
 
                 foreach (var def in rf.Rules)
                 {
                     // Rules from outside files are checked here, because a name must also work as
                     // a file name.
                     var nameError = CheckName(def.Name);
-                    if (nameError != null) { s.Skipped.Add(def.Name + ": " + nameError); continue; }
+                    if (nameError != null) { summary.Skipped.Add(def.Name + ": " + nameError); continue; }
 
                     bool exists = _user.Any(u => u.Name == def.Name) || File.Exists(Path.Combine(folder, def.Name + ".json"));
-                    if (exists && !replaceExisting) { s.Skipped.Add(def.Name + ": already in your list"); continue; }
+                    if (exists && !replaceExisting) { summary.Skipped.Add(def.Name + ": already in your list"); continue; }
 
                     // Each imported rule becomes its own "<name>.json", so the rules of a pack are
                     // stored as separate files that keep the pack name in their "pack" field. A
                     // replaced rule that lived in another file (a pack, another name) leaves it.
                     var oldFile = _user.FirstOrDefault(u => u.Name == def.Name)?.FilePath;
-                    if (!SaveUser(def, out var err, out var newFile, folder)) { s.Skipped.Add(def.Name + ": " + err); continue; }
+                    if (!SaveUser(def, out var err, out var newFile, folder)) { summary.Skipped.Add(def.Name + ": " + err); continue; }
                     if (oldFile != null && !string.Equals(Path.GetFullPath(oldFile), Path.GetFullPath(newFile), StringComparison.OrdinalIgnoreCase)) DeleteUser(def.Name, out _, folder);
-                    (exists ? s.Replaced : s.Added).Add(def.Name);
+                    (exists ? summary.Replaced : summary.Added).Add(def.Name);
                 }
             }
             // Reloads once after every file is written, so the user list matches the folder again.
             LoadUser(folder);
-            return s;
+            return summary;
         }
 
         public sealed class ImportSummary
