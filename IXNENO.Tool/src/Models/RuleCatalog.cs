@@ -44,7 +44,7 @@ namespace IXNENO.Tool.Models
         /// Case-insensitive reading lets keys such as "Name" or "Vertical" fill the lowercase DTO
         /// properties; indented output keeps saved files readable.
         /// </summary>
-        private static readonly JsonSerializerOptions Json = new JsonSerializerOptions { WriteIndented = true, PropertyNameCaseInsensitive = true };
+        private static readonly JsonSerializerOptions JsonOptions = new JsonSerializerOptions { WriteIndented = true, PropertyNameCaseInsensitive = true };
 
         private static List<RuleDef> BuildBuiltIn()
         {
@@ -236,7 +236,7 @@ namespace IXNENO.Tool.Models
             return dto;
         }
 
-        public static string ToJson(RuleDef def) => JsonSerializer.Serialize(ToDto(def), Json);
+        public static string ToJson(RuleDef def) => JsonSerializer.Serialize(ToDto(def), JsonOptions);
 
         /// <summary>
         /// Writes format "ixneno-rule-pack", version 1, the pack name and description, then each rule
@@ -252,7 +252,7 @@ namespace IXNENO.Tool.Models
                 //A rule records its pack in the file; the pack file repeats that for every rule, so leave
                 //it out here — the pack name comes from the pack's own "name" field
                 rules = rules.Select(r => { var d = ToDto(r); d.pack = null; return d; }).ToList()
-            }, Json);
+            }, JsonOptions);
 
         //Reads one rule (a {name, steps} or {name, vertical, ...} file); validated to the same bounds as
         //the wizard. The returned rule is not bound to any document.
@@ -263,7 +263,7 @@ namespace IXNENO.Tool.Models
             error = null;
             try
             {
-                var dto = JsonSerializer.Deserialize<RuleDto>(json, Json);
+                var dto = JsonSerializer.Deserialize<RuleDto>(json, JsonOptions);
                 // The name is the only required field; a blank or whitespace name is refused.
                 if (dto == null || string.IsNullOrWhiteSpace(dto.name)) { error = "the rule has no name"; return null; }
 
@@ -589,7 +589,7 @@ namespace IXNENO.Tool.Models
                     var pack = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(file));
                     var rules = pack["rules"].AsArray();
                     foreach (var r in rules.Where(r => FromJson(r?.ToJsonString(), out _)?.Name == name).ToList()) rules.Remove(r);
-                    File.WriteAllText(file, pack.ToJsonString(Json));
+                    File.WriteAllText(file, pack.ToJsonString(JsonOptions));
                 }
                 else File.Delete(file);
                 // Reloads so the deleted rule leaves the in-memory list as well.
