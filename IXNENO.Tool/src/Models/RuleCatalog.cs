@@ -44,7 +44,7 @@ namespace IXNENO.Tool.Models
         /// Case-insensitive reading lets keys such as "Name" or "Vertical" fill the lowercase DTO
         /// properties; indented output keeps saved files readable.
         /// </summary>
-        private static readonly JsonSerializerOptions Json = new JsonSerializerOptions { WriteIndented = true, PropertyNameCaseInsensitive = true };
+        private static readonly JsonSerializerOptions JsonOptions = new JsonSerializerOptions { WriteIndented = true, PropertyNameCaseInsensitive = true };
 
         private static List<RuleDef> BuildBuiltIn()
         {
@@ -104,9 +104,9 @@ namespace IXNENO.Tool.Models
         }
 
         // Name of a user numbers rule equal to these numbers (the rise and edge angle included), or null
-        public static string MatchUserNumbers(double v, double offset, double angle, double rise, double angle2)
+        public static string MatchUserNumbers(double vertical, double offset, double angle, double rise, double angle2)
             => _user.FirstOrDefault(r => !r.Stepped && r.Numbers != null
-                && Nearly(r.Numbers.Vertical, v) && Nearly(r.Numbers.Offset, offset)
+                && Nearly(r.Numbers.Vertical, vertical) && Nearly(r.Numbers.Offset, offset)
                 && Nearly(r.Numbers.Angle, angle) && Nearly(r.Numbers.Rise, rise) && Nearly(r.Numbers.Angle2, angle2))?.Name;
 
         /// <summary>
@@ -236,7 +236,7 @@ namespace IXNENO.Tool.Models
             return dto;
         }
 
-        public static string ToJson(RuleDef def) => JsonSerializer.Serialize(ToDto(def), Json);
+        public static string ToJson(RuleDef def) => JsonSerializer.Serialize(ToDto(def), JsonOptions);
 
         /// <summary>
         /// Writes format "ixneno-rule-pack", version 1, the pack name and description, then each rule
@@ -252,7 +252,7 @@ namespace IXNENO.Tool.Models
                 //A rule records its pack in the file; the pack file repeats that for every rule, so leave
                 //it out here — the pack name comes from the pack's own "name" field
                 rules = rules.Select(r => { var d = ToDto(r); d.pack = null; return d; }).ToList()
-            }, Json);
+            }, JsonOptions);
 
         //Reads one rule (a {name, steps} or {name, vertical, ...} file); validated to the same bounds as
         //the wizard. The returned rule is not bound to any document.
@@ -263,7 +263,7 @@ namespace IXNENO.Tool.Models
             error = null;
             try
             {
-                var dto = JsonSerializer.Deserialize<RuleDto>(json, Json);
+                var dto = JsonSerializer.Deserialize<RuleDto>(json, JsonOptions);
                 // The name is the only required field; a blank or whitespace name is refused.
                 if (dto == null || string.IsNullOrWhiteSpace(dto.name)) { error = "the rule has no name"; return null; }
 
@@ -522,38 +522,38 @@ namespace IXNENO.Tool.Models
         //then re-reads the whole folder
         public static ImportSummary Import(IEnumerable<RuleFile> files, bool replaceExisting, string folder = null)
         {
-            var s = new ImportSummary();
+            var summary = new ImportSummary();
             folder = folder ?? UserFolder;
             foreach (var rf in files)
             {
                 // An unreadable file is skipped whole with its reason; its per-rule problems still
                 // go into Skipped below.
-                if (rf.Error != null) { s.Skipped.Add(Path.GetFileName(rf.Path) + ": " + rf.Error); continue; }
+                if (rf.Error != null) { summary.Skipped.Add(Path.GetFileName(rf.Path) + ": " + rf.Error); continue; }
 
-                foreach (var problem in rf.Problems) s.Skipped.Add(Path.GetFileName(rf.Path) + ", " + problem);
+                foreach (var problem in rf.Problems) summary.Skipped.Add(Path.GetFileName(rf.Path) + ", " + problem);
 
                 foreach (var def in rf.Rules)
                 {
                     // Rules from outside files are checked here, because a name must also work as
                     // a file name.
                     var nameError = CheckName(def.Name);
-                    if (nameError != null) { s.Skipped.Add(def.Name + ": " + nameError); continue; }
+                    if (nameError != null) { summary.Skipped.Add(def.Name + ": " + nameError); continue; }
 
                     bool exists = _user.Any(u => u.Name == def.Name) || File.Exists(Path.Combine(folder, def.Name + ".json"));
-                    if (exists && !replaceExisting) { s.Skipped.Add(def.Name + ": already in your list"); continue; }
+                    if (exists && !replaceExisting) { summary.Skipped.Add(def.Name + ": already in your list"); continue; }
 
                     // Each imported rule becomes its own "<name>.json", so the rules of a pack are
                     // stored as separate files that keep the pack name in their "pack" field. A
                     // replaced rule that lived in another file (a pack, another name) leaves it.
                     var oldFile = _user.FirstOrDefault(u => u.Name == def.Name)?.FilePath;
-                    if (!SaveUser(def, out var err, out var newFile, folder)) { s.Skipped.Add(def.Name + ": " + err); continue; }
+                    if (!SaveUser(def, out var err, out var newFile, folder)) { summary.Skipped.Add(def.Name + ": " + err); continue; }
                     if (oldFile != null && !string.Equals(Path.GetFullPath(oldFile), Path.GetFullPath(newFile), StringComparison.OrdinalIgnoreCase)) DeleteUser(def.Name, out _, folder);
-                    (exists ? s.Replaced : s.Added).Add(def.Name);
+                    (exists ? summary.Replaced : summary.Added).Add(def.Name);
                 }
             }
             // Reloads once after every file is written, so the user list matches the folder again.
             LoadUser(folder);
-            return s;
+            return summary;
         }
 
         public sealed class ImportSummary
@@ -589,7 +589,7 @@ namespace IXNENO.Tool.Models
                     var pack = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(file));
                     var rules = pack["rules"].AsArray();
                     foreach (var r in rules.Where(r => FromJson(r?.ToJsonString(), out _)?.Name == name).ToList()) rules.Remove(r);
-                    File.WriteAllText(file, pack.ToJsonString(Json));
+                    File.WriteAllText(file, pack.ToJsonString(JsonOptions));
                 }
                 else File.Delete(file);
                 // Reloads so the deleted rule leaves the in-memory list as well.
