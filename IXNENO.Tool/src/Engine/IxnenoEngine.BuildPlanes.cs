@@ -204,7 +204,7 @@ public static partial class IxnenoEngine
                     minY = Math.Min(minY, q.Y); maxY = Math.Max(maxY, q.Y);
                 }
             }
-            double pad = 984.251968503937;
+            double pad = 300 * FeetPerMetre;
             minX -= pad; maxX += pad; minY -= pad; maxY += pad;
             // Only segment endpoints set the box, and the pad keeps curved bulges and inward depth
             // on the fallback terrain.
@@ -227,7 +227,7 @@ public static partial class IxnenoEngine
             // A near-vertical angle with no offset yields only the vertical face and no stages.
             bool straight = ang >= 89.9 && off <= 1e-6;
             double hlim = Math.Min(straight
-                ? (double.IsInfinity(heightLimit) ? 328.0839895013123 : heightLimit)
+                ? (double.IsInfinity(heightLimit) ? 100 * FeetPerMetre : heightLimit)
                 : sgRaw.VerticalHeightMetres * FeetPerMetre, heightLimit);
             // A curve is split into chords of about 1.5 m (at most 60); a line stays whole.
             int divs = curve is Line ? 1
@@ -476,7 +476,7 @@ public static partial class IxnenoEngine
         // Corner fill: where two chains meet at a convex corner, the gap between their heights is
         // closed by vertical strips sampled along each chain's inward direction.
         int fills = 0;
-        double fillStep = 1.148293963254593;   // 350 mm
+        double fillStep = 0.35 * FeetPerMetre;   // 350 mm
         for (int i = 0; i < pieces.Count; i++)
         {
             var p = pieces[i];

@@ -212,7 +212,7 @@ namespace IXNENO.Tool.Engine
             // Each chord's prism reaches inward 1.05 times the terrain diagonal, so it crosses the
             // whole terrain from any edge; with no usable terrain (diagonal at most 1 ft) the
             // fixed reach of 328.08 ft is used.
-            double farExtent = hasTerrain && model!.Diagonal > 1.0 ? model.Diagonal * 1.05 : 328.0839895013123;
+            double farExtent = hasTerrain && model!.Diagonal > 1.0 ? model.Diagonal * 1.05 : 100 * FeetPerMetre;
             // One parallelogram PER CHORD, then summed into a single region.
             var chords = new List<(XYZ A, XYZ B, XYZ In)>();          // a = start, b = end, in = inward normal
             // A vertex shared with another chord (a corner) gets grown past on both chords.

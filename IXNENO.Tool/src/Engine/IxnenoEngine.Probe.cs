@@ -111,7 +111,7 @@ public static partial class IxnenoEngine
 
                 // local horizon of the terrain at this span, in the prism direction
                 double horizon = terrain != null
-                    ? Math.Max(terrain.FarExtent(a, dir), terrain.FarExtent(b, dir)) : 328.0839895013123;   // 100 m in feet
+                    ? Math.Max(terrain.FarExtent(a, dir), terrain.FarExtent(b, dir)) : 100 * FeetPerMetre;   // 100 m in feet
                 if (horizon < 1) horizon = 1;
 
                 // the signed side profile of the plane across the depth (crest + 1:1 + break),

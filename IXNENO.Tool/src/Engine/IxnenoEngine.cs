@@ -223,7 +223,7 @@ public static partial class IxnenoEngine
             minX = Math.Min(minX, a.X); maxX = Math.Max(maxX, a.X); minY = Math.Min(minY, a.Y); maxY = Math.Max(maxY, a.Y);
             minX = Math.Min(minX, b.X); maxX = Math.Max(maxX, b.X); minY = Math.Min(minY, b.Y); maxY = Math.Max(maxY, b.Y);
         }
-        double margin = 984.251968503937; // 300 m surround
+        double margin = 300 * FeetPerMetre; // 300 m surround
         minX -= margin; maxX += margin; minY -= margin; maxY += margin;
         XYZ V(double x, double y) => new(x, y, ground.ZAt(x, y));
         return TerrainModel.FromTriangles(new[]
