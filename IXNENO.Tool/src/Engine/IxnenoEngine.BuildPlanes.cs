@@ -20,7 +20,7 @@ namespace IXNENO.Tool.Engine;
 public static partial class IxnenoEngine
 {
     // ================================================================
-    // 7. OPEN PLANES
+    // OPEN PLANES
     // ================================================================
     private static List<GeometryObject> BuildOpenPlanes(IList<SegmentInput> segments, bool isCcw,
         TerrainModel model, GroundPlane ground, IxnenoRequest request, Func<XYZ, double> heightAt,
