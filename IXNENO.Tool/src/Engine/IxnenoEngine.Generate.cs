@@ -333,9 +333,8 @@ namespace IXNENO.Tool.Engine
                 // The first healthy candidate in insertion order wins, so terrain-fitted builds
                 // beat flat builds. With none healthy, the lowest Score is taken. Neither path
                 // leaves the list empty, because each either adds a candidate or throws.
-                var refined = candidates.FirstOrDefault(c => c.Health.Healthy)
+                var best = candidates.FirstOrDefault(c => c.Health.Healthy)
                               ?? candidates.OrderBy(c => c.Health.Score).First();
-                var best = refined;
                 var order = new List<Candidate> { best };
                 // The chosen build is tried first and the rest follow in ascending Score, which
                 // gives fallbacks if Revit refuses a shape.

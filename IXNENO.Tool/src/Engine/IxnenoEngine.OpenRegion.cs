@@ -118,10 +118,10 @@ namespace IXNENO.Tool.Engine
                 {
                     // The piece is extruded straight up by the thickness from the points ClipTo
                     // produced, carrying the material given by matId.
-                    Solid q = GeometryCreationUtilities.CreateExtrusionGeometry(
+                    result.Add(GeometryCreationUtilities.CreateExtrusionGeometry(
                         new List<CurveLoop> { CurveLoop.Create(tp.Select((p, i) => (Curve)Line.CreateBound(p, tp[(i + 1) % tp.Count])).ToList()) },
-                        XYZ.BasisZ, thickness, opts);
-                    result.Add(q); made++;
+                        XYZ.BasisZ, thickness, opts));
+                    made++;
                 }
                 catch (System.Exception ex) { Log.Warn("IXNENO: a max-height plane triangle failed: " + ex.Message); }
             }
@@ -239,8 +239,8 @@ namespace IXNENO.Tool.Engine
                 {
                     // Passing true makes Evaluate use normalized parameters, so k/div walks from
                     // the start to the end in equal parameter steps.
-                    XYZ va = cv.Evaluate((double)k / (double)div, true);
-                    XYZ vb = cv.Evaluate((double)(k + 1) / (double)div, true);
+                    XYZ va = cv.Evaluate((double)k / div, true);
+                    XYZ vb = cv.Evaluate((double)(k + 1) / div, true);
                     XYZ d = new XYZ(vb.X - va.X, vb.Y - va.Y, 0);
                     // Chords under 0.001 ft have no usable direction and are left out, and so are
                     // never grown or filled.

@@ -325,8 +325,7 @@ namespace IXNENO.Tool.Engine
             // m; that depth × FeetPerMetre × TanHalf, plus 1 ft, is capped at 300. Example: D max
             // 30 m with max height 10 m gives a limit of 40, so 30 m is used; with TanHalf 1 that
             // is 30·FeetPerMetre + 1 ft.
-            double hs = Math.Min(Math.Min(poly.Max(q => q.D), 2.0 * Math.Max(maxHeightMetres, 1.0) + 20.0) * FeetPerMetre * m.TanHalf + 1.0, 300.0);
-            return hs;
+            return Math.Min(Math.Min(poly.Max(q => q.D), 2.0 * Math.Max(maxHeightMetres, 1.0) + 20.0) * FeetPerMetre * m.TanHalf + 1.0, 300.0);
         }
 
         /// <summary>
