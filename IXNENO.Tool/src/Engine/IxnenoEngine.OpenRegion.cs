@@ -246,11 +246,11 @@ namespace IXNENO.Tool.Engine
                     // never grown or filled.
                     if (d.GetLength() < 0.001) continue;
                     XYZ u = d.Normalize();
-                    // right0 is u turned 90° counter-clockwise, the same vector InwardNormal calls
+                    // left is u turned 90° counter-clockwise, the same vector InwardNormal calls
                     // left.
-                    XYZ right0 = new XYZ(-u.Y, u.X, 0);
+                    XYZ left = new XYZ(-u.Y, u.X, 0);
                     // This chord's INWARD normal: left or right of its own direction, per its side.
-                    chords.Add((va, vb, seg.InwardLeft ? right0 : -right0));
+                    chords.Add((va, vb, seg.InwardLeft ? left : -left));
                 }
             }
             // A chord's start or end that meets another chord is grown a little PAST the
@@ -306,7 +306,7 @@ namespace IXNENO.Tool.Engine
             // The metre span is converted to feet, scaled by 1.6 and padded by 10 ft, but never
             // exceeds farExtent.
             double sqHalf = System.Math.Min(farExtent, farHalf * FeetPerMetre * 1.6 + 10.0);
-            int sqN = 0;
+            int fills = 0;
             if (farHalf > 1e-6)
             {
                 // Only neighbouring chords in list order are paired, so the join between the last
@@ -341,7 +341,7 @@ namespace IXNENO.Tool.Engine
                         Solid s = GeometryCreationUtilities.CreateExtrusionGeometry(
                             new List<CurveLoop> { CurveLoop.Create(curves) }, XYZ.BasisZ, 2000 * FeetPerMetre);
                         region = BooleanOperationsUtils.ExecuteBooleanOperation(region, s, BooleanOperationsType.Union);
-                        sqN++;
+                        fills++;
                     }
                     catch (System.Exception ex)
                     {
@@ -350,8 +350,8 @@ namespace IXNENO.Tool.Engine
                     }
                 }
             }
-            if (sqN > 0)
-                Log.Info($"IXNENO: {sqN} corner fill(s) added where the lines turn away, so the slopes can meet at the bisector.");
+            if (fills > 0)
+                Log.Info($"IXNENO: {fills} corner fill(s) added where the lines turn away, so the slopes can meet at the bisector.");
             if (hasTerrain)
             {
                 // Keep only the part over the terrain footprint. If intersecting empties the
@@ -375,14 +375,14 @@ namespace IXNENO.Tool.Engine
             var result = new List<GeometryObject>();
             count = 0;
             // Same 0.25–1.0 mm clamp as the max-height plane, converted to feet.
-            double th = System.Math.Max(0.25, System.Math.Min(1.0, request.PlaneThicknessMm)) / 304.8;   // mm -> ft
+            double thickness = System.Math.Max(0.25, System.Math.Min(1.0, request.PlaneThicknessMm)) / 304.8;   // mm -> ft
             var opts = new SolidOptions(matId, ElementId.InvalidElementId);
             // Boundary curves are flattened to Z 0 so face points, also flattened, can be
             // projected onto them in plan.
             var flatLines = segments.Select(s => BoundaryCurves.FlattenToZ(s.Curve, 0.0)).ToList();
             // With any stepped segment every vertical face is kept; otherwise only vertical
             // faces lying entirely on the boundary lines are.
-            bool hasLine = segments.Any(s => s.Steps != null);
+            bool anySteps = segments.Any(s => s.Steps != null);
             // A face lies on the boundary only if every tessellated point of every edge is within
             // 0.05 ft in plan of some boundary curve; a single point off all curves rejects it.
             bool OnBoundaryLine(Face f)
@@ -413,7 +413,7 @@ namespace IXNENO.Tool.Engine
                 if (n.Z < -0.02) { skipped++; continue; }                 // the downward faces
                 // Vertical means |n.Z| under 0.001; slightly downward faces with n.Z between -0.02
                 // and -0.001 pass both tests and are kept.
-                if (System.Math.Abs(n.Z) < 0.001 && !hasLine && !OnBoundaryLine(f)) { skipped++; continue; }   // vertical faces off the boundary lines
+                if (System.Math.Abs(n.Z) < 0.001 && !anySteps && !OnBoundaryLine(f)) { skipped++; continue; }   // vertical faces off the boundary lines
                 // A TOP face that lies ON the sky-limit cap (its every edge at the cap
                 // height over the terrain) is dropped. A top face with ANY edge off the cap
                 // is kept. Only while the cap is in effect.
@@ -427,7 +427,7 @@ namespace IXNENO.Tool.Engine
                     foreach (Curve c in pf.GetEdgesAsCurveLoops()[0])
                     {
                         XYZ p = c.GetEndPoint(0);
-                        if (!_skyModel.TryHeight(p.X, p.Y, out double th2) || System.Math.Abs(p.Z - (th2 + capZ)) > 0.05)
+                        if (!_skyModel.TryHeight(p.X, p.Y, out double terrainZ) || System.Math.Abs(p.Z - (terrainZ + capZ)) > 0.05)
                         { atCap = false; break; }
                     }
                     if (atCap) { skipped++; continue; }
@@ -436,7 +436,7 @@ namespace IXNENO.Tool.Engine
                 {
                     // Thicken the planar face along its INWARD normal (-n).
                     Solid sheet = GeometryCreationUtilities.CreateExtrusionGeometry(
-                        pf.GetEdgesAsCurveLoops(), -n, th, opts);
+                        pf.GetEdgesAsCurveLoops(), -n, thickness, opts);
                     // count counts solids while extruded counts faces; they differ when the
                     // fallback splits a face into triangles.
                     result.Add(sheet);
@@ -451,14 +451,14 @@ namespace IXNENO.Tool.Engine
                         // Each mesh triangle is extruded along the same -n. If one triangle fails,
                         // the triangles already added stay in result and the face is also counted
                         // as failed.
-                        Mesh mm = pf.Triangulate();
-                        for (int ti = 0; ti < mm.NumTriangles; ti++)
+                        Mesh mesh = pf.Triangulate();
+                        for (int ti = 0; ti < mesh.NumTriangles; ti++)
                         {
-                            MeshTriangle tri = mm.get_Triangle(ti);
+                            MeshTriangle tri = mesh.get_Triangle(ti);
                             var curves = new List<Curve>();
                             for (int k = 0; k < 3; k++) curves.Add(Line.CreateBound(tri.get_Vertex(k), tri.get_Vertex((k + 1) % 3)));
                             result.Add(GeometryCreationUtilities.CreateExtrusionGeometry(
-                                new List<CurveLoop> { CurveLoop.Create(curves) }, -n, th, opts));
+                                new List<CurveLoop> { CurveLoop.Create(curves) }, -n, thickness, opts));
                             count += 1;
                         }
                         extruded++;
@@ -471,7 +471,7 @@ namespace IXNENO.Tool.Engine
                 }
             }
             // The kept-face total includes faces built through the triangle fallback.
-            Log.Info($"IXNENO: planes: {extruded} faces kept ({count} solids, {th * 304.8:0.##} mm), {skipped} dropped, {fellBack} failed.");
+            Log.Info($"IXNENO: planes: {extruded} faces kept ({count} solids, {thickness * 304.8:0.##} mm), {skipped} dropped, {fellBack} failed.");
             return result;
         }
 
