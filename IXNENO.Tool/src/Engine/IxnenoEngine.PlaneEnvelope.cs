@@ -96,13 +96,13 @@ namespace IXNENO.Tool.Engine
             var cutSegments = new HashSet<int>();
             // If any single segment has Steps, both cone passes are skipped and only the slope
             // cuts run.
-            bool multi = segments.Any(x => x.Steps != null);
-            if (!multi)
+            bool anySteps = segments.Any(x => x.Steps != null);
+            if (!anySteps)
                 result = ApplyCornerCones(result, segments, isCcw, request, ground2, stats, 1, cutSegments);
 
             result = ApplySlopeCuts(result, segments, isCcw, heightAt, stats);
 
-            if (!multi)
+            if (!anySteps)
                 result = ApplyCornerCones(result, segments, isCcw, request, ground2, stats, 2, cutSegments);
 
             // The cap runs when ApplyMaxHeight is set, or in surfaces-only mode when a positive
