@@ -68,12 +68,12 @@ namespace IXNENO.Tool.Engine
                 }
 
                 // chords come from the shape
-                var qCurve = seg.Curve;
+                var curve = seg.Curve;
                 // Curves get at least Divisions chords, and also about one per 1.5 m of length,
                 // capped at 60 by that rule. Example: a 30 ft arc is 9.144 m, 9.144/1.5 = 6.096,
                 // ceil gives 7, and with Divisions 3 the result is max(3, 7) = 7 chords.
-                int chords = qCurve is Line ? 1
-                    : Math.Max(Math.Max(1, seg.Divisions), Math.Min(60, (int)Math.Ceiling(qCurve.Length * 0.3048 / 1.5)));
+                int chords = curve is Line ? 1
+                    : Math.Max(Math.Max(1, seg.Divisions), Math.Min(60, (int)Math.Ceiling(curve.Length * 0.3048 / 1.5)));
                 // Either rule kind yields ProfilePoint entries (D out from the line, Z up, both in
                 // metres) capped at wedgeMax, with the same 300.0 argument passed to both
                 // builders.
@@ -103,8 +103,8 @@ namespace IXNENO.Tool.Engine
                 {
                     // Normalized parameters split the curve evenly: with 3 chords, chord 1 spans 0
                     // to 1/3 and chord 3 spans 2/3 to 1.
-                    var p1 = qCurve.Evaluate((double)k / chords, normalized: true);
-                    var p2 = qCurve.Evaluate((double)(k + 1) / chords, normalized: true);
+                    var p1 = curve.Evaluate((double)k / chords, normalized: true);
+                    var p2 = curve.Evaluate((double)(k + 1) / chords, normalized: true);
                     // The chord is flattened to XY, and chords shorter than 0.001 ft are skipped.
                     var dv = new XYZ(p2.X - p1.X, p2.Y - p1.Y, 0);
                     if (dv.GetLength() < 0.001) continue;
@@ -119,10 +119,10 @@ namespace IXNENO.Tool.Engine
                         // vertical first wall: the ground at the inner side of
                         // the first wall decides the profile, where the step
                         // stack starts
-                        double w0m = seg.Steps.FirstWallClearance() * FeetPerMetre;
+                        double clearance = seg.Steps.FirstWallClearance() * FeetPerMetre;
                         // The clearance is converted from metres to internal feet, and MinVolume
                         // serves here as a small length threshold.
-                        if (w0m > MinVolume)
+                        if (clearance > MinVolume)
                         {
                             try
                             {
@@ -130,7 +130,7 @@ namespace IXNENO.Tool.Engine
                                 // the first-wall clearance. If that copy is off the Toposolid, or
                                 // yields fewer than two points, the ground under the drawn line is
                                 // kept.
-                                var shifted = model.Profile(p1 + nIn * w0m, p2 + nIn * w0m);
+                                var shifted = model.Profile(p1 + nIn * clearance, p2 + nIn * clearance);
                                 if (shifted.Count >= 2) profile = shifted;
                             }
                             catch (IxnenoUserException)
@@ -338,10 +338,10 @@ namespace IXNENO.Tool.Engine
             // piece whose centroid lies on the keep side (a sign mistake
             // would otherwise throw the corner away and leave a hole).
             var keep = m.Keep;
-            foreach (var sg in new[] { 1.0, -1.0 }) try
+            foreach (var sign in new[] { 1.0, -1.0 }) try
             {
                 var q = BooleanOperationsUtils.CutWithHalfSpace(s,
-                    Plane.CreateByNormalAndOrigin(keep * sg, m.V));
+                    Plane.CreateByNormalAndOrigin(keep * sign, m.V));
                 if (q == null || q.Volume <= MinVolume) continue;
                 var c = q.ComputeCentroid();
                 if (new XYZ(c.X - m.V.X, c.Y - m.V.Y, 0).DotProduct(keep) < -0.000001) continue;
@@ -405,8 +405,8 @@ namespace IXNENO.Tool.Engine
                     try
                     {
                         var shift = -d * jitters[i].along + new XYZ(0, 0, jitters[i].drop);
-                        var halos = ExtrudeMitred(pts, shift, d, len + jitters[i].along * 2, extStart, extEnd, mStartE, mEndE);
-                        var cut = BooleanOperationsUtils.ExecuteBooleanOperation(solid, halos, BooleanOperationsType.Difference);
+                        var wedge = ExtrudeMitred(pts, shift, d, len + jitters[i].along * 2, extStart, extEnd, mStartE, mEndE);
+                        var cut = BooleanOperationsUtils.ExecuteBooleanOperation(solid, wedge, BooleanOperationsType.Difference);
                         if (i > 0) Log.Info($"IXNENO: slope wedge (segment {seg}, chord {chord}, piece {piece}) worked on retry {i}.");
                         if (pass == 0 && mitreAvailable) Log.Info($"IXNENO: segment {seg} chord {chord} piece {piece}: concave corner mitred at the bisector.");
                         return cut;
@@ -468,9 +468,9 @@ namespace IXNENO.Tool.Engine
 
                     try
                     {
-                        Solid halo = MakeWedge(seg, p1, p2, z1, z2, t, n,
+                        Solid wedge = MakeWedge(seg, p1, p2, z1, z2, t, n,
                             k == 0 ? extS : 0, k == chords - 1 ? extE : 0, mS, mE);
-                        Solid next = BooleanOperationsUtils.ExecuteBooleanOperation(cur, halo,
+                        Solid next = BooleanOperationsUtils.ExecuteBooleanOperation(cur, wedge,
                             BooleanOperationsType.Difference);
                         // A null or near-empty result is ignored, so cur never becomes empty, and
                         // Made counts only the results that are kept.
