@@ -47,15 +47,15 @@ public static partial class IxnenoEngine
             // The two edges meeting at corner 0 give the quad's normal, which is the extrusion
             // direction; a near-zero cross product means the quad has collapsed, and the caller
             // skips the null result.
-            XYZ center = (t[1] - t[0]).CrossProduct(t[3] - t[0]);
-            if (center.GetLength() < 1e-9) return null;
-            center = center.Normalize();
+            XYZ normal = (t[1] - t[0]).CrossProduct(t[3] - t[0]);
+            if (normal.GetLength() < 1e-9) return null;
+            normal = normal.Normalize();
             var edges = new List<Curve>();
             // The quad is closed as t0→t1→t2→t3→t0, so callers must list the corners in order
             // around the face.
             for (int e = 0; e < 4; ++e) edges.Add(Line.CreateBound(t[e], t[(e + 1) % 4]));
             var loop = new List<CurveLoop> { CurveLoop.Create(edges) };
-            try { return GeometryCreationUtilities.CreateExtrusionGeometry(loop, center, thickness, opts); }
+            try { return GeometryCreationUtilities.CreateExtrusionGeometry(loop, normal, thickness, opts); }
             catch (Exception)
             {
                 // The fallback is tried only once. If the thickness is already at the fallback,
@@ -63,7 +63,7 @@ public static partial class IxnenoEngine
                 if (thickness >= PlaneThicknessFallbackFeet) throw;
                 thickness = PlaneThicknessFallbackFeet;
                 Log.Warn("IXNENO: Revit rejected a 0.1 mm plane thickness, using 1 mm.");
-                return GeometryCreationUtilities.CreateExtrusionGeometry(loop, center, thickness, opts);
+                return GeometryCreationUtilities.CreateExtrusionGeometry(loop, normal, thickness, opts);
             }
         }
         // The terrain model is fetched once and reused for every chord of every segment.
@@ -73,7 +73,7 @@ public static partial class IxnenoEngine
         {
             Curve curve = seg.Curve;
             // A one-based segment number, used only in log messages.
-            int si = segments.IndexOf(seg) + 1;
+            int segNumber = segments.IndexOf(seg) + 1;
             // A Line needs one chord. A curve gets the larger of its requested divisions and one
             // chord per 1.5 m of length, capped at 60. For example, a 30 m arc with Divisions 4
             // gets max(4, 20) = 20 chords, and a 150 m arc gets min(60, 100) = 60.
@@ -107,7 +107,7 @@ public static partial class IxnenoEngine
                 {
                     new KeyValuePair<double, double>(0, heightAt(a)),
                     new KeyValuePair<double, double>(1, heightAt(b)) };
-                Log.Info($"IXNENO: planes segment {si} chord {di + 1}/{segmentDivisions}: {gp.Count} profile vertices.");
+                Log.Info($"IXNENO: planes segment {segNumber} chord {di + 1}/{segmentDivisions}: {gp.Count} profile vertices.");
 
                 // local horizon of the terrain at this span, in the prism direction
                 double horizon = terrain != null
@@ -155,7 +155,7 @@ public static partial class IxnenoEngine
                         }
                         catch (Exception ex)
                         {
-                            Log.Warn($"IXNENO: plane piece skipped (segment {si}). {ex.Message}");
+                            Log.Warn($"IXNENO: plane piece skipped (segment {segNumber}). {ex.Message}");
                         }
                     }
                 }
@@ -525,7 +525,7 @@ public static partial class IxnenoEngine
     public static bool UseRegionBuild = false;
 
     // One planar polygon piece into the solid.
-    static void AddPlanePiece(List<XYZ> poly, XYZ dir, ref PlaneSink a)
+    static void AddPlanePiece(List<XYZ> poly, XYZ dir, ref PlaneSink sink)
     {
         if (poly == null) return;
         var pts = new List<XYZ>();                      // thin away duplicated corners
@@ -539,23 +539,23 @@ public static partial class IxnenoEngine
         // 2·area/perimeter is roughly the width of a long thin piece. For example, a 10 by 0.02 ft
         // strip gives 0.4/20.04 ≈ 0.02, which is below 0.03, so it is counted as a sliver and
         // skipped.
-        if (per > 1e-9 && 2 * PolyArea(pts) / per < 0.03) { ++a.slivers; return; }
+        if (per > 1e-9 && 2 * PolyArea(pts) / per < 0.03) { ++sink.slivers; return; }
         try
         {
             var edges = new List<Curve>();
             for (int e = 0; e < pts.Count; ++e)
                 edges.Add(Line.CreateBound(pts[e], pts[(e + 1) % pts.Count]));
-            a.result.Add(GeometryCreationUtilities.CreateExtrusionGeometry(
-                new List<CurveLoop> { CurveLoop.Create(edges) }, dir, a.thickness, a.opts));
+            sink.result.Add(GeometryCreationUtilities.CreateExtrusionGeometry(
+                new List<CurveLoop> { CurveLoop.Create(edges) }, dir, sink.thickness, sink.opts));
             // The accumulator is passed by ref, so its counters and result list update the
             // caller's copy.
-            ++a.made;
+            ++sink.made;
         }
         catch (Exception ex)
         {
-            ++a.warned;
+            ++sink.warned;
             // Every failure is counted, but only the first five are logged.
-            if (a.warned <= 5) Log.Warn("IXNENO: a plane piece was skipped. " + ex.Message);
+            if (sink.warned <= 5) Log.Warn("IXNENO: a plane piece was skipped. " + ex.Message);
         }
     }
 
