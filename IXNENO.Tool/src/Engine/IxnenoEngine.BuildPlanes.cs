@@ -61,8 +61,8 @@ public static partial class IxnenoEngine
             double dist = p.NIn.X * (x - p.G0.X) + p.NIn.Y * (y - p.G0.Y);
             // A point beyond every band uses the last stage, which extends that plane outward.
             var st = p.Stages[p.Stages.Count - 1];
-            foreach (var n in p.Stages)
-                if (dist <= n.D1 + 1e-6) { st = n; break; }
+            foreach (var stage in p.Stages)
+                if (dist <= stage.D1 + 1e-6) { st = stage; break; }
             // This solves N·(P−S0)=0 for z, and N.Z is never below 1e-3 because AddStage rejects
             // steeper stages.
             return st.S0.Z - (st.N.X * (x - st.S0.X) + st.N.Y * (y - st.S0.Y)) / st.N.Z;
@@ -215,7 +215,7 @@ public static partial class IxnenoEngine
             });
         }
 
-        int seg = 0;
+        int chordCount = 0;
         foreach (var sgRaw in segments)
         {
             Curve curve = sgRaw.Curve;
@@ -248,7 +248,7 @@ public static partial class IxnenoEngine
                 var runs = model.Profile(a, b);
                 // The line number only advances for chords that were kept, so LineId numbers
                 // chords in order across all segments.
-                int line = seg++;
+                int line = chordCount++;
                 for (int k = 0; k + 1 < runs.Count; k++)
                 {
                     XYZ G0 = new XYZ(a.X + runs[k].Key * chord.X, a.Y + runs[k].Key * chord.Y, runs[k].Value);
@@ -282,16 +282,16 @@ public static partial class IxnenoEngine
                         void AddStage(double dEnd, double zEnd)
                         {
                             XYZ axis = G1 - G0;
-                            var n = new PlaneStage { D0 = pd, D1 = dEnd, S0 = SP(G0, pd, pz), S1 = SP(G1, pd, pz), T0 = SP(G0, dEnd, zEnd), T1 = SP(G1, dEnd, zEnd) };
+                            var stage = new PlaneStage { D0 = pd, D1 = dEnd, S0 = SP(G0, pd, pz), S1 = SP(G1, pd, pz), T0 = SP(G0, dEnd, zEnd), T1 = SP(G1, dEnd, zEnd) };
                             // The stage normal is perpendicular to the piece axis and to the
                             // band's rise. A flat ledge gives a straight-up normal.
-                            XYZ nn = axis.CrossProduct(n.T0 - n.S0);
-                            if (nn.GetLength() < 1e-9) return;
+                            XYZ normal = axis.CrossProduct(stage.T0 - stage.S0);
+                            if (normal.GetLength() < 1e-9) return;
                             // Normals are flipped to point upward, which the Above regions and
                             // ceiling cuts rely on.
-                            nn = nn.Normalize(); if (nn.Z < 0) nn = -nn;
-                            if (nn.Z < 1e-3) return;              // close to vertical
-                            n.N = nn; pc.Stages.Add(n);
+                            normal = normal.Normalize(); if (normal.Z < 0) normal = -normal;
+                            if (normal.Z < 1e-3) return;              // close to vertical
+                            stage.N = normal; pc.Stages.Add(stage);
                         }
                         // pd and pz advance even when AddStage rejects a stage, so the following
                         // stages keep their true offsets.
@@ -311,7 +311,7 @@ public static partial class IxnenoEngine
                 }
             }
         }
-        Log.Info($"IXNENO: planes: {pieces.Count} line pieces on {seg} chords.");
+        Log.Info($"IXNENO: planes: {pieces.Count} line pieces on {chordCount} chords.");
         for (int i = 0; i < pieces.Count; i++)
         {
             // Links are made only between list neighbours, so pieces are joined only when they are
@@ -387,7 +387,7 @@ public static partial class IxnenoEngine
                 st.Clip = half.Concat(new[] { (-p.NIn, -(p.NIn.DotProduct(p.G0) + st.D0)),
                                               (p.NIn, p.NIn.DotProduct(p.G0) + st.D1) }).ToArray();
             // The region above a stage: its band, above its plane.
-            foreach (var n in p.Stages) n.Above = n.Clip.Concat(new[] { (-n.N, -n.N.DotProduct(n.S0)) }).ToArray();
+            foreach (var st in p.Stages) st.Above = st.Clip.Concat(new[] { (-st.N, -st.N.DotProduct(st.S0)) }).ToArray();
         }
         Log.Info($"IXNENO: planes: {pieces.Select(p => p.ChainId).Distinct().Count()} smooth chains, {pieces.Sum(p => p.Stages.Count)} profile stages.");
 
