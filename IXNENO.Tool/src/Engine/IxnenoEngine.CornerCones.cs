@@ -288,8 +288,8 @@ public static partial class IxnenoEngine
                     }
                     // A run clipped to nothing is skipped rather than failed.
                     if (run == null || run.Volume <= MinVolume) continue;
-                    Solid subBi;
-                    try { subBi = BooleanOperationsUtils.ExecuteBooleanOperation(cur, run, BooleanOperationsType.Difference); }
+                    Solid sub;
+                    try { sub = BooleanOperationsUtils.ExecuteBooleanOperation(cur, run, BooleanOperationsType.Difference); }
                     catch (Exception exB)
                     {
                         Log.Warn($"IXNENO: ledge corner cutter run {ri + 1}/{lg.Runs.Count} ({r.Planes.Count} planes, cutter volume {run.Volume:0.0}): the subtraction failed. " +
@@ -298,8 +298,8 @@ public static partial class IxnenoEngine
                         // fails this width.
                         throw;
                     }
-                    if (subBi == null || subBi.Volume <= MinVolume) { ok = false; break; }
-                    cur = subBi;
+                    if (sub == null || sub.Volume <= MinVolume) { ok = false; break; }
+                    cur = sub;
                 }
             }
             catch (Exception ex) { ok = false; Log.Warn($"IXNENO: ledge corner cutter (widened {grow} deg) failed: {ex.Message}"); }
