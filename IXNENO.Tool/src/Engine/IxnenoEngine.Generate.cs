@@ -115,16 +115,16 @@ namespace IXNENO.Tool.Engine
                     $"(terrain under footprint {low * 0.3048:0.00}..{high * 0.3048:0.00} m).");
 
                 // Highest terrain point overall, and the lowest terrain bottom.
-                double terrainTopC = double.NegativeInfinity;
+                double terrainTop = double.NegativeInfinity;
                 foreach (var t in terrains)
                 {
                     var tb = SolidTools.WorldBounds(t, "terrain");
-                    terrainTopC = Math.Max(terrainTopC, tb.MaxZ);
+                    terrainTop = Math.Max(terrainTop, tb.MaxZ);
                     groundBottomZ = Math.Min(groundBottomZ, tb.MinZ);
                 }
                 // Where a point has no terrain beneath it, HeightAt falls back to the highest
                 // terrain top found in any Toposolid.
-                fallbackZ = terrainTopC;
+                fallbackZ = terrainTop;
             }
             else
             {
@@ -183,11 +183,11 @@ namespace IXNENO.Tool.Engine
                 if (request.MaxHeightOnly || (request.SurfacesOnly && !UseRegionBuild &&
                     (!request.IsClosedLoop || segments.All(x => x.Steps == null))))
                 {
-                    // Both builders write their count into the same mp, and it is reported as
+                    // Both builders write their count into the same solidCount, and it is reported as
                     // FacesMade.
                     var planes = request.MaxHeightOnly
-                        ? BuildMaxHeightPlane(segments, model, ground, request, carrier, out int mp)
-                        : BuildDistancePlanes(segments, isCcw, model, ground, request, carrier, out mp);
+                        ? BuildMaxHeightPlane(segments, model, ground, request, carrier, out int solidCount)
+                        : BuildDistancePlanes(segments, isCcw, model, ground, request, carrier, out solidCount);
                     if (planes.Count == 0)
                         throw new IxnenoUserException("No planes could be generated from these lines.");
 
@@ -214,8 +214,8 @@ namespace IXNENO.Tool.Engine
                     result.ElementId = ds.Id;
                     result.ElementName = sequentialName;
                     result.IsSurfaces = true;
-                    result.FacesMade = mp;
-                    Log.Info($"IXNENO: generated planes {sequentialName} (id {ds.Id}), solids={mp}.");
+                    result.FacesMade = solidCount;
+                    Log.Info($"IXNENO: generated planes {sequentialName} (id {ds.Id}), solids={solidCount}.");
                     return result;
                 }
 
@@ -366,11 +366,11 @@ namespace IXNENO.Tool.Engine
                         {
                             // In surfaces mode the planes are cut from this candidate's solid, and
                             // an empty set counts as a rejection so the next candidate is tried.
-                            var planes = ExtractPlanes(cand.Solid, null, segments, request, carrier, out int mp);
+                            var planes = ExtractPlanes(cand.Solid, null, segments, request, carrier, out int solidCount);
                             if (planes.Count == 0)
                                 throw new IxnenoUserException("No planes could be generated from this build.");
                             geometry.AddRange(planes);
-                            result.FacesMade = mp;
+                            result.FacesMade = solidCount;
                             result.IsSurfaces = true;
                         }
                         else
