@@ -36,7 +36,7 @@ public static partial class IxnenoEngine
     /// &lt;= rhs for every edge. For the unit square (0,0),(1,0),(1,1),(0,1) the area is 1, and the
     /// first edge gives a=(0,-1) with rhs=0.
     /// </summary>
-    private static (Autodesk.Revit.DB.XYZ app, double rhs)[] PlanEdges(List<Autodesk.Revit.DB.XYZ> pts, out double area)
+    private static (Autodesk.Revit.DB.XYZ a, double rhs)[] PlanEdges(List<Autodesk.Revit.DB.XYZ> pts, out double area)
     {
         area = 0.0;
         for (int i = 0; i < pts.Count; i++)
@@ -87,9 +87,9 @@ public static partial class IxnenoEngine
         // Rejects near-vertical facets whose normal has an up component below 0.01, because they
         // cannot act as a height surface.
         if (n.Z < MinVolume) return null;
-        var edges = PlanEdges(pts, out double plangeo);
+        var edges = PlanEdges(pts, out double area);
         // A facet with almost no plan area gives no containment test, so it is discarded.
-        if (Math.Abs(plangeo) < 1e-6 || edges.Length < 3) return null;
+        if (Math.Abs(area) < 1e-6 || edges.Length < 3) return null;
         return new DFacet
         {
             Poly = pts, N = n, D = n.DotProduct(pts[0]), Edges = edges, Kind = kind,
