@@ -88,8 +88,8 @@ namespace IXNENO.Tool.Engine
                 throw new IxnenoUserException("The base plane could not be applied to the boundary: " + ex.Message);
             }
 
-            var ground2 = GroundModel(segments, ground);
-            _skyModel = ground2;
+            var groundModel = GroundModel(segments, ground);
+            _skyModel = groundModel;
 
             // The same set is passed to both cone passes, so anything the first pass records is
             // visible to the second.
@@ -98,12 +98,12 @@ namespace IXNENO.Tool.Engine
             // cuts run.
             bool anySteps = segments.Any(x => x.Steps != null);
             if (!anySteps)
-                result = ApplyCornerCones(result, segments, isCcw, request, ground2, stats, 1, cutSegments);
+                result = ApplyCornerCones(result, segments, isCcw, request, groundModel, stats, 1, cutSegments);
 
             result = ApplySlopeCuts(result, segments, isCcw, heightAt, stats);
 
             if (!anySteps)
-                result = ApplyCornerCones(result, segments, isCcw, request, ground2, stats, 2, cutSegments);
+                result = ApplyCornerCones(result, segments, isCcw, request, groundModel, stats, 2, cutSegments);
 
             // The cap runs when ApplyMaxHeight is set, or in surfaces-only mode when a positive
             // height is given.
