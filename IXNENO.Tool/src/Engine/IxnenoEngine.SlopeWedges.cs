@@ -233,9 +233,9 @@ namespace IXNENO.Tool.Engine
             var c = seg.Curve;
             // Dir returns null when the chord between two normalized parameters is shorter than
             // 0.001 ft in plan.
-            XYZ Dir(double a, double b2)
+            XYZ Dir(double a, double b)
             {
-                var p = c.Evaluate(a, true); var q = c.Evaluate(b2, true);
+                var p = c.Evaluate(a, true); var q = c.Evaluate(b, true);
                 var v = new XYZ(q.X - p.X, q.Y - p.Y, 0);
                 return v.GetLength() < 0.001 ? null : v.Normalize();
             }
