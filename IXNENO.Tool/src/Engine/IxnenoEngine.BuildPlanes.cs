@@ -445,13 +445,13 @@ public static partial class IxnenoEngine
                 {
                     // The ceiling follows the terrain at a constant height of maxH above each
                     // triangle.
-                    var raw2 = new List<XYZ> { new XYZ(tri[0], tri[1], tri[2] + maxH), new XYZ(tri[3], tri[4], tri[5] + maxH), new XYZ(tri[6], tri[7], tri[8] + maxH) };
+                    var ceiling = new List<XYZ> { new XYZ(tri[0], tri[1], tri[2] + maxH), new XYZ(tri[3], tri[4], tri[5] + maxH), new XYZ(tri[6], tri[7], tri[8] + maxH) };
                     var nn = (new XYZ(tri[3], tri[4], tri[5]) - new XYZ(tri[0], tri[1], tri[2])).CrossProduct(new XYZ(tri[6], tri[7], tri[8]) - new XYZ(tri[0], tri[1], tri[2])).Normalize();
                     if (nn.Z < 0) nn = -nn;
                     // With no stages, the ceiling covers the whole piece clip.
                     if (!p.HasStages)
                     {
-                        var overhang = ClipToPiece(p.Clip, p, raw2);
+                        var overhang = ClipToPiece(p.Clip, p, ceiling);
                         if (overhang != null) foreach (var kept in Trim(overhang, p, top: true)) AddThin(kept, -nn);
                         continue;
                     }
@@ -459,7 +459,7 @@ public static partial class IxnenoEngine
                     {
                         foreach (var st in p.Stages)
                         {
-                            var overhang = ClipToPiece(st.Clip, p, raw2);
+                            var overhang = ClipToPiece(st.Clip, p, ceiling);
                             if (overhang == null) continue;
                             // This keeps the part where N·p ≥ N·S0, which is above the stage
                             // plane, so the ceiling only covers the space where the stage rises
