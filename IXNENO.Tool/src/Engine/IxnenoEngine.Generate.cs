@@ -440,8 +440,7 @@ namespace IXNENO.Tool.Engine
                 if (!applied.MaterialBaked)
                 {
                     doc.Regenerate();
-                    var geoOpts = new Options { ComputeReferences = true };
-                    var geo = ds2.get_Geometry(geoOpts);
+                    var geo = ds2.get_Geometry(new Options { ComputeReferences = true });
                     int paintedCount = 0, skippedCount = 0;
                     if (geo != null)
                         foreach (var o in geo)

@@ -171,8 +171,7 @@ public static partial class IxnenoEngine
     private static List<ProfilePoint> LowerProfile(List<ProfilePoint> a, List<ProfilePoint> b, double dMaxM)
     {
         var breaks = new SortedSet<double> { 0.0, dMaxM };
-        var src = a.Concat(b);
-        foreach (var p in src) if (p.D >= 0 && p.D <= dMaxM) breaks.Add(Math.Round(p.D, 9));
+        foreach (var p in a.Concat(b)) if (p.D >= 0 && p.D <= dMaxM) breaks.Add(Math.Round(p.D, 9));
         var bl = breaks.ToList();
         var extra = new List<double>();
         for (int i = 0; i < bl.Count; i++)
