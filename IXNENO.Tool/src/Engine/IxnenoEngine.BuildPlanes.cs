@@ -216,22 +216,22 @@ public static partial class IxnenoEngine
         }
 
         int chordCount = 0;
-        foreach (var sgRaw in segments)
+        foreach (var seg in segments)
         {
-            Curve curve = sgRaw.Curve;
+            Curve curve = seg.Curve;
             // s is the index of the first entry equal to this segment.
-            int s = segments.IndexOf(sgRaw);
-            double off = Math.Max(0, sgRaw.OffsetMetres) * FeetPerMetre, ang = sgRaw.AngleDegrees;
+            int s = segments.IndexOf(seg);
+            double off = Math.Max(0, seg.OffsetMetres) * FeetPerMetre, ang = seg.AngleDegrees;
             // The skirt: horizontal offset first, then a rise at the first angle and a slope at the second.
-            double rise = Math.Max(0, sgRaw.RiseMetres) * FeetPerMetre, ang2 = sgRaw.Angle2Degrees;
+            double rise = Math.Max(0, seg.RiseMetres) * FeetPerMetre, ang2 = seg.Angle2Degrees;
             // A near-vertical angle with no offset yields only the vertical face and no stages.
             bool straight = ang >= 89.9 && off <= 1e-6;
             double hlim = Math.Min(straight
                 ? (double.IsInfinity(heightLimit) ? 100 * FeetPerMetre : heightLimit)
-                : sgRaw.VerticalHeightMetres * FeetPerMetre, heightLimit);
+                : seg.VerticalHeightMetres * FeetPerMetre, heightLimit);
             // A curve is split into chords of about 1.5 m (at most 60); a line stays whole.
             int divs = curve is Line ? 1
-                : Math.Max(Math.Max(1, sgRaw.Divisions), Math.Min(60, (int)Math.Ceiling(curve.Length * 0.3048 / 1.5)));
+                : Math.Max(Math.Max(1, seg.Divisions), Math.Min(60, (int)Math.Ceiling(curve.Length * 0.3048 / 1.5)));
             for (int d = 0; d < divs; d++)
             {
                 // Curves get the larger of the requested Divisions and the automatic count. A
@@ -242,7 +242,7 @@ public static partial class IxnenoEngine
                 XYZ chord = new XYZ(b.X - a.X, b.Y - a.Y, 0);
                 if (chord.GetLength() < 1e-3) continue;
                 XYZ udir = chord.Normalize();
-                XYZ nIn = InwardNormal(udir, isCcw, request, sgRaw);
+                XYZ nIn = InwardNormal(udir, isCcw, request, seg);
                 // Profile keys are fractions along the chord, and their values are ground heights,
                 // as the G0/G1 construction shows.
                 var runs = model.Profile(a, b);
