@@ -220,8 +220,8 @@ namespace IXNENO.Tool.Engine
             {
                 // Two endpoints count as the same point when their summed |dX|+|dY| is below
                 // MinVolume; a chord's own endpoints are excluded by index.
-                for (int ny = 0; ny < chords.Count; ny++)
-                    if (ny != self && (System.Math.Abs(chords[ny].A.X - lg.X) + System.Math.Abs(chords[ny].A.Y - lg.Y) < MinVolume || System.Math.Abs(chords[ny].B.X - lg.X) + System.Math.Abs(chords[ny].B.Y - lg.Y) < MinVolume)) return true;
+                for (int j = 0; j < chords.Count; j++)
+                    if (j != self && (System.Math.Abs(chords[j].A.X - lg.X) + System.Math.Abs(chords[j].A.Y - lg.Y) < MinVolume || System.Math.Abs(chords[j].B.X - lg.X) + System.Math.Abs(chords[j].B.Y - lg.Y) < MinVolume)) return true;
                 return false;
             }
             // Each SEGMENT is split into chords. For a straight line the subdivision is 1:
@@ -280,22 +280,22 @@ namespace IXNENO.Tool.Engine
             double farHalf = 0;
             // farHalf is in metres: the widest horizontal distance D at which any segment's wedge
             // profile reaches the height mhh. A segment whose wedge throws adds nothing.
-            foreach (SegmentInput ss in segments)
+            foreach (SegmentInput seg in segments)
             {
                 try
                 {
                     double mhh = maxHeightMetres > 0 ? maxHeightMetres : 100.0;
-                    var poly = ss.Steps != null ? ss.Steps.WedgePolygon(mhh, 300.0)
-                                                : IxnenoRules.WedgePolygon(ss.VerticalHeightMetres, ss.OffsetMetres, ss.AngleDegrees, ss.RiseMetres, ss.Angle2Degrees, mhh, 300.0);
+                    var poly = seg.Steps != null ? seg.Steps.WedgePolygon(mhh, 300.0)
+                                                : IxnenoRules.WedgePolygon(seg.VerticalHeightMetres, seg.OffsetMetres, seg.AngleDegrees, seg.RiseMetres, seg.Angle2Degrees, mhh, 300.0);
                     double spanM = 0;
                     // An edge that crosses mhh upward is interpolated there: a = (D 10, Z 20) and
                     // b = (D 30, Z 60) with mhh 40 give 10 + 20·20/40 = 20 m. Otherwise a point at
                     // or below mhh counts with its own D.
                     for (int pi = 0; pi + 1 < poly.Count; pi++)
                     {
-                        ProfilePoint a = poly[pi], bb = poly[pi + 1];
-                        if (a.Z <= mhh + 1e-9 && bb.Z >= mhh - 1e-9 && System.Math.Abs(bb.Z - a.Z) > 1e-9 && a.Z >= 0)
-                            spanM = System.Math.Max(spanM, a.D + (bb.D - a.D) * (mhh - a.Z) / (bb.Z - a.Z));
+                        ProfilePoint a = poly[pi], b = poly[pi + 1];
+                        if (a.Z <= mhh + 1e-9 && b.Z >= mhh - 1e-9 && System.Math.Abs(b.Z - a.Z) > 1e-9 && a.Z >= 0)
+                            spanM = System.Math.Max(spanM, a.D + (b.D - a.D) * (mhh - a.Z) / (b.Z - a.Z));
                         else if (a.Z >= 0 && a.Z <= mhh + 1e-9)
                             spanM = System.Math.Max(spanM, a.D);
                     }
