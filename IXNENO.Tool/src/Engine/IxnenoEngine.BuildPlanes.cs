@@ -20,7 +20,7 @@ namespace IXNENO.Tool.Engine;
 public static partial class IxnenoEngine
 {
     // ================================================================
-    // 7. OPEN PLANES
+    // OPEN PLANES
     // ================================================================
     private static List<GeometryObject> BuildOpenPlanes(IList<SegmentInput> segments, bool isCcw,
         TerrainModel model, GroundPlane ground, IxnenoRequest request, Func<XYZ, double> heightAt,
@@ -61,8 +61,8 @@ public static partial class IxnenoEngine
             double dist = p.NIn.X * (x - p.G0.X) + p.NIn.Y * (y - p.G0.Y);
             // A point beyond every band uses the last stage, which extends that plane outward.
             var st = p.Stages[p.Stages.Count - 1];
-            foreach (var n in p.Stages)
-                if (dist <= n.D1 + 1e-6) { st = n; break; }
+            foreach (var stage in p.Stages)
+                if (dist <= stage.D1 + 1e-6) { st = stage; break; }
             // This solves N·(P−S0)=0 for z, and N.Z is never below 1e-3 because AddStage rejects
             // steeper stages.
             return st.S0.Z - (st.N.X * (x - st.S0.X) + st.N.Y * (y - st.S0.Y)) / st.N.Z;
@@ -204,7 +204,7 @@ public static partial class IxnenoEngine
                     minY = Math.Min(minY, q.Y); maxY = Math.Max(maxY, q.Y);
                 }
             }
-            double pad = 984.251968503937;
+            double pad = 300 * FeetPerMetre;
             minX -= pad; maxX += pad; minY -= pad; maxY += pad;
             // Only segment endpoints set the box, and the pad keeps curved bulges and inward depth
             // on the fallback terrain.
@@ -215,23 +215,23 @@ public static partial class IxnenoEngine
             });
         }
 
-        int seg = 0;
-        foreach (var sgRaw in segments)
+        int chordCount = 0;
+        foreach (var seg in segments)
         {
-            Curve curve = sgRaw.Curve;
+            Curve curve = seg.Curve;
             // s is the index of the first entry equal to this segment.
-            int s = segments.IndexOf(sgRaw);
-            double off = Math.Max(0, sgRaw.OffsetMetres) * FeetPerMetre, ang = sgRaw.AngleDegrees;
+            int s = segments.IndexOf(seg);
+            double off = Math.Max(0, seg.OffsetMetres) * FeetPerMetre, ang = seg.AngleDegrees;
             // The skirt: horizontal offset first, then a rise at the first angle and a slope at the second.
-            double rise = Math.Max(0, sgRaw.RiseMetres) * FeetPerMetre, ang2 = sgRaw.Angle2Degrees;
+            double rise = Math.Max(0, seg.RiseMetres) * FeetPerMetre, ang2 = seg.Angle2Degrees;
             // A near-vertical angle with no offset yields only the vertical face and no stages.
             bool straight = ang >= 89.9 && off <= 1e-6;
             double hlim = Math.Min(straight
-                ? (double.IsInfinity(heightLimit) ? 328.0839895013123 : heightLimit)
-                : sgRaw.VerticalHeightMetres * FeetPerMetre, heightLimit);
+                ? (double.IsInfinity(heightLimit) ? 100 * FeetPerMetre : heightLimit)
+                : seg.VerticalHeightMetres * FeetPerMetre, heightLimit);
             // A curve is split into chords of about 1.5 m (at most 60); a line stays whole.
             int divs = curve is Line ? 1
-                : Math.Max(Math.Max(1, sgRaw.Divisions), Math.Min(60, (int)Math.Ceiling(curve.Length * 0.3048 / 1.5)));
+                : Math.Max(Math.Max(1, seg.Divisions), Math.Min(60, (int)Math.Ceiling(curve.Length * 0.3048 / 1.5)));
             for (int d = 0; d < divs; d++)
             {
                 // Curves get the larger of the requested Divisions and the automatic count. A
@@ -242,13 +242,13 @@ public static partial class IxnenoEngine
                 XYZ chord = new XYZ(b.X - a.X, b.Y - a.Y, 0);
                 if (chord.GetLength() < 1e-3) continue;
                 XYZ udir = chord.Normalize();
-                XYZ nIn = InwardNormal(udir, isCcw, request, sgRaw);
+                XYZ nIn = InwardNormal(udir, isCcw, request, seg);
                 // Profile keys are fractions along the chord, and their values are ground heights,
                 // as the G0/G1 construction shows.
                 var runs = model.Profile(a, b);
                 // The line number only advances for chords that were kept, so LineId numbers
                 // chords in order across all segments.
-                int line = seg++;
+                int line = chordCount++;
                 for (int k = 0; k + 1 < runs.Count; k++)
                 {
                     XYZ G0 = new XYZ(a.X + runs[k].Key * chord.X, a.Y + runs[k].Key * chord.Y, runs[k].Value);
@@ -282,16 +282,16 @@ public static partial class IxnenoEngine
                         void AddStage(double dEnd, double zEnd)
                         {
                             XYZ axis = G1 - G0;
-                            var n = new PlaneStage { D0 = pd, D1 = dEnd, S0 = SP(G0, pd, pz), S1 = SP(G1, pd, pz), T0 = SP(G0, dEnd, zEnd), T1 = SP(G1, dEnd, zEnd) };
+                            var stage = new PlaneStage { D0 = pd, D1 = dEnd, S0 = SP(G0, pd, pz), S1 = SP(G1, pd, pz), T0 = SP(G0, dEnd, zEnd), T1 = SP(G1, dEnd, zEnd) };
                             // The stage normal is perpendicular to the piece axis and to the
                             // band's rise. A flat ledge gives a straight-up normal.
-                            XYZ nn = axis.CrossProduct(n.T0 - n.S0);
-                            if (nn.GetLength() < 1e-9) return;
+                            XYZ normal = axis.CrossProduct(stage.T0 - stage.S0);
+                            if (normal.GetLength() < 1e-9) return;
                             // Normals are flipped to point upward, which the Above regions and
                             // ceiling cuts rely on.
-                            nn = nn.Normalize(); if (nn.Z < 0) nn = -nn;
-                            if (nn.Z < 1e-3) return;              // close to vertical
-                            n.N = nn; pc.Stages.Add(n);
+                            normal = normal.Normalize(); if (normal.Z < 0) normal = -normal;
+                            if (normal.Z < 1e-3) return;              // close to vertical
+                            stage.N = normal; pc.Stages.Add(stage);
                         }
                         // pd and pz advance even when AddStage rejects a stage, so the following
                         // stages keep their true offsets.
@@ -311,7 +311,7 @@ public static partial class IxnenoEngine
                 }
             }
         }
-        Log.Info($"IXNENO: planes: {pieces.Count} line pieces on {seg} chords.");
+        Log.Info($"IXNENO: planes: {pieces.Count} line pieces on {chordCount} chords.");
         for (int i = 0; i < pieces.Count; i++)
         {
             // Links are made only between list neighbours, so pieces are joined only when they are
@@ -387,7 +387,7 @@ public static partial class IxnenoEngine
                 st.Clip = half.Concat(new[] { (-p.NIn, -(p.NIn.DotProduct(p.G0) + st.D0)),
                                               (p.NIn, p.NIn.DotProduct(p.G0) + st.D1) }).ToArray();
             // The region above a stage: its band, above its plane.
-            foreach (var n in p.Stages) n.Above = n.Clip.Concat(new[] { (-n.N, -n.N.DotProduct(n.S0)) }).ToArray();
+            foreach (var st in p.Stages) st.Above = st.Clip.Concat(new[] { (-st.N, -st.N.DotProduct(st.S0)) }).ToArray();
         }
         Log.Info($"IXNENO: planes: {pieces.Select(p => p.ChainId).Distinct().Count()} smooth chains, {pieces.Sum(p => p.Stages.Count)} profile stages.");
 
@@ -445,13 +445,13 @@ public static partial class IxnenoEngine
                 {
                     // The ceiling follows the terrain at a constant height of maxH above each
                     // triangle.
-                    var raw2 = new List<XYZ> { new XYZ(tri[0], tri[1], tri[2] + maxH), new XYZ(tri[3], tri[4], tri[5] + maxH), new XYZ(tri[6], tri[7], tri[8] + maxH) };
+                    var ceiling = new List<XYZ> { new XYZ(tri[0], tri[1], tri[2] + maxH), new XYZ(tri[3], tri[4], tri[5] + maxH), new XYZ(tri[6], tri[7], tri[8] + maxH) };
                     var nn = (new XYZ(tri[3], tri[4], tri[5]) - new XYZ(tri[0], tri[1], tri[2])).CrossProduct(new XYZ(tri[6], tri[7], tri[8]) - new XYZ(tri[0], tri[1], tri[2])).Normalize();
                     if (nn.Z < 0) nn = -nn;
                     // With no stages, the ceiling covers the whole piece clip.
                     if (!p.HasStages)
                     {
-                        var overhang = ClipToPiece(p.Clip, p, raw2);
+                        var overhang = ClipToPiece(p.Clip, p, ceiling);
                         if (overhang != null) foreach (var kept in Trim(overhang, p, top: true)) AddThin(kept, -nn);
                         continue;
                     }
@@ -459,7 +459,7 @@ public static partial class IxnenoEngine
                     {
                         foreach (var st in p.Stages)
                         {
-                            var overhang = ClipToPiece(st.Clip, p, raw2);
+                            var overhang = ClipToPiece(st.Clip, p, ceiling);
                             if (overhang == null) continue;
                             // This keeps the part where N·p ≥ N·S0, which is above the stage
                             // plane, so the ceiling only covers the space where the stage rises
@@ -476,7 +476,7 @@ public static partial class IxnenoEngine
         // Corner fill: where two chains meet at a convex corner, the gap between their heights is
         // closed by vertical strips sampled along each chain's inward direction.
         int fills = 0;
-        double fillStep = 1.148293963254593;   // 350 mm
+        double fillStep = 0.35 * FeetPerMetre;   // 350 mm
         for (int i = 0; i < pieces.Count; i++)
         {
             var p = pieces[i];

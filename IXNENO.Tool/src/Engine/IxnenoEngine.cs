@@ -36,7 +36,7 @@ public static partial class IxnenoEngine
     /// &lt;= rhs for every edge. For the unit square (0,0),(1,0),(1,1),(0,1) the area is 1, and the
     /// first edge gives a=(0,-1) with rhs=0.
     /// </summary>
-    private static (Autodesk.Revit.DB.XYZ app, double rhs)[] PlanEdges(List<Autodesk.Revit.DB.XYZ> pts, out double area)
+    private static (Autodesk.Revit.DB.XYZ a, double rhs)[] PlanEdges(List<Autodesk.Revit.DB.XYZ> pts, out double area)
     {
         area = 0.0;
         for (int i = 0; i < pts.Count; i++)
@@ -87,9 +87,9 @@ public static partial class IxnenoEngine
         // Rejects near-vertical facets whose normal has an up component below 0.01, because they
         // cannot act as a height surface.
         if (n.Z < MinVolume) return null;
-        var edges = PlanEdges(pts, out double plangeo);
+        var edges = PlanEdges(pts, out double area);
         // A facet with almost no plan area gives no containment test, so it is discarded.
-        if (Math.Abs(plangeo) < 1e-6 || edges.Length < 3) return null;
+        if (Math.Abs(area) < 1e-6 || edges.Length < 3) return null;
         return new DFacet
         {
             Poly = pts, N = n, D = n.DotProduct(pts[0]), Edges = edges, Kind = kind,
@@ -171,8 +171,7 @@ public static partial class IxnenoEngine
     private static List<ProfilePoint> LowerProfile(List<ProfilePoint> a, List<ProfilePoint> b, double dMaxM)
     {
         var breaks = new SortedSet<double> { 0.0, dMaxM };
-        var src = a.Concat(b);
-        foreach (var p in src) if (p.D >= 0 && p.D <= dMaxM) breaks.Add(Math.Round(p.D, 9));
+        foreach (var p in a.Concat(b)) if (p.D >= 0 && p.D <= dMaxM) breaks.Add(Math.Round(p.D, 9));
         var bl = breaks.ToList();
         var extra = new List<double>();
         for (int i = 0; i < bl.Count; i++)
@@ -223,7 +222,7 @@ public static partial class IxnenoEngine
             minX = Math.Min(minX, a.X); maxX = Math.Max(maxX, a.X); minY = Math.Min(minY, a.Y); maxY = Math.Max(maxY, a.Y);
             minX = Math.Min(minX, b.X); maxX = Math.Max(maxX, b.X); minY = Math.Min(minY, b.Y); maxY = Math.Max(maxY, b.Y);
         }
-        double margin = 984.251968503937; // 300 m surround
+        double margin = 300 * FeetPerMetre; // 300 m surround
         minX -= margin; maxX += margin; minY -= margin; maxY += margin;
         XYZ V(double x, double y) => new(x, y, ground.ZAt(x, y));
         return TerrainModel.FromTriangles(new[]
